@@ -1,0 +1,14 @@
+namespace CybeLio.OfficeBridge {
+using System; using System.IO; using System.Linq; using System.Text; using System.Text.Json; using System.Text.Json.Nodes; using System.Reflection; using System.Runtime.InteropServices;
+internal sealed partial class OfficeTools{
+ /// <summary>
+ /// ProgIDs of the running Office programs; Target reports one of these through progId so the
+ /// caller knows which program owns the returned object.
+ /// </summary>
+ const string Excel="Excel.Application",Word="Word.Application",PowerPoint="PowerPoint.Application";
+ /// <summary>
+ /// Any "app" value other than "excel" or "word", including none, falls to PowerPoint. A missing
+ /// name hands Pick the active workbook, document or presentation through a deferred call.
+ /// </summary>
+ dynamic Target(JsonObject a,out string progId){string d=S(a,"app"),e=S(a,"name");switch(d){case "excel":progId=Excel;{dynamic app=Need(Excel,"Excel");return Pick(app.Workbooks,Alias(e),new Func<object>(()=>app.ActiveWorkbook),"workbook");}case "word":progId=Word;{dynamic app=Need(Word,"Word");return Pick(app.Documents,Alias(e),new Func<object>(()=>app.ActiveDocument),"document");}default:progId=PowerPoint;{dynamic app=Need(PowerPoint,"PowerPoint");return Pick(app.Presentations,Alias(e),new Func<object>(()=>app.ActivePresentation),"presentation");}}}
+}}

@@ -1,0 +1,31 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace CybeLio.OfficeBridge;
+
+internal sealed partial class OfficeTools
+{
+    private JsonNode PptStructure(JsonObject a)
+    {
+        dynamic p = Presentation(a);
+        var slides = new JsonArray();
+        // PowerPoint collections are 1-based, so the loop runs from 1 through Count inclusive; the
+        // same index is reported as the slide number.
+        for (int i = 1; i <= (int)p.Slides.Count; i++)
+        {
+            dynamic slide = p.Slides[i];
+            var item = new JsonObject
+            {
+                ["slide"] = i,
+                ["layout"] = (string)slide.CustomLayout.Name,
+                ["title"] = SlideTitle(slide),
+                ["shapes"] = (int)slide.Shapes.Count,
+                ["hasNotes"] = Notes(slide).Trim().Length > 0
+            };
+            slides.Add(item);
+        }
+        // Saved comes back as an integer flag through COM, so any nonzero value counts as saved;
+        // slide dimensions are in points.
+        return new JsonObject { ["presentation"] = (string)p.Name, ["path"] = (string)p.FullName, ["saved"] = ((int)p.Saved) != 0, ["slideWidthPt"] = (double)p.PageSetup.SlideWidth, ["slideHeightPt"] = (double)p.PageSetup.SlideHeight, ["slides"] = slides };
+    }
+}
