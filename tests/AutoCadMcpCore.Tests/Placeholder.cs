@@ -1,0 +1,2 @@
+namespace AutoCadMcp.Core.Tests;
+public class SaveAsCommandTests { [Fact] public void Build() => Assert.NotNull(SaveAsCommand.Build("a.dwg")); }
