@@ -24,7 +24,7 @@ internal sealed class ComWorker : IDisposable
             // the queue drains.
             foreach (Action action in work.GetConsumingEnumerable()) action();
         }) { IsBackground = true, Name = "office-com" };
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
     }
 
@@ -53,7 +53,7 @@ internal sealed class ComWorker : IDisposable
         return completion.Task.WaitAsync(timeout);
     }
 
-    public object App(string progId, bool launch, bool visible, bool remember = true)
+    public object App(string progId, bool launch = true, bool visible = false, bool alert = true, bool ignoreRemoteRequests = false, bool remember = true)
     {
         // A cached app that no longer answers is dropped and looked up again, not returned.
         if (apps.TryGetValue(progId, out object? live) && IsAlive(live)) return live;
@@ -75,6 +75,10 @@ internal sealed class ComWorker : IDisposable
         // PowerPoint is given -1 rather than true for Visible, and it is left unset when hidden.
         if (progId == "PowerPoint.Application") { if (visible) app.Visible = -1; }
         else app.Visible = visible;
+        // Excel takes DisplayAlerts as a bool, Word as wdAlertsAll (-1) / wdAlertsNone (0), PowerPoint as
+        // ppAlertsAll (2) / ppAlertsNone (1); only Excel has IgnoreRemoteRequests.
+        if (progId == "Excel.Application") { app.DisplayAlerts = alert; app.IgnoreRemoteRequests = ignoreRemoteRequests; }
+        else app.DisplayAlerts = progId == "Word.Application" ? (alert ? -1 : 0) : (alert ? 2 : 1);
         startedByBridge.Add(progId);
         apps[progId] = app;
         // With no pid recorded, WaitUntilGone can only poll the running object and never kills

@@ -5,8 +5,6 @@ namespace CybeLio.OfficeBridge;
 
 internal sealed partial class OfficeTools
 {
-    private const string Excel = "Excel.Application", Word = "Word.Application", PowerPoint = "PowerPoint.Application";
-    private readonly ComWorker office;
     static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(60);
 
     private JsonNode Close(JsonObject a)
@@ -32,7 +30,7 @@ internal sealed partial class OfficeTools
 
     private JsonObject ListDocuments(string progId, string label, Func<dynamic, dynamic> docs, Func<dynamic, bool> saved)
     {
-        dynamic? app = office.App(progId, create: false);
+        dynamic? app = office.App(progId, launch: false);
         var list = new JsonArray();
         if (app is not null)
         {

@@ -4,12 +4,6 @@ namespace CybeLio.OfficeBridge;
 // The running Office desktop apps are driven through their late-bound
 // automation objects, so every call into them goes through dynamic.
 sealed partial class OfficeTools {
-    const string Excel = "Excel.Application", Word = "Word.Application", PowerPoint = "PowerPoint.Application";
-    /// <summary>
-    /// Maps a name a caller once used to the item's current Name; keys and values are compared
-    /// case-insensitively in Track, but lookups in Alias use the dictionary's default comparer.
-    /// </summary>
-    readonly Dictionary<string, string> renamed = new();
 
     object Workbook(JsonObject a)
     {
@@ -80,8 +74,8 @@ sealed partial class OfficeTools {
     System.Text.Json.Nodes.JsonNode Status() => new JsonObject
     {
         ["apps"] = new JsonArray(
-            Probe(Excel, "Excel", a => (object)a.Workbooks, d => (bool)d.Saved),
-            Probe(Word, "Word", a => (object)a.Documents, d => (bool)d.Saved),
-            Probe(PowerPoint, "PowerPoint", a => (object)a.Presentations, d => (int)d.Saved != 0))
+            ListDocuments(Excel, "Excel", a => (object)a.Workbooks, d => (bool)d.Saved),
+            ListDocuments(Word, "Word", a => (object)a.Documents, d => (bool)d.Saved),
+            ListDocuments(PowerPoint, "PowerPoint", a => (object)a.Presentations, d => (int)d.Saved != 0))
     };
 }

@@ -10,9 +10,6 @@ namespace CybeLio.OfficeBridge;
 /// </summary>
 internal sealed partial class OfficeTools
 {
-    private const string Excel = "Excel.Application";
-    private const string Word = "Word.Application";
-    private const string PowerPoint = "PowerPoint.Application";
     private const int MaxCells = 5000;
     private const int MaxParagraphs = 200;
     private const int HeadingScanLimit = 3000;
@@ -95,7 +92,7 @@ internal sealed partial class OfficeTools
             throw new ToolFailure("Unknown tool: " + Mcp.Str(parameters, "name", 200));
         // Arguments are passed on as Mcp.Args returns them. Range checks beyond the schema are
         // left to each tool.
-        return await tool.Run(Mcp.Args(parameters));
+        return await office.Run(() => tool.Run(Mcp.Args(parameters)), CallTimeout);
     }
 
     private static JsonObject Schema(params (string Name, JsonObject Prop)[] props) => new()
@@ -161,11 +158,11 @@ internal sealed partial class OfficeTools
     private static bool B(JsonObject a, string key) => a[key] is JsonValue v && v.TryGetValue(out bool b) && b;
 
     /// <summary>
-    /// The application is asked for with start: false, so a null result is reported as "not
+    /// The application is asked for with launch: false, so a null result is reported as "not
     /// running" and points to the two tools that can start it.
     /// </summary>
     private object Need(string progId, string label) =>
-        office.App(progId, start: false) ??
+        office.App(progId, launch: false) ??
         throw new InvalidOperationException(label + " is not running on this PC. Open the file with office_open_file or create one with office_create_document.");
 
     /// <summary>

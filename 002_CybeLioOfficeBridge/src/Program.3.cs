@@ -8,9 +8,9 @@ internal sealed partial class OfficeTools
 {
     sealed partial record Tool
     {
-        public JsonObject Schema { get; init; }
-        public bool ReadOnly { get; init; }
-        public Func<JsonObject, JsonNode> Run { get; init; }
+        public JsonObject Schema { get; init; } = Schema;
+        public bool ReadOnly { get; init; } = ReadOnly;
+        public Func<JsonObject, JsonNode> Run { get; init; } = Run;
 
         public void Deconstruct(out string Name, out string Description, out JsonObject Schema,
             out bool ReadOnly, out Func<JsonObject, JsonNode> Run)

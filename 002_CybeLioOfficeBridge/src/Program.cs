@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace CybeLio.OfficeBridge;
 
-internal sealed class OfficeTools
+internal sealed partial class OfficeTools
 {
     // Pull the speaker-notes body out of a PowerPoint slide by scanning the
     // placeholders on its notes page for the body placeholder. Returns "" on
@@ -31,5 +31,26 @@ internal sealed class OfficeTools
         }
         // Also reached when no placeholder matches, so a slide without notes reads as "".
         return "";
+    }
+}
+
+/// <summary>
+/// The bridge program: MCP on stdin/stdout (UTF-8) until stdin closes, then the apps the bridge
+/// started are quit when nothing is left open in them.
+/// </summary>
+internal static class Program
+{
+    private static async Task Main()
+    {
+        var utf8 = new System.Text.UTF8Encoding(false);
+        using var input = new StreamReader(Console.OpenStandardInput(), utf8);
+        using var output = new StreamWriter(Console.OpenStandardOutput(), utf8) { AutoFlush = true };
+        var office = new ComWorker();
+        try { await Mcp.ServeAsync(input, output, new OfficeTools(office)); }
+        finally
+        {
+            office.QuitStartedApps();
+            office.Dispose();
+        }
     }
 }
