@@ -10,6 +10,7 @@ namespace CybeLio.OfficeBridge;
 internal static class Mcp
 {
     private const string ProtocolVersion = "2025-06-18";
+    private static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>The string at key cut to maxLength characters; null when it is absent or not a string.</summary>
     public static string? Str(JsonObject? obj, string key, int maxLength) =>
@@ -25,7 +26,7 @@ internal static class Mcp
         {
             if (line.Trim().Length == 0) continue;
             if (await HandleAsync(line, tools) is not { } answer) continue;
-            await output.WriteLineAsync(answer.ToJsonString());
+            await output.WriteLineAsync(answer.ToJsonString(Plain));
             await output.FlushAsync();
         }
     }
