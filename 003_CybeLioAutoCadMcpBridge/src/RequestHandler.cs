@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
-using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace CybeLio.AutoCadMcpBridge;
@@ -73,7 +73,7 @@ internal sealed partial class RequestHandler
     public JsonElement Handle(JsonElement request)
     {
         var tool = request.TryGetProperty("tool", out var name) ? name.GetString() : null;
-        var args = request.TryGetProperty("arguments", out var a) ? a : default;
+        var args = request.TryGetProperty("arguments", out var a) ? a : JsonDocument.Parse("{}").RootElement;
 
         // autocad_batch is not in Tools, so it has to be caught before the registry lookup, or it
         // would be reported as unknown_tool.
@@ -163,7 +163,7 @@ internal sealed partial class RequestHandler
     }
 
     private static Document Document =>
-        Application.DocumentManager.MdiActiveDocument ?? throw new InvalidOperationException("No active AutoCAD document.");
+        AcadApplication.DocumentManager.MdiActiveDocument ?? throw new InvalidOperationException("No active AutoCAD document.");
     private static Database Database => Document.Database;
     /// <summary>
     /// Points may have 2 or 3 elements; Z defaults to 0. For example, [5, 7] becomes (5, 7, 0).
@@ -514,7 +514,6 @@ internal sealed partial class RequestHandler
         // the clone keeps the same layer.
         RequireUnlockedLayer(tr, source);
         var clone = (Entity)source.Clone();
-        clone.SetDatabaseDefaults(Database);
         clone.TransformBy(Matrix3d.Displacement(Point(a.GetProperty("to")) - Point(a.GetProperty("from"))));
         // The clone is always added to model space, whatever space the source is in.
         var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Database), OpenMode.ForWrite);
@@ -695,7 +694,7 @@ internal sealed partial class RequestHandler
         Database.UpdateExt(false);
         // When a layout is active and CVPORT is 1, the paper-space view is current, so paper
         // extents are used.
-        var paperView = !Database.TileMode && Convert.ToInt32(Application.GetSystemVariable("CVPORT")) == 1;
+        var paperView = !Database.TileMode && Convert.ToInt32(AcadApplication.GetSystemVariable("CVPORT")) == 1;
         var minimum = paperView ? Database.Pextmin : Database.Extmin;
         var maximum = paperView ? Database.Pextmax : Database.Extmax;
         // An empty drawing reports its minimum extent above its maximum, so there is nothing to
@@ -745,7 +744,7 @@ internal sealed partial class RequestHandler
         var document = Document;
         // FILEDIA is saved so it can be restored; setting it to 0 makes SAVEAS read the path from
         // the command line instead of opening a dialog.
-        var fileDia = Application.GetSystemVariable("FILEDIA");
+        var fileDia = AcadApplication.GetSystemVariable("FILEDIA");
         // Running continuations asynchronously keeps awaiting code from running inside AutoCAD's
         // command event handler.
         var completion = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -759,7 +758,7 @@ internal sealed partial class RequestHandler
                 document.CommandEnded -= ended;
                 document.CommandCancelled -= cancelled;
                 document.CommandFailed -= failed;
-                try { Application.SetSystemVariable("FILEDIA", fileDia); }
+                try { AcadApplication.SetSystemVariable("FILEDIA", fileDia); }
                 catch (Exception restoreFailure) { error ??= $"FILEDIA restore failed: {restoreFailure.Message}"; }
                 // A normal end is not enough: the file must exist and the active drawing must now
                 // be named after it.
@@ -777,7 +776,7 @@ internal sealed partial class RequestHandler
         failed = (_, e) => { if (string.Equals(e.GlobalCommandName, "SAVEAS", StringComparison.OrdinalIgnoreCase)) Complete("SAVEAS command failed."); };
         try
         {
-            Application.SetSystemVariable("FILEDIA", 0);
+            AcadApplication.SetSystemVariable("FILEDIA", 0);
             document.CommandEnded += ended;
             document.CommandCancelled += cancelled;
             document.CommandFailed += failed;
@@ -903,12 +902,12 @@ internal sealed partial class RequestHandler
         // The transaction is committed before plotting; info and settings stay usable because they
         // are disposed by their own usings.
         tr.Commit();
-        var originalBackground = Application.GetSystemVariable("BACKGROUNDPLOT");
+        var originalBackground = AcadApplication.GetSystemVariable("BACKGROUNDPLOT");
         try
         {
             // A foreground plot makes the publish calls finish before this method continues. The
             // original value is restored in finally, even if plotting fails.
-            Application.SetSystemVariable("BACKGROUNDPLOT", 0);
+            AcadApplication.SetSystemVariable("BACKGROUNDPLOT", 0);
             using var engine = PlotFactory.CreatePublishEngine();
             engine.BeginPlot(null, null);
             // This plots a single copy to a file at the given path.
@@ -923,7 +922,7 @@ internal sealed partial class RequestHandler
         }
         finally
         {
-            Application.SetSystemVariable("BACKGROUNDPLOT", originalBackground);
+            AcadApplication.SetSystemVariable("BACKGROUNDPLOT", originalBackground);
         }
         // Wait up to 50 times 100 ms, that is 5 seconds, for a nonempty file.
         for (var i = 0; i < 50 && (!File.Exists(path) || new FileInfo(path).Length == 0); i++)
@@ -959,9 +958,30 @@ internal sealed partial class RequestHandler
         return new { outputPath = path, version = a.GetProperty("version").GetInt32(), byteLength = new FileInfo(path).Length };
     }
 
+    private object Purge(JsonElement a) => Edit(tr =>
+    {
+        // dryRun defaults to true; only an explicit false erases anything.
+        var dryRun = !a.TryGetProperty("dryRun", out var d) || d.ValueKind != JsonValueKind.False;
+        var names = new Dictionary<string, string[]>();
+        foreach (var (kind, tableId) in new[] { ("layers", Database.LayerTableId), ("blocks", Database.BlockTableId), ("textStyles", Database.TextStyleTableId), ("dimensionStyles", Database.DimStyleTableId) })
+        {
+            var ids = new ObjectIdCollection();
+            foreach (ObjectId id in (SymbolTable)tr.GetObject(tableId, OpenMode.ForRead)) ids.Add(id);
+            // Purge takes out every id something still uses, leaving only the unused ones.
+            Database.Purge(ids);
+            names[kind] = ids.Cast<ObjectId>().Select(id =>
+            {
+                var record = (SymbolTableRecord)tr.GetObject(id, dryRun ? OpenMode.ForRead : OpenMode.ForWrite);
+                if (!dryRun) record.Erase();
+                return record.Name;
+            }).ToArray();
+        }
+        return new { dryRun, purged = !dryRun, layers = names["layers"], blocks = names["blocks"], textStyles = names["textStyles"], dimensionStyles = names["dimensionStyles"] };
+    });
+
     public async Task<JsonElement> HandleAuditAsync(JsonElement request)
     {
-        var args = request.TryGetProperty("arguments", out var a) ? a : default;
+        var args = request.TryGetProperty("arguments", out var a) ? a : JsonDocument.Parse("{}").RootElement;
         var validation = CoreValidation.Validate("autocad_audit", args);
         if (!validation.IsValid) return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, validation.Error));
         try
@@ -988,7 +1008,7 @@ internal sealed partial class RequestHandler
         // The earlier write time is recorded so that an old report cannot be read as the result of
         // this run.
         var previousLogWrite = File.Exists(log) ? File.GetLastWriteTimeUtc(log) : DateTime.MinValue;
-        var originalAuditCtl = Application.GetSystemVariable("AUDITCTL");
+        var originalAuditCtl = AcadApplication.GetSystemVariable("AUDITCTL");
         var fix = a.TryGetProperty("fix", out var f) && f.GetBoolean();
         var completion = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
         CommandEventHandler? ended = null, cancelled = null, failed = null;
@@ -997,7 +1017,7 @@ internal sealed partial class RequestHandler
             document.CommandEnded -= ended;
             document.CommandCancelled -= cancelled;
             document.CommandFailed -= failed;
-            try { Application.SetSystemVariable("AUDITCTL", originalAuditCtl); }
+            try { AcadApplication.SetSystemVariable("AUDITCTL", originalAuditCtl); }
             catch (Exception restoreFailure) { error ??= $"AUDITCTL restore failed: {restoreFailure.Message}"; }
             if (error is null)
             {
@@ -1021,7 +1041,7 @@ internal sealed partial class RequestHandler
         try
         {
             // With AUDITCTL set to 1, AUDIT writes the .adt report that the counts are read from.
-            Application.SetSystemVariable("AUDITCTL", 1);
+            AcadApplication.SetSystemVariable("AUDITCTL", 1);
             document.CommandEnded += ended;
             document.CommandCancelled += cancelled;
             document.CommandFailed += failed;
@@ -1148,8 +1168,8 @@ internal sealed partial class RequestHandler
     /// </summary>
     private object GetSession(JsonElement a) => new
     {
-        product = Application.GetSystemVariable("PRODUCT"),
-        version = Application.Version.Major,
+        product = AcadApplication.GetSystemVariable("PRODUCT"),
+        version = AcadApplication.Version.Major,
         document = Document.Name,
     };
 
@@ -1157,7 +1177,7 @@ internal sealed partial class RequestHandler
     {
         using var lockDoc = Document.LockDocument();
         // A nonzero DBMOD means there are unsaved changes.
-        var modified = Convert.ToInt32(Application.GetSystemVariable("DBMOD")) != 0;
+        var modified = Convert.ToInt32(AcadApplication.GetSystemVariable("DBMOD")) != 0;
         return new
         {
             name = Document.Name,
