@@ -181,12 +181,12 @@ public sealed class Range(Workbook book, IXLRange range)
         book.Saved = false;
     }
 
-    /// <summary>Text starting with = is a formula, as when typed into Excel.</summary>
+    /// <summary>Text starting with = is a formula and empty text an empty cell, as when typed into Excel.</summary>
     internal static void Put(IXLCell cell, object? value)
     {
         switch (value)
         {
-            case null: cell.Clear(XLClearOptions.Contents); break;
+            case null or "": cell.Clear(XLClearOptions.Contents); break;
             case string s when s.StartsWith('='): cell.FormulaA1 = s[1..]; break;
             case string s: cell.Value = s; break;
             case bool b: cell.Value = b; break;
