@@ -395,8 +395,8 @@ internal sealed partial class RequestHandler
                 arrowSize = settings.ArrowSize,
                 dimensionScale = settings.Scale,
                 decimals = settings.Decimals,
-                updatedModelDimensions = updated,
-                otherModelDimensionStyleCounts = counts,
+                updatedDimensions = updated,
+                dimensionStylesInUse = counts,
             };
         }
         catch (Exception ex)

@@ -25,11 +25,11 @@ public class HttpTests : DrawingTest
         using var runtime = BridgeRuntime.Start(dispatcher);
         var token = File.ReadAllText(Path.Combine(Dir, "CybeLio", "autocad-mcp-token-2026.txt"));
         using var http = new HttpClient();
-        async Task<(int Status, string Body)> Send(string? body, string? bearer = null, string path = "/mcp", string? origin = null)
+        async Task<(int Status, string Body)> Send(string? body, string? bearer = "", string path = "/mcp", string? origin = null)
         {
             var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, $"http://127.0.0.1:{port}{path}");
             if (body is not null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + (bearer ?? token));
+            if (bearer is not null) request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + (bearer == "" ? token : bearer));
             if (origin is not null) request.Headers.Add("Origin", origin);
             using var response = await http.SendAsync(request);
             return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
@@ -38,6 +38,7 @@ public class HttpTests : DrawingTest
         try
         {
             const string list = """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""";
+            Assert.Equal(401, (await Send(list, bearer: null)).Status);
             Assert.Equal(401, (await Send(list, bearer: "wrong")).Status);
             Assert.Equal(403, (await Send(list, origin: "http://example.com")).Status);
             Assert.Equal(404, (await Send(null)).Status);

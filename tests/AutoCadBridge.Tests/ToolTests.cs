@@ -144,13 +144,13 @@ public class ToolTests : DrawingTest
         Assert.Equal([0, 0, 10, 3], Extents(dim));
         var created = Ok("autocad_set_dimension_style", new { name = "Mm", textHeight = 2.5, makeCurrent = false });
         Assert.True(created.GetProperty("createdStyle").GetBoolean());
-        Assert.Equal(0, created.GetProperty("updatedModelDimensions").GetInt32());
-        Assert.Equal(1, created.GetProperty("otherModelDimensionStyleCounts").GetProperty("Standard").GetInt32());
+        Assert.Equal(0, created.GetProperty("updatedDimensions").GetInt32());
+        Assert.Equal(1, created.GetProperty("dimensionStylesInUse").GetProperty("Standard").GetInt32());
         var updated = Ok("autocad_set_dimension_style", new { name = "Standard", textHeight = 2.5 });
         Assert.False(updated.GetProperty("createdStyle").GetBoolean());
-        Assert.Equal(1, updated.GetProperty("updatedModelDimensions").GetInt32());
+        Assert.Equal(1, updated.GetProperty("updatedDimensions").GetInt32());
         Ok("autocad_create_linear_dimension", new { start = new[] { 0.0, 0 }, end = new[] { 0.0, 10 }, dimensionLinePoint = new[] { 3.0, 5 }, rotation = Math.PI / 2, dimensionStyle = "Mm" });
-        Assert.Equal(1, Ok("autocad_set_dimension_style", new { name = "Mm", textHeight = 3 }).GetProperty("updatedModelDimensions").GetInt32());
+        Assert.Equal(1, Ok("autocad_set_dimension_style", new { name = "Mm", textHeight = 3 }).GetProperty("updatedDimensions").GetInt32());
         Assert.Contains("dimension style 'Nope' does not exist", Fail("autocad_create_linear_dimension", new { start = new[] { 0.0, 0 }, end = new[] { 1.0, 0 }, dimensionLinePoint = new[] { 0.0, 1 }, dimensionStyle = "Nope" }));
     }
 
