@@ -21,7 +21,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new(0, 0, 0);
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        internal Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"({X},{Y},{Z})");
     }
 

@@ -63,6 +63,7 @@ public class HttpTests : DrawingTest
         finally
         {
             Environment.SetEnvironmentVariable("AI_FORUM_AUTOCAD_MCP_PORT_2026", null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             dispatcher.InvokeShutdown();
         }
     }
