@@ -1,0 +1,71 @@
+// Stand-in for the Revit API (Autodesk.Revit.Creation): the document's and the family
+// document's item factories.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.Creation
+{
+    public class ItemFactoryBase
+    {
+        internal readonly DB.Document document;
+        internal ItemFactoryBase(DB.Document document) { this.document = document; }
+
+        public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView)
+        {
+            if (bubbleEnd.IsAlmostEqualTo(freeEnd)) throw new Exceptions.ArgumentException("The bubble end and the free end coincide.");
+            var plane = document.Add(new ReferencePlane { bubbleEnd = bubbleEnd, freeEnd = freeEnd, cutVector = cutVec }, BuiltInCategory.OST_CLines);
+            plane.Name = "Reference Plane";
+            return plane;
+        }
+
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
+        {
+            var curve = document.Add(new ModelCurve { SketchPlane = sketchPlane, Name = "Model Lines" }, BuiltInCategory.OST_Lines);
+            curve.location = new LocationCurve(geometryCurve) { owner = curve };
+            return curve;
+        }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
+        {
+            if (view is View3D) throw new Exceptions.ArgumentException("Detail curves cannot be drawn in a 3D view.");
+            var curve = document.Add(new DetailLine { ownerViewId = view.Id, Name = "Detail Lines" }, BuiltInCategory.OST_Lines);
+            curve.location = new LocationCurve(geometryCurve) { owner = curve };
+            return curve;
+        }
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => throw new NotImplementedException("stand-in: ItemFactoryBase.NewDimension");
+        public Dimension NewAlignment(View view, Reference reference1, Reference reference2) => throw new NotImplementedException("stand-in: ItemFactoryBase.NewAlignment");
+    }
+
+    public class Document : ItemFactoryBase
+    {
+        internal Document(DB.Document document) : base(document) { }
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point)");
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, level)");
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, host)");
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, host, level)");
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(curve)");
+        public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping) => throw new NotImplementedException("stand-in: Creation.Document.NewFootPrintRoof");
+        public Room NewRoom(Level level, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewRoom");
+        public DB.Mechanical.Space NewSpace(Level level, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewSpace");
+        public Area NewArea(ViewPlan areaView, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewArea");
+        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => throw new NotImplementedException("stand-in: Creation.Document.NewRoomBoundaryLines");
+        public ModelCurveArray NewSpaceBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => throw new NotImplementedException("stand-in: Creation.Document.NewSpaceBoundaryLines");
+        public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView) => throw new NotImplementedException("stand-in: Creation.Document.NewAreaBoundaryLine");
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(wall)");
+        public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutPerpendicularToFace) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(host)");
+        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) => throw new NotImplementedException("stand-in: Creation.Document.NewRoomTag");
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewElbowFitting");
+        public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => throw new NotImplementedException("stand-in: Creation.Document.NewTeeFitting");
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewTransitionFitting");
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewUnionFitting");
+    }
+
+    public class FamilyItemFactory : ItemFactoryBase
+    {
+        internal FamilyItemFactory(DB.Document document) : base(document) { }
+        public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end) => throw new NotImplementedException("stand-in: FamilyItemFactory.NewExtrusion");
+    }
+}
