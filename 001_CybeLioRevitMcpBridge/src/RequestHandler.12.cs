@@ -287,7 +287,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             // Faces with any other normal are left unlocked; a rectangular extrusion only has the
             // six axis-aligned faces.
             if (target == null) continue;
-            Alignment alignment = family.FamilyCreate.NewAlignment(target.Value.InView, target.Value.Host, cut.Reference);
+            Dimension alignment = family.FamilyCreate.NewAlignment(target.Value.InView, target.Value.Host, cut.Reference);
             alignment.IsLocked = true;
             locked++;
         }

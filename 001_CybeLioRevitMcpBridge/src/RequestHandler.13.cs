@@ -528,8 +528,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     /// Both route tools share CreateMepRoute and differ only in the duct flag.
     /// </summary>
     private static object CreatePipeRoute(Document document, JsonElement args) =>
-        CreateMepRoute(document, args, duct: false);
+        CreateMepRoute(document, args, ductRoute: false);
 
     private static object CreateDuctRoute(Document document, JsonElement args) =>
-        CreateMepRoute(document, args, duct: true);
+        CreateMepRoute(document, args, ductRoute: true);
 }

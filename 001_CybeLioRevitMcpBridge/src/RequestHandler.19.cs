@@ -377,4 +377,15 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             definedSlopeCounts = roofs.Select(roof => roof.SlabCount).ToArray()
         };
     }
+
+    /// <summary>
+    /// Counts the footprint edges whose "Defines Roof Slope" is set; failure tells why none is
+    /// used, in which case the roof stays flat.
+    /// </summary>
+    private static int TryUseDefinedFootprintSlopes(ModelCurveArray footprintCurves, out string? failure)
+    {
+        int defined = footprintCurves.Cast<ModelCurve>().Count(curve => curve.LookupParameter("Defines Roof Slope")?.AsInteger() == 1);
+        failure = defined == 0 ? "No footprint edge defines a slope; the roof is flat." : null;
+        return defined;
+    }
 }

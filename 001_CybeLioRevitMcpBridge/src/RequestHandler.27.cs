@@ -290,6 +290,15 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         };
     }
 
+    /// <summary>
+    /// A deleted element no longer resolves, so only its id is known.
+    /// </summary>
+    private static object Inspect(Document document, long id)
+    {
+        var element = document.GetElement(new ElementId(id));
+        return new ElementSummary2<long, string?, string?>(id, element?.Category?.Name, element?.Name);
+    }
+
     private static IEnumerable<object> FieldChanges(JsonNode? before, JsonNode? after, string path = "")
     {
         if (before is JsonObject beforeObject && after is JsonObject afterObject)

@@ -7,9 +7,7 @@ namespace CybeLio.RevitMcpBridge;
 
 internal sealed partial class RequestHandler
 {
-    private static readonly object[] Empty = [];
-    private const int SemanticParameterLimit = 100;
-    private const int PlanOperationLimit = 50;
+    private static readonly object Empty = new { };
 
     // ── Selection ────────────────────────────────────────────────────────────
 

@@ -113,11 +113,37 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         return new { rooms = page, offset, nextOffset = hasMore ? (int?)(offset + limit) : null, hasMore };
     }
 
+    private static object ListSpatialElements(Document document, JsonElement args)
+    {
+        // An absent kind lists rooms, spaces and areas together, in that order.
+        var kind = args.TryGetProperty("kind", out var requestedKind)
+            ? requestedKind.GetString()?.Trim().ToLowerInvariant()
+            : null;
+        if (kind != null && kind is not ("room" or "space" or "area"))
+            throw new InvalidOperationException("kind must be room, space or area.");
+        var limit = args.TryGetProperty("maxTypes", out var value) && value.TryGetInt32(out var requested)
+            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+        var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
+            ? Math.Clamp(requested, 0, 10000) : 0;
+        BuiltInCategory[] categories = kind switch
+        {
+            "room" => [BuiltInCategory.OST_Rooms],
+            "space" => [BuiltInCategory.OST_MEPSpaces],
+            "area" => [BuiltInCategory.OST_Areas],
+            _ => [BuiltInCategory.OST_Rooms, BuiltInCategory.OST_MEPSpaces, BuiltInCategory.OST_Areas]
+        };
+        var collector = new SpatialElementCollector { document = document };
+        var elements = categories.SelectMany(collector.CollectSpatialElements).Skip(offset).Take(limit + 1).ToArray();
+        var page = elements.Take(limit).Select(BoundingBoxHelpers.Default.ToSpatialRecord).ToArray();
+        var hasMore = elements.Length > limit;
+        return new { spatialElements = page, offset, nextOffset = hasMore ? (int?)(offset + limit) : null, hasMore, kind };
+    }
+
     /// <summary>
     /// Every placement is validated before any is returned, so one bad entry rejects the whole
     /// request and leaves a partial list unused.
     /// </summary>
-    private static List<(double x, double y, string? name, string? number)> ReadSpatialPlacements(
+    private static List<(double X, double Y, string? Name, string? Number)> ReadSpatialPlacements(
         JsonElement args, string elementName)
     {
         // The array must hold 1 to 200 entries; an empty, missing or non-array value is rejected

@@ -8,6 +8,7 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace CybeLio.RevitMcpBridge;
 

@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
-using CybeLio.RevitMcpBridge.Analysis;
-using CybeLio.RevitMcpBridge.Contracts;
 using DB = Autodesk.Revit.DB;
 using UI = Autodesk.Revit.UI;
 
@@ -38,10 +36,10 @@ internal sealed partial class RequestHandler : UI.IExternalEventHandler, IDispos
       return parameter is { HasValue: true } ? FeetToMetres(parameter.AsDouble()) : null;
    }
 
-   private static string? ReadStringArgument(string key, ref ToolArguments a)
+   private static string? ReadStringArgument(string key, JsonElement args)
    {
       // GetString throws if the property exists but is not a JSON string or null.
-      return a.args.TryGetProperty(key, out var value) ? value.GetString() : null;
+      return args.TryGetProperty(key, out var value) ? value.GetString() : null;
    }
 
    private sealed record CacheEntry(

@@ -22,6 +22,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 {
     private sealed partial class BoundingBoxHelpers {
         public static readonly BoundingBoxHelpers Default = new BoundingBoxHelpers();
+        public static Func<XYZ, XYZ, double>? PointPairDistanceB;
+        public static Func<double, bool>? DoubleIsNearZero;
         public BoundingBoxHelpers() {
         }
         internal BoundingBoxXYZ GetBoundingBox(Element element) {

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using CybeLio.RevitMcpBridge.Runtime;
 
 namespace CybeLio.RevitMcpBridge;
 

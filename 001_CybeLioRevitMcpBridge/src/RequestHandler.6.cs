@@ -8,8 +8,6 @@ namespace CybeLio.RevitMcpBridge;
 internal sealed partial class RequestHandler : IExternalEventHandler, IDisposable
 {
     private ConcurrentQueue<PendingRequest> pendingRequests = default!;
-    private const int SemanticParameterLimit = 100;
-    private const int PlanOperationLimit = 50;
 
     public string GetName() => "AI Forum Revit MCP request handler";
 

@@ -333,4 +333,43 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             DynamoResolverRegistered = true;
         }
     }
+
+    /// <summary>
+    /// Raw internal feet, as in the element detail snapshot; other location kinds give null.
+    /// </summary>
+    private static object? ReadLocation(Location? location) => location switch
+    {
+        LocationPoint point => new PointLocation<string, double[]>("point", new[] { point.Point.X, point.Point.Y, point.Point.Z }),
+        LocationCurve { Curve: { } curve } => new CurveLocation<string, double[], double[]>("curve",
+            new[] { curve.GetEndPoint(0).X, curve.GetEndPoint(0).Y, curve.GetEndPoint(0).Z },
+            new[] { curve.GetEndPoint(1).X, curve.GetEndPoint(1).Y, curve.GetEndPoint(1).Z }),
+        _ => null
+    };
+}
+
+internal static class ParameterValueExtensions
+{
+    /// <summary>
+    /// One named parameter of an element: its raw value by storage type and its display string; an
+    /// ElementId value also names the element it refers to. A missing parameter gives found = false.
+    /// </summary>
+    internal static object ReadParameterValue(this Document document, Element element, string name)
+    {
+        var parameter = element.LookupParameter(name);
+        if (parameter == null) return new { name, found = false };
+        object? value = parameter.StorageType switch
+        {
+            StorageType.String => parameter.AsString(),
+            StorageType.Integer => parameter.AsInteger(),
+            StorageType.Double => parameter.AsDouble(),
+            StorageType.ElementId => parameter.AsElementId().Value,
+            _ => null
+        };
+        return new
+        {
+            name, found = true, storageType = parameter.StorageType.ToString(), value,
+            valueString = parameter.AsValueString() ?? parameter.AsString(),
+            elementName = parameter.StorageType == StorageType.ElementId ? document.GetElement(parameter.AsElementId())?.Name : null
+        };
+    }
 }

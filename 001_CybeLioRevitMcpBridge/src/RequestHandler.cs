@@ -229,17 +229,15 @@ namespace CybeLio.RevitMcpBridge
         /// </summary>
         private static readonly Regex CaptureIdPattern = new(@"^cap-[0-9a-f]{16}$", RegexOptions.CultureInvariant);
 
-        private ConcurrentQueue<PendingRequest> pendingRequests;
         [ThreadStatic]
         private static List<string> capturedFailures;
         [ThreadStatic]
         private static bool suppressWarningDialogs;
         private const string UnitsNote = " Lengths, coordinates and elevations are Revit internal units: feet (1 m = 3.28084 ft); angles are degrees.";
         private static bool DynamoResolverRegistered;
-        private static readonly Regex FamilyNamePattern;
-        private static readonly object[] Empty;
-        private static readonly object DynamoResolverLock;
-        private static readonly HashSet<string> DynamoProbeDirectories;
+        private static readonly Regex FamilyNamePattern = new(@"^[A-Za-z0-9 _.\-]{1,60}$", RegexOptions.CultureInvariant);
+        private static readonly object DynamoResolverLock = new();
+        private static readonly HashSet<string> DynamoProbeDirectories = new(StringComparer.OrdinalIgnoreCase);
         private static readonly string[] ReadTools;
         private const int SemanticParameterLimit = 100;
         private const double SquareMetresPerSquareFoot = 0.09290304;
@@ -247,22 +245,28 @@ namespace CybeLio.RevitMcpBridge
         private const int PlanOperationLimit = 50;
         private const int PlanTargetLimit = 500;
         private const int BulkThreshold = 20;
-        private static readonly TimeSpan PlanLifetime;
-        private static readonly Regex IdempotencyKeyPattern;
-        private static readonly string[] PlanOps;
-        private static readonly Dictionary<string, PlanRecord> plans;
-        private static readonly Dictionary<string, AppliedRecord> appliedTransactions;
-        private static readonly Dictionary<string, AppliedRecord> appliedByIdempotencyKey;
-        private static readonly Dictionary<string, CheckpointRecord> checkpoints;
+        private static readonly TimeSpan PlanLifetime = TimeSpan.FromHours(24);
+        private static readonly Regex IdempotencyKeyPattern = new(@"^[A-Za-z0-9._:\-]{8,100}$", RegexOptions.CultureInvariant);
+        private static readonly string[] PlanOps = ["create_wall", "create_floor", "create_room", "create_level", "create_schedule", "place_instance", "move", "rotate", "set_parameters", "change_type", "pin", "unpin", "delete"];
+        private static readonly Dictionary<string, PlanRecord> plans = new(StringComparer.Ordinal);
+        private static readonly Dictionary<string, AppliedRecord> appliedTransactions = new(StringComparer.Ordinal);
+        private static readonly Dictionary<string, AppliedRecord> appliedByIdempotencyKey = new(StringComparer.Ordinal);
+        private static readonly Dictionary<string, CheckpointRecord> checkpoints = new(StringComparer.Ordinal);
         private const int SceneElementLimit = 500;
         private const int RoomScanLimit = 2000;
-        private static readonly BuiltInCategory[] DefaultSceneCategories;
+        private static readonly BuiltInCategory[] DefaultSceneCategories =
+        [
+            BuiltInCategory.OST_Walls, BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows, BuiltInCategory.OST_Rooms,
+            BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs, BuiltInCategory.OST_Ceilings, BuiltInCategory.OST_Stairs,
+            BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_Furniture,
+            BuiltInCategory.OST_RoomSeparationLines, BuiltInCategory.OST_IOSModelGroups
+        ];
         internal const string BridgeContractVersion = "2026.10.0";
         private const double MetresPerFoot = 0.3048;
-        private static readonly ConcurrentDictionary<string, long> changeCounters;
+        private static readonly ConcurrentDictionary<string, long> changeCounters = new(StringComparer.OrdinalIgnoreCase);
         [ThreadStatic]
         private static ChangeCapture armedChangeCapture;
-        private static readonly ConcurrentDictionary<string, (int, string)> versionAtSave;
+        private static readonly ConcurrentDictionary<string, (int saves, string guid)> versionAtSave = new(StringComparer.OrdinalIgnoreCase);
 
         static string CaptureRoot => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CybeLio", "revit-captures");
