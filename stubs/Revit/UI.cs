@@ -18,6 +18,7 @@ namespace Autodesk.Revit.UI
     public interface IExternalEventHandler
     {
         void Execute(UIApplication app);
+        string GetName();
     }
 
     public class UIControlledApplication

@@ -1,0 +1,52 @@
+// Stand-in for Revit's default project template: the plainest new project the add-in's tools
+// need - two levels with plan views, a 3D view, wall, floor, ceiling and roof types, view family
+// types, a text note type and a title block.
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+
+namespace RevitHost
+{
+    public static class ProjectTemplate
+    {
+        private const double Mm = 1 / 304.8;
+
+        /// <summary>A new project in the application, filled as the template says; its "Level 1" plan is the active view.</summary>
+        public static Document Create(Application application)
+        {
+            var document = application.NewProjectDocument("DefaultMetric.rte");
+            using var transaction = new Transaction(document, "Project template");
+            transaction.Start();
+            document.Add(new LevelType { Name = "Level Head" }, BuiltInCategory.OST_Levels);
+            foreach (var family in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.StructuralPlan, ViewFamily.AreaPlan, ViewFamily.ThreeDimensional,
+                ViewFamily.Section, ViewFamily.Elevation, ViewFamily.Detail, ViewFamily.Drafting, ViewFamily.Schedule, ViewFamily.Sheet })
+                document.Add(new ViewFamilyType { ViewFamily = family, Name = family == ViewFamily.ThreeDimensional ? "3D View" : Spaced(family.ToString()) });
+            document.Add(new WallType { Name = "Generic - 200mm", familyName = "Basic Wall", thickness = 200 * Mm }, BuiltInCategory.OST_Walls);
+            document.Add(new FloorType { Name = "Generic 300mm", familyName = "Floor", thickness = 300 * Mm }, BuiltInCategory.OST_Floors);
+            document.Add(new CeilingType { Name = "Generic", familyName = "Compound Ceiling", thickness = 25 * Mm }, BuiltInCategory.OST_Ceilings);
+            document.Add(new RoofType { Name = "Generic - 400mm", familyName = "Basic Roof", thickness = 400 * Mm }, BuiltInCategory.OST_Roofs);
+            document.Add(new TextNoteType { Name = "2.5mm Arial", familyName = "Text" }, BuiltInCategory.OST_TextNotes);
+            var titleBlocks = document.Add(new Family { Name = "A1 metric", familyCategory = BuiltInCategory.OST_TitleBlocks, FamilyPlacementType = FamilyPlacementType.ViewBased }, BuiltInCategory.OST_TitleBlocks);
+            document.Add(new FamilySymbol { Name = "A1", familyId = titleBlocks.Id }, BuiltInCategory.OST_TitleBlocks);
+
+            var planType = document.GetDefaultElementTypeId(ElementTypeGroup.ViewTypeFloorPlan);
+            planType = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.FloorPlan).Id;
+            ViewPlan first = null;
+            foreach (var (name, elevation) in new[] { ("Level 1", 0.0), ("Level 2", 4000 * Mm) })
+            {
+                var level = Level.Create(document, elevation);
+                level.Name = name;
+                var plan = ViewPlan.Create(document, planType, level.Id);
+                first ??= plan;
+            }
+            var threeD = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional);
+            View3D.CreateIsometric(document, threeD.Id);
+            transaction.Commit();
+            document.activeView = first;
+            document.history.Clear();
+            document.IsModified = false;
+            return document;
+        }
+
+        private static string Spaced(string name) => System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
+    }
+}
