@@ -1,5 +1,11 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): ids, elements, parameters, categories and units
 // of a plain in-memory project.
+// How the model works: Document.Add stores a new element (inside an open transaction); stored
+// parameters come from Element.AddParameter, read-only computed ones from an override of
+// Computed(); the bounding box and default geometry come from GeometryPoints(); setters call
+// Touch() so the transaction reports the element as modified. A transaction snapshot copies every
+// element's fields (collections element-wise, IStateful parts by CloneState), so RollBack restores
+// new fields without extra work as long as mutable helper objects implement IStateful.
 using System.Collections;
 
 namespace Autodesk.Revit.DB

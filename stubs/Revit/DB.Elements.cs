@@ -1,6 +1,6 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): model elements (levels, grids, planes, walls,
-// floors, ceilings, roofs, families and instances, locations, spatial elements, site points) and
-// the utilities that move, rotate and copy them.
+// Stand-in for the Revit API (Autodesk.Revit.DB): model elements (levels, grids, planes, model curves,
+// families and instances, groups, locations, site points, links) and the utilities that move, rotate
+// and copy them.
 using System.Collections;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
@@ -149,214 +149,6 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Walls, floors, ceilings and roofs: elements that host others and have a type with a thickness.</summary>
-    public class HostObject : Element
-    {
-        internal double Thickness => (Document?.GetElement(typeId) as HostObjAttributes)?.thickness ?? 0;
-        public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
-            Document.elements.Values.Where(e => e.hostId == Id && (e is FamilyInstance || (addRectOpenings && e is Opening))).Select(e => e.Id).ToList();
-    }
-
-    public class HostObjAttributes : ElementType
-    {
-        internal double thickness;
-        public CompoundStructure GetCompoundStructure() => new CompoundStructure(thickness);
-    }
-
-    public class CompoundStructure
-    {
-        internal CompoundStructure(double width) { Width = width; }
-        public double Width { get; }
-        public double GetWidth() => Width;
-    }
-
-    public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
-
-    public class WallType : HostObjAttributes
-    {
-        public double Width => thickness;
-        public WallKind Kind => WallKind.Basic;
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Width", BuiltInParameter.WALL_ATTR_WIDTH_PARAM, () => thickness, SpecTypeId.Length);
-        }
-    }
-
-    public class Wall : HostObject
-    {
-        public WallType WallType => Document.GetElement(typeId) as WallType;
-        public double Width => Thickness;
-        public bool Flipped { get; internal set; }
-        public Curve Curve => ((LocationCurve)location).Curve;
-        internal double Height => get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? 0;
-        internal double BaseZ => ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + Get(BuiltInParameter.WALL_BASE_OFFSET);
-
-        public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural) =>
-            Create(document, curve, document.GetDefaultElementTypeId(ElementTypeGroup.WallType), levelId, 10, 0, false, structural);
-
-        public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
-        {
-            if (document.GetElement(wallTypeId) is not DB.WallType) throw new Exceptions.ArgumentException("wallTypeId is not a wall type.");
-            if (document.GetElement(levelId) is not Level) throw new Exceptions.ArgumentException("levelId is not a level.");
-            if (height <= 0) throw new Exceptions.ArgumentOutOfRangeException("The wall height must be positive.");
-            var wall = document.Add(new Wall { typeId = wallTypeId, LevelId = levelId, Flipped = flip }, BuiltInCategory.OST_Walls).Place(new LocationCurve(curve));
-            wall.Name = document.GetElement(wallTypeId).Name;
-            wall.AddParameter("Unconnected Height", StorageType.Double, height, BuiltInParameter.WALL_USER_HEIGHT_PARAM);
-            wall.AddParameter("Base Offset", StorageType.Double, offset, BuiltInParameter.WALL_BASE_OFFSET);
-            wall.AddParameter("Top Offset", StorageType.Double, 0d, BuiltInParameter.WALL_TOP_OFFSET);
-            wall.AddParameter("Base Constraint", StorageType.ElementId, levelId, BuiltInParameter.WALL_BASE_CONSTRAINT);
-            wall.AddParameter("Top Constraint", StorageType.ElementId, ElementId.InvalidElementId, BuiltInParameter.WALL_HEIGHT_TYPE);
-            wall.AddParameter("Structural", StorageType.Integer, structural ? 1 : 0, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT);
-            wall.AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
-            wall.AddParameter("Mark", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_MARK);
-            return wall;
-        }
-
-        public static Wall Create(Document document, IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural) => throw new NotImplementedException("stand-in: Wall.Create(profile)");
-
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Length", BuiltInParameter.CURVE_ELEM_LENGTH, () => Curve.Length, SpecTypeId.Length);
-            yield return Computed("Area", BuiltInParameter.HOST_AREA_COMPUTED, () => Curve.Length * Height, SpecTypeId.Area);
-            yield return Computed("Volume", BuiltInParameter.HOST_VOLUME_COMPUTED, () => Curve.Length * Height * Thickness, SpecTypeId.Volume);
-        }
-
-        /// <summary>The wall's extent: its location curve offset by half the thickness each side, from base to top.</summary>
-        internal override IEnumerable<XYZ> GeometryPoints()
-        {
-            var points = Curve.Tessellate();
-            var half = Thickness / 2;
-            for (int i = 0; i < points.Count; i++)
-            {
-                var direction = (points[Math.Min(i + 1, points.Count - 1)] - points[Math.Max(i - 1, 0)]).Normalize();
-                var side = XYZ.BasisZ.CrossProduct(direction) * half;
-                foreach (var p in new[] { points[i] + side, points[i] - side })
-                {
-                    yield return new XYZ(p.X, p.Y, BaseZ);
-                    yield return new XYZ(p.X, p.Y, BaseZ + Height);
-                }
-            }
-        }
-    }
-
-    /// <summary>Floors, ceilings and roofs made from a sketch of closed loops on a level.</summary>
-    public class SlabElement : HostObject
-    {
-        internal List<CurveLoop> loops = new();
-        internal double offset;
-        internal double BaseZ => ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + offset;
-        internal double PlanArea
-        {
-            get
-            {
-                double Signed(IList<XYZ> p) { double s = 0; for (int i = 0; i < p.Count; i++) s += p[i].X * p[(i + 1) % p.Count].Y - p[(i + 1) % p.Count].X * p[i].Y; return s / 2; }
-                var areas = loops.Select(l => Math.Abs(Signed(l.Polygon()))).OrderByDescending(a => a).ToList();
-                return areas.Count == 0 ? 0 : areas[0] - areas.Skip(1).Sum();
-            }
-        }
-        internal static T CreateSlab<T>(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId, BuiltInCategory category) where T : SlabElement, new()
-        {
-            if (profile == null || profile.Count == 0 || profile.Any(l => l.IsOpen())) throw new Exceptions.ArgumentException("The profile must be closed curve loops.");
-            if (document.GetElement(typeId) is not HostObjAttributes type) throw new Exceptions.ArgumentException("typeId is not a valid type.");
-            if (document.GetElement(levelId) is not Level) throw new Exceptions.ArgumentException("levelId is not a level.");
-            var slab = document.Add(new T { typeId = typeId, LevelId = levelId, loops = profile.Select(CurveLoop.CreateViaCopy).ToList() }, category);
-            slab.Name = type.Name;
-            slab.AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
-            slab.AddParameter("Mark", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_MARK);
-            return slab;
-        }
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Area", BuiltInParameter.HOST_AREA_COMPUTED, () => PlanArea, SpecTypeId.Area);
-            yield return Computed("Volume", BuiltInParameter.HOST_VOLUME_COMPUTED, () => PlanArea * Thickness, SpecTypeId.Volume);
-        }
-        internal override IEnumerable<XYZ> GeometryPoints() =>
-            loops.SelectMany(l => l.Polygon()).SelectMany(p => new[] { new XYZ(p.X, p.Y, BaseZ - Thickness), new XYZ(p.X, p.Y, BaseZ) });
-        public IList<CurveLoop> GetSketchLoops() => loops.ToList();
-    }
-
-    public class FloorType : HostObjAttributes
-    {
-        public bool IsFoundationSlab { get; internal set; }
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Default Thickness", BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, () => thickness, SpecTypeId.Length);
-        }
-    }
-
-    public class Floor : SlabElement
-    {
-        public FloorType FloorType => Document.GetElement(typeId) as FloorType;
-        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) =>
-            CreateSlab<Floor>(document, profile, floorTypeId, levelId, BuiltInCategory.OST_Floors);
-        public static ElementId GetDefaultFloorType(Document document, bool isFoundation) =>
-            document.elements.Values.OfType<FloorType>().Where(t => t.IsFoundationSlab == isFoundation).OrderBy(t => t.Id.Value).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public SlabShapeEditor SlabShapeEditor => throw new NotImplementedException("stand-in: Floor.SlabShapeEditor");
-    }
-
-    public class CeilingType : HostObjAttributes
-    {
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Thickness", BuiltInParameter.CEILING_THICKNESS, () => thickness, SpecTypeId.Length);
-        }
-    }
-
-    public class Ceiling : SlabElement
-    {
-        public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
-        {
-            var ceiling = CreateSlab<Ceiling>(document, profile, ceilingTypeId, levelId, BuiltInCategory.OST_Ceilings);
-            ceiling.offset = 8;
-            return ceiling;
-        }
-        internal override IEnumerable<XYZ> GeometryPoints() =>
-            loops.SelectMany(l => l.Polygon()).SelectMany(p => new[] { new XYZ(p.X, p.Y, BaseZ), new XYZ(p.X, p.Y, BaseZ + Thickness) });
-    }
-
-    public class RoofType : HostObjAttributes
-    {
-        internal override IEnumerable<Parameter> Computed()
-        {
-            yield return Computed("Thickness", BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM, () => thickness, SpecTypeId.Length);
-        }
-    }
-
-    public class RoofBase : SlabElement
-    {
-        public RoofType RoofType => Document.GetElement(typeId) as RoofType;
-        internal override IEnumerable<XYZ> GeometryPoints() =>
-            loops.SelectMany(l => l.Polygon()).SelectMany(p => new[] { new XYZ(p.X, p.Y, BaseZ), new XYZ(p.X, p.Y, BaseZ + Thickness) });
-    }
-
-    public class FootPrintRoof : RoofBase
-    {
-        internal readonly Dictionary<int, (bool Defines, double Slope)> slopes = new();
-        public bool get_DefinesSlope(ModelCurve curve) => throw new NotImplementedException("stand-in: FootPrintRoof.get_DefinesSlope");
-        public void set_DefinesSlope(ModelCurve curve, bool value) => throw new NotImplementedException("stand-in: FootPrintRoof.set_DefinesSlope");
-        public double get_SlopeAngle(ModelCurve curve) => throw new NotImplementedException("stand-in: FootPrintRoof.get_SlopeAngle");
-        public void set_SlopeAngle(ModelCurve curve, double value) => throw new NotImplementedException("stand-in: FootPrintRoof.set_SlopeAngle");
-    }
-
-    public class SlabShapeEditor
-    {
-        public bool IsEnabled => throw new NotImplementedException("stand-in: SlabShapeEditor.IsEnabled");
-        public void Enable() => throw new NotImplementedException("stand-in: SlabShapeEditor.Enable");
-        public IList<SlabShapeVertex> AddPoints(IList<XYZ> points) => throw new NotImplementedException("stand-in: SlabShapeEditor.AddPoints");
-    }
-
-    public class SlabShapeVertex
-    {
-        public XYZ Position { get; internal set; }
-    }
-
-    public class Opening : Element
-    {
-        public Element Host => Document.GetElement(hostId);
-        public bool IsRectBoundary { get; internal set; }
-        public IList<XYZ> BoundaryRect { get; internal set; }
-        public CurveArray BoundaryCurves { get; internal set; }
-    }
-
     public enum FamilyPlacementType { Invalid = -1, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, WorkPlaneBased, CurveBased, ViewBased, Adaptive }
 
     public class Family : Element
@@ -404,59 +196,6 @@ namespace Autodesk.Revit.DB
     {
         internal List<ElementId> members = new();
         public IList<ElementId> GetMemberIds() => members.ToList();
-    }
-
-    public class AreaScheme : Element
-    {
-        public bool IsGrossBuildingArea { get; internal set; }
-    }
-
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
-
-    public class SpatialElementBoundaryOptions
-    {
-        public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
-    }
-
-    public class BoundarySegment
-    {
-        private readonly Curve curve;
-        internal BoundarySegment(Curve curve, ElementId elementId) { this.curve = curve; ElementId = elementId; }
-        public ElementId ElementId { get; }
-        public ElementId LinkElementId => ElementId.InvalidElementId;
-        public Curve GetCurve() => curve;
-    }
-
-    /// <summary>Rooms, spaces and areas: a point on a level and the boundary found around it.</summary>
-    public class SpatialElement : Element
-    {
-        internal List<List<BoundarySegment>> boundary = new();
-        private string number = string.Empty;
-        public string Number { get => number; set { Touch(); number = value; } }
-        public Level Level => Document.GetElement(LevelId) as Level;
-        public double Area => boundary.Count == 0 ? 0 : Math.Abs(Signed(boundary[0])) - boundary.Skip(1).Sum(l => Math.Abs(Signed(l)));
-        public double Perimeter => boundary.SelectMany(l => l).Sum(s => s.GetCurve().Length);
-        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => boundary.Select(l => (IList<BoundarySegment>)l.ToList()).ToList();
-        private static double Signed(List<BoundarySegment> loop)
-        {
-            var p = loop.SelectMany(s => s.GetCurve().Tessellate().SkipLast(1)).ToList();
-            double s = 0; for (int i = 0; i < p.Count; i++) s += p[i].X * p[(i + 1) % p.Count].Y - p[(i + 1) % p.Count].X * p[i].Y;
-            return s / 2;
-        }
-        internal bool InBoundary(XYZ point)
-        {
-            if (boundary.Count == 0) return false;
-            bool inside = false;
-            foreach (var loop in boundary)
-            {
-                var p = loop.SelectMany(s => s.GetCurve().Tessellate().SkipLast(1)).ToList();
-                for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
-                    if ((p[i].Y > point.Y) != (p[j].Y > point.Y) && point.X < (p[j].X - p[i].X) * (point.Y - p[i].Y) / (p[j].Y - p[i].Y) + p[i].X) inside = !inside;
-            }
-            return inside;
-        }
-        internal override IEnumerable<XYZ> GeometryPoints() => boundary.SelectMany(l => l).SelectMany(s => s.GetCurve().Tessellate());
     }
 
     public class BasePoint : Element
@@ -508,28 +247,6 @@ namespace Autodesk.Revit.DB
     public class ImportInstance : Element
     {
         public bool IsLinked { get; internal set; }
-    }
-
-    public class Toposolid : HostObject
-    {
-        public static Toposolid Create(Document document, IList<XYZ> points, ElementId toposolidTypeId, ElementId levelId) => throw new NotImplementedException("stand-in: Toposolid.Create");
-        public static Toposolid Create(Document document, IList<CurveLoop> profileLoops, ElementId toposolidTypeId, ElementId levelId) => throw new NotImplementedException("stand-in: Toposolid.Create");
-        public static Toposolid Create(Document document, IList<CurveLoop> profileLoops, IList<XYZ> points, ElementId toposolidTypeId, ElementId levelId) => throw new NotImplementedException("stand-in: Toposolid.Create");
-        /// <summary>Reached by reflection.</summary>
-        public Toposolid CreateSubDivision(Document document, IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: Toposolid.CreateSubDivision");
-        public SlabShapeEditor GetSlabShapeEditor() => throw new NotImplementedException("stand-in: Toposolid.GetSlabShapeEditor");
-    }
-
-    public class ToposolidType : HostObjAttributes { }
-
-    /// <summary>Reached by reflection (Create, IsValidBoundary, SetBoundary, Area, IsClosedLoop).</summary>
-    public class PropertyLine : Element
-    {
-        public static PropertyLine Create(Document document, IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: PropertyLine.Create");
-        public static bool IsValidBoundary(IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: PropertyLine.IsValidBoundary");
-        public void SetBoundary(IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: PropertyLine.SetBoundary");
-        public double Area => throw new NotImplementedException("stand-in: PropertyLine.Area");
-        public bool IsClosedLoop() => throw new NotImplementedException("stand-in: PropertyLine.IsClosedLoop");
     }
 
     public static class ElementTransformUtils
@@ -586,27 +303,9 @@ namespace Autodesk.Revit.DB
         public XYZ Position { get => (location as LocationPoint)?.Point; set => ((LocationPoint)location).Point = value; }
     }
 
-    public static class HostObjectUtils
-    {
-        public static IList<Reference> GetTopFaces(HostObject hostObject) => throw new NotImplementedException("stand-in: HostObjectUtils.GetTopFaces");
-        public static IList<Reference> GetBottomFaces(HostObject hostObject) => throw new NotImplementedException("stand-in: HostObjectUtils.GetBottomFaces");
-        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) => throw new NotImplementedException("stand-in: HostObjectUtils.GetSideFaces");
-    }
-
-    public enum ShellLayerType { Exterior, Interior }
-
-    /// <summary>The stand-in joins no geometry, so no element has joined elements.</summary>
     public static class JoinGeometryUtils
     {
         public static ICollection<ElementId> GetJoinedElements(Document document, Element element) => new List<ElementId>();
         public static bool AreElementsJoined(Document document, Element first, Element second) => false;
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public class Area : SpatialElement
-    {
-        public AreaScheme AreaScheme => throw new NotImplementedException("stand-in: Area.AreaScheme");
     }
 }

@@ -248,7 +248,7 @@ namespace Autodesk.Revit.DB
             var existing = snapshot.Ids;
             var undoneAdded = changes?.added.Where(id => !existing.Contains(id)).ToHashSet() ?? new HashSet<long>();
             var restored = changes?.deleted.Where(existing.Contains).ToHashSet() ?? new HashSet<long>();
-            var modified = changes?.modified.Where(existing.Contains).ToHashSet() ?? new HashSet<long>();
+            var modified = changes?.modified.Where(id => existing.Contains(id) && !restored.Contains(id)).ToHashSet() ?? new HashSet<long>();
             document.history.Add((document.version, restored, modified, undoneAdded));
             if (undoneAdded.Count + restored.Count + modified.Count > 0)
                 document.Application?.RaiseDocumentChanged(new DocumentChangedEventArgs(document, restored, modified, undoneAdded, new[] { name }, UndoOperation.TransactionGroupRolledBack));
