@@ -565,6 +565,15 @@ internal sealed partial class RequestHandler
         }
         if (a.TryGetProperty("color", out var color))
             entity.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)color.GetInt32());
+        if (a.TryGetProperty("linetype", out var linetype))
+        {
+            var name = linetype.GetString()!;
+            var target = (LinetypeTable)tr.GetObject(Database.LinetypeTableId, OpenMode.ForRead);
+            if (!target.Has(name)) throw new InvalidOperationException($"linetype '{name}' does not exist");
+            entity.Linetype = name;
+        }
+        if (a.TryGetProperty("lineweight", out var lineweight))
+            entity.LineWeight = (LineWeight)lineweight.GetInt32();
         return new { handle = entity.Handle.ToString() };
     });
 
@@ -1242,6 +1251,7 @@ internal sealed partial class RequestHandler
             .Where(id => !id.IsErased)
             .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead, false))
             .Where(e => !args.TryGetProperty("layer", out var layer) || e.Layer == layer.GetString())
+            .Where(e => !args.TryGetProperty("window", out var window) || InWindow(e, Point(window[0]), Point(window[1])))
             .ToArray();
         var items = matches.Skip(offset).Take(limit).Select(EntitySummary).ToArray();
         tr.Commit();
@@ -1262,6 +1272,24 @@ internal sealed partial class RequestHandler
         var summary = EntitySummary((Entity)tr.GetObject(id, OpenMode.ForRead, false));
         tr.Commit();
         return summary;
+    }
+
+    /// <summary>
+    /// A window selection keeps an entity whose extents lie inside the window in X and Y; the corners may come in any
+    /// order. An entity without extents is left out.
+    /// </summary>
+    private static bool InWindow(Entity e, Point3d a, Point3d b)
+    {
+        try
+        {
+            var bounds = e.GeometricExtents;
+            return bounds.MinPoint.X >= Math.Min(a.X, b.X) && bounds.MaxPoint.X <= Math.Max(a.X, b.X)
+                && bounds.MinPoint.Y >= Math.Min(a.Y, b.Y) && bounds.MaxPoint.Y <= Math.Max(a.Y, b.Y);
+        }
+        catch (AcException)
+        {
+            return false;
+        }
     }
 
     private static object EntitySummary(Entity e)

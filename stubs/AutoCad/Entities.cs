@@ -8,15 +8,23 @@ using AcException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    /// <summary>Lineweights: ByLayer, or the weight in hundredths of a millimetre.</summary>
+    public enum LineWeight { ByLayer = -1 }
+
     public abstract class Entity : DBObject
     {
         public string Layer { get; set; } = "0";
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        /// <summary>The drawing's current layer (always "0" here), color ByLayer and, per kind, the current style.</summary>
+        public string Linetype { get; set; } = "ByLayer";
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
+        /// <summary>The drawing's current layer (always "0" here), color, linetype and lineweight ByLayer and, per
+        /// kind, the current style.</summary>
         public void SetDatabaseDefaults(Database db)
         {
             Layer = "0";
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+            Linetype = "ByLayer";
+            LineWeight = LineWeight.ByLayer;
             Defaults(db);
         }
         internal virtual void Defaults(Database db) { }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Autodesk.AutoCAD.DatabaseServices;
 using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -78,6 +79,9 @@ public class ToolTests : DrawingTest
         Assert.Equal(["DBText"], Strings(page.GetProperty("items"), "type"));
         Assert.True(page.GetProperty("hasMore").GetBoolean());
         Assert.False(Ok("autocad_query_entities", new { offset = 5 }).GetProperty("hasMore").GetBoolean());
+        // A window keeps only what lies wholly inside it, whichever corner comes first.
+        Assert.Equal(["Circle"], Strings(Ok("autocad_query_entities", new { window = new[] { new[] { 13.0, 13 }, [7, 7] } }).GetProperty("items"), "type"));
+        Assert.Equal(0, Ok("autocad_query_entities", new { window = new[] { new[] { 9.0, 9 }, [13, 13] } }).GetProperty("total").GetInt32());
         Assert.Contains("layer 'Nope' does not exist", Fail("autocad_create_circle", new { center = new[] { 0.0, 0 }, radius = 1, layer = "Nope" }));
         Assert.Equal(6, Ok("autocad_query_entities").GetProperty("total").GetInt32());
         Assert.Contains("not found", Fail("autocad_get_entity", new { handle = "FFFF" }));
@@ -116,6 +120,15 @@ public class ToolTests : DrawingTest
         var changed = Ok("autocad_get_entity", new { handle = circle });
         Assert.Equal(("Walls", 5), (changed.GetProperty("layer").GetString(), changed.GetProperty("color").GetInt32()));
         Assert.Contains("does not exist", Fail("autocad_set_properties", new { handle = circle, layer = "Nope" }));
+        Ok("autocad_set_properties", new { handle = circle, linetype = "Continuous", lineweight = 50 });
+        Assert.Contains("linetype 'Dashed' does not exist", Fail("autocad_set_properties", new { handle = circle, linetype = "Dashed" }));
+        var db = Acad.DocumentManager.MdiActiveDocument.Database;
+        db.TryGetObjectId(new Handle(Convert.ToInt64(circle, 16)), out var id);
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var entity = (Entity)tr.GetObject(id, OpenMode.ForRead);
+            Assert.Equal(("Continuous", 50), (entity.Linetype, (int)entity.LineWeight));
+        }
 
         Assert.True(Ok("autocad_erase", new { handle = copy }).GetProperty("erased").GetBoolean());
         Assert.Contains("erased", Fail("autocad_get_entity", new { handle = copy }));
