@@ -26,6 +26,7 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         internal readonly List<Document> documents = new();
+        private static int newProjects;
 
         public Application(string versionNumber)
         {
@@ -47,10 +48,10 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
 
-        /// <summary>A new, empty project: categories, project information, site location and base points.</summary>
+        /// <summary>A new, empty project, titled Project1, Project2 ... as new projects are numbered in a session: categories, project information, site location and base points.</summary>
         public Document NewProjectDocument(string templateFileName)
         {
-            var document = new Document(this, "Project1", false);
+            var document = new Document(this, "Project" + Interlocked.Increment(ref newProjects), false);
             using var transaction = new Transaction(document, "New project");
             transaction.Start();
             var info = document.Add(new ProjectInfo { Name = "Project Information" }, BuiltInCategory.OST_ProjectInformation);
