@@ -164,7 +164,9 @@ namespace Autodesk.Revit.DB
             }
             return new IntersectionResult(best.Point, best.T * Length, best.Distance);
         }
-        public Curve CreateTransformed(Transform transform) => new PolyCurve(Tessellate().Select(transform.OfPoint).ToList(), this, transform);
+        public Curve CreateTransformed(Transform transform) => this is Line
+            ? Line.CreateBound(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)))
+            : new PolyCurve(Tessellate().Select(transform.OfPoint).ToList(), this, transform);
         public Curve CreateReversed() => new PolyCurve(Tessellate().Reverse().ToList(), null, null);
         public Curve Clone() => (Curve)MemberwiseClone();
         public SetComparisonResult Intersect(Curve other) => throw new NotImplementedException("stand-in: Curve.Intersect");

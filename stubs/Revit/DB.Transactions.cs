@@ -15,9 +15,11 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> elements;
         private readonly Dictionary<Element, (FieldInfo Field, object Value)[]> state = new();
         private readonly int warningCount;
+        private readonly bool modified;
 
         internal ModelSnapshot(Document document)
         {
+            modified = document.IsModified;
             elements = new Dictionary<long, Element>(document.elements);
             foreach (var element in elements.Values) state[element] = Fields(element.GetType()).Select(f => (f, Copy(f.GetValue(element)))).ToArray();
             warningCount = document.warnings.Count;
@@ -31,6 +33,7 @@ namespace Autodesk.Revit.DB
             foreach (var (element, fields) in state)
                 foreach (var (field, value) in fields) field.SetValue(element, Copy(value));
             if (document.warnings.Count > warningCount) document.warnings.RemoveRange(warningCount, document.warnings.Count - warningCount);
+            document.IsModified = modified;
         }
 
         private static readonly Dictionary<Type, FieldInfo[]> FieldCache = new();
