@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB
         public static Toposolid Create(Document document, IList<CurveLoop> profileLoops, IList<XYZ> points, ElementId toposolidTypeId, ElementId levelId) => throw new NotImplementedException("stand-in: Toposolid.Create");
         /// <summary>Reached by reflection.</summary>
         public Toposolid CreateSubDivision(Document document, IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: Toposolid.CreateSubDivision");
+        /// <summary>Reached by reflection: the typed form.</summary>
+        public Toposolid CreateSubDivision(Document document, ElementId toposolidTypeId, IList<CurveLoop> curveLoops) => throw new NotImplementedException("stand-in: Toposolid.CreateSubDivision(typed)");
         public SlabShapeEditor GetSlabShapeEditor() => throw new NotImplementedException("stand-in: Toposolid.GetSlabShapeEditor");
     }
 

@@ -14,12 +14,17 @@ namespace Autodesk.Revit.DB.Structure
         public double BarNominalDiameter { get; internal set; }
     }
 
-    public class RebarFreeFormValidationResult { }
+    /// <summary>What CreateFreeForm hands back; the add-in reads its Rebar property by reflection.</summary>
+    public class RebarFreeFormResult
+    {
+        internal RebarFreeFormResult(Rebar rebar) { Rebar = rebar; }
+        public Rebar Rebar { get; }
+    }
 
     public class Rebar : Element
     {
         /// <summary>Reached by reflection: five parameters (document, bar type, host, curves, style).</summary>
-        public static Rebar CreateFreeForm(Document document, RebarBarType barType, Element host, IList<IList<Curve>> curves, RebarStyle style) =>
+        public static RebarFreeFormResult CreateFreeForm(Document document, RebarBarType barType, Element host, IList<IList<Curve>> curves, RebarStyle style) =>
             throw new NotImplementedException("stand-in: Rebar.CreateFreeForm");
     }
 }
