@@ -252,15 +252,15 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var levelIdValue = args.GetProperty("levelId").GetInt64();
         var level = document.GetElement(new ElementId(levelIdValue)) as Level
             ?? throw new InvalidOperationException("levelId must reference a Revit level.");
-        // kind is trimmed and compared without regard to case, and defaults to floor when absent;
-        // a JSON null kind becomes null and falls through to the error arm.
-        var kind = args.TryGetProperty("kind", out var kindValue) ? kindValue.GetString()?.Trim().ToLowerInvariant() : "floor";
+        // viewPlanType is trimmed and compared without regard to case, and defaults to floor when
+        // absent; a JSON null becomes null and falls through to the error arm.
+        var kind = args.TryGetProperty("viewPlanType", out var kindValue) ? kindValue.GetString()?.Trim().ToLowerInvariant() : "floor";
         var requestedFamily = kind switch
         {
             "floor" => ViewFamily.FloorPlan,
             "ceiling" => ViewFamily.CeilingPlan,
             "structural" => ViewFamily.StructuralPlan,
-            _ => throw new InvalidOperationException("kind must be floor, ceiling or structural."),
+            _ => throw new InvalidOperationException("viewPlanType must be floor, ceiling or structural."),
         };
         var typeIdValue = args.TryGetProperty("viewFamilyTypeId", out var typeValue) ? typeValue.GetInt64() : 0L;
         var viewType = typeIdValue > 0L
@@ -300,12 +300,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             ?? throw new InvalidOperationException("viewPlanId must reference a Revit plan view.");
         if (((View)plan).IsTemplate) throw new InvalidOperationException("Template views cannot host elevation markers.");
         var origin = Point(args, "origin");
-        // The scale defaults to 100 and must be 1 to 24000. index picks one of the four elevation
-        // slots on the marker, 0 to 3, defaulting to 0.
+        // The scale defaults to 100 and must be 1 to 24000. markerIndex picks one of the four
+        // elevation slots on the marker, 0 to 3, defaulting to 0.
         var scale = args.TryGetProperty("scale", out var scaleValue) ? scaleValue.GetInt32() : 100;
         if (scale < 1 || scale > 24000) throw new InvalidOperationException("scale must be between 1 and 24000.");
-        var index = args.TryGetProperty("index", out var indexValue) ? indexValue.GetInt32() : 0;
-        if (index < 0 || index > 3) throw new InvalidOperationException("index must be between 0 and 3 for an elevation marker.");
+        var index = args.TryGetProperty("markerIndex", out var indexValue) ? indexValue.GetInt32() : 0;
+        if (index < 0 || index > 3) throw new InvalidOperationException("markerIndex must be between 0 and 3 for an elevation marker.");
         var typeId = args.TryGetProperty("viewFamilyTypeId", out var typeValue) ? typeValue.GetInt64() : 0L;
         var type = typeId > 0L ? document.GetElement(new ElementId(typeId)) as ViewFamilyType
             : new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()

@@ -296,7 +296,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     /// <summary>
     /// Draws 1 to 500 straight detail lines in a plan or drafting view, all at the same elevation
-    /// z.
+    /// (height).
     /// </summary>
     private static object DrawDetailLines(Document document, JsonElement args)
     {
@@ -323,11 +323,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 throw new InvalidOperationException($"segments[{index}] is degenerate.");
             return values;
         }).ToArray();
-        // z is optional and defaults to 0.0. The same z is applied to both ends of every segment,
-        // so all lines are horizontal.
-        var z = args.TryGetProperty("z", out var zElement) ? zElement.GetDouble() : 0.0;
+        // height is optional and defaults to 0.0. The same z is applied to both ends of every
+        // segment, so all lines are horizontal.
+        var z = args.TryGetProperty("height", out var zElement) ? zElement.GetDouble() : 0.0;
         if (double.IsNaN(z) || double.IsInfinity(z) || Math.Abs(z) > 1e6)
-            throw new InvalidOperationException("z is outside the allowed finite range.");
+            throw new InvalidOperationException("height is outside the allowed finite range.");
         using var tx = new Transaction(document, "AI Forum MCP: draw detail lines");
         StartCapturingFailures(tx);
         // All curves are created in one transaction. A failure on any segment discards the ones

@@ -34,7 +34,18 @@ namespace Autodesk.Revit.Creation
             return curve;
         }
 
-        public Dimension NewDimension(View view, Line line, ReferenceArray references) => throw new NotImplementedException("stand-in: ItemFactoryBase.NewDimension");
+        /// <summary>A linear dimension owned by the view; with two references its value is their distance measured along the line.</summary>
+        public Dimension NewDimension(View view, Line line, ReferenceArray references)
+        {
+            if (view == null || view.IsTemplate || view is ViewSchedule) throw new Exceptions.ArgumentException("The view cannot hold dimensions.");
+            if (references == null || references.Size < 2) throw new Exceptions.ArgumentException("A dimension needs at least two references.");
+            var points = references.Cast<Reference>().Select(r => document.GetElement(r)?.GeometryPoints().FirstOrDefault()
+                ?? throw new Exceptions.ArgumentException("A reference has no geometry to dimension.")).ToList();
+            var direction = line.Direction;
+            var dimension = document.Add(new Dimension { ownerViewId = view.Id, Name = "Linear Dimension" }, BuiltInCategory.OST_Dimensions);
+            dimension.Value = points.Count == 2 ? Math.Abs((points[1] - points[0]).DotProduct(direction)) : null;
+            return dimension.Place(new LocationCurve(line));
+        }
         public Dimension NewAlignment(View view, Reference reference1, Reference reference2) => throw new NotImplementedException("stand-in: ItemFactoryBase.NewAlignment");
     }
 
@@ -56,7 +67,14 @@ namespace Autodesk.Revit.Creation
         public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView) => throw new NotImplementedException("stand-in: Creation.Document.NewAreaBoundaryLine");
         public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(wall)");
         public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutPerpendicularToFace) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(host)");
-        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) => throw new NotImplementedException("stand-in: Creation.Document.NewRoomTag");
+        /// <summary>A tag of the room at the point of the plan view, owned by the view and going with the room.</summary>
+        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            if (document.GetElement(roomId?.HostElementId) is not Room room) throw new Exceptions.ArgumentException("roomId is not a room.");
+            if (document.GetElement(viewId) is not ViewPlan { IsTemplate: false } view) throw new Exceptions.ArgumentException("viewId is not a plan view.");
+            var tag = document.Add(new RoomTag { ownerViewId = view.Id, hostId = room.Id, Name = "Room Tag" }, BuiltInCategory.OST_Tags);
+            return tag.Place(new LocationPoint(new XYZ(point.U, point.V, room.Level?.Elevation ?? 0)));
+        }
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewElbowFitting");
         public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => throw new NotImplementedException("stand-in: Creation.Document.NewTeeFitting");
         public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewTransitionFitting");

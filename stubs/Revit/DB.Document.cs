@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         internal Dictionary<long, Element> elements = new();
         private long nextId = 1000;
@@ -160,11 +160,6 @@ namespace Autodesk.Revit.DB
         public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions) => throw new NotImplementedException("stand-in: Document.LoadFamily");
         public bool LoadFamily(string filename, out Family family) => throw new NotImplementedException("stand-in: Document.LoadFamily");
         public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) => throw new NotImplementedException("stand-in: Document.LoadFamilySymbol");
-        public void ExportImage(ImageExportOptions options) => throw new NotImplementedException("stand-in: Document.ExportImage");
-        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) => throw new NotImplementedException("stand-in: Document.Export(PDF)");
-        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => throw new NotImplementedException("stand-in: Document.Export(DWG)");
-        public bool Export(string folder, string name, IFCExportOptions options) => throw new NotImplementedException("stand-in: Document.Export(IFC)");
-        public bool Import(string file, DWGImportOptions options, View pDBView, out ElementId elementId) => throw new NotImplementedException("stand-in: Document.Import(DWG)");
 
         internal ElementId NextId() => new ElementId(nextId++);
 

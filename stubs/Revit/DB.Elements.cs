@@ -244,7 +244,7 @@ namespace Autodesk.Revit.DB
         public Transform GetTotalTransform() => Transform.Identity;
     }
 
-    public class ImportInstance : Element
+    public partial class ImportInstance : Element
     {
         public bool IsLinked { get; internal set; }
     }

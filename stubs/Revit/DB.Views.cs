@@ -124,8 +124,22 @@ namespace Autodesk.Revit.DB
             return view;
         }
 
-        public static ViewPlan CreateAreaPlan(Document document, ElementId areaSchemeId, ElementId levelId) => throw new NotImplementedException("stand-in: ViewPlan.CreateAreaPlan");
-        public ElementId AreaScheme => throw new NotImplementedException("stand-in: ViewPlan.AreaScheme");
+        internal ElementId areaSchemeId = ElementId.InvalidElementId;
+
+        /// <summary>An area plan of the level for the scheme, named after both.</summary>
+        public static ViewPlan CreateAreaPlan(Document document, ElementId areaSchemeId, ElementId levelId)
+        {
+            if (document.GetElement(areaSchemeId) is not AreaScheme scheme) throw new Exceptions.ArgumentException("areaSchemeId is not an area scheme.");
+            if (document.GetElement(levelId) is not Level level) throw new Exceptions.ArgumentException("levelId is not a level.");
+            var type = document.elements.Values.OfType<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == ViewFamily.AreaPlan);
+            var view = Make<ViewPlan>(document, type?.Id, ViewType.AreaPlan, $"Area Plan ({scheme.Name}) - {level.Name}");
+            view.LevelId = levelId;
+            view.areaSchemeId = areaSchemeId;
+            view.Origin = new XYZ(0, 0, level.Elevation);
+            return view;
+        }
+
+        public ElementId AreaScheme => areaSchemeId;
     }
 
     public class ViewOrientation3D
@@ -177,24 +191,126 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>Sections, elevations and details: a view looking along -Z of its crop box's transform, showing what lies inside the box.</summary>
     public class ViewSection : View
     {
-        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => throw new NotImplementedException("stand-in: ViewSection.CreateSection");
-        public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => throw new NotImplementedException("stand-in: ViewSection.CreateDetail");
-        public static View CreateCallout(Document document, ElementId parentViewId, ElementId viewFamilyTypeId, XYZ point1, XYZ point2) => throw new NotImplementedException("stand-in: ViewSection.CreateCallout");
-        public static void CreateReferenceCallout(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ point1, XYZ point2) => throw new NotImplementedException("stand-in: ViewSection.CreateReferenceCallout");
-        public static void CreateReferenceSection(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ headPoint, XYZ tailPoint) => throw new NotImplementedException("stand-in: ViewSection.CreateReferenceSection");
+        internal override bool Shows(Element element)
+        {
+            if (!base.Shows(element) || element.ownerViewId == Id || !CropBoxActive) return base.Shows(element);
+            var box = element.get_BoundingBox(null);
+            if (box == null) return false;
+            var toLocal = cropBox.Transform.Inverse;
+            var corners = new[] { box.Min.X, box.Max.X }.SelectMany(x => new[] { box.Min.Y, box.Max.Y }.SelectMany(y => new[] { box.Min.Z, box.Max.Z }.Select(z => toLocal.OfPoint(new XYZ(x, y, z))))).ToList();
+            return new Outline(cropBox.Min, cropBox.Max).Intersects(new Outline(new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)),
+                new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z))), 0);
+        }
+
+        /// <summary>Gives a view the frame of a box: origin and directions from its transform, the box as its active crop.</summary>
+        internal static T Framed<T>(T view, BoundingBoxXYZ box) where T : View
+        {
+            var transform = box.Transform ?? Transform.Identity;
+            view.Origin = transform.Origin;
+            view.RightDirection = transform.BasisX;
+            view.UpDirection = transform.BasisY;
+            view.ViewDirection = transform.BasisZ;
+            view.cropBox = new BoundingBoxXYZ { Transform = new Transform(transform), Min = box.Min, Max = box.Max };
+            view.CropBoxActive = true;
+            return view;
+        }
+
+        private static ViewSection Create(Document document, ElementId typeId, BoundingBoxXYZ box, ViewFamily family, ViewType viewType)
+        {
+            if (document.GetElement(typeId) is not ViewFamilyType type || type.ViewFamily != family) throw new Exceptions.ArgumentException($"viewFamilyTypeId is not a {family} view family type.");
+            if (box == null || box.Min.X >= box.Max.X || box.Min.Y >= box.Max.Y || box.Min.Z >= box.Max.Z) throw new Exceptions.ArgumentException("The box is empty.");
+            return Framed(Make<ViewSection>(document, typeId, viewType, viewType + " 1"), box);
+        }
+
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => Create(document, viewFamilyTypeId, sectionBox, ViewFamily.Section, ViewType.Section);
+        public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => Create(document, viewFamilyTypeId, sectionBox, ViewFamily.Detail, ViewType.Detail);
+
+        /// <summary>A callout of the parent: a plan of the parent's level for a plan type, otherwise a detail view; cropped to the rectangle in the parent's frame.</summary>
+        public static View CreateCallout(Document document, ElementId parentViewId, ElementId viewFamilyTypeId, XYZ point1, XYZ point2)
+        {
+            if (document.GetElement(parentViewId) is not (ViewPlan or ViewSection) || document.GetElement(parentViewId) is not View { IsTemplate: false } parent)
+                throw new Exceptions.ArgumentException("parentViewId is not a plan, section, elevation or detail view.");
+            if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType type) throw new Exceptions.ArgumentException("viewFamilyTypeId is not a view family type.");
+            var planType = type.ViewFamily is ViewFamily.FloorPlan or ViewFamily.CeilingPlan or ViewFamily.StructuralPlan;
+            if (!(type.ViewFamily == ViewFamily.Detail || (planType && parent is ViewPlan))) throw new Exceptions.ArgumentException("The view family type cannot make a callout of this parent view.");
+            var toLocal = parent.cropBox.Transform.Inverse;
+            var (a, b) = (toLocal.OfPoint(point1), toLocal.OfPoint(point2));
+            if (Math.Abs(a.X - b.X) < 1e-9 || Math.Abs(a.Y - b.Y) < 1e-9) throw new Exceptions.ArgumentException("The callout rectangle is empty.");
+            View view = planType ? Make<ViewPlan>(document, viewFamilyTypeId, parent.ViewType, parent.Name + " - Callout") : Make<ViewSection>(document, viewFamilyTypeId, ViewType.Detail, "Callout of " + parent.Name);
+            view.LevelId = parent.LevelId;
+            var box = new BoundingBoxXYZ { Transform = new Transform(parent.cropBox.Transform), Min = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), parent.cropBox.Min.Z), Max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), parent.cropBox.Max.Z) };
+            Framed(view, box);
+            (view.Origin, view.RightDirection, view.UpDirection, view.ViewDirection) = (parent.Origin, parent.RightDirection, parent.UpDirection, parent.ViewDirection);
+            view.hostId = parentViewId;
+            return view;
+        }
+
+        /// <summary>A marker in the parent view (owned by it) that points at an existing view; it goes when either view goes.</summary>
+        private static Element Marker(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ from, XYZ to, string kind)
+        {
+            if (document.GetElement(parentViewId) is not View { IsTemplate: false } || document.GetElement(viewIdToReference) is not View { IsTemplate: false } referenced || parentViewId == viewIdToReference)
+                throw new Exceptions.ArgumentException("Both ids must be different non-template views.");
+            var marker = document.Add(new Element { ownerViewId = parentViewId, hostId = viewIdToReference }, BuiltInCategory.OST_Views);
+            marker.Name = kind + ": " + referenced.Name;
+            return marker.Place(new LocationCurve(Line.CreateBound(from, to)));
+        }
+
+        public static void CreateReferenceCallout(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ point1, XYZ point2) =>
+            Marker(document, parentViewId, viewIdToReference, point1, point2, "Reference Callout");
+
+        public static void CreateReferenceSection(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ headPoint, XYZ tailPoint)
+        {
+            if (document.GetElement(viewIdToReference) is not ViewSection) throw new Exceptions.ArgumentException("viewIdToReference is not a section, elevation or detail view.");
+            Marker(document, parentViewId, viewIdToReference, headPoint, tailPoint, "Reference Section");
+        }
     }
 
     public class ViewDrafting : View
     {
-        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId) => throw new NotImplementedException("stand-in: ViewDrafting.Create");
+        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId)
+        {
+            if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.Drafting }) throw new Exceptions.ArgumentException("viewFamilyTypeId is not a drafting view family type.");
+            return Make<ViewDrafting>(document, viewFamilyTypeId, ViewType.DraftingView, "Drafting 1");
+        }
     }
 
+    /// <summary>An elevation marker: a point with four slots, each of which can host one elevation view looking out from it.</summary>
     public class ElevationMarker : Element
     {
-        public static ElevationMarker CreateElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int initialViewScale) => throw new NotImplementedException("stand-in: ElevationMarker.CreateElevationMarker");
-        public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index) => throw new NotImplementedException("stand-in: ElevationMarker.CreateElevation");
+        internal long[] slots = { -1, -1, -1, -1 };
+        internal int scale;
+
+        public static ElevationMarker CreateElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int initialViewScale)
+        {
+            if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.Elevation }) throw new Exceptions.ArgumentException("viewFamilyTypeId is not an elevation view family type.");
+            if (initialViewScale < 1) throw new Exceptions.ArgumentException("The scale must be positive.");
+            var marker = document.Add(new ElevationMarker { typeId = viewFamilyTypeId, scale = initialViewScale, Name = "Elevation Marker" }, BuiltInCategory.OST_ElevationMarks);
+            return marker.Place(new LocationPoint(origin));
+        }
+
+        /// <summary>The view in the slot looks north (0), east (1), south (2) or west (3) from the marker, up from the plan's level.</summary>
+        public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index)
+        {
+            if (document.GetElement(viewPlanId) is not ViewPlan plan) throw new Exceptions.ArgumentException("viewPlanId is not a plan view.");
+            if (index is < 0 or > 3) throw new Exceptions.ArgumentOutOfRangeException("index must be 0 to 3.");
+            if (slots[index] != -1 && document.GetElement(new ElementId(slots[index])) != null) throw new Exceptions.ArgumentException("The marker already has a view at this index.");
+            var look = new[] { XYZ.BasisY, XYZ.BasisX, -XYZ.BasisY, -XYZ.BasisX }[index];
+            var origin = ((LocationPoint)location).Point;
+            var transform = Transform.Identity;
+            transform.Origin = new XYZ(origin.X, origin.Y, plan.GenLevel?.Elevation ?? origin.Z);
+            transform.BasisZ = -look;
+            transform.BasisY = XYZ.BasisZ;
+            transform.BasisX = XYZ.BasisZ.CrossProduct(-look);
+            var view = ViewSection.Framed(View.Make<ViewSection>(document, typeId, ViewType.Elevation, "Elevation " + (char)('a' + index)), new BoundingBoxXYZ { Transform = transform, Min = new XYZ(-50, -5, -200), Max = new XYZ(50, 50, 0) });
+            view.Scale = scale;
+            view.hostId = Id;
+            Touch();
+            slots[index] = view.Id.Value;
+            return view;
+        }
     }
 
     public class ViewSheet : View
@@ -255,8 +371,19 @@ namespace Autodesk.Revit.DB
 
     public class IndependentTag : Element
     {
-        public string TagText => throw new NotImplementedException("stand-in: IndependentTag.TagText");
-        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ point) => throw new NotImplementedException("stand-in: IndependentTag.Create");
+        public bool HasLeader { get; internal set; }
+        public TagOrientation TagOrientation { get; internal set; }
+        /// <summary>The tagged element's mark, or its name when it has none.</summary>
+        public string TagText => Document.GetElement(hostId) is { } tagged ? tagged.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() is { Length: > 0 } mark ? mark : tagged.Name : string.Empty;
+
+        /// <summary>A tag of an element shown in the view, owned by the view and going with the element.</summary>
+        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ point)
+        {
+            if (document.GetElement(ownerDBViewId) is not View { IsTemplate: false } view || view is View3D or ViewSheet or ViewSchedule) throw new Exceptions.ArgumentException("The view cannot hold tags.");
+            if (document.GetElement(referenceToTag) is not { } element || element is ElementType || !view.Shows(element)) throw new Exceptions.ArgumentException("The referenced element is not shown in the view.");
+            var tag = document.Add(new IndependentTag { ownerViewId = view.Id, hostId = element.Id, HasLeader = addLeader, TagOrientation = tagOrientation, Name = (element.Category?.Name ?? "Element") + " Tag" }, BuiltInCategory.OST_Tags);
+            return tag.Place(new LocationPoint(point));
+        }
     }
 
     public class Dimension : Element
@@ -310,10 +437,10 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldId FieldId { get; }
     }
 
-    public class ScheduleDefinition
+    public class ScheduleDefinition : IStateful
     {
-        internal readonly List<ScheduleField> fields = new();
-        internal readonly List<ScheduleSortGroupField> sorts = new();
+        internal List<ScheduleField> fields = new();
+        internal List<ScheduleSortGroupField> sorts = new();
         internal ScheduleDefinition(Document document, ElementId categoryId) { this.document = document; CategoryId = categoryId; }
         private readonly Document document;
         public ElementId CategoryId { get; }
@@ -321,32 +448,120 @@ namespace Autodesk.Revit.DB
         public bool IsMaterialTakeoff => false;
         public int GetFieldCount() => fields.Count;
         public ScheduleField GetField(int index) => fields[index];
-        public IList<SchedulableField> GetSchedulableFields() => throw new NotImplementedException("stand-in: ScheduleDefinition.GetSchedulableFields");
-        public ScheduleField AddField(SchedulableField schedulableField) => throw new NotImplementedException("stand-in: ScheduleDefinition.AddField");
-        public void AddSortGroupField(ScheduleSortGroupField field) => throw new NotImplementedException("stand-in: ScheduleDefinition.AddSortGroupField");
+
+        /// <summary>Family and Type, Count, Mark and Comments, then every parameter the category's elements carry.</summary>
+        public IList<SchedulableField> GetSchedulableFields()
+        {
+            var fields = new List<SchedulableField> { new("Family and Type", BuiltInParameter.ELEM_TYPE_PARAM), new("Count", BuiltInParameter.INVALID), new("Mark", BuiltInParameter.ALL_MODEL_MARK), new("Comments", BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS) };
+            foreach (var parameter in Elements().SelectMany(e => e.Parameters.Cast<Parameter>()))
+                if (!fields.Any(f => f.Name == parameter.Definition.Name)) fields.Add(new SchedulableField(parameter.Definition.Name, parameter.BuiltIn));
+            return fields;
+        }
+
+        public ScheduleField AddField(SchedulableField schedulableField)
+        {
+            document.RequireTransaction();
+            var field = new ScheduleField(schedulableField, fields.Count);
+            fields.Add(field);
+            return field;
+        }
+
+        public void AddSortGroupField(ScheduleSortGroupField field)
+        {
+            if (field?.FieldId == null || field.FieldId.IntegerValue >= fields.Count) throw new Exceptions.ArgumentException("The field is not in the schedule.");
+            document.RequireTransaction();
+            sorts.Add(field);
+        }
+
+        /// <summary>The category's elements, one row each.</summary>
+        internal IEnumerable<Element> Elements() => new FilteredElementCollector(document).OfCategoryId(CategoryId).WhereElementIsNotElementType();
+
+        internal string Cell(Element element, ScheduleField field)
+        {
+            var source = field.Source;
+            if (source.Name == "Count") return "1";
+            if (source.Name == "Family and Type") return document.GetElement(element.GetTypeId()) is ElementType type ? type.FamilyName + ": " + type.Name : element.Name;
+            var parameter = source.Parameter != BuiltInParameter.INVALID ? element.get_Parameter(source.Parameter) : element.LookupParameter(source.Name);
+            return (parameter ?? element.LookupParameter(source.Name))?.AsValueString() ?? string.Empty;
+        }
+
+        object IStateful.CloneState()
+        {
+            var copy = (ScheduleDefinition)MemberwiseClone();
+            copy.fields = fields.ToList();
+            copy.sorts = sorts.ToList();
+            return copy;
+        }
     }
 
     public class TableSectionData
     {
-        public int NumberOfRows => throw new NotImplementedException("stand-in: TableSectionData.NumberOfRows");
-        public int NumberOfColumns => throw new NotImplementedException("stand-in: TableSectionData.NumberOfColumns");
+        internal readonly List<string[]> rows;
+        internal TableSectionData(List<string[]> rows, int columns) { this.rows = rows; NumberOfColumns = columns; }
+        public int NumberOfRows => rows.Count;
+        public int NumberOfColumns { get; }
         public int FirstRowNumber => 0;
-        public string GetCellText(int row, int column) => throw new NotImplementedException("stand-in: TableSectionData.GetCellText");
+        public string GetCellText(int row, int column) => row >= 0 && row < rows.Count && column >= 0 && column < NumberOfColumns ? rows[row][column] : throw new Exceptions.ArgumentException("The cell is outside the section.");
     }
 
     public class TableData
     {
-        public TableSectionData GetSectionData(SectionType sectionType) => throw new NotImplementedException("stand-in: TableData.GetSectionData");
+        private readonly ViewSchedule schedule;
+        internal TableData(ViewSchedule schedule) { this.schedule = schedule; }
+
+        /// <summary>Header: the schedule's title. Body: the column headings (when shown), then a row per element, sorted by the sort fields.</summary>
+        public TableSectionData GetSectionData(SectionType sectionType)
+        {
+            var definition = schedule.Definition;
+            var fields = definition.fields;
+            switch (sectionType)
+            {
+                case SectionType.Header: return new TableSectionData(new List<string[]> { new[] { schedule.Name } }, 1);
+                case SectionType.Body:
+                    var rows = definition.Elements().Select(e => fields.Select(f => definition.Cell(e, f)).ToArray());
+                    IOrderedEnumerable<string[]> sorted = null;
+                    foreach (var sort in definition.sorts)
+                    {
+                        var column = sort.FieldId.IntegerValue;
+                        sorted = sorted == null ? rows.OrderBy(r => r[column], StringComparer.OrdinalIgnoreCase) : sorted.ThenBy(r => r[column], StringComparer.OrdinalIgnoreCase);
+                    }
+                    var body = (sorted ?? rows).ToList();
+                    if (definition.ShowHeaders) body.Insert(0, fields.Select(f => f.ColumnHeading).ToArray());
+                    return new TableSectionData(body, fields.Count);
+                default: return new TableSectionData(new List<string[]>(), fields.Count);
+            }
+        }
     }
 
     public class ViewSchedule : View
     {
         public ScheduleDefinition Definition { get; internal set; }
         public static bool IsValidCategoryForSchedule(ElementId categoryId) => categoryId != null && categoryId.Value != -1;
-        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => throw new NotImplementedException("stand-in: ViewSchedule.CreateSchedule");
-        public TableData GetTableData() => throw new NotImplementedException("stand-in: ViewSchedule.GetTableData");
-        public string GetCellText(SectionType sectionType, int row, int column) => throw new NotImplementedException("stand-in: ViewSchedule.GetCellText");
-        public void Export(string folder, string name, ViewScheduleExportOptions options) => throw new NotImplementedException("stand-in: ViewSchedule.Export");
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
+        {
+            if (!IsValidCategoryForSchedule(categoryId) || Category.GetCategory(document, categoryId) is not { } category) throw new Exceptions.ArgumentException("The category cannot be scheduled.");
+            var type = document.elements.Values.OfType<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == ViewFamily.Schedule);
+            var schedule = Make<ViewSchedule>(document, type?.Id, ViewType.Schedule, category.Name + " Schedule");
+            schedule.Definition = new ScheduleDefinition(document, categoryId);
+            return schedule;
+        }
+
+        public TableData GetTableData() => new TableData(this);
+        public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
+
+        /// <summary>Writes the title (when asked) and the body rows, cells joined by the delimiter and wrapped in the qualifier.</summary>
+        public void Export(string folder, string name, ViewScheduleExportOptions options)
+        {
+            if (!Directory.Exists(folder)) throw new Exceptions.ArgumentException("The folder does not exist.");
+            var quote = options.TextQualifier switch { ExportTextQualifier.DoubleQuote => "\"", ExportTextQualifier.Quote => "'", _ => string.Empty };
+            string Line(IEnumerable<string> cells) => string.Join(options.FieldDelimiter, cells.Select(c => quote + (quote.Length == 0 ? c : c.Replace(quote, quote + quote)) + quote));
+            var table = GetTableData();
+            var lines = new List<string>();
+            if (options.Title) lines.Add(Line(new[] { Name }));
+            var body = table.GetSectionData(SectionType.Body);
+            lines.AddRange(body.rows.Where(r => options.HeadersFootersBlanks || r.Any(c => c.Length > 0)).Select(Line));
+            File.WriteAllLines(Path.Combine(folder, name), lines);
+        }
     }
 
     public enum ExportTextQualifier { None, Quote, DoubleQuote }
@@ -378,7 +593,13 @@ namespace Autodesk.Revit.DB
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => views = viewsAndSheets.ToList();
         public IList<ElementId> GetViewsAndSheets() => views.ToList();
-        public static string GetFileName(Document document, ElementId viewId) => throw new NotImplementedException("stand-in: ImageExportOptions.GetFileName");
+        /// <summary>The name an export gives a view's image: its type and name, with characters a file name cannot hold replaced.</summary>
+        public static string GetFileName(Document document, ElementId viewId)
+        {
+            if (document.GetElement(viewId) is not View view) throw new Exceptions.ArgumentException("viewId is not a view.");
+            var name = view.ViewType + " - " + view.Name;
+            return string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c)) + ".png";
+        }
     }
 
     public class PDFExportOptions

@@ -28,6 +28,10 @@ namespace RevitHost
             var titleBlocks = document.Add(new Family { Name = "A1 metric", familyCategory = BuiltInCategory.OST_TitleBlocks, FamilyPlacementType = FamilyPlacementType.ViewBased }, BuiltInCategory.OST_TitleBlocks);
             document.Add(new FamilySymbol { Name = "A1", familyId = titleBlocks.Id }, BuiltInCategory.OST_TitleBlocks);
 
+            // Area schemes, for area plans.
+            document.Add(new AreaScheme { Name = "Gross Building", IsGrossBuildingArea = true }, BuiltInCategory.OST_AreaSchemes);
+            document.Add(new AreaScheme { Name = "Rentable" }, BuiltInCategory.OST_AreaSchemes);
+
             var planType = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.FloorPlan).Id;
             ViewPlan first = null;
             foreach (var (name, elevation) in new[] { ("Level 1", 0.0), ("Level 2", 4000 * Mm) })
