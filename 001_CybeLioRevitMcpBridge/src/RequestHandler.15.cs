@@ -80,12 +80,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (solid.Volume <= 1e-9)
             throw new InvalidOperationException("NURBS result has no measurable volume.");
 
-        string categoryText = args.TryGetProperty("category", out var category)
+        string categoryText = args.TryGetProperty("categoryName", out var category)
             ? category.GetString() ?? string.Empty : "OST_GenericModel";
         BuiltInCategory builtInCategory =
             categoryText == "OST_GenericModel" ? BuiltInCategory.OST_GenericModel :
             categoryText == "OST_Mass" ? BuiltInCategory.OST_Mass :
-            throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.");
+            throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.");
         // Only a JSON literal true enables trial mode; a string "true" or a number is treated as
         // false.
         bool dryRun = args.TryGetProperty("dryRun", out var dryRunElement) && dryRunElement.ValueKind == JsonValueKind.True;
@@ -141,21 +141,20 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static NurbsBoundary[] CreateNurbsBoundaries(NurbsPatch patch)
     {
         List<XYZ> v0 = patch.ControlPoints.Take(patch.CountV).ToList();
-        List<XYZ> u1 = patch.ControlPoints.Skip((patch.CountU - 1) * patch.CountV).Take(patch.CountV).ToList();
+        List<XYZ> u1 = patch.ControlPoints.Skip((patch.CountU - 1) * patch.CountV).Take(patch.CountV).Reverse().ToList();
         List<XYZ> v1 = Enumerable.Range(0, patch.CountU)
-            .Select(index => patch.ControlPoints[index * patch.CountV]).ToList();
+            .Select(index => patch.ControlPoints[index * patch.CountV]).Reverse().ToList();
         List<XYZ> u0 = Enumerable.Range(0, patch.CountU)
             .Select(index => patch.ControlPoints[index * patch.CountV + patch.CountV - 1]).ToList();
         List<double>? v0Weights = patch.Weights?.Take(patch.CountV).ToList();
-        List<double>? u1Weights = patch.Weights?.Skip((patch.CountU - 1) * patch.CountV).Take(patch.CountV).ToList();
+        List<double>? u1Weights = patch.Weights?.Skip((patch.CountU - 1) * patch.CountV).Take(patch.CountV).Reverse().ToList();
         List<double>? v1Weights = patch.Weights is null ? null :
-            Enumerable.Range(0, patch.CountU).Select(index => patch.Weights[index * patch.CountV]).ToList();
+            Enumerable.Range(0, patch.CountU).Select(index => patch.Weights[index * patch.CountV]).Reverse().ToList();
         List<double>? u0Weights = patch.Weights is null ? null :
             Enumerable.Range(0, patch.CountU)
                 .Select(index => patch.Weights[index * patch.CountV + patch.CountV - 1]).ToList();
         // The four boundaries are ordered so that each ends where the next begins, giving a closed
-        // loop for AddLoop. The first and last corners are shared at index 0 through v0[0] and
-        // v1[0].
+        // loop for AddLoop. The first and last corners are shared through v0[0] and v1[^1].
         return new[]
         {
             new NurbsBoundary(CreateNurbsEdge(patch.DegreeV, patch.KnotsV, v0, v0Weights),
@@ -202,7 +201,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (points.Length < 3)
             throw new InvalidOperationException("boundary must contain at least 3 distinct points.");
 
-        double[] direction = args.TryGetProperty("direction", out var rawDirection) && rawDirection.ValueKind == JsonValueKind.Array
+        double[] direction = args.TryGetProperty("vector", out var rawDirection) && rawDirection.ValueKind == JsonValueKind.Array
             ? rawDirection.EnumerateArray().Select(item => item.GetDouble()).ToArray()
             : new[] { 0.0, 0.0, 1.0 };
         // Each component must be below 0.0001 for the direction to count as zero, so a tiny but
@@ -210,18 +209,18 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (direction.Length != 3 ||
             direction.Any(value => double.IsNaN(value) || double.IsInfinity(value)) ||
             direction.All(value => Math.Abs(value) < 0.0001))
-            throw new InvalidOperationException("direction must contain 3 finite numbers and cannot be zero.");
+            throw new InvalidOperationException("vector must contain 3 finite numbers and cannot be zero.");
 
-        // When depth is missing it defaults to 10 in Revit internal units.
-        double depth = args.TryGetProperty("depth", out var rawDepth) ? rawDepth.GetDouble() : 10.0;
+        // When height is missing it defaults to 10 in Revit internal units.
+        double depth = args.TryGetProperty("height", out var rawDepth) ? rawDepth.GetDouble() : 10.0;
         if (double.IsNaN(depth) || double.IsInfinity(depth) || depth <= 0 || depth > 1000)
-            throw new InvalidOperationException("depth must be finite and between 0 and 1000.");
+            throw new InvalidOperationException("height must be finite and between 0 and 1000.");
 
-        string categoryText = args.TryGetProperty("category", out var category)
+        string categoryText = args.TryGetProperty("categoryName", out var category)
             ? category.GetString() ?? string.Empty : "OST_GenericModel";
         BuiltInCategory builtInCategory = categoryText == "OST_GenericModel" ? BuiltInCategory.OST_GenericModel
             : categoryText == "OST_Mass" ? BuiltInCategory.OST_Mass
-            : throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.");
+            : throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.");
 
         var loop = new CurveLoop();
         // The modulo makes the last segment run back to the first point, closing the loop.
@@ -302,11 +301,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var pairs = Enumerable.Range(0, bottom.Length).Select(index => new VertexPair(index, index)).ToList();
         var solid = GeometryCreationUtilities.CreateBlendGeometry(bottomLoop, topLoop, pairs);
 
-        string categoryText = args.TryGetProperty("category", out var category)
+        string categoryText = args.TryGetProperty("categoryName", out var category)
             ? category.GetString() ?? string.Empty : "OST_GenericModel";
         BuiltInCategory builtInCategory = categoryText == "OST_GenericModel" ? BuiltInCategory.OST_GenericModel
             : categoryText == "OST_Mass" ? BuiltInCategory.OST_Mass
-            : throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.");
+            : throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.");
 
         using var transaction = new Transaction(document, "AI Forum MCP: create blend solid");
         StartCapturingFailures(transaction);

@@ -83,12 +83,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         // A missing category defaults to generic model. A present but null or unlisted value
         // reaches the throwing branch.
-        var categoryName = args.TryGetProperty("category", out var cp) ? cp.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var cp) ? cp.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         using var tx = new Transaction(document, "AI Forum MCP: create swept solid");
         StartCapturingFailures(tx);
@@ -164,12 +164,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         pathLoop.Append(pathCurve);
         var solid = GeometryCreationUtilities.CreateSweptGeometry(
             pathLoop, 0, 0, new List<CurveLoop> { profileLoop });
-        var categoryName = args.TryGetProperty("category", out var cp) ? cp.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var cp) ? cp.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         using var tx = new Transaction(document, "AI Forum MCP: create spline swept solid");
         StartCapturingFailures(tx);

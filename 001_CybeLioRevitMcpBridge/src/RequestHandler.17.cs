@@ -162,12 +162,12 @@ internal sealed partial class RequestHandler
             new SolidOptions(ElementId.InvalidElementId, ElementId.InvalidElementId));
         // With no category given, Generic Model is used; only the two listed categories are
         // accepted.
-        var categoryName = args.TryGetProperty("category", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         using var transaction = new Transaction(document, "AI Forum MCP: create swept blend solid");
         StartCapturingFailures(transaction);
@@ -265,12 +265,12 @@ internal sealed partial class RequestHandler
         // Loops are lofted in the order given, and each loop's start vertex comes from the
         // caller's first point.
         var solid = GeometryCreationUtilities.CreateLoftGeometry(profiles, new SolidOptions(ElementId.InvalidElementId, ElementId.InvalidElementId));
-        var categoryName = args.TryGetProperty("category", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         using var transaction = new Transaction(document, "AI Forum MCP: create loft solid");
         // Failures are captured from the start, so problems in element creation are reported

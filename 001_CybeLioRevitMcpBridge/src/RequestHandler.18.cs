@@ -75,12 +75,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (double.IsNaN(startAngle) || double.IsInfinity(startAngle) || double.IsNaN(endAngle) || double.IsInfinity(endAngle) || Math.Abs(endAngle - startAngle) < 0.0001 || Math.Abs(endAngle - startAngle) > Math.PI * 2d)
             throw new InvalidOperationException("The revolution angle must be non-zero and no greater than 2 PI.");
         var solid = GeometryCreationUtilities.CreateRevolvedGeometry(frame, new List<CurveLoop> { loop }, startAngle, endAngle, new SolidOptions(ElementId.InvalidElementId, ElementId.InvalidElementId));
-        var categoryName = args.TryGetProperty("category", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var categoryValue) ? categoryValue.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         // If anything throws before the commit, disposing the started but uncommitted transaction
         // rolls it back, so no partial geometry stays in the model.

@@ -122,12 +122,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // that is rejected here before any transaction starts, so nothing is written.
         if (result.Volume <= 1e-9) throw new InvalidOperationException("The boolean result has no measurable volume.");
         var dryRun = args.TryGetProperty("dryRun", out var dr) && dr.ValueKind == JsonValueKind.True;
-        var categoryName = args.TryGetProperty("category", out var cr) ? cr.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var cr) ? cr.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         using var transaction = new Transaction(document, "AI Forum MCP: boolean solid operation");
         StartCapturingFailures(transaction);

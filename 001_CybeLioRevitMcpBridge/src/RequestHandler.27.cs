@@ -349,13 +349,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         long[] Ids(IEnumerable<ElementId> ids) => ids.Select(id => id.Value).Take(5000).ToArray();
 
-        // An absent or empty baseVersionGuid leaves Guid.Empty as the base version.
+        // An absent or empty sinceDocumentVersion leaves Guid.Empty as the base version.
         var baseVersion = Guid.Empty;
-        if (args.TryGetProperty("baseVersionGuid", out var guidElement))
+        if (args.TryGetProperty("sinceDocumentVersion", out var guidElement))
         {
             var guidText = guidElement.GetString();
             if (!string.IsNullOrEmpty(guidText) && !Guid.TryParse(guidText, out baseVersion))
-                throw new InvalidOperationException("baseVersionGuid must be a valid document version GUID.");
+                throw new InvalidOperationException("sinceDocumentVersion must be a valid document version GUID.");
         }
 
         var version = Document.GetDocumentVersion(document);
@@ -427,7 +427,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object RunDesignQa(Document document, JsonElement args)
     {
-        var sanity = ValidateModel(document, args);
+        var sanity = ValidateModel(document, args.TryGetProperty("maxWarnings", out var maxWarnings) ? JsonSerializer.SerializeToElement(new { limit = maxWarnings }) : args);
         var changes = GetDocumentDiff(document, args);
         var clashTargets = Array.Empty<long>();
         if (args.TryGetProperty("elementIds", out var clashTargetElement))
@@ -445,11 +445,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             elementIds = clashTargets,
             clearance = args.TryGetProperty("clearance", out var clearanceElement) ? clearanceElement.GetDouble() : 0,
         }));
-        var includeSolidClashes = args.TryGetProperty("includeSolidClashes", out var solidElement) && solidElement.ValueKind == JsonValueKind.True;
+        var includeSolidClashes = args.TryGetProperty("includeSolidIntersections", out var solidElement) && solidElement.ValueKind == JsonValueKind.True;
         // The solid check has a smaller cap than the bounding-box check and is validated only
         // after the box check has run.
         if (includeSolidClashes && clashTargets.Length > PlanOperationLimit)
-            throw new InvalidOperationException("includeSolidClashes supports at most 50 elementIds.");
+            throw new InvalidOperationException("includeSolidIntersections supports at most 50 elementIds.");
         object? exactClashes = includeSolidClashes ? CheckSolidClashes(document, JsonSerializer.SerializeToElement(new { elementIds = clashTargets })) : null;
         return new
         {

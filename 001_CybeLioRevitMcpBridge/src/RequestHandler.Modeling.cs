@@ -37,7 +37,7 @@ internal sealed partial class RequestHandler
         var dryRun = args.TryGetProperty("dryRun", out var dryRunElement)
                      && dryRunElement.ValueKind == JsonValueKind.True;
 
-        var requestedCategory = args.TryGetProperty("category", out var categoryElement)
+        var requestedCategory = args.TryGetProperty("categoryName", out var categoryElement)
             ? categoryElement.GetString() : "OST_GenericModel";
         // Only these three categories are accepted. Any other string, or an absent category, is
         // handled as shown: an absent category defaults to generic model, and an unknown one
@@ -47,7 +47,7 @@ internal sealed partial class RequestHandler
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
             "OST_Entourage" => BuiltInCategory.OST_Entourage,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel, OST_Mass or OST_Entourage.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel, OST_Mass or OST_Entourage.")
         };
 
         using var transaction = new Transaction(document, "AI Forum MCP: create mesh");
@@ -168,13 +168,13 @@ internal sealed partial class RequestHandler
         if (edgeUses.Any(entry => entry.Value.Count != 2 || entry.Value[0].ForwardInFace == entry.Value[1].ForwardInFace))
             throw new InvalidOperationException("BRep faces must form a closed solid: every edge must be shared by exactly two faces with opposite traversal.");
 
-        var requestedCategory = args.TryGetProperty("category", out var categoryElement)
+        var requestedCategory = args.TryGetProperty("categoryName", out var categoryElement)
             ? categoryElement.GetString() : "OST_GenericModel";
         var category = requestedCategory switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
-            _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+            _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
         var dryRun = args.TryGetProperty("dryRun", out var dryRunElement)
                      && dryRunElement.ValueKind == JsonValueKind.True;
@@ -318,9 +318,9 @@ internal sealed partial class RequestHandler
             for (var index = 0; index < edgeCurves.Length; index++)
             {
                 var edgeId = builder.AddEdge(BRepBuilderEdgeGeometry.Create(edgeCurves[index]));
-                // The loop runs v=min, u=max, v=max, u=min. The last two coedges are flagged
-                // reversed, and their point lists were also built in reverse order above.
-                builder.AddCoEdge(loopId, edgeId, index >= 2);
+                // The loop runs v=min, u=max, v=max, u=min. The last two edges' point lists were
+                // built in reverse order above, so every coedge runs along its edge.
+                builder.AddCoEdge(loopId, edgeId, false);
             }
             builder.FinishLoop(loopId);
             builder.FinishFace(faceId);
@@ -328,13 +328,13 @@ internal sealed partial class RequestHandler
             if (!builder.IsResultAvailable())
                 throw new InvalidOperationException("Revit rejected the NURBS surface topology.");
 
-            var requestedCategory = args.TryGetProperty("category", out var categoryElement)
+            var requestedCategory = args.TryGetProperty("categoryName", out var categoryElement)
                 ? categoryElement.GetString() : "OST_GenericModel";
             var category = requestedCategory switch
             {
                 "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
                 "OST_Mass" => BuiltInCategory.OST_Mass,
-                _ => throw new InvalidOperationException("category must be OST_GenericModel or OST_Mass.")
+                _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
             };
             var dryRun = args.TryGetProperty("dryRun", out var dryRunElement) && dryRunElement.ValueKind == JsonValueKind.True;
             using var transaction = new Transaction(document, "AI Forum MCP: create NURBS surface");

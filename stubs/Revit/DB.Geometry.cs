@@ -441,6 +441,14 @@ namespace Autodesk.Revit.DB
         internal XYZ Normal => (vertices[1] - vertices[0]).CrossProduct(vertices[2] - vertices[0]);
         internal double Area => Normal.GetLength() / 2;
         internal XYZ Centre => (vertices[0] + vertices[1] + vertices[2]) / 3;
+        internal MeshTriangle Flipped() => new MeshTriangle(vertices[0], vertices[2], vertices[1]);
+        /// <summary>Four triangles through the edge midpoints, same winding.</summary>
+        internal MeshTriangle[] Split()
+        {
+            XYZ Mid(int a, int b) => (vertices[a] + vertices[b]) / 2;
+            var (ab, bc, ca) = (Mid(0, 1), Mid(1, 2), Mid(2, 0));
+            return new[] { new MeshTriangle(vertices[0], ab, ca), new MeshTriangle(ab, vertices[1], bc), new MeshTriangle(ca, bc, vertices[2]), new MeshTriangle(ab, bc, ca) };
+        }
     }
 
     public class Mesh : GeometryObject
@@ -559,8 +567,16 @@ namespace Autodesk.Revit.DB
         internal readonly List<MeshTriangle> triangles;
         internal Solid(IEnumerable<MeshTriangle> triangles) { this.triangles = triangles.ToList(); }
 
-        /// <summary>Signed volume by the divergence theorem.</summary>
-        public double Volume => triangles.Sum(t => t.get_Vertex(0).DotProduct(t.get_Vertex(1).CrossProduct(t.get_Vertex(2)))) / 6;
+        /// <summary>Signed volume by the divergence theorem (taken about the first vertex, so a mesh far from the origin keeps its precision).</summary>
+        public double Volume
+        {
+            get
+            {
+                if (triangles.Count == 0) return 0;
+                var o = triangles[0].get_Vertex(0);
+                return triangles.Sum(t => (t.get_Vertex(0) - o).DotProduct((t.get_Vertex(1) - o).CrossProduct(t.get_Vertex(2) - o))) / 6;
+            }
+        }
         public double SurfaceArea => triangles.Sum(t => t.Area);
         public XYZ ComputeCentroid()
         {
@@ -605,6 +621,9 @@ namespace Autodesk.Revit.DB
             return new BoundingBoxXYZ { Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)), Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)) };
         }
 
+        /// <summary>The same mesh turned so that its normals face outwards (positive volume).</summary>
+        internal Solid Outward() => Volume >= 0 ? this : new Solid(triangles.Select(t => t.Flipped()));
+
         internal Solid Transformed(Transform transform) =>
             new Solid(triangles.Select(t => new MeshTriangle(transform.OfPoint(t.get_Vertex(0)), transform.OfPoint(t.get_Vertex(1)), transform.OfPoint(t.get_Vertex(2)))));
 
@@ -616,24 +635,8 @@ namespace Autodesk.Revit.DB
             return new Solid(quads.SelectMany(q => new[] { new MeshTriangle(P(q[0]), P(q[1]), P(q[2])), new MeshTriangle(P(q[0]), P(q[2]), P(q[3])) }));
         }
 
-        /// <summary>A closed polygon (counter-clockwise seen from above) extruded upwards by height.</summary>
-        internal static Solid Prism(IList<XYZ> polygon, double height)
-        {
-            var up = XYZ.BasisZ * height;
-            var triangles = new List<MeshTriangle>();
-            for (int i = 1; i + 1 < polygon.Count; i++)
-            {
-                triangles.Add(new MeshTriangle(polygon[0], polygon[i + 1], polygon[i]));
-                triangles.Add(new MeshTriangle(polygon[0] + up, polygon[i] + up, polygon[i + 1] + up));
-            }
-            for (int i = 0; i < polygon.Count; i++)
-            {
-                var a = polygon[i]; var b = polygon[(i + 1) % polygon.Count];
-                triangles.Add(new MeshTriangle(a, b, b + up));
-                triangles.Add(new MeshTriangle(a, b + up, a + up));
-            }
-            return new Solid(triangles);
-        }
+        /// <summary>A closed polygon extruded upwards by height.</summary>
+        internal static Solid Prism(IList<XYZ> polygon, double height) => MeshWork.Tube(new[] { polygon, polygon.Select(p => p + XYZ.BasisZ * height).ToList() });
     }
 
     public static class SolidUtils

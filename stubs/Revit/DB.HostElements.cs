@@ -90,6 +90,14 @@ namespace Autodesk.Revit.DB
                 }
             }
         }
+
+        /// <summary>The wall's body: the outline of GeometryPoints (left side out, right side back) extruded from base to top.</summary>
+        public override GeometryElement get_Geometry(Options options)
+        {
+            var points = GeometryPoints().Where((_, i) => i % 2 == 0).ToList();
+            var outline = points.Where((_, i) => i % 2 == 0).Concat(points.Where((_, i) => i % 2 == 1).Reverse()).ToList();
+            return new GeometryElement(new GeometryObject[] { Solid.Prism(outline, Height) });
+        }
     }
 
     /// <summary>Floors, ceilings and roofs made from a sketch of closed loops on a level.</summary>
@@ -126,6 +134,16 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<XYZ> GeometryPoints() =>
             loops.SelectMany(l => l.Polygon()).SelectMany(p => new[] { new XYZ(p.X, p.Y, BaseZ - Thickness), new XYZ(p.X, p.Y, BaseZ) });
         public IList<CurveLoop> GetSketchLoops() => loops.ToList();
+
+        /// <summary>The largest sketch loop extruded through the slab's thickness, the other loops cut out as holes.</summary>
+        public override GeometryElement get_Geometry(Options options)
+        {
+            var box = get_BoundingBox(null);
+            if (box == null) return null;
+            var prisms = loops.Select(l => l.Polygon().Select(p => new XYZ(p.X, p.Y, box.Min.Z)).ToList()).OrderByDescending(p => MeshWork.Normal(p).GetLength())
+                .Select(p => Solid.Prism(p, box.Max.Z - box.Min.Z)).ToList();
+            return new GeometryElement(new GeometryObject[] { new Solid(prisms.Take(1).SelectMany(s => s.triangles).Concat(prisms.Skip(1).SelectMany(s => s.triangles.Select(t => t.Flipped())))) });
+        }
     }
 
     public class FloorType : HostObjAttributes
@@ -201,8 +219,11 @@ namespace Autodesk.Revit.DB
 
     public static class HostObjectUtils
     {
-        public static IList<Reference> GetTopFaces(HostObject hostObject) => throw new NotImplementedException("stand-in: HostObjectUtils.GetTopFaces");
-        public static IList<Reference> GetBottomFaces(HostObject hostObject) => throw new NotImplementedException("stand-in: HostObjectUtils.GetBottomFaces");
+        public static IList<Reference> GetTopFaces(HostObject hostObject) => Faces(hostObject, z => z > 0.9);
+        public static IList<Reference> GetBottomFaces(HostObject hostObject) => Faces(hostObject, z => z < -0.9);
+        /// <summary>References to the faces of the element's geometry whose normal's Z passes the test.</summary>
+        private static IList<Reference> Faces(HostObject host, Func<double, bool> facing) =>
+            host.get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>()).Where(f => facing(f.ComputeNormal(null).Z)).Select(f => new Reference(host.Id, f)).ToList();
         public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) => throw new NotImplementedException("stand-in: HostObjectUtils.GetSideFaces");
     }
 
