@@ -110,7 +110,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Ids added, modified and deleted by the transactions committed since the given version.</summary>
         public DocumentDifference GetChangedElements(Guid since)
         {
-            var start = history.FindIndex(entry => entry.Version == since);
+            var start = since == version ? history.Count - 1 : history.FindIndex(entry => entry.Version == since);
             if (start < 0 && since != Guid.Empty) throw new Exceptions.ArgumentException("The version is not one of this document's versions.");
             var added = new HashSet<long>(); var modified = new HashSet<long>(); var deleted = new HashSet<long>();
             foreach (var entry in history.Skip(start + 1))

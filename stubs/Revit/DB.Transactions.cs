@@ -149,6 +149,7 @@ namespace Autodesk.Revit.DB
             var added = done.added.Where(document.elements.ContainsKey).ToHashSet();
             var deleted = done.deleted.Where(existing.Contains).ToHashSet();
             var modified = done.modified.Where(id => existing.Contains(id) && document.elements.ContainsKey(id)).ToHashSet();
+            if (document.history.Count == 0) document.history.Add((document.version, new(), new(), new()));
             document.version = Guid.NewGuid();
             document.history.Add((document.version, added, modified, deleted));
             if (document.TransactionGroupDepth > 0) document.groupChanges?.Merge(done);
@@ -247,6 +248,7 @@ namespace Autodesk.Revit.DB
             var changes = document.groupChanges;
             snapshot.Restore(document);
             if (document.TransactionGroupDepth == 0) document.groupChanges = null;
+            if (document.history.Count == 0) document.history.Add((document.version, new(), new(), new()));
             document.version = Guid.NewGuid();
             var existing = snapshot.Ids;
             var undoneAdded = changes?.added.Where(id => !existing.Contains(id)).ToHashSet() ?? new HashSet<long>();

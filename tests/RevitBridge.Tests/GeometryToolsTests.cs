@@ -156,6 +156,7 @@ public class GeometryToolsTests
     {
         using var project = new RevitProject();
         var level = project.Document.elements.Values.OfType<Level>().First(l => l.Elevation == 0);
+        var opened = project.Call("revit_get_document_diff").GetProperty("versionGuid").GetString();
         var kept = project.Change(d => Wall.Create(d, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(10, 0, 0)), level.Id, false));
         var doomed = project.Change(d => Wall.Create(d, Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0)), level.Id, false));
         var since = project.Call("revit_get_document_diff").GetProperty("versionGuid").GetString();
@@ -168,6 +169,7 @@ public class GeometryToolsTests
         Assert.Equal([a, b, far], Ids(diff, "createdElementIds"));
         Assert.Equal([kept.Id.Value], Ids(diff, "modifiedElementIds"));
         Assert.Equal([doomed.Id.Value], Ids(diff, "deletedElementIds"));
+        Assert.Equal([kept.Id.Value, a, b, far], Ids(project.Call("revit_get_document_diff", new { sinceDocumentVersion = opened }), "createdElementIds"));
         Assert.Contains("valid document version", Refused(project, "revit_get_document_diff", new { sinceDocumentVersion = "not-a-guid" }));
 
         var warnings = project.Call("revit_validate_model", new { limit = 1 });
