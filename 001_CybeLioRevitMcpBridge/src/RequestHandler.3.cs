@@ -169,7 +169,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 			view = new { id = before.ViewId, name = after.ViewName, type = after.ViewType },
 			beforeModelRevision = before.ModelRevision,
 			afterModelRevision = after.ModelRevision,
-			sameModelRevision = before.ImageSha256 == after.ImageSha256,
+			sameModelRevision = before.ModelRevision == after.ModelRevision,
 			comparison = new
 			{
 				width,

@@ -178,13 +178,13 @@ namespace Autodesk.Revit.DB
             var lines = new List<string>
             {
                 "ISO-10303-21;", "HEADER;", "FILE_DESCRIPTION(('ViewDefinition [CoordinationView]'),'2;1');",
-                $"FILE_NAME({Text(name + ".ifc")},{Text(DateTime.UtcNow.ToString("s", Inv))},(''),(''),'Revit stand-in','Revit',''); ",
+                $"FILE_NAME({Text(name + ".ifc")},{Text(DateTime.UtcNow.ToString("s", Inv))},(''),(''),'Revit stand-in','Revit','');",
                 "FILE_SCHEMA(('IFC4'));", "ENDSEC;", "DATA;", $"#1=IFCPROJECT({Text(version.ToString("N")[..22])},$,{Text(Title)},$,$,$,$,$,$);",
             };
             int n = 1;
             foreach (var level in elements.Values.OfType<Level>().OrderBy(l => l.Id.Value))
                 lines.Add($"#{++n}=IFCBUILDINGSTOREY({Guid22(level)},$,{Text(level.Name)},$,$,$,$,$,.ELEMENT.,{level.Elevation.ToString("R", Inv)});");
-            foreach (var element in elements.Values.Where(e => e is not ElementType && e.OwnerViewId == ElementId.InvalidElementId && e.Category?.CategoryType == CategoryType.Model).OrderBy(e => e.Id.Value))
+            foreach (var element in elements.Values.Where(e => e is not (ElementType or BasePoint) && e.OwnerViewId == ElementId.InvalidElementId && e.Category?.CategoryType == CategoryType.Model).OrderBy(e => e.Id.Value))
             {
                 var entity = element.Category.BuiltInCategory switch
                 {

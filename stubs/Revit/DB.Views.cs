@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         internal virtual bool Shows(Element element)
         {
             if (element.ownerViewId != ElementId.InvalidElementId) return element.ownerViewId == Id;
-            if (element is View or ElementType || element.Category == null || element.Category.CategoryType == CategoryType.Internal) return false;
+            if (element is View or ElementType or Family || element.Category == null || element.Category.CategoryType == CategoryType.Internal) return false;
             return !hiddenCategories.Contains((long)element.categoryId) && !hiddenElements.Contains(element.Id.Value);
         }
 
@@ -506,6 +506,13 @@ namespace Autodesk.Revit.DB
 
     public class TableData
     {
+        /// <summary>Cells that start with numbers ("9144 mm") sort by the number, the rest as text.</summary>
+        private static readonly Comparer<string> CellOrder = Comparer<string>.Create((a, b) =>
+        {
+            static double? Number(string s) => double.TryParse(new string(s.TakeWhile(c => char.IsDigit(c) || c is '.' or '-').ToArray()), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : null;
+            return Number(a) is { } x && Number(b) is { } y ? x.CompareTo(y) : StringComparer.OrdinalIgnoreCase.Compare(a, b);
+        });
+
         private readonly ViewSchedule schedule;
         internal TableData(ViewSchedule schedule) { this.schedule = schedule; }
 
@@ -523,7 +530,7 @@ namespace Autodesk.Revit.DB
                     foreach (var sort in definition.sorts)
                     {
                         var column = sort.FieldId.IntegerValue;
-                        sorted = sorted == null ? rows.OrderBy(r => r[column], StringComparer.OrdinalIgnoreCase) : sorted.ThenBy(r => r[column], StringComparer.OrdinalIgnoreCase);
+                        sorted = sorted == null ? rows.OrderBy(r => r[column], CellOrder) : sorted.ThenBy(r => r[column], CellOrder);
                     }
                     var body = (sorted ?? rows).ToList();
                     if (definition.ShowHeaders) body.Insert(0, fields.Select(f => f.ColumnHeading).ToArray());

@@ -153,17 +153,17 @@ public class ViewToolsTests
     public void SchedulesListReadAndExportFromTheProjectsElements()
     {
         using var project = new RevitProject();
-        AddWall(project, 0, 0, 10, 0);
         var second = AddWall(project, 0, 0, 0, 20);
+        AddWall(project, 0, 0, 10, 0);
         project.Change(d => second.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("A"));
         var schedule = project.Change(d =>
         {
             var s = ViewSchedule.CreateSchedule(d, new ElementId(BuiltInCategory.OST_Walls));
             var fields = s.Definition.GetSchedulableFields();
             s.Definition.AddField(fields.First(f => f.GetName(d) == "Family and Type"));
-            var mark = s.Definition.AddField(fields.First(f => f.GetName(d) == "Mark"));
-            s.Definition.AddField(fields.First(f => f.GetName(d) == "Length"));
-            s.Definition.AddSortGroupField(new ScheduleSortGroupField(mark.FieldId));
+            s.Definition.AddField(fields.First(f => f.GetName(d) == "Mark"));
+            var length = s.Definition.AddField(fields.First(f => f.GetName(d) == "Length"));
+            s.Definition.AddSortGroupField(new ScheduleSortGroupField(length.FieldId));
             return s;
         });
         var listed = project.Call("revit_list_schedules").GetProperty("schedules")[0];
@@ -248,9 +248,14 @@ public class ViewToolsTests
             Assert.Equal(wall.Id.Value, overlay.GetProperty("labels")[0].GetProperty("id").GetInt64());
             Assert.Contains("capture id", Refused(project, "revit_capture_overlay", new { captureId = "cap-XYZ" }));
 
+            var upper = new FilteredElementCollector(project.Document).OfClass(typeof(Level)).First(l => l.Name == "Level 2").Id;
+            project.Change(d => Wall.Create(d, Line.CreateBound(new XYZ(0, -40, 0), new XYZ(0, -20, 0)), upper, false));
+            var unseen = project.Call("revit_capture_view", new { pixelSize = 400 }).GetProperty("capture_id").GetString();
+            var same = project.Call("revit_capture_compare", new { beforeCaptureId = captureId, afterCaptureId = unseen });
+            Assert.Equal((false, 0L), (same.GetProperty("sameModelRevision").GetBoolean(), same.GetProperty("comparison").GetProperty("differentPixels").GetInt64()));
             var added = AddWall(project, 0, -40, 0, -20);
             var after = project.Call("revit_capture_view", new { pixelSize = 400 }).GetProperty("capture_id").GetString();
-            var compare = project.Call("revit_capture_compare", new { beforeCaptureId = captureId, afterCaptureId = after });
+            var compare = project.Call("revit_capture_compare", new { beforeCaptureId = unseen, afterCaptureId = after });
             Assert.True(compare.GetProperty("comparison").GetProperty("added").GetInt64() > 0);
             Assert.Equal(added.Id.Value, compare.GetProperty("elementIds").GetProperty("addedIds")[0].GetInt64());
             Assert.Equal(0, compare.GetProperty("comparison").GetProperty("removed").GetInt64());
