@@ -75,10 +75,10 @@ namespace Autodesk.Revit.Creation
             var tag = document.Add(new RoomTag { ownerViewId = view.Id, hostId = room.Id, Name = "Room Tag" }, BuiltInCategory.OST_Tags);
             return tag.Place(new LocationPoint(new XYZ(point.U, point.V, room.Level?.Elevation ?? 0)));
         }
-        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewElbowFitting");
-        public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => throw new NotImplementedException("stand-in: Creation.Document.NewTeeFitting");
-        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewTransitionFitting");
-        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => throw new NotImplementedException("stand-in: Creation.Document.NewUnionFitting");
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => MEPFitting.Create(document, "Elbow", connector1, connector2);
+        public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => MEPFitting.Create(document, "Tee", connector1, connector2, connector3);
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => MEPFitting.Create(document, "Transition", connector1, connector2);
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => MEPFitting.Create(document, "Union", connector1, connector2);
     }
 
     public class FamilyItemFactory : ItemFactoryBase

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 
 namespace RevitHost
 {
-    public static class ProjectTemplate
+    public static partial class ProjectTemplate
     {
         private const double Mm = 1 / 304.8;
 
@@ -43,6 +43,7 @@ namespace RevitHost
             }
             var threeD = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional);
             View3D.CreateIsometric(document, threeD.Id);
+            AddMepAndSiteTypes(document);
             transaction.Commit();
             document.activeView = first;
             document.history.Clear();
