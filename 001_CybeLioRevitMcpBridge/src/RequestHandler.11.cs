@@ -95,11 +95,11 @@ namespace CybeLio.RevitMcpBridge {
       List<List<double[]>> holeLoops = ReadFamilyHoleProfiles(args);
       ValidateFamilyHoleLoops(outerLoop, holeLoops);
       double height = args.GetProperty("height").GetDouble();
-      // A missing elevation defaults to 0. dryRun is on only when it is the JSON literal true.
-      double elevation = args.TryGetProperty("elevation", out JsonElement rawElevation) ? rawElevation.GetDouble() : 0;
+      // A missing offset defaults to 0. dryRun is on only when it is the JSON literal true.
+      double elevation = args.TryGetProperty("offset", out JsonElement rawElevation) ? rawElevation.GetDouble() : 0;
       bool dryRun = args.TryGetProperty("dryRun", out JsonElement rawDryRun) && rawDryRun.ValueKind == JsonValueKind.True;
       if (!double.IsFinite(height) || height <= 0 || height > 1000) throw new InvalidOperationException("height must be finite and between 0 and 1000 display units.");
-      if (!double.IsFinite(elevation) || Math.Abs(elevation) > 1000) throw new InvalidOperationException("elevation must be finite and within +/-1000 display units.");
+      if (!double.IsFinite(elevation) || Math.Abs(elevation) > 1000) throw new InvalidOperationException("offset must be finite and within +/-1000 display units.");
       Family family = new FilteredElementCollector(document).OfClass(typeof(Family)).Cast<Family>()
         .FirstOrDefault(item => string.Equals(item.Name, familyName, StringComparison.OrdinalIgnoreCase))
         ?? throw new InvalidOperationException("The requested family is not loaded in the active project.");
@@ -215,13 +215,13 @@ namespace CybeLio.RevitMcpBridge {
     }
 
     static List<List<double[]>> ReadFamilyHoleProfiles(JsonElement args) {
-      if (!args.TryGetProperty("holes", out JsonElement holes) || holes.ValueKind == JsonValueKind.Null)
+      if (!args.TryGetProperty("voids", out JsonElement holes) || holes.ValueKind == JsonValueKind.Null)
         return new List<List<double[]>>();
-      // A missing or null holes value means no holes. Otherwise at most BulkThreshold loops are
+      // A missing or null voids value means no holes. Otherwise at most BulkThreshold loops are
       // allowed.
       if (holes.ValueKind != JsonValueKind.Array || holes.GetArrayLength() > BulkThreshold)
-        throw new InvalidOperationException($"holes must contain 0 to {BulkThreshold} polygon loops.");
-      return holes.EnumerateArray().Select((loop, index) => ReadFamilyLoop(loop, $"holes[{index}]")).ToList();
+        throw new InvalidOperationException($"voids must contain 0 to {BulkThreshold} polygon loops.");
+      return holes.EnumerateArray().Select((loop, index) => ReadFamilyLoop(loop, $"voids[{index}]")).ToList();
     }
 
     /// <summary>
@@ -232,7 +232,7 @@ namespace CybeLio.RevitMcpBridge {
       double outerOrientation = SignedArea(outer);
       EnsureSimpleLoop(outer, "profile");
       for (int index = 0; index < holes.Count; index++) {
-        List<double[]> hole = holes[index]; string label = $"holes[{index}]"; EnsureSimpleLoop(hole, label);
+        List<double[]> hole = holes[index]; string label = $"voids[{index}]"; EnsureSimpleLoop(hole, label);
         // A single vertex inside the profile is enough here only because the next check rejects
         // any edge crossing. Together the two checks put the whole hole inside.
         if (!PointInsideLoop(hole[0], outer)) throw new InvalidOperationException(label + " must be fully inside profile.");
@@ -240,7 +240,7 @@ namespace CybeLio.RevitMcpBridge {
         // Each hole is checked only against earlier holes, so every pair is tested once. Testing
         // one vertex of each loop against the other catches full containment, which LoopsIntersect
         // alone would miss when no edges cross.
-        for (int j = 0; j < index; j++) if (LoopsIntersect(hole, holes[j]) || PointInsideLoop(hole[0], holes[j]) || PointInsideLoop(holes[j][0], hole)) throw new InvalidOperationException($"{label} overlaps or contains holes[{j}].");
+        for (int j = 0; j < index; j++) if (LoopsIntersect(hole, holes[j]) || PointInsideLoop(hole[0], holes[j]) || PointInsideLoop(holes[j][0], hole)) throw new InvalidOperationException($"{label} overlaps or contains voids[{j}].");
         // Holes are stored with the opposite winding to the outer loop, so a hole wound the same
         // way as the profile is reversed in place. For example, if the profile's signed area is
         // +12 and a hole's is +2, that hole is flipped. This mutates the list that is later passed

@@ -256,9 +256,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Preflight resolves the same path again and parses the whole file. A malformed graph
         // throws here, before any Dynamo assembly is loaded.
         ValidateDynamoGraph(document, args); // Agent-supplied JSON content is never run without a successful preflight.
-        // Automatic run is the default. Only an explicit JSON false turns it off, so a missing
-        // property, null or a string "false" all still run automatically.
-        var runAutomatically = !args.TryGetProperty("runAutomatically", out var rawRun) || rawRun.ValueKind != JsonValueKind.False;
+        // Automatic run is the default. Only an explicit JSON true dryRun turns it off (the graph is
+        // opened in manual run mode), so a missing property, null or a string "true" all still run.
+        var runAutomatically = !args.TryGetProperty("dryRun", out var rawRun) || rawRun.ValueKind != JsonValueKind.True;
         var added = new HashSet<long>(); var modified = new HashSet<long>(); var deleted = new HashSet<long>();
 
         var revitRoot = Path.GetDirectoryName(typeof(Document).Assembly.Location) ?? string.Empty;
