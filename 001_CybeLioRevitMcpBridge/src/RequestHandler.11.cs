@@ -49,9 +49,13 @@ namespace CybeLio.RevitMcpBridge {
       // Names are limited to 1 to 200 characters with no newline.
       if (symbolName.Length is < 1 or > 200 || symbolName.Contains('\n')) throw new InvalidOperationException("Invalid symbolName.");
       string path = ResolveApprovedFamilyPath(args);
+      // Loading changes the project, so it runs in a transaction of its own.
+      using Transaction t = new(document, "AI Forum MCP: load family symbol");
+      StartCapturingFailures(t);
       // The call can return true without a symbol, so both outcomes are treated as failure.
       if (!document.LoadFamilySymbol(path, symbolName, out FamilySymbol symbol) || symbol == null)
         throw new InvalidOperationException("Revit could not load the requested family type from the approved .rfa file.");
+      CommitOrExplain(t);
       return new { loaded = true, fileName = Path.GetFileName(path), familyName = symbol.Family?.Name, symbolName = symbol.Name,
         categoryName = symbol.Category?.Name, symbolId = symbol.Id.Value };
     }

@@ -67,8 +67,15 @@ namespace Autodesk.Revit.ApplicationServices
             return document;
         }
 
-        public Document OpenDocumentFile(string fileName) => throw new NotImplementedException("stand-in: Application.OpenDocumentFile");
-        public Document NewFamilyDocument(string templateFileName) => throw new NotImplementedException("stand-in: Application.NewFamilyDocument");
+        /// <summary>Opens a family file (.rfa) of the stand-in's own format.</summary>
+        public Document OpenDocumentFile(string fileName) => FamilyFiles.Open(this, Path.GetFileNameWithoutExtension(fileName), Path.GetFullPath(fileName), FamilyFiles.Read(fileName));
+
+        /// <summary>A new family ("Family1" ...) from a family template (.rft) of the stand-in's own format.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!string.Equals(Path.GetExtension(templateFileName), ".rft", StringComparison.OrdinalIgnoreCase)) throw new Exceptions.ArgumentException("The file is not a family template.");
+            return FamilyFiles.Open(this, "Family" + (documents.Count(d => d.IsFamilyDocument) + 1), null, FamilyFiles.Read(templateFileName));
+        }
     }
 
     public class DocumentSet : System.Collections.IEnumerable

@@ -35,18 +35,21 @@ namespace Autodesk.Revit.Creation
         }
 
         /// <summary>A linear dimension owned by the view; with two references its value is their distance measured along the line.</summary>
-        public Dimension NewDimension(View view, Line line, ReferenceArray references)
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => Dimension.Create(document, view, line, references.Cast<Reference>());
+
+        /// <summary>Aligns the second reference to the first; a face of an extrusion moves onto the plane.</summary>
+        public Dimension NewAlignment(View view, Reference reference1, Reference reference2)
         {
-            if (view == null || view.IsTemplate || view is ViewSchedule) throw new Exceptions.ArgumentException("The view cannot hold dimensions.");
-            if (references == null || references.Size < 2) throw new Exceptions.ArgumentException("A dimension needs at least two references.");
-            var points = references.Cast<Reference>().Select(r => document.GetElement(r)?.GeometryPoints().FirstOrDefault()
-                ?? throw new Exceptions.ArgumentException("A reference has no geometry to dimension.")).ToList();
-            var direction = line.Direction;
-            var dimension = document.Add(new Dimension { ownerViewId = view.Id, Name = "Linear Dimension" }, BuiltInCategory.OST_Dimensions);
-            dimension.Value = points.Count == 2 ? Math.Abs((points[1] - points[0]).DotProduct(direction)) : null;
-            return dimension.Place(new LocationCurve(line));
+            var alignment = Dimension.Create(document, view, Line.CreateBound(XYZ.Zero, XYZ.BasisX), new[] { reference1, reference2 });
+            alignment.Name = "Alignment";
+            if (reference2.Geometry is Face face && document.GetElement(reference2.ElementId) is Extrusion extrusion)
+            {
+                alignment.alignedFace = extrusion.FaceIndex(face);
+                var plane = document.GetElement(reference1.ElementId);
+                extrusion.MoveFace(alignment.alignedFace, Dimension.PointOn(plane), plane is ReferencePlane p ? p.Normal : XYZ.BasisZ);
+            }
+            return alignment;
         }
-        public Dimension NewAlignment(View view, Reference reference1, Reference reference2) => throw new NotImplementedException("stand-in: ItemFactoryBase.NewAlignment");
     }
 
     public class Document : ItemFactoryBase
@@ -84,6 +87,18 @@ namespace Autodesk.Revit.Creation
     public class FamilyItemFactory : ItemFactoryBase
     {
         internal FamilyItemFactory(DB.Document document) : base(document) { }
-        public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end) => throw new NotImplementedException("stand-in: FamilyItemFactory.NewExtrusion");
+        /// <summary>The profile's loops (outer first, made counter-clockwise) extruded from the sketch plane to end.</summary>
+        public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end)
+        {
+            if (profile == null || profile.IsEmpty || Math.Abs(end) < 1e-9) throw new Exceptions.ArgumentException("The extrusion needs a profile and a non-zero end.");
+            var loops = profile.Cast<CurveArray>().Select(loop => loop.Cast<Curve>().Select(c => c.GetEndPoint(0)).ToArray()).ToList();
+            double Signed(XYZ[] p) => Enumerable.Range(0, p.Length).Sum(i => p[i].X * p[(i + 1) % p.Length].Y - p[(i + 1) % p.Length].X * p[i].Y);
+            if (loops.Any(l => l.Length < 3 || Math.Abs(Signed(l)) < 1e-12)) throw new Exceptions.ArgumentException("Each profile loop must enclose an area.");
+            if (Signed(loops[0]) < 0) loops[0] = loops[0].Reverse().ToArray();
+            var extrusion = document.Add(new Extrusion { Name = "Extrusion", IsSolid = isSolid, sketchZ = sketchPlane.GetPlane().Origin.Z, profile = loops },
+                document.OwnerFamily?.familyCategory ?? BuiltInCategory.OST_GenericModel);
+            extrusion.EndOffset = end;
+            return extrusion;
+        }
     }
 }

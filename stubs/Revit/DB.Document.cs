@@ -63,7 +63,8 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> GetWarnings() => warnings.ToList();
         public WorksetTable GetWorksetTable() => new WorksetTable();
         public ModelPath GetWorksharingCentralModelPath() => null;
-        public void Regenerate() { }
+        /// <summary>In a family document with an open transaction, dimensions and locked alignments drive the geometry.</summary>
+        public void Regenerate() { if (IsFamilyDocument && transaction != null) Dimension.Solve(this); }
         public void Dispose() { }
 
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
@@ -151,15 +152,21 @@ namespace Autodesk.Revit.DB
             if (transaction != null) throw new Exceptions.InvalidOperationException("The document cannot be saved while a transaction is open.");
             var lines = new List<string> { "REVIT-STANDIN-DOCUMENT 1", "title\t" + Title, "family\t" + IsFamilyDocument };
             lines.AddRange(elements.Values.OrderBy(e => e.Id.Value).Select(e => $"element\t{e.Id.Value}\t{e.GetType().Name}\t{e.Category?.Name}\t{e.Name}"));
+            if (IsFamilyDocument) lines.Add(FamilyFiles.Line(this));
             File.WriteAllLines(path, lines);
             saves++;
             IsModified = false;
         }
 
-        public Document EditFamily(Family loadedFamily) => throw new NotImplementedException("stand-in: Document.EditFamily");
-        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions) => throw new NotImplementedException("stand-in: Document.LoadFamily");
-        public bool LoadFamily(string filename, out Family family) => throw new NotImplementedException("stand-in: Document.LoadFamily");
-        public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) => throw new NotImplementedException("stand-in: Document.LoadFamilySymbol");
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (IsFamilyDocument || loadedFamily?.Document != this) throw new Exceptions.ArgumentException("The family is not loaded in this project.");
+            if (transaction != null) throw new Exceptions.InvalidOperationException("EditFamily cannot be called while a transaction is open.");
+            return FamilyFiles.Edit(this, loadedFamily);
+        }
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions) => FamilyFiles.LoadInto(this, targetDocument, familyLoadOptions);
+        public bool LoadFamily(string filename, out Family family) => FamilyFiles.LoadFile(this, filename, null, out family, out _);
+        public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) => FamilyFiles.LoadFile(this, filename, name, out _, out symbol);
 
         internal ElementId NextId() => new ElementId(nextId++);
 

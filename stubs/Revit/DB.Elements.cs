@@ -151,7 +151,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Walls, floors, ceilings and roofs: elements that host others and have a type with a thickness.</summary>
     public enum FamilyPlacementType { Invalid = -1, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, WorkPlaneBased, CurveBased, ViewBased, Adaptive }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         internal BuiltInCategory familyCategory;
         internal bool isAdaptive;

@@ -566,6 +566,8 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<MeshTriangle> triangles;
         internal Solid(IEnumerable<MeshTriangle> triangles) { this.triangles = triangles.ToList(); }
+        /// <summary>The element whose geometry this is; its faces' references name it.</summary>
+        internal ElementId ownerId = ElementId.InvalidElementId;
 
         /// <summary>Signed volume by the divergence theorem (taken about the first vertex, so a mesh far from the origin keeps its precision).</summary>
         public double Volume
@@ -592,7 +594,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Triangles grouped by plane (same normal and offset) make the faces.</summary>
         public FaceArray Faces => new FaceArray(triangles.Where(t => t.Area > 1e-12)
             .GroupBy(t => { var n = t.Normal.Normalize(); return (Math.Round(n.X, 6), Math.Round(n.Y, 6), Math.Round(n.Z, 6), Math.Round(n.DotProduct(t.get_Vertex(0)), 6)); })
-            .Select(g => (Face)new PlanarFace(g)));
+            .Select(g => (Face)new PlanarFace(g) { ownerId = ownerId }));
 
         public EdgeArray Edges
         {

@@ -16,6 +16,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<Element, (FieldInfo Field, object Value)[]> state = new();
         private readonly int warningCount;
         private readonly bool modified;
+        private readonly object familyState;
 
         internal ModelSnapshot(Document document)
         {
@@ -23,6 +24,7 @@ namespace Autodesk.Revit.DB
             elements = new Dictionary<long, Element>(document.elements);
             foreach (var element in elements.Values) state[element] = Fields(element.GetType()).Select(f => (f, Copy(f.GetValue(element)))).ToArray();
             warningCount = document.warnings.Count;
+            familyState = document.familyManager?.SaveState();
         }
 
         internal ICollection<long> Ids => elements.Keys;
@@ -34,6 +36,7 @@ namespace Autodesk.Revit.DB
                 foreach (var (field, value) in fields) field.SetValue(element, Copy(value));
             if (document.warnings.Count > warningCount) document.warnings.RemoveRange(warningCount, document.warnings.Count - warningCount);
             document.IsModified = modified;
+            if (familyState != null) document.familyManager.RestoreState(familyState);
         }
 
         private static readonly Dictionary<Type, FieldInfo[]> FieldCache = new();

@@ -386,7 +386,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Dimension : Element
+    public partial class Dimension : Element
     {
         private bool locked;
         public bool IsLocked { get => locked; set { Touch(); locked = value; } }

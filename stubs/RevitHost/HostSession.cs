@@ -15,6 +15,7 @@ namespace RevitHost
         private HostSession(string version)
         {
             Application = new Application(version);
+            Application.FamilyTemplatePath = Path.Combine(AppContext.BaseDirectory, "Family Templates", "English");
             UIControlledApplication = new UIControlledApplication(Application);
             UIApplication = new UIApplication(Application);
             Document = ProjectTemplate.Create(Application);
