@@ -281,13 +281,13 @@ namespace CybeLio.RevitMcpBridge {
       return points;
     }
     static object ListViewFamilyTypes(Document document, JsonElement args) {
-      int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit)
+      int limit = args.TryGetProperty("maxTypes", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit)
         ? Math.Clamp(parsedLimit, 1, 200)
         : PlanOperationLimit;
       int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int parsedOffset)
         ? Math.Clamp(parsedOffset, 0, 10000)
         : 0;
-      string? family = args.TryGetProperty("family", out JsonElement rawFamily)
+      string? family = args.TryGetProperty("viewFamily", out JsonElement rawFamily)
         ? rawFamily.GetString()?.Trim()
         : null;
 
@@ -318,7 +318,7 @@ namespace CybeLio.RevitMcpBridge {
       };
     }
     static object ListFamilyTypes(Document document, JsonElement args) {
-      int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
+      int limit = args.TryGetProperty("maxTypes", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
       int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int parsedOffset) ? Math.Clamp(parsedOffset, 0, 10000) : 0;
       string? familyName = args.TryGetProperty("familyName", out JsonElement rawFamilyName) ? rawFamilyName.GetString() : null;
       string? category = args.TryGetProperty("category", out JsonElement rawCategory) ? rawCategory.GetString() : null;

@@ -35,7 +35,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         // Limit is clamped to 1-200 and offset to 0-10000, and any value that is not an integer
         // falls back to its default.
-        int limit = args.TryGetProperty("limit", out var l) && l.TryGetInt32(out var lv)
+        int limit = args.TryGetProperty("maxTypes", out var l) && l.TryGetInt32(out var lv)
             ? Math.Clamp(lv, 1, 200) : PlanOperationLimit;
         int offset = args.TryGetProperty("offset", out var o) && o.TryGetInt32(out var ov)
             ? Math.Clamp(ov, 0, 10_000) : 0;

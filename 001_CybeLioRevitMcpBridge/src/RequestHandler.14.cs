@@ -137,7 +137,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
         // A limit outside the allowed range is clamped, not rejected. For example, 500 becomes 200
         // and 0 becomes 1. A missing or non-integer limit falls back to PlanOperationLimit.
-        var limit = args.TryGetProperty("limit", out var limitElement)
+        var limit = args.TryGetProperty("maxTypes", out var limitElement)
             && limitElement.TryGetInt32(out var requestedLimit)
             ? Math.Clamp(requestedLimit, 1, 200)
             : PlanOperationLimit;
@@ -219,7 +219,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             ?? throw new InvalidOperationException(
                 "elementId must reference an existing Revit element.");
         var manager = GetConnectorManager(element);
-        var limit = args.TryGetProperty("limit", out var limitElement)
+        var limit = args.TryGetProperty("maxConnectors", out var limitElement)
             && limitElement.TryGetInt32(out var requestedLimit)
             ? Math.Clamp(requestedLimit, 1, 200)
             : PlanOperationLimit;

@@ -435,7 +435,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 		var toolName = paramsElement.GetProperty("name").GetString() ?? throw new InvalidOperationException("Tool name is required.");
 		var toolArguments = paramsElement.TryGetProperty("arguments", out var args) ? args : JsonSerializer.SerializeToElement<object>(new { });
 		// Cacheable tools return through CachedToolCall and skip the image wrapping below.
-		if (CacheableTools.Contains(toolName))
+		if (CacheableTools.Contains(CacheName(toolName)))
 			return CachedToolCall(uiApplication, document, toolName, toolArguments);
 		var value = CallTool(uiApplication, document, toolName, toolArguments);
 		if (value is RequestHandler.ImageToolResult visual)

@@ -185,7 +185,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             : null;
         if (kind != null && kind is not ("floor" or "ceiling" or "roof"))
             throw new InvalidOperationException("kind must be floor, ceiling or roof.");
-        var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
+        var limit = args.TryGetProperty("maxTypes", out var value) && value.TryGetInt32(out var requested)
             ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000) : 0;

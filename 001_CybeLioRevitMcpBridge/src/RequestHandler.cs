@@ -65,6 +65,8 @@ namespace CybeLio.RevitMcpBridge
             "register_evidence_findings", "get_global_object_link_roles", "get_comparative_object_evidence",
             "bind_comparative_evidence_to_object_paths",
         };
+        /// <summary>The CacheableTools name of a tool: its name without the "revit_" prefix every tool has.</summary>
+        private static string CacheName(string tool) => tool.StartsWith("revit_", StringComparison.Ordinal) ? tool["revit_".Length..] : tool;
         private static readonly Dictionary<string, LinkedListNode<CacheEntry>> cacheIndex = new(StringComparer.Ordinal);
         private static readonly LinkedList<CacheEntry> cacheOrder = new();
         /// <summary>
@@ -112,7 +114,7 @@ namespace CybeLio.RevitMcpBridge
             // Answers larger than the per-entry limit (4 MiB) are still returned but never stored;
             // without this check one large answer could evict most of the 64 MiB cache.
             bool stored = bytes <= CacheEntryByteLimit;
-            if (stored) Store(new CacheEntry(key, doc, name, body, bytes, computeMs, DateTime.UtcNow));
+            if (stored) Store(new CacheEntry(key, doc, CacheName(name), body, bytes, computeMs, DateTime.UtcNow));
             else cacheSkippedTooLarge++;
             if (response is JsonObject result2) result2["cache"] = JsonSerializer.SerializeToNode(new { hit = false, entry_age_ms = 0L, compute_ms = computeMs, key_prefix = key[..16], stored });
             return JsonSerializer.SerializeToElement(new { content = new object[] { new { type = "text", text = response.ToJsonString() } }, structuredContent = response });
@@ -195,6 +197,7 @@ namespace CybeLio.RevitMcpBridge
                 && scopeElement.ValueKind == JsonValueKind.String ? scopeElement.GetString()! : "document";
             string? tool = args.TryGetProperty("tool", out var toolElement) && toolElement.ValueKind == JsonValueKind.String
                 ? toolElement.GetString() : null;
+            tool = tool is null ? null : CacheName(tool);
             if (tool is not null && !CacheableTools.Contains(tool))
                 throw new InvalidOperationException("tool must be one of: "
                     + string.Join(", ", CacheableTools.OrderBy(name => name, StringComparer.Ordinal)) + ".");

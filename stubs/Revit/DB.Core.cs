@@ -255,7 +255,7 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         OST_Walls = -2000100, OST_Floors, OST_Ceilings, OST_Roofs, OST_Doors, OST_Windows, OST_Columns, OST_StructuralColumns,
-        OST_StructuralFraming, OST_Furniture, OST_GenericModel, OST_Entourage, OST_Mass, OST_Stairs, OST_Rooms, OST_MEPSpaces,
+        OST_StructuralFraming, OST_Furniture, OST_GenericModel, OST_Entourage, OST_Mass, OST_Stairs, OST_Rooms = -2000160, OST_MEPSpaces = -2003600,
         OST_Areas, OST_Levels, OST_Grids, OST_IOSModelGroups, OST_RoomSeparationLines, OST_MEPSpaceSeparationLines,
         OST_AreaSchemeLines, OST_Lines, OST_CLines, OST_Views, OST_Sheets, OST_Schedules, OST_TextNotes, OST_Dimensions,
         OST_Tags, OST_GenericAnnotation, OST_TitleBlocks, OST_Viewports, OST_Materials, OST_ProjectInformation,

@@ -44,6 +44,7 @@ namespace RevitHost
             var threeD = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional);
             View3D.CreateIsometric(document, threeD.Id);
             AddMepAndSiteTypes(document);
+            AddCatalogue(document);
             transaction.Commit();
             document.activeView = first;
             document.history.Clear();
