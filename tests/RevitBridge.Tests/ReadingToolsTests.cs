@@ -31,7 +31,7 @@ public class ReadingToolsTests
         using var p = new RevitProject();
         p.Change(d => ((BasePoint)BasePoint.GetProjectBasePoint(d)).position = new XYZ(10, 0, 0));
         var status = p.Call("revit_session_get_status").GetProperty("activeDocument");
-        Assert.Equal("Project1", status.GetProperty("title").GetString());
+        Assert.Equal(p.Document.Title, status.GetProperty("title").GetString());
         Assert.Equal(p.Document.ActiveView.Id.Value, status.GetProperty("activeViewId").GetInt64());
         Assert.Equal(p.Document.ProjectInformation.Id.Value, p.Call("revit_get_project").GetProperty("projectInformationId").GetInt64());
         Assert.Equal("Millimeters", p.Call("revit_project_get_units").GetProperty("formatting").GetProperty("length").GetProperty("label").GetString());
