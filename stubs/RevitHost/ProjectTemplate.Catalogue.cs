@@ -1,5 +1,5 @@
 // Stand-in for Revit's default project template (continued): the catalogue the reading tools list -
-// materials, area schemes, loadable families with types (doors, structural columns, an adaptive
+// materials, loadable families with types (doors, structural columns, an adaptive
 // panel), rebar bar types and a plan view template.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
@@ -13,8 +13,6 @@ namespace RevitHost
         {
             document.Add(new Material { Name = "Concrete", MaterialClass = "Concrete", MaterialCategory = "Concrete", Color = new Color(192, 192, 192) }, BuiltInCategory.OST_Materials);
             document.Add(new Material { Name = "Glass", MaterialClass = "Glass", MaterialCategory = "Glass", Color = new Color(200, 220, 240), Transparency = 80 }, BuiltInCategory.OST_Materials);
-            document.Add(new AreaScheme { Name = "Gross Building", IsGrossBuildingArea = true }, BuiltInCategory.OST_AreaSchemes);
-            document.Add(new AreaScheme { Name = "Rentable" }, BuiltInCategory.OST_AreaSchemes);
             foreach (var (family, category, placement, types) in new[]
             {
                 ("Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, new[] { "0915 x 2134mm", "0762 x 2032mm" }),
