@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Plumbing;
 
 namespace RevitBridge.Tests;
 
@@ -143,10 +142,9 @@ public class ReadingToolsTests
         Assert.Equal(["10M", "16M"], Names(p.Call("revit_list_rebar_types").GetProperty("types")));
         Assert.Equal(["Section"], Names(p.Call("revit_list_view_family_types", new { viewFamily = "section" }).GetProperty("types")));
         Assert.Equal(["Architectural Plan"], Names(p.Call("revit_list_view_templates").GetProperty("templates")));
-        p.Change(d => { d.Add(new PipeType { Name = "Standard" }); d.Add(new PipeType { Name = "Copper" }); return 0; });
-        var pipes = p.Call("revit_list_mep_types", new { kind = "pipe", maxTypes = 1, offset = 1 });
-        Assert.Equal(["Standard"], Names(pipes.GetProperty("types")));
-        Assert.False(pipes.GetProperty("truncated").GetBoolean());
+        var systems = p.Call("revit_list_mep_types", new { kind = "system", maxTypes = 2, offset = 1 });
+        Assert.Equal(["Return Air", "Supply Air"], Names(systems.GetProperty("types")));
+        Assert.Equal(3, systems.GetProperty("nextOffset").GetInt32());
         var tank = p.Change(d =>
         {
             var manager = new ConnectorManager();
