@@ -147,13 +147,12 @@ public class ReadingToolsTests
         Assert.Equal(3, systems.GetProperty("nextOffset").GetInt32());
         var tank = p.Change(d =>
         {
-            var manager = new ConnectorManager();
-            var instance = d.Add(new FamilyInstance { MEPModel = new MEPModel { ConnectorManager = manager } }, BuiltInCategory.OST_PlumbingFixtures);
-            manager.connectors.AddRange(Enumerable.Range(1, 3).Select(i => new Connector(instance, i, new XYZ(i, 0, 0), Domain.DomainPiping)));
+            var instance = d.Add(new FamilyInstance(), BuiltInCategory.OST_PlumbingFixtures);
+            instance.MEPModel = new MEPModel { ConnectorManager = new ConnectorManager(instance, Domain.DomainPiping, XYZ.Zero, XYZ.BasisX, XYZ.BasisY) };
             return instance;
         });
         var connectors = p.Call("revit_list_mep_connectors", new { elementId = tank.Id.Value, maxConnectors = 2 });
-        Assert.Equal([1L, 2], Ids(connectors.GetProperty("connectors"), "id"));
+        Assert.Equal([0L, 1], Ids(connectors.GetProperty("connectors"), "id"));
         Assert.Equal(2, connectors.GetProperty("nextOffset").GetInt32());
         var wall = AddWall(p, 0, 0, 10, 0);
         Assert.Contains("MEP", Assert.ThrowsAny<Exception>(() => p.Call("revit_list_mep_connectors", new { elementId = wall.Id.Value })).Message);
