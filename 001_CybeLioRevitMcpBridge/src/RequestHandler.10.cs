@@ -20,7 +20,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        string? symbolName = args.TryGetProperty("symbolName", out var symbolElement)
+        string? symbolName = args.TryGetProperty("typeName", out var symbolElement)
             ? symbolElement.GetString() : null;
         // A category that is null or missing fails the doors/windows test below. The comparison
         // ignores case because the value is lowercased here.
@@ -114,7 +114,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        string? symbolName = args.TryGetProperty("symbolName", out var symbolElement)
+        string? symbolName = args.TryGetProperty("typeName", out var symbolElement)
             ? symbolElement.GetString() : null;
         if (familyName.Length is < 1 or > 200 || symbolName?.Length > 200)
             throw new InvalidOperationException("Family/type name is outside the allowed length.");
@@ -162,7 +162,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        string? symbolName = args.TryGetProperty("symbolName", out var symbolElement)
+        string? symbolName = args.TryGetProperty("typeName", out var symbolElement)
             ? symbolElement.GetString() : null;
         if (familyName.Length is < 1 or > 200 || symbolName?.Length > 200)
             throw new InvalidOperationException("Family/type name is outside the allowed range.");
@@ -225,7 +225,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        string? symbolName = args.TryGetProperty("symbolName", out var symbolElement)
+        string? symbolName = args.TryGetProperty("typeName", out var symbolElement)
             ? symbolElement.GetString() : null;
         if (familyName.Length is < 1 or > 200 || symbolName?.Length > 200)
             throw new InvalidOperationException("Family/type name is outside the allowed range.");

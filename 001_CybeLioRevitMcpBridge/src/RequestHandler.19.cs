@@ -346,10 +346,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 "No matching roof type exists. Use a valid roofTypeId or load a roof type first.");
         }
 
+        // A segment may give slopeDegrees, making its footprint edge define the roof slope.
+        var slopes = args.GetProperty("boundaries").EnumerateArray().Select(boundary => boundary.EnumerateArray()
+            .Select(segment => segment.TryGetProperty("slopeDegrees", out var slope) ? slope.GetDouble() : (double?)null).ToArray()).ToArray();
+
         using var transaction = new Transaction(document, "AI Forum MCP: create curved roofs");
         (ElementId RoofId, int SlabCount)[] roofs;
         StartCapturingFailures(transaction);
-        roofs = curveLoops.Select(loop =>
+        roofs = curveLoops.Select((loop, loopIndex) =>
         {
             // NewFootPrintRoof takes a CurveArray rather than a CurveLoop, so the curves are
             // copied across in loop order.
@@ -363,7 +367,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 level,
                 roofType,
                 out var outputRolePairs);
-            var slabCount = TryUseDefinedFootprintSlopes(outputRolePairs, out var slopeFailure);
+            var slabCount = TryUseDefinedFootprintSlopes(footprint, outputRolePairs, slopes[loopIndex], out var slopeFailure);
             return (footprint.Id, slabCount);
         }).ToArray();
         CommitOrExplain(transaction);
@@ -379,12 +383,20 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     }
 
     /// <summary>
-    /// Counts the footprint edges whose "Defines Roof Slope" is set; failure tells why none is
-    /// used, in which case the roof stays flat.
+    /// Makes each footprint edge the request gives a slope for (in degrees) define that slope, then
+    /// counts the edges whose "Defines Roof Slope" is set; failure tells why none is used, in which
+    /// case the roof stays flat.
     /// </summary>
-    private static int TryUseDefinedFootprintSlopes(ModelCurveArray footprintCurves, out string? failure)
+    private static int TryUseDefinedFootprintSlopes(FootPrintRoof roof, ModelCurveArray footprintCurves, double?[] slopeDegrees, out string? failure)
     {
-        int defined = footprintCurves.Cast<ModelCurve>().Count(curve => curve.LookupParameter("Defines Roof Slope")?.AsInteger() == 1);
+        var curves = footprintCurves.Cast<ModelCurve>().ToArray();
+        for (var index = 0; index < curves.Length && index < slopeDegrees.Length; index++)
+        {
+            if (slopeDegrees[index] is not double degrees) continue;
+            roof.set_DefinesSlope(curves[index], true);
+            roof.set_SlopeAngle(curves[index], degrees * Math.PI / 180.0);
+        }
+        int defined = curves.Count(curve => curve.LookupParameter("Defines Roof Slope")?.AsInteger() == 1);
         failure = defined == 0 ? "No footprint edge defines a slope; the roof is flat." : null;
         return defined;
     }

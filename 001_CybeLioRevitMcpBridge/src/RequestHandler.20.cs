@@ -132,14 +132,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw new InvalidOperationException("stair path elevation must be within the selected levels.");
         }
 
-        var width = args.TryGetProperty("width", out var widthElement)
+        var width = args.TryGetProperty("desiredWidth", out var widthElement)
             ? widthElement.GetDouble()
             : 0;
         // Zero means "leave the run's default width". Any other value must be finite and within
         // 0.5 to 100.
         if (double.IsNaN(width) || double.IsInfinity(width) || (width != 0 && (width < 0.5 || width > 100)))
         {
-            throw new InvalidOperationException("width must be 0 or between 0.5 and 100.");
+            throw new InvalidOperationException("desiredWidth must be 0 or between 0.5 and 100.");
         }
 
         // Stairs can only be edited inside a StairsEditScope. The run must be created in its own
@@ -353,12 +353,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             Curve curve = Line.CreateBound(
                 new XYZ(values[0], values[1], 0),
                 new XYZ(values[2], values[3], 0));
-            // Without a wall type, the overload used takes no height, so the requested height is
-            // not applied to these walls. The response still reports it.
+            // Without a wall type, the overload used takes no height; the requested height is
+            // then applied below, as for arc walls.
             return wallType == null
                 ? Wall.Create(document, curve, level.Id, false)
                 : Wall.Create(document, curve, wallType.Id, level.Id, height, 0, false, false);
         }).ToArray();
+        foreach (var wall in walls)
+        {
+            wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.Set(height);
+        }
 
         CommitOrExplain(transaction);
         // walls always has at least one entry, because segments is limited to 1 to 500 items.

@@ -135,7 +135,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return new XYZ(coordinates[0], coordinates[1], coordinates[2]);
         }
         var familyName = args.GetProperty("familyName").GetString() ?? throw new InvalidOperationException("familyName is required.");
-        var symbolName = args.TryGetProperty("symbolName", out var rawSymbol) ? rawSymbol.GetString() : null;
+        var symbolName = args.TryGetProperty("typeName", out var rawSymbol) ? rawSymbol.GetString() : null;
         // When memberType is absent the member is a beam. When it is present but JSON null, it
         // becomes null here and is rejected by the check below.
         var memberType = args.TryGetProperty("memberType", out var rawType) ? rawType.GetString()?.ToLowerInvariant() : "beam";
@@ -172,7 +172,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object PlaceStructuralMembers(Document document, JsonElement args)
     {
         var familyName = args.GetProperty("familyName").GetString() ?? throw new InvalidOperationException("familyName is required.");
-        var symbolName = args.TryGetProperty("symbolName", out var rawSymbol) ? rawSymbol.GetString() : null;
+        var symbolName = args.TryGetProperty("typeName", out var rawSymbol) ? rawSymbol.GetString() : null;
         var memberType = args.TryGetProperty("memberType", out var rawType) ? rawType.GetString()?.ToLowerInvariant() : "beam";
         if (familyName.Length is < 1 or > 200 || (symbolName is { Length: > 200 })) throw new InvalidOperationException("Family/type name is outside the allowed length.");
         if (memberType is not ("beam" or "brace")) throw new InvalidOperationException("memberType must be beam or brace.");
@@ -215,7 +215,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object PlaceStructuralColumns(Document document, JsonElement args)
     {
         var familyName = args.GetProperty("familyName").GetString() ?? throw new InvalidOperationException("familyName is required.");
-        var symbolName = args.TryGetProperty("symbolName", out var rawSymbol) ? rawSymbol.GetString() : null;
+        var symbolName = args.TryGetProperty("typeName", out var rawSymbol) ? rawSymbol.GetString() : null;
         if (familyName.Length is < 1 or > 200 || (symbolName is { Length: > 200 }))
             throw new InvalidOperationException("Family/type name is outside the allowed length.");
         if (!args.TryGetProperty("points", out var rawPoints) || rawPoints.ValueKind != JsonValueKind.Array || rawPoints.GetArrayLength() is < 1 or > 500)

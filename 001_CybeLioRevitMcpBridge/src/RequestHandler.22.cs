@@ -14,7 +14,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        var symbolName = args.TryGetProperty("symbolName", out var sn) ? sn.GetString() : null;
+        var symbolName = args.TryGetProperty("typeName", out var sn) ? sn.GetString() : null;
         if (familyName.Length is < 1 or > 200 || (symbolName != null && symbolName.Length > 200))
             throw new InvalidOperationException("Family/type name is outside the allowed length.");
         var levelId = args.GetProperty("levelId").GetInt64();

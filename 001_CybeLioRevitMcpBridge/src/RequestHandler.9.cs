@@ -310,8 +310,8 @@ internal sealed partial class RequestHandler
 
         string familyName = args.GetProperty("familyName").GetString() ?? throw new InvalidOperationException("familyName is required.");
         if (familyName.Length is < 1 or > 200) throw new InvalidOperationException("familyName must be 1 to 200 characters.");
-        string? symbolName = args.TryGetProperty("symbolName", out JsonElement symbolProperty) ? symbolProperty.GetString() : null;
-        if (symbolName is not null && symbolName.Length > 200) throw new InvalidOperationException("symbolName is too long.");
+        string? symbolName = args.TryGetProperty("typeName", out JsonElement symbolProperty) ? symbolProperty.GetString() : null;
+        if (symbolName is not null && symbolName.Length > 200) throw new InvalidOperationException("typeName is too long.");
         string? category = args.TryGetProperty("category", out JsonElement categoryProperty) ? categoryProperty.GetString() : null;
         // Only these category names are accepted when a category is given. Comparison ignores
         // case, so "doors" matches "Doors".
@@ -379,7 +379,7 @@ internal sealed partial class RequestHandler
     private static object PlaceHostedFamilyInstance(Document document, JsonElement args)
     {
         string familyName = args.GetProperty("familyName").GetString() ?? throw new InvalidOperationException("familyName is required.");
-        string? symbolName = args.TryGetProperty("symbolName", out JsonElement symbolProperty) ? symbolProperty.GetString() : null;
+        string? symbolName = args.TryGetProperty("typeName", out JsonElement symbolProperty) ? symbolProperty.GetString() : null;
         // Category is lowercased so that "Doors" and "WINDOWS" pass the check below. The
         // lowercased value is what the result returns.
         string? category = args.GetProperty("category").GetString()?.ToLowerInvariant();

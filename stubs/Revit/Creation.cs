@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.Creation): the document's and the family
-// document's item factories.
+// document's item factories - family instances (at a point, in a host, along a curve), footprint
+// roofs, rooms, spaces and areas with their boundary lines, and openings.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
@@ -56,20 +57,143 @@ namespace Autodesk.Revit.Creation
     {
         internal Document(DB.Document document) : base(document) { }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point)");
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, level)");
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, host)");
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(point, host, level)");
-        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) => throw new NotImplementedException("stand-in: Creation.Document.NewFamilyInstance(curve)");
-        public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping) => throw new NotImplementedException("stand-in: Creation.Document.NewFootPrintRoof");
-        public Room NewRoom(Level level, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewRoom");
-        public DB.Mechanical.Space NewSpace(Level level, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewSpace");
-        public Area NewArea(ViewPlan areaView, UV point) => throw new NotImplementedException("stand-in: Creation.Document.NewArea");
-        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => throw new NotImplementedException("stand-in: Creation.Document.NewRoomBoundaryLines");
-        public ModelCurveArray NewSpaceBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => throw new NotImplementedException("stand-in: Creation.Document.NewSpaceBoundaryLines");
-        public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView) => throw new NotImplementedException("stand-in: Creation.Document.NewAreaBoundaryLine");
-        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(wall)");
-        public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutPerpendicularToFace) => throw new NotImplementedException("stand-in: Creation.Document.NewOpening(host)");
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
+            Instance(symbol, new LocationPoint(location), null, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
+            Instance(symbol, new LocationPoint(location), level, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
+            NewFamilyInstance(location, symbol, host, document.GetElement(host?.LevelId) as Level, structuralType);
+
+        /// <summary>Hosts the instance in the element; in a wall it sits on the wall's line at the point, facing along the wall.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
+        {
+            if (host?.Document != document) throw new Exceptions.ArgumentException("host is not an element of this document.");
+            if (host is not Wall wall) return Instance(symbol, new LocationPoint(location), level, host, structuralType);
+            var start = wall.Curve.GetEndPoint(0);
+            var onLine = wall.Curve.Project(new XYZ(location.X, location.Y, start.Z));
+            if (onLine.Distance > wall.Width / 2 + 1e-3 || location.Z < wall.BaseZ - 1e-6 || location.Z > wall.BaseZ + wall.Height + 1e-6)
+                throw new Exceptions.ArgumentException("The point does not lie in the host wall.");
+            var direction = wall.Curve.ComputeDerivatives(onLine.Parameter, false).BasisX;
+            var instance = Instance(symbol, new LocationPoint(new XYZ(onLine.XYZPoint.X, onLine.XYZPoint.Y, location.Z), Math.Atan2(direction.Y, direction.X)), level, host, structuralType);
+            if (symbol.categoryId == BuiltInCategory.OST_Windows)
+                instance.AddParameter("Sill Height", StorageType.Double, location.Z - (level?.Elevation ?? 0), BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, true);
+            return instance;
+        }
+
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) =>
+            Instance(symbol, new LocationCurve(curve), level, null, structuralType);
+
+        /// <summary>An instance of an active family type; a column reaches from its level to the next level up.</summary>
+        private FamilyInstance Instance(FamilySymbol symbol, Location location, Level level, Element host, StructuralType structuralType)
+        {
+            if (symbol?.Document != document) throw new Exceptions.ArgumentException("symbol is not a family type of this document.");
+            if (!symbol.IsActive) throw new Exceptions.ArgumentException("The family symbol is not active.");
+            var instance = document.Add(new FamilyInstance
+            {
+                typeId = symbol.Id, Name = symbol.Name, LevelId = level?.Id ?? ElementId.InvalidElementId, hostId = host?.Id ?? ElementId.InvalidElementId, StructuralType = structuralType,
+            }, symbol.categoryId).Place(location);
+            instance.AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+            instance.AddParameter("Mark", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_MARK);
+            if (level != null) instance.AddParameter("Level", StorageType.ElementId, level.Id, BuiltInParameter.FAMILY_LEVEL_PARAM, true);
+            if (structuralType == StructuralType.Column && level != null)
+            {
+                var top = document.elements.Values.OfType<Level>().Where(l => l.Elevation > level.Elevation + 1e-6).OrderBy(l => l.Elevation).FirstOrDefault();
+                instance.AddParameter("Top Level", StorageType.ElementId, top?.Id ?? ElementId.InvalidElementId, BuiltInParameter.INVALID, true);
+            }
+            return instance;
+        }
+
+        /// <summary>A footprint roof on the level; each footprint curve becomes a model curve the roof hosts, which may define a slope.</summary>
+        public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+        {
+            var loop = CurveLoop.Create(footPrint.Cast<Curve>().ToList());
+            var roof = SlabElement.CreateSlab<FootPrintRoof>(document, new[] { loop }, roofType?.Id, level?.Id, BuiltInCategory.OST_Roofs);
+            var plane = SketchPlane.Create(document, level.Id);
+            footPrintToModelCurvesMapping = new ModelCurveArray();
+            foreach (Curve curve in footPrint)
+            {
+                var edge = document.Add(new ModelCurve { SketchPlane = plane, Name = "Roof footprint", hostId = roof.Id, LevelId = level.Id }, BuiltInCategory.OST_SketchLines).Place(new LocationCurve(curve));
+                edge.parameters.Add(new Parameter(edge, "Defines Roof Slope", StorageType.Integer, BuiltInParameter.INVALID, true, SpecTypeId.Number) { getter = () => roof.get_DefinesSlope(edge) ? 1 : 0 });
+                edge.parameters.Add(new Parameter(edge, "Slope Angle", StorageType.Double, BuiltInParameter.INVALID, true, SpecTypeId.Angle) { getter = () => roof.get_SlopeAngle(edge) });
+                footPrintToModelCurvesMapping.Append(edge);
+            }
+            return roof;
+        }
+
+        public Room NewRoom(Level level, UV point) => Spatial(new Room { Name = "Room" }, level, point, BuiltInCategory.OST_Rooms);
+        public DB.Mechanical.Space NewSpace(Level level, UV point) => Spatial(new DB.Mechanical.Space { Name = "Space" }, level, point, BuiltInCategory.OST_MEPSpaces);
+
+        public Area NewArea(ViewPlan areaView, UV point)
+        {
+            if (areaView?.ViewType != ViewType.AreaPlan) throw new Exceptions.ArgumentException("areaView is not an area plan.");
+            return Spatial(new Area { Name = "Area", areaSchemeId = areaView.AreaScheme }, areaView.GenLevel, point, BuiltInCategory.OST_Areas);
+        }
+
+        /// <summary>Places a room, space or area at the point; one outside any closed boundary is kept, unbounded, with a warning.</summary>
+        private T Spatial<T>(T element, Level level, UV point, BuiltInCategory category) where T : SpatialElement
+        {
+            if (level?.Document != document) throw new Exceptions.ArgumentException("level is not a level of this document.");
+            element.LevelId = level.Id;
+            var numbers = document.elements.Values.OfType<T>().Select(e => int.TryParse(e.Number, out var n) ? n : 0).DefaultIfEmpty(0).Max();
+            document.Add(element, category).Place(new LocationPoint(new XYZ(point.U, point.V, level.Elevation)));
+            element.Number = (numbers + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (element.Loops().Count == 0)
+                document.PostFailure(FailureSeverity.Warning, $"{element.Name} is not in a properly enclosed region.", element.Id);
+            return element;
+        }
+
+        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => Lines(sketchPlane, curves, view, BuiltInCategory.OST_RoomSeparationLines, "Room Separation");
+        public ModelCurveArray NewSpaceBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => Lines(sketchPlane, curves, view, BuiltInCategory.OST_MEPSpaceSeparationLines, "Space Separation");
+
+        public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView)
+        {
+            if (areaView?.ViewType != ViewType.AreaPlan) throw new Exceptions.ArgumentException("areaView is not an area plan.");
+            var curves = new CurveArray();
+            curves.Append(geometryCurve);
+            var line = Lines(sketchPlane, curves, areaView, BuiltInCategory.OST_AreaSchemeLines, "Area Boundary").get_Item(0);
+            line.AddParameter("Area Scheme", StorageType.ElementId, areaView.AreaScheme, BuiltInParameter.INVALID, true);
+            return line;
+        }
+
+        /// <summary>Separation or boundary lines on the view's level; they bound the rooms, spaces or areas found there.</summary>
+        private ModelCurveArray Lines(SketchPlane sketchPlane, CurveArray curves, View view, BuiltInCategory category, string name)
+        {
+            if (view is not ViewPlan { GenLevel: not null } plan) throw new Exceptions.ArgumentException("The view is not a plan view with a level.");
+            var lines = new ModelCurveArray();
+            foreach (Curve curve in curves)
+                lines.Append(document.Add(new ModelLine { SketchPlane = sketchPlane, Name = name, LevelId = plan.LevelId }, category).Place(new LocationCurve(curve)));
+            return lines;
+        }
+
+        /// <summary>A rectangular opening in the wall between two opposite corners on its face.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            var z = wall.Curve.GetEndPoint(0).Z;
+            var corners = new[] { pntStart, pntEnd }.Select(p => (Point: p, OnLine: wall.Curve.Project(new XYZ(p.X, p.Y, z)))).ToList();
+            if (corners.Any(c => c.OnLine.Distance > wall.Width / 2 + 1e-3 || c.Point.Z < wall.BaseZ - 1e-6 || c.Point.Z > wall.BaseZ + wall.Height + 1e-6)
+                || Math.Abs(corners[0].OnLine.Parameter - corners[1].OnLine.Parameter) < 1e-3 || Math.Abs(pntStart.Z - pntEnd.Z) < 1e-3)
+                throw new Exceptions.ArgumentException("The points do not span a rectangle on the wall.");
+            var rect = corners.Select(c => new XYZ(c.OnLine.XYZPoint.X, c.OnLine.XYZPoint.Y, c.Point.Z)).ToList();
+            return document.Add(new Opening { hostId = wall.Id, LevelId = wall.LevelId, IsRectBoundary = true, BoundaryRect = rect, Name = "Rectangular Opening" }, BuiltInCategory.OST_SWallRectOpening);
+        }
+
+        /// <summary>An opening through a floor, ceiling or roof from a closed profile inside its outline.</summary>
+        public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutPerpendicularToFace)
+        {
+            if (famInstElement is not SlabElement host) throw new Exceptions.ArgumentException("The host cannot take an opening.");
+            if (CurveLoop.Create(profile.Cast<Curve>().ToList()).IsOpen()) throw new Exceptions.ArgumentException("The opening profile is not closed.");
+            var outline = host.loops.Select(l => l.Polygon()).OrderByDescending(p => p.Count).FirstOrDefault() ?? new List<XYZ>();
+            bool Inside(XYZ point)
+            {
+                bool inside = false;
+                for (int i = 0, j = outline.Count - 1; i < outline.Count; j = i++)
+                    if ((outline[i].Y > point.Y) != (outline[j].Y > point.Y) && point.X < (outline[j].X - outline[i].X) * (point.Y - outline[i].Y) / (outline[j].Y - outline[i].Y) + outline[i].X) inside = !inside;
+                return inside;
+            }
+            if (!profile.Cast<Curve>().SelectMany(c => c.Tessellate()).All(Inside)) throw new Exceptions.ArgumentException("The opening profile lies outside the host.");
+            return document.Add(new Opening { hostId = host.Id, LevelId = host.LevelId, BoundaryCurves = profile, perpendicular = cutPerpendicularToFace, Name = "Opening Cut" }, BuiltInCategory.OST_FloorOpening);
+        }
+
         /// <summary>A tag of the room at the point of the plan view, owned by the view and going with the room.</summary>
         public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
         {

@@ -155,6 +155,7 @@ namespace Autodesk.Revit.DB
     {
         internal BuiltInCategory familyCategory;
         internal bool isAdaptive;
+        internal int adaptivePoints;
         public Category FamilyCategory => Document?.Settings.Categories.Find(familyCategory);
         public bool IsEditable => true;
         public bool IsInPlace => false;
@@ -190,6 +191,19 @@ namespace Autodesk.Revit.DB
         public Room ToRoom => Document.GetElement(toRoomId) as Room;
         public MEPModel MEPModel { get; internal set; }
         public Transform GetTransform() { var t = Transform.CreateRotation(XYZ.BasisZ, Rotation); t.Origin = (location as LocationPoint)?.Point ?? XYZ.Zero; return t; }
+
+        /// <summary>An adaptive instance spans its placement points; others the type's width and height about their location (a column up to its top level).</summary>
+        internal override IEnumerable<XYZ> GeometryPoints()
+        {
+            var adaptive = Document.elements.Values.OfType<ReferencePoint>().Where(p => p.hostId == Id).Select(p => p.Position).ToList();
+            if (adaptive.Count > 0 || location == null) return adaptive;
+            double half = (Symbol?.Get(BuiltInParameter.FAMILY_WIDTH_PARAM) ?? 0) / 2, height = Symbol?.Get(BuiltInParameter.FAMILY_HEIGHT_PARAM) ?? 0;
+            if (location is LocationCurve curve) return curve.Curve.Tessellate().SelectMany(p => new[] { p, new XYZ(p.X, p.Y, p.Z - height) });
+            var point = ((LocationPoint)location).Point;
+            if (Document.GetElement(LookupParameter("Top Level")?.AsElementId()) is Level top) height = top.Elevation - point.Z;
+            return new[] { -1, 1 }.SelectMany(sx => new[] { -1, 1 }.Select(sy => point + HandOrientation * (sx * half) + FacingOrientation * (sy * half)))
+                .SelectMany(p => new[] { p, new XYZ(p.X, p.Y, p.Z + height) });
+        }
     }
 
     public class Group : Element
@@ -294,8 +308,17 @@ namespace Autodesk.Revit.DB
     public static class AdaptiveComponentInstanceUtils
     {
         public static bool IsAdaptiveFamilySymbol(FamilySymbol symbol) => symbol?.Family?.isAdaptive == true;
-        public static FamilyInstance CreateAdaptiveComponentInstance(Document document, FamilySymbol symbol) => throw new NotImplementedException("stand-in: AdaptiveComponentInstanceUtils.CreateAdaptiveComponentInstance");
-        public static IList<ElementId> GetInstancePlacementPointElementRefIds(FamilyInstance instance) => throw new NotImplementedException("stand-in: AdaptiveComponentInstanceUtils.GetInstancePlacementPointElementRefIds");
+        /// <summary>An instance of an active adaptive type with its family's placement points (hosted reference points), laid out along X.</summary>
+        public static FamilyInstance CreateAdaptiveComponentInstance(Document document, FamilySymbol symbol)
+        {
+            if (!IsAdaptiveFamilySymbol(symbol) || !symbol.IsActive) throw new Exceptions.ArgumentException("symbol is not an active adaptive family type.");
+            var instance = document.Add(new FamilyInstance { typeId = symbol.Id, Name = symbol.Name }, symbol.categoryId);
+            for (int i = 0; i < symbol.Family.adaptivePoints; i++)
+                document.Add(new ReferencePoint { hostId = instance.Id, Name = "Adaptive Point " + (i + 1) }).Place(new LocationPoint(new XYZ(i, 0, 0)));
+            return instance;
+        }
+        public static IList<ElementId> GetInstancePlacementPointElementRefIds(FamilyInstance instance) =>
+            instance.Document.elements.Values.OfType<ReferencePoint>().Where(p => p.hostId == instance.Id).OrderBy(p => p.Id.Value).Select(p => p.Id).ToList();
     }
 
     public class ReferencePoint : Element

@@ -1,5 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): host elements - walls, floors, ceilings, roofs and
-// their types, openings - with sizes, areas and volumes worked out from their geometry.
+// their types, openings - with sizes, areas and volumes worked out from their geometry (less the
+// openings and inserts cut in them). A wall laid over another on its level posts an overlap warning;
+// a footprint roof rises from the edges that define a slope.
 
 namespace Autodesk.Revit.DB
 {
@@ -62,16 +64,38 @@ namespace Autodesk.Revit.DB
             wall.AddParameter("Structural", StorageType.Integer, structural ? 1 : 0, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT);
             wall.AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             wall.AddParameter("Mark", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_MARK);
+            var overlapping = document.elements.Values.OfType<Wall>().Where(other => other != wall && other.LevelId == levelId && Overlap(other.Curve, curve)).Select(other => other.Id).ToList();
+            if (overlapping.Count > 0)
+                document.PostFailure(FailureSeverity.Warning, "Highlighted walls overlap. One of them may be ignored when Revit finds room boundaries.", overlapping.Append(wall.Id).ToArray());
             return wall;
         }
+
+        /// <summary>Whether two straight location lines lie on one line and share more than a point.</summary>
+        private static bool Overlap(Curve first, Curve second)
+        {
+            if (first is not Line a || second is not Line b || !a.Direction.CrossProduct(b.Direction).IsZeroLength()) return false;
+            var start = a.GetEndPoint(0);
+            var offset = b.GetEndPoint(0) - start;
+            if ((offset - a.Direction * offset.DotProduct(a.Direction)).GetLength() > 1e-6) return false;
+            double t0 = offset.DotProduct(a.Direction), t1 = (b.GetEndPoint(1) - start).DotProduct(a.Direction);
+            return Math.Min(a.Length, Math.Max(t0, t1)) - Math.Max(0, Math.Min(t0, t1)) > 1e-6;
+        }
+
+        /// <summary>The face area of the openings and inserts cut in the wall.</summary>
+        internal double CutArea => Document.elements.Values.Where(e => e.hostId == Id).Sum(e => e switch
+        {
+            Opening { IsRectBoundary: true } o => Math.Abs((o.BoundaryRect[1] - o.BoundaryRect[0]).DotProduct((Curve.GetEndPoint(1) - Curve.GetEndPoint(0)).Normalize())) * Math.Abs(o.BoundaryRect[1].Z - o.BoundaryRect[0].Z),
+            FamilyInstance i => i.Symbol?.Get(BuiltInParameter.FAMILY_WIDTH_PARAM) * i.Symbol?.Get(BuiltInParameter.FAMILY_HEIGHT_PARAM) ?? 0,
+            _ => 0,
+        });
 
         public static Wall Create(Document document, IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural) => throw new NotImplementedException("stand-in: Wall.Create(profile)");
 
         internal override IEnumerable<Parameter> Computed()
         {
             yield return Computed("Length", BuiltInParameter.CURVE_ELEM_LENGTH, () => Curve.Length, SpecTypeId.Length);
-            yield return Computed("Area", BuiltInParameter.HOST_AREA_COMPUTED, () => Curve.Length * Height, SpecTypeId.Area);
-            yield return Computed("Volume", BuiltInParameter.HOST_VOLUME_COMPUTED, () => Curve.Length * Height * Thickness, SpecTypeId.Volume);
+            yield return Computed("Area", BuiltInParameter.HOST_AREA_COMPUTED, () => Curve.Length * Height - CutArea, SpecTypeId.Area);
+            yield return Computed("Volume", BuiltInParameter.HOST_VOLUME_COMPUTED, () => (Curve.Length * Height - CutArea) * Thickness, SpecTypeId.Volume);
         }
 
         /// <summary>The wall's extent: its location curve offset by half the thickness each side, from base to top.</summary>
@@ -112,7 +136,9 @@ namespace Autodesk.Revit.DB
             {
                 double Signed(IList<XYZ> p) { double s = 0; for (int i = 0; i < p.Count; i++) s += p[i].X * p[(i + 1) % p.Count].Y - p[(i + 1) % p.Count].X * p[i].Y; return s / 2; }
                 var areas = loops.Select(l => Math.Abs(Signed(l.Polygon()))).OrderByDescending(a => a).ToList();
-                return areas.Count == 0 ? 0 : areas[0] - areas.Skip(1).Sum();
+                var openings = Document?.elements.Values.OfType<Opening>().Where(o => o.hostId == Id && o.BoundaryCurves != null)
+                    .Sum(o => Math.Abs(Signed(o.BoundaryCurves.Cast<Curve>().SelectMany(c => c.Tessellate().SkipLast(1)).ToList()))) ?? 0;
+                return areas.Count == 0 ? 0 : areas[0] - areas.Skip(1).Sum() - openings;
             }
         }
         internal static T CreateSlab<T>(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId, BuiltInCategory category) where T : SlabElement, new()
@@ -200,13 +226,40 @@ namespace Autodesk.Revit.DB
             loops.SelectMany(l => l.Polygon()).SelectMany(p => new[] { new XYZ(p.X, p.Y, BaseZ), new XYZ(p.X, p.Y, BaseZ + Thickness) });
     }
 
+    /// <summary>A roof on a footprint sketch; each footprint edge (a model curve the roof hosts) may define a slope.</summary>
     public class FootPrintRoof : RoofBase
     {
+        /// <summary>Keyed by the edge's index in the footprint.</summary>
         internal readonly Dictionary<int, (bool Defines, double Slope)> slopes = new();
-        public bool get_DefinesSlope(ModelCurve curve) => throw new NotImplementedException("stand-in: FootPrintRoof.get_DefinesSlope");
-        public void set_DefinesSlope(ModelCurve curve, bool value) => throw new NotImplementedException("stand-in: FootPrintRoof.set_DefinesSlope");
-        public double get_SlopeAngle(ModelCurve curve) => throw new NotImplementedException("stand-in: FootPrintRoof.get_SlopeAngle");
-        public void set_SlopeAngle(ModelCurve curve, double value) => throw new NotImplementedException("stand-in: FootPrintRoof.set_SlopeAngle");
+        internal List<ModelCurve> Footprint => Document.elements.Values.OfType<ModelCurve>().Where(c => c.hostId == Id).OrderBy(c => c.Id.Value).ToList();
+        private int Edge(ModelCurve curve) { var index = Footprint.IndexOf(curve); return index >= 0 ? index : throw new Exceptions.ArgumentException("The curve is not part of this roof's footprint."); }
+        public bool get_DefinesSlope(ModelCurve curve) => slopes.TryGetValue(Edge(curve), out var slope) && slope.Defines;
+        public void set_DefinesSlope(ModelCurve curve, bool value) { var edge = Edge(curve); Touch(); slopes[edge] = (value, slopes.TryGetValue(edge, out var slope) ? slope.Slope : 30 * Math.PI / 180); }
+        public double get_SlopeAngle(ModelCurve curve) => slopes.TryGetValue(Edge(curve), out var slope) ? slope.Slope : 0;
+        public void set_SlopeAngle(ModelCurve curve, double value)
+        {
+            if (!(value > 0 && value < Math.PI / 2)) throw new Exceptions.ArgumentOutOfRangeException("The slope angle must lie between 0 and 90 degrees.");
+            var edge = Edge(curve);
+            Touch();
+            slopes[edge] = (slopes.TryGetValue(edge, out var slope) && slope.Defines, value);
+        }
+
+        /// <summary>The height the roof reaches over a plan point: the least rise from the slope-defining edges.</summary>
+        private double Rise(XYZ point, IList<(Curve Edge, double Slope)> defining) =>
+            defining.Count == 0 ? 0 : defining.Min(d =>
+            {
+                XYZ a = d.Edge.GetEndPoint(0), direction = (d.Edge.GetEndPoint(1) - a).Normalize();
+                return Math.Abs((point.X - a.X) * direction.Y - (point.Y - a.Y) * direction.X) * Math.Tan(d.Slope);
+            });
+
+        internal override IEnumerable<XYZ> GeometryPoints()
+        {
+            var footprint = Footprint;
+            var defining = slopes.Where(s => s.Value.Defines && s.Key < footprint.Count).Select(s => (footprint[s.Key].GeometryCurve, s.Value.Slope)).ToList();
+            var polygon = loops.SelectMany(l => l.Polygon()).ToList();
+            var samples = polygon.Concat(polygon.Count == 0 ? Enumerable.Empty<XYZ>() : new[] { polygon.Aggregate(XYZ.Zero, (a, p) => a + p) / polygon.Count });
+            return base.GeometryPoints().Concat(samples.Select(p => new XYZ(p.X, p.Y, BaseZ + Thickness + Rise(p, defining))));
+        }
     }
 
     public class Opening : Element
@@ -215,6 +268,15 @@ namespace Autodesk.Revit.DB
         public bool IsRectBoundary { get; internal set; }
         public IList<XYZ> BoundaryRect { get; internal set; }
         public CurveArray BoundaryCurves { get; internal set; }
+        internal bool perpendicular;
+        internal override IEnumerable<XYZ> GeometryPoints()
+        {
+            if (IsRectBoundary) return BoundaryRect;
+            // A vertical cut runs through the host's whole depth.
+            var box = Host?.get_BoundingBox(null);
+            var points = BoundaryCurves.Cast<Curve>().SelectMany(c => c.Tessellate()).ToList();
+            return box == null || perpendicular ? points : points.SelectMany(p => new[] { new XYZ(p.X, p.Y, box.Min.Z), new XYZ(p.X, p.Y, box.Max.Z) });
+        }
     }
 
     public static class HostObjectUtils

@@ -1,6 +1,8 @@
 // Stand-in for Revit's default project template: the plainest new project the add-in's tools
 // need - two levels with plan views, a 3D view, wall, floor, ceiling and roof types, view family
-// types, a text note type and a title block.
+// types, a text note type and a title block; loadable families to place (a door and a window hosted
+// in walls, furniture and a generic model, a structural column and framing, an adaptive panel) and
+// an area plan of Level 1.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
@@ -45,11 +47,39 @@ namespace RevitHost
             View3D.CreateIsometric(document, threeD.Id);
             AddMepAndSiteTypes(document);
             AddCatalogue(document);
+            AddFamiliesAndAreaPlan(document, first.GenLevel);
             transaction.Commit();
             document.activeView = first;
             document.history.Clear();
             document.IsModified = false;
             return document;
+        }
+
+        /// <summary>Loadable families to place (one sized type each, not yet active) and an area plan of Level 1 for the gross building scheme.</summary>
+        private static void AddFamiliesAndAreaPlan(Document document, Level level)
+        {
+            foreach (var (family, category, placement, type, width, height) in new[]
+            {
+                ("Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, "0915 x 2134mm", 915, 2134),
+                ("Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted, "0915 x 1220mm", 915, 1220),
+                ("Desk", BuiltInCategory.OST_Furniture, FamilyPlacementType.OneLevelBased, "1525 x 0762mm", 1525, 730),
+                ("Generic Box", BuiltInCategory.OST_GenericModel, FamilyPlacementType.OneLevelBased, "600mm", 600, 600),
+                ("Concrete-Rectangular-Column", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased, "300 x 450mm", 300, 450),
+                ("Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveBased, "300 x 600mm", 300, 600),
+                ("Adaptive Panel", BuiltInCategory.OST_GenericModel, FamilyPlacementType.Adaptive, "Panel", 0, 0),
+            })
+            {
+                // The catalogue block may have loaded the family and type already; they gain their sizes here.
+                var owner = document.elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == family)
+                    ?? document.Add(new Family { Name = family, familyCategory = category, FamilyPlacementType = placement, isAdaptive = placement == FamilyPlacementType.Adaptive }, category);
+                owner.adaptivePoints = owner.isAdaptive ? 4 : 0;
+                var symbol = document.elements.Values.OfType<FamilySymbol>().FirstOrDefault(t => t.familyId == owner.Id && t.Name == type)
+                    ?? document.Add(new FamilySymbol { Name = type, familyId = owner.Id }, category);
+                symbol.AddParameter("Width", StorageType.Double, width * Mm, BuiltInParameter.FAMILY_WIDTH_PARAM);
+                symbol.AddParameter("Height", StorageType.Double, height * Mm, BuiltInParameter.FAMILY_HEIGHT_PARAM);
+            }
+            var scheme = document.elements.Values.OfType<AreaScheme>().First(a => a.IsGrossBuildingArea);
+            ViewPlan.CreateAreaPlan(document, scheme.Id, level.Id);
         }
 
         private static string Spaced(string name) => System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");

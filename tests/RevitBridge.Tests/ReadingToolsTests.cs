@@ -38,7 +38,7 @@ public class ReadingToolsTests
         Assert.Equal(3.048, basePoint[0].GetDouble(), 6);
         Assert.Equal("2027", p.Call("revit_get_capabilities").GetProperty("revitVersion").GetString());
         var counts = p.Call("revit_get_design_readiness").GetProperty("counts");
-        Assert.Equal((2, 2, 5), (counts.GetProperty("levels").GetInt32(), counts.GetProperty("materials").GetInt32(), counts.GetProperty("familyTypes").GetInt32()));
+        Assert.Equal((2, 2, 9), (counts.GetProperty("levels").GetInt32(), counts.GetProperty("materials").GetInt32(), counts.GetProperty("familyTypes").GetInt32()));
         Assert.Equal("site-design", p.Call("revit_get_workflow", new { workflow = "site-design" }).GetProperty("workflow").GetString());
         Assert.False(p.Call("revit_get_worksharing_status").GetProperty("isWorkshared").GetBoolean());
         Assert.Empty(p.Call("revit_list_worksets").GetProperty("worksets").EnumerateArray());
