@@ -64,6 +64,7 @@ namespace Autodesk.Revit.DB
         public virtual ElementId ChangeTypeId(ElementId typeId)
         {
             if (Document?.GetElement(typeId) is not ElementType) throw new Exceptions.ArgumentException("typeId is not an element type.");
+            if (!IsValidType(typeId)) throw new Exceptions.ArgumentException("typeId is not a valid type for this element.");
             Touch();
             this.typeId = typeId;
             return this.typeId;

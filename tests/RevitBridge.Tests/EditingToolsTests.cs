@@ -68,6 +68,8 @@ public class EditingToolsTests
         Assert.Equal((Symbol(p.Document, "0915 x 2134mm").Id.Value, narrow.Id), (changed.GetProperty("previousTypeId").GetInt64(), door.GetTypeId()));
         Assert.Contains("already uses", Refusal(p, "revit_change_element_type", new { elementId = door.Id.Value, typeId = narrow.Id.Value }));
         Assert.Contains("element type", Refusal(p, "revit_change_element_type", new { elementId = door.Id.Value, typeId = wall.Id.Value }));
+        Assert.Contains("not a valid type", Refusal(p, "revit_change_element_type", new { elementId = wall.Id.Value, typeId = p.Document.GetDefaultElementTypeId(ElementTypeGroup.FloorType).Value }));
+        Assert.Contains("not a valid type", Refusal(p, "revit_change_element_type", new { elementId = door.Id.Value, typeId = Symbol(p.Document, "300 x 450mm").Id.Value }));
     }
 
     [Fact]
