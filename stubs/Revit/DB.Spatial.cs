@@ -124,7 +124,8 @@ namespace Autodesk.Revit.DB
             return new List<List<BoundarySegment>>();
         }
 
-        private static string Key(XYZ p) => Math.Round(p.X, 5).ToString("R") + "," + Math.Round(p.Y, 5).ToString("R");
+        // Adding 0.0 turns a rounded -0 into 0, so points either side of an axis share a key.
+        private static string Key(XYZ p) => FormattableString.Invariant($"{Math.Round(p.X, 5) + 0.0:R};{Math.Round(p.Y, 5) + 0.0:R}");
 
         private static List<(XYZ A, XYZ B, ElementId Id)> Split(List<(XYZ A, XYZ B, ElementId Id)> pieces)
         {
