@@ -95,6 +95,7 @@ namespace Autodesk.Revit.Creation
             instance.AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             instance.AddParameter("Mark", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_MARK);
             if (level != null) instance.AddParameter("Level", StorageType.ElementId, level.Id, BuiltInParameter.FAMILY_LEVEL_PARAM, true);
+            if (structuralType != StructuralType.NonStructural) instance.AddParameter("Structural Material", StorageType.ElementId, ElementId.InvalidElementId, BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
             if (structuralType == StructuralType.Column && level != null)
             {
                 var top = document.elements.Values.OfType<Level>().Where(l => l.Elevation > level.Elevation + 1e-6).OrderBy(l => l.Elevation).FirstOrDefault();

@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using static RevitBridge.Tests.ReadingToolsTests;
 
 namespace RevitBridge.Tests;
@@ -9,12 +10,11 @@ public class EditingToolsTests
     private static FamilySymbol Symbol(Document d, string name) => new FilteredElementCollector(d).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.Name == name);
 
     /// <summary>A family instance of the named type at a point, hosted when a host is given.</summary>
-    private static FamilyInstance AddInstance(RevitProject p, string type, XYZ point, Element host = null) => p.Change(d =>
+    private static FamilyInstance AddInstance(RevitProject p, string type, XYZ point, Element host = null, StructuralType structural = StructuralType.NonStructural) => p.Change(d =>
     {
         var symbol = Symbol(d, type);
-        var instance = d.Add(new FamilyInstance { typeId = symbol.Id, hostId = host?.Id ?? ElementId.InvalidElementId, LevelId = Level1(d).Id }, symbol.categoryId).Place(new LocationPoint(point));
-        instance.Name = type;
-        return instance;
+        symbol.Activate();
+        return host == null ? d.Create.NewFamilyInstance(point, symbol, Level1(d), structural) : d.Create.NewFamilyInstance(point, symbol, host, Level1(d), structural);
     });
 
     private static string Refusal(RevitProject p, string tool, object args) => Assert.ThrowsAny<Exception>(() => p.Call(tool, args)).Message;
@@ -54,8 +54,7 @@ public class EditingToolsTests
     public void MaterialAndTypeChangesResolveNamesAndIds()
     {
         using var p = new RevitProject();
-        var column = AddInstance(p, "300 x 450mm", new XYZ(5, 5, 0));
-        p.Change(d => column.AddParameter("Structural Material", StorageType.ElementId, ElementId.InvalidElementId, BuiltInParameter.STRUCTURAL_MATERIAL_PARAM));
+        var column = AddInstance(p, "300 x 450mm", new XYZ(5, 5, 0), structural: StructuralType.Column);
         var set = p.Call("revit_set_element_material", new { elementId = column.Id.Value, materialName = "glass" });
         Assert.Equal("Glass", set.GetProperty("materialName").GetString());
         Assert.Equal(set.GetProperty("materialId").GetInt64(), column.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM).AsElementId().Value);
