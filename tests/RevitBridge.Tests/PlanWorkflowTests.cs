@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 
 namespace RevitBridge.Tests;
 
@@ -39,11 +40,14 @@ public class PlanWorkflowTests
         var pinned = Wall(project, 30);
         project.Change(document => document.GetElement(new ElementId(pinned)).Pinned = true);
         var thick = project.Change(document => document.Add(new WallType { Name = "Generic - 300mm", familyName = "Basic Wall", thickness = 300 / 304.8 }, BuiltInCategory.OST_Walls)).Id.Value;
+        var table = project.Change(document => document.Add(new FamilySymbol { Name = "Table", familyId = document.Add(new Family { Name = "Desk" }, BuiltInCategory.OST_Furniture).Id }, BuiltInCategory.OST_Furniture)).Id.Value;
         var before = Model(project.Document);
         var plan = Create(project,
             new { op = "create_wall", levelId = level, start = new[] { 0.0, 5 }, end = new[] { 6.0, 5 }, height = 3 },
             new { op = "create_floor", levelId = level, boundary = new[] { new[] { 0.0, 0 }, new[] { 6.0, 0 }, new[] { 6.0, 5 }, new[] { 0.0, 5 } } },
             new { op = "create_level", elevation = 8, name = "Level 3" },
+            new { op = "create_room", levelId = level, point = new[] { 3.0, 2 }, name = "Office", number = "101" },
+            new { op = "place_instance", typeId = table, point = new[] { 2.0, 2, 0 }, levelId = level, rotationDegrees = 30 },
             new { op = "move", elementIds = new[] { wall }, translation = new[] { 1.0, 0, 0 } },
             new { op = "set_parameters", elementId = wall, values = new { Comments = "checked" } },
             new { op = "change_type", elementIds = new[] { wall }, typeId = thick },
@@ -59,7 +63,7 @@ public class PlanWorkflowTests
         Assert.Equal(before, Model(project.Document));
         Assert.Equal(("dry_run_passed", true), (dryRun.GetProperty("status").GetString(), dryRun.GetProperty("revisionUnchanged").GetBoolean()));
         var wouldChange = dryRun.GetProperty("dryRun").GetProperty("diff").GetProperty("totalChanges");
-        Assert.Equal((3, 2, 0), (wouldChange.GetProperty("created").GetInt32(), wouldChange.GetProperty("modified").GetInt32(), wouldChange.GetProperty("deleted").GetInt32()));
+        Assert.Equal((5, 2, 0), (wouldChange.GetProperty("created").GetInt32(), wouldChange.GetProperty("modified").GetInt32(), wouldChange.GetProperty("deleted").GetInt32()));
         Assert.True(project.Call("revit_plan_request_approval", new { planId }).GetProperty("canCommit").GetBoolean());
 
         var applied = project.Call("revit_transaction_apply", Apply(plan, "chain-apply-1"));
@@ -69,6 +73,8 @@ public class PlanWorkflowTests
         Assert.True(new XYZ(1 / 0.3048, 0, 0).IsAlmostEqualTo(((LocationCurve)moved.Location).Curve.GetEndPoint(0)));
         Assert.All(applied.GetProperty("createdElementIds").EnumerateArray(), id => Assert.NotNull(project.Document.GetElement(new ElementId(id.GetInt64()))));
         Assert.Contains(new FilteredElementCollector(project.Document).OfClass(typeof(Level)), l => l.Name == "Level 3");
+        Assert.Contains(project.Document.elements.Values.OfType<Room>(), room => room.Name == "Office" && room.Number == "101");
+        Assert.Contains(project.Document.elements.Values.OfType<FamilyInstance>(), i => i.GetTypeId().Value == table && Math.Abs(((LocationPoint)i.Location).Rotation - Math.PI / 6) < 1e-9);
 
         var transactionId = applied.GetProperty("transactionId").GetString();
         var diff = project.Call("revit_diff_model", new { transactionId }).GetProperty("result").GetProperty("diff");
@@ -76,10 +82,10 @@ public class PlanWorkflowTests
             .EnumerateArray().Select(f => f.GetProperty("field").GetString()).ToList();
         Assert.Contains("pinned", changedFields);
         Assert.Contains("parameters.Comments", changedFields);
-        Assert.Equal(3, diff.GetProperty("created").GetArrayLength());
+        Assert.Equal(5, diff.GetProperty("created").GetArrayLength());
 
         var restored = project.Call("revit_checkpoint_restore", new { checkpointId = applied.GetProperty("checkpoint").GetProperty("checkpointId").GetString() });
-        Assert.Equal(9, restored.GetProperty("actionCount").GetInt32());
+        Assert.Equal(11, restored.GetProperty("actionCount").GetInt32());
         Assert.Equal(before, Model(project.Document));
     }
 }
