@@ -1,6 +1,8 @@
+using System.Reflection;
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using CybeLio.RevitMcpBridge;
 
 namespace RevitBridge.Tests;
 
@@ -87,5 +89,126 @@ public class PlanWorkflowTests
         var restored = project.Call("revit_checkpoint_restore", new { checkpointId = applied.GetProperty("checkpoint").GetProperty("checkpointId").GetString() });
         Assert.Equal(11, restored.GetProperty("actionCount").GetInt32());
         Assert.Equal(before, Model(project.Document));
+    }
+
+    [Fact]
+    public void PlanRulesRefuseBadOperationsPinnedTargetsStaleRevisionsAndUnknownOrExpiredPlans()
+    {
+        using var project = new RevitProject();
+        var wall = Wall(project);
+        Assert.StartsWith("INVALID_INPUT: operations[0].op must be one of", Error(project, "revit_plan_create", new { operations = new[] { new { op = "explode" } } }));
+        Assert.StartsWith("INVALID_INPUT: operations must contain 1 to 50", Error(project, "revit_plan_create", new { operations = Enumerable.Repeat(new { op = "create_level", elevation = 9 }, 51) }));
+
+        project.Change(document => document.GetElement(new ElementId(wall)).Pinned = true);
+        var move = new { op = "move", elementIds = new[] { wall }, translation = new[] { 1.0, 0, 0 } };
+        var locked = Create(project, move);
+        Assert.Equal("invalid", locked.GetProperty("status").GetString());
+        Assert.StartsWith($"ELEMENT_LOCKED: element {wall} is pinned", locked.GetProperty("blockingProblems").GetProperty("issues")[0].GetString());
+        Assert.StartsWith("INVALID_INPUT: The plan does not validate", Error(project, "revit_plan_dry_run", new { planId = locked.GetProperty("planId").GetString() }));
+        var unpinned = Create(project, move, new { op = "unpin", elementIds = new[] { wall } });
+        Assert.Equal("created", unpinned.GetProperty("status").GetString());
+        Assert.StartsWith("INVALID_INPUT: The plan is created", Error(project, "revit_transaction_apply", Apply(unpinned, "not-dry-run")));
+
+        project.Change(document => Level.Create(document, 20));
+        var planId = unpinned.GetProperty("planId").GetString();
+        Assert.StartsWith("STALE_MODEL_REVISION", project.Call("revit_plan_validate", new { planId }).GetProperty("blockingProblems").GetProperty("issues")[0].GetString());
+        Assert.StartsWith("STALE_MODEL_REVISION", Error(project, "revit_plan_dry_run", new { planId }));
+
+        Assert.StartsWith("ELEMENT_NOT_FOUND: Plan plan-none", Error(project, "revit_plan_validate", new { planId = "plan-none" }));
+        var plans = (System.Collections.IDictionary)typeof(RequestHandler).GetField("plans", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var record = plans[planId!]!;
+        record.GetType().GetField("CreatedUtc")!.SetValue(record, DateTime.UtcNow.AddHours(-25));
+        Create(project, move);
+        Assert.StartsWith("ELEMENT_NOT_FOUND", Error(project, "revit_plan_request_approval", new { planId }));
+    }
+
+    [Fact]
+    public void ApplyChecksKeyHashRevisionAndReplaysAKeyOnceUsed()
+    {
+        using var project = new RevitProject();
+        var wall = Wall(project);
+        var plan = Create(project, new { op = "move", elementIds = new[] { wall }, translation = new[] { 1.0, 0, 0 } });
+        DryRun(project, plan);
+        Assert.StartsWith("INVALID_INPUT: idempotencyKey", Error(project, "revit_transaction_apply", Apply(plan, "short")));
+        Assert.StartsWith("INVALID_INPUT: expectedRevision", Error(project, "revit_transaction_apply", Apply(plan, "apply-key-1", revision: "unsaved:0:0")));
+        Assert.StartsWith("INVALID_INPUT: planHash", Error(project, "revit_transaction_apply", new { planId = plan.GetProperty("planId").GetString(), planHash = "0", idempotencyKey = "apply-key-1" }));
+
+        var first = project.Call("revit_transaction_apply", Apply(plan, "apply-key-1"));
+        var again = project.Call("revit_transaction_apply", Apply(plan, "apply-key-1"));
+        Assert.True(again.GetProperty("replayed").GetBoolean());
+        Assert.Equal(first.GetProperty("transactionId").GetString(), again.GetProperty("result").GetProperty("transactionId").GetString());
+        Assert.True(new XYZ(1 / 0.3048, 0, 0).IsAlmostEqualTo(((LocationCurve)project.Document.GetElement(new ElementId(wall)).Location).Curve.GetEndPoint(0)));
+
+        var other = Create(project, new { op = "pin", elementIds = new[] { wall } });
+        DryRun(project, other);
+        Assert.StartsWith("INVALID_INPUT: idempotencyKey apply-key-1 was already used", Error(project, "revit_transaction_apply", Apply(other, "apply-key-1")));
+
+        var checkpointId = first.GetProperty("checkpoint").GetProperty("checkpointId").GetString();
+        project.Change(document => Level.Create(document, 20));
+        Assert.StartsWith("STALE_MODEL_REVISION", Error(project, "revit_checkpoint_restore", new { checkpointId }));
+    }
+
+    [Fact]
+    public void DeletionIsS3AndCheckpointsTakeACopyOfTheSavedModel()
+    {
+        var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("revit-checkpoints-").FullName);
+        try
+        {
+            using var project = new RevitProject();
+            var wall = Wall(project);
+            var delete = new { op = "delete", elementIds = new[] { wall } };
+            var unsaved = Create(project, delete);
+            Assert.Equal(("S3", "DELETE_ELEMENTS"), (unsaved.GetProperty("risk").GetString(), unsaved.GetProperty("requiredPermission").GetString()));
+            DryRun(project, unsaved);
+            Assert.NotNull(project.Document.GetElement(new ElementId(wall)));
+            Assert.StartsWith("PERMISSION_DENIED: approvedRisk S2", Error(project, "revit_transaction_apply", Apply(unsaved, "delete-key-1", "S2")));
+            Assert.Contains("never been saved", Error(project, "revit_transaction_apply", Apply(unsaved, "delete-key-1")));
+            Assert.Contains("never been saved", Error(project, "revit_checkpoint_create", new { }));
+
+            var path = Path.Combine(Directory.CreateTempSubdirectory("revit-model-").FullName, "House.rvt");
+            project.Document.SaveAs(path);
+            var copy = project.Call("revit_checkpoint_create").GetProperty("fileCopy").GetString();
+            Assert.Equal(File.ReadAllText(path), File.ReadAllText(copy!));
+
+            var saved = Create(project, delete);
+            DryRun(project, saved);
+            var applied = project.Call("revit_transaction_apply", Apply(saved, "delete-key-2"));
+            Assert.Null(project.Document.GetElement(new ElementId(wall)));
+            var checkpoint = applied.GetProperty("checkpoint");
+            Assert.False(checkpoint.GetProperty("inverseComplete").GetBoolean());
+            Assert.Contains($"element\t{wall}\tWall", File.ReadAllText(checkpoint.GetProperty("fileCopy").GetString()!));
+            Assert.EndsWith(checkpoint.GetProperty("fileCopy").GetString()!, Error(project, "revit_checkpoint_restore", new { checkpointId = checkpoint.GetProperty("checkpointId").GetString() }));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); }
+    }
+
+    [Fact]
+    public void PreviewMutationRunsTheToolWithItsArgumentsAndRollsBack()
+    {
+        using var project = new RevitProject();
+        var before = Model(project.Document);
+        var preview = project.Call("revit_preview_mutation", new { tool = "revit_create_wall", arguments = new { startX = 0, startY = 10, startZ = 0, endX = 10, endY = 10, endZ = 0 } });
+        Assert.True(preview.GetProperty("rolledBack").GetBoolean());
+        Assert.Null(project.Document.GetElement(new ElementId(preview.GetProperty("result").GetProperty("created").GetInt64())));
+        Assert.Equal(before, Model(project.Document));
+        Assert.Contains("allowlisted reversible mutation", Error(project, "revit_preview_mutation", new { tool = "revit_get_project" }));
+    }
+
+    [Fact]
+    public void BatchMutationCommitsAllStepsOrNone()
+    {
+        using var project = new RevitProject();
+        var wall = Wall(project);
+        var createWall = new { tool = "revit_create_wall", arguments = new { startX = 0, startY = 10, startZ = 0, endX = 10, endY = 10, endZ = 0 } };
+        var batch = project.Call("revit_batch_mutation", new { operations = new object[] { createWall, new { tool = "revit_set_parameter", arguments = new { elementId = wall, parameter = "Comments", value = "batched" } } } });
+        Assert.Equal((true, 2), (batch.GetProperty("committed").GetBoolean(), batch.GetProperty("operationCount").GetInt32()));
+        Assert.NotNull(project.Document.GetElement(new ElementId(batch.GetProperty("results")[0].GetProperty("result").GetProperty("created").GetInt64())));
+        Assert.Equal("batched", project.Document.GetElement(new ElementId(wall)).LookupParameter("Comments").AsString());
+
+        var before = Model(project.Document);
+        Error(project, "revit_batch_mutation", new { operations = new object[] { createWall, new { tool = "revit_set_parameter", arguments = new { elementId = 999999, parameter = "Comments", value = "x" } } } });
+        Assert.Equal(before, Model(project.Document));
+        Assert.Contains("not an allowlisted", Error(project, "revit_batch_mutation", new { operations = new[] { new { tool = "revit_batch_mutation" } } }));
     }
 }
