@@ -49,6 +49,7 @@ public class PlanWorkflowTests
             new { op = "create_floor", levelId = level, boundary = new[] { new[] { 0.0, 0 }, new[] { 6.0, 0 }, new[] { 6.0, 5 }, new[] { 0.0, 5 } } },
             new { op = "create_level", elevation = 8, name = "Level 3" },
             new { op = "create_room", levelId = level, point = new[] { 3.0, 2 }, name = "Office", number = "101" },
+            new { op = "create_schedule", category = "Walls", fields = new[] { "Family and Type", "Length" }, name = "Wall Schedule", sortBy = "Length" },
             new { op = "place_instance", typeId = table, point = new[] { 2.0, 2, 0 }, levelId = level, rotationDegrees = 30 },
             new { op = "move", elementIds = new[] { wall }, translation = new[] { 1.0, 0, 0 } },
             new { op = "set_parameters", elementId = wall, values = new { Comments = "checked" } },
@@ -65,7 +66,7 @@ public class PlanWorkflowTests
         Assert.Equal(before, Model(project.Document));
         Assert.Equal(("dry_run_passed", true), (dryRun.GetProperty("status").GetString(), dryRun.GetProperty("revisionUnchanged").GetBoolean()));
         var wouldChange = dryRun.GetProperty("dryRun").GetProperty("diff").GetProperty("totalChanges");
-        Assert.Equal((5, 2, 0), (wouldChange.GetProperty("created").GetInt32(), wouldChange.GetProperty("modified").GetInt32(), wouldChange.GetProperty("deleted").GetInt32()));
+        Assert.Equal((6, 2, 0), (wouldChange.GetProperty("created").GetInt32(), wouldChange.GetProperty("modified").GetInt32(), wouldChange.GetProperty("deleted").GetInt32()));
         Assert.True(project.Call("revit_plan_request_approval", new { planId }).GetProperty("canCommit").GetBoolean());
 
         var applied = project.Call("revit_transaction_apply", Apply(plan, "chain-apply-1"));
@@ -75,6 +76,7 @@ public class PlanWorkflowTests
         Assert.True(new XYZ(1 / 0.3048, 0, 0).IsAlmostEqualTo(((LocationCurve)moved.Location).Curve.GetEndPoint(0)));
         Assert.All(applied.GetProperty("createdElementIds").EnumerateArray(), id => Assert.NotNull(project.Document.GetElement(new ElementId(id.GetInt64()))));
         Assert.Contains(new FilteredElementCollector(project.Document).OfClass(typeof(Level)), l => l.Name == "Level 3");
+        Assert.Equal(2, project.Document.elements.Values.OfType<ViewSchedule>().Single(v => v.Name == "Wall Schedule").Definition.GetFieldCount());
         Assert.Contains(project.Document.elements.Values.OfType<Room>(), room => room.Name == "Office" && room.Number == "101");
         Assert.Contains(project.Document.elements.Values.OfType<FamilyInstance>(), i => i.GetTypeId().Value == table && Math.Abs(((LocationPoint)i.Location).Rotation - Math.PI / 6) < 1e-9);
 
@@ -84,10 +86,10 @@ public class PlanWorkflowTests
             .EnumerateArray().Select(f => f.GetProperty("field").GetString()).ToList();
         Assert.Contains("pinned", changedFields);
         Assert.Contains("parameters.Comments", changedFields);
-        Assert.Equal(5, diff.GetProperty("created").GetArrayLength());
+        Assert.Equal(6, diff.GetProperty("created").GetArrayLength());
 
         var restored = project.Call("revit_checkpoint_restore", new { checkpointId = applied.GetProperty("checkpoint").GetProperty("checkpointId").GetString() });
-        Assert.Equal(11, restored.GetProperty("actionCount").GetInt32());
+        Assert.Equal(12, restored.GetProperty("actionCount").GetInt32());
         Assert.Equal(before, Model(project.Document));
     }
 
