@@ -42,7 +42,7 @@ public class PlanWorkflowTests
         var pinned = Wall(project, 30);
         project.Change(document => document.GetElement(new ElementId(pinned)).Pinned = true);
         var thick = project.Change(document => document.Add(new WallType { Name = "Generic - 300mm", familyName = "Basic Wall", thickness = 300 / 304.8 }, BuiltInCategory.OST_Walls)).Id.Value;
-        var table = project.Change(document => document.Add(new FamilySymbol { Name = "Table", familyId = document.Add(new Family { Name = "Desk" }, BuiltInCategory.OST_Furniture).Id }, BuiltInCategory.OST_Furniture)).Id.Value;
+        var table = new FilteredElementCollector(project.Document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.FamilyName == "Desk").Id.Value;
         var before = Model(project.Document);
         var plan = Create(project,
             new { op = "create_wall", levelId = level, start = new[] { 0.0, 5 }, end = new[] { 6.0, 5 }, height = 3 },
