@@ -7,16 +7,6 @@ namespace RevitBridge.Tests;
 /// <summary>Editing, selection and the perception cache, on the template project.</summary>
 public class EditingToolsTests
 {
-    private static FamilySymbol Symbol(Document d, string name) => new FilteredElementCollector(d).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.Name == name);
-
-    /// <summary>A family instance of the named type at a point, hosted when a host is given.</summary>
-    private static FamilyInstance AddInstance(RevitProject p, string type, XYZ point, Element host = null, StructuralType structural = StructuralType.NonStructural) => p.Change(d =>
-    {
-        var symbol = Symbol(d, type);
-        symbol.Activate();
-        return host == null ? d.Create.NewFamilyInstance(point, symbol, Level1(d), structural) : d.Create.NewFamilyInstance(point, symbol, host, Level1(d), structural);
-    });
-
     private static string Refusal(RevitProject p, string tool, object args) => Assert.ThrowsAny<Exception>(() => p.Call(tool, args)).Message;
 
     [Fact]

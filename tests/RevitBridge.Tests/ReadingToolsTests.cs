@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
 
 namespace RevitBridge.Tests;
 
@@ -19,6 +20,16 @@ public class ReadingToolsTests
         var corners = new[] { XYZ.Zero, new XYZ(side, 0, 0), new XYZ(side, side, 0), new XYZ(0, side, 0) };
         room.boundary.Add(corners.Select((c, i) => new BoundarySegment(Line.CreateBound(c, corners[(i + 1) % 4]), ElementId.InvalidElementId)).ToList());
         return room;
+    });
+
+    internal static FamilySymbol Symbol(Document d, string name) => new FilteredElementCollector(d).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.Name == name);
+
+    /// <summary>A family instance of the named type at a point, hosted when a host is given.</summary>
+    internal static FamilyInstance AddInstance(RevitProject p, string type, XYZ point, Element host = null, StructuralType structural = StructuralType.NonStructural) => p.Change(d =>
+    {
+        var symbol = Symbol(d, type);
+        symbol.Activate();
+        return host == null ? d.Create.NewFamilyInstance(point, symbol, Level1(d), structural) : d.Create.NewFamilyInstance(point, symbol, host, Level1(d), structural);
     });
 
     internal static long[] Ids(JsonElement items, string key = "elementId") => items.EnumerateArray().Select(e => e.GetProperty(key).GetInt64()).ToArray();
@@ -78,6 +89,10 @@ public class ReadingToolsTests
             .Select(e => (e.GetProperty("Relation").GetString(), e.GetProperty("To").GetString())).ToArray();
         Assert.Contains(("joins", $"wall:{other.Id.Value}"), edges);
         Assert.Contains(("on_level", $"level:{Level1(p.Document).Id.Value}"), edges);
+        var door = AddInstance(p, "0915 x 2134mm", new XYZ(10, 0, 0), wall);
+        Assert.Equal(wall.Id.Value, p.Call("revit_model_get_element", new { elementId = door.Id.Value }).GetProperty("element").GetProperty("host").GetProperty("id").GetInt64());
+        var hosted = p.Call("revit_model_get_relationships", new { elementId = door.Id.Value }).GetProperty("edges").EnumerateArray();
+        Assert.Contains(hosted, e => e.GetProperty("Relation").GetString() == "hosts" && e.GetProperty("From").GetString() == $"wall:{wall.Id.Value}");
         var scene = p.Call("revit_model_get_scene_graph", new { levelId = Level1(p.Document).Id.Value, region = new { min = new[] { -1.0, 1, -1 }, max = new[] { 10.0, 5, 5 } } });
         Assert.Equal([$"wall:{other.Id.Value}"], Names(scene.GetProperty("Nodes"), "id"));
         Assert.Contains("was not found", Assert.ThrowsAny<Exception>(() => p.Call("revit_model_get_element", new { elementId = 999999 })).Message);
