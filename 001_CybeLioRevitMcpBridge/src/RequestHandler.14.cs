@@ -561,6 +561,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Both tools change the model in a group that is always rolled back, never committed. So
         // the nested tool's own transactions commit inside the group and their results can be
         // read, yet undo leaves no trace.
+        // Rolling back still bumps Revit's change counter; it is put back afterwards, as after a
+        // plan dry run, so a preview leaves the model revision where it was.
+        var beforeChangeCount = ChangeCount(document);
         using var preview = new TransactionGroup(
             document, "AI Forum MCP: preview mutation");
         preview.Start();
@@ -580,6 +583,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 preview.RollBack();
             }
             throw;
+        }
+        finally
+        {
+            RestoreChangeCount(document, beforeChangeCount);
         }
     }
 

@@ -190,10 +190,12 @@ public class PlanWorkflowTests
     {
         using var project = new RevitProject();
         var before = Model(project.Document);
+        var revision = project.Call("revit_session_get_status").GetProperty("modelRevision").GetProperty("Id").GetString();
         var preview = project.Call("revit_preview_mutation", new { tool = "revit_create_wall", arguments = new { startX = 0, startY = 10, startZ = 0, endX = 10, endY = 10, endZ = 0 } });
         Assert.True(preview.GetProperty("rolledBack").GetBoolean());
         Assert.Null(project.Document.GetElement(new ElementId(preview.GetProperty("result").GetProperty("created").GetInt64())));
         Assert.Equal(before, Model(project.Document));
+        Assert.Equal(revision, project.Call("revit_session_get_status").GetProperty("modelRevision").GetProperty("Id").GetString());
         Assert.Contains("allowlisted reversible mutation", Error(project, "revit_preview_mutation", new { tool = "revit_get_project" }));
     }
 
