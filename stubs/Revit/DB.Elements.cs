@@ -98,7 +98,6 @@ namespace Autodesk.Revit.DB
             grid.Name = (document.elements.Values.OfType<Grid>().Count()).ToString();
             return grid;
         }
-        public static Grid Create(Document document, Arc arc) => throw new NotImplementedException("stand-in: Grid.Create(Arc)");
     }
 
     public class ReferencePlane : Element

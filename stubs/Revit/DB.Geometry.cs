@@ -125,7 +125,6 @@ namespace Autodesk.Revit.DB
         public double Distance { get; }
     }
 
-    public enum SetComparisonResult { Disjoint = 2, Overlap = 4, Subset = 8, Superset = 16, Equal = 64 }
 
     /// <summary>A bounded curve, evaluated at a normalized parameter t in [0, 1].</summary>
     public abstract class Curve : GeometryObject
@@ -169,7 +168,6 @@ namespace Autodesk.Revit.DB
             : new PolyCurve(Tessellate().Select(transform.OfPoint).ToList(), this, transform);
         public Curve CreateReversed() => new PolyCurve(Tessellate().Reverse().ToList(), null, null);
         public Curve Clone() => (Curve)MemberwiseClone();
-        public SetComparisonResult Intersect(Curve other) => throw new NotImplementedException("stand-in: Curve.Intersect");
     }
 
     /// <summary>A curve given by points (a transformed or reversed curve keeps its shape this way).</summary>

@@ -89,7 +89,6 @@ namespace Autodesk.Revit.DB
             _ => 0,
         });
 
-        public static Wall Create(Document document, IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural) => throw new NotImplementedException("stand-in: Wall.Create(profile)");
 
         internal override IEnumerable<Parameter> Computed()
         {
@@ -188,7 +187,6 @@ namespace Autodesk.Revit.DB
             CreateSlab<Floor>(document, profile, floorTypeId, levelId, BuiltInCategory.OST_Floors);
         public static ElementId GetDefaultFloorType(Document document, bool isFoundation) =>
             document.elements.Values.OfType<FloorType>().Where(t => t.IsFoundationSlab == isFoundation).OrderBy(t => t.Id.Value).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public SlabShapeEditor SlabShapeEditor => throw new NotImplementedException("stand-in: Floor.SlabShapeEditor");
     }
 
     public class CeilingType : HostObjAttributes
@@ -286,10 +284,8 @@ namespace Autodesk.Revit.DB
         /// <summary>References to the faces of the element's geometry whose normal's Z passes the test.</summary>
         private static IList<Reference> Faces(HostObject host, Func<double, bool> facing) =>
             host.get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>()).Where(f => facing(f.ComputeNormal(null).Z)).Select(f => new Reference(host.Id, f)).ToList();
-        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) => throw new NotImplementedException("stand-in: HostObjectUtils.GetSideFaces");
     }
 
-    public enum ShellLayerType { Exterior, Interior }
 
     /// <summary>The stand-in joins no geometry, so no element has joined elements.</summary>
 }
