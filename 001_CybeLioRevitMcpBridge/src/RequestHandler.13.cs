@@ -399,7 +399,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         return (rawElementId.GetInt64(), rawConnectorId.GetInt32());
     }
 
-    private static object ParameterSummary(Parameter parameter)
+    internal static object ParameterSummary(Parameter parameter)
     {
         // The raw value follows the storage type. An ElementId is reported as its numeric value,
         // and any other storage type gives null.

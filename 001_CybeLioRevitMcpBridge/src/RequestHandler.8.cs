@@ -350,26 +350,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 internal static class ParameterValueExtensions
 {
     /// <summary>
-    /// One named parameter of an element: its raw value by storage type and its display string; an
-    /// ElementId value also names the element it refers to. A missing parameter gives found = false.
+    /// One named parameter of an element, summarised as the element's parameter list reports it; a
+    /// missing parameter gives found = false.
     /// </summary>
-    internal static object ReadParameterValue(this Document document, Element element, string name)
-    {
-        var parameter = element.LookupParameter(name);
-        if (parameter == null) return new { name, found = false };
-        object? value = parameter.StorageType switch
-        {
-            StorageType.String => parameter.AsString(),
-            StorageType.Integer => parameter.AsInteger(),
-            StorageType.Double => parameter.AsDouble(),
-            StorageType.ElementId => parameter.AsElementId().Value,
-            _ => null
-        };
-        return new
-        {
-            name, found = true, storageType = parameter.StorageType.ToString(), value,
-            valueString = parameter.AsValueString() ?? parameter.AsString(),
-            elementName = parameter.StorageType == StorageType.ElementId ? document.GetElement(parameter.AsElementId())?.Name : null
-        };
-    }
+    internal static object ReadParameterValue(this Document document, Element element, string name) =>
+        element.LookupParameter(name) is { } parameter ? RequestHandler.ParameterSummary(parameter) : new { name, found = false };
 }
