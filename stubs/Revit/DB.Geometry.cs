@@ -273,20 +273,8 @@ namespace Autodesk.Revit.DB
         }
         internal override XYZ At(double t)
         {
-            double low = Knots[Degree], high = Knots[Knots.Count - Degree - 1];
-            double u = low + (high - low) * Math.Clamp(t, 0, 1);
-            int k = Degree;
-            while (k < CtrlPoints.Count - 1 && u >= Knots[k + 1]) k++;
-            var d = Enumerable.Range(0, Degree + 1).Select(j => { var w = Weights[j + k - Degree]; var p = CtrlPoints[j + k - Degree]; return (P: p * w, W: w); }).ToArray();
-            for (int r = 1; r <= Degree; r++)
-                for (int j = Degree; j >= r; j--)
-                {
-                    int i = j + k - Degree;
-                    double denominator = Knots[i + Degree - r + 1] - Knots[i];
-                    double alpha = denominator < 1e-15 ? 0 : (u - Knots[i]) / denominator;
-                    d[j] = (d[j - 1].P * (1 - alpha) + d[j].P * alpha, d[j - 1].W * (1 - alpha) + d[j].W * alpha);
-                }
-            return d[Degree].P / d[Degree].W;
+            var (p, w) = BRepBuilderSurfaceGeometry.DeBoor(Degree, Knots, CtrlPoints.Select((point, i) => (point * Weights[i], Weights[i])).ToList(), Math.Clamp(t, 0, 1));
+            return p / w;
         }
     }
 

@@ -357,7 +357,7 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>De Boor's algorithm on weighted points at t in [0, 1] of the knot vector's valid range.</summary>
-        private static (XYZ P, double W) DeBoor(int degree, List<double> knots, IList<(XYZ P, double W)> ctrl, double t)
+        internal static (XYZ P, double W) DeBoor(int degree, List<double> knots, IList<(XYZ P, double W)> ctrl, double t)
         {
             double u = knots[degree] + (knots[ctrl.Count] - knots[degree]) * t;
             int k = degree;
