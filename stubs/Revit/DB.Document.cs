@@ -100,6 +100,7 @@ namespace Autodesk.Revit.DB
                 elements.Remove(id.Value);
                 transaction?.deleted.Add(id.Value);
             }
+            warnings.RemoveAll(warning => warning.GetFailingElements().Any(doomed.Contains));
             IsModified = true;
             return doomed;
         }

@@ -235,24 +235,41 @@ namespace Autodesk.Revit.DB
             return sum / (4 * Math.PI);
         }
 
-        /// <summary>The solid's triangles whose centres lie inside (or outside) the other solid. A triangle whose corners
-        /// fall on both sides is halved first (to a size of 1/64 of the pair's extent), so the kept part follows the other's surface.</summary>
-        internal static List<MeshTriangle> Keep(Solid solid, Solid other, bool inside, double size)
+        internal enum Side { Out, In, Same, Opposite }
+
+        /// <summary>Where a point lies against a closed mesh: out or in, or on one of its faces, facing the same way as
+        /// the given normal or the opposite way.</summary>
+        internal static Side Locate(Solid solid, XYZ point, XYZ normal)
+        {
+            foreach (var t in solid.triangles)
+            {
+                if (t.Normal.IsZeroLength()) continue;
+                var n = t.Normal.Normalize();
+                if (Math.Abs((point - t.get_Vertex(0)).DotProduct(n)) > 1e-9) continue;
+                if (Enumerable.Range(0, 3).All(i => (t.get_Vertex((i + 1) % 3) - t.get_Vertex(i)).CrossProduct(point - t.get_Vertex(i)).DotProduct(n) >= -1e-9))
+                    return normal.DotProduct(n) > 0 ? Side.Same : Side.Opposite;
+            }
+            return Winding(solid, point) > 0.5 ? Side.In : Side.Out;
+        }
+
+        /// <summary>The solid's triangles whose centres lie where <paramref name="keep"/> says. A triangle whose corners
+        /// lie elsewhere than its centre is halved first (to a size of 1/64 of the pair's extent), so the kept part follows the other's surface.</summary>
+        internal static List<MeshTriangle> Keep(Solid solid, Solid other, Func<Side, bool> keep, double size)
         {
             var box = other.GetBoundingBox();
             var outline = new Outline(box.Min, box.Max);
-            bool In(XYZ p) => outline.Contains(p, 1e-9) && Winding(other, p) > 0.5;
+            Side Where(XYZ p, XYZ normal) => outline.Contains(p, 1e-9) ? Locate(other, p, normal) : Side.Out;
             var result = new List<MeshTriangle>();
             void Visit(MeshTriangle t, int depth)
             {
-                var centre = In(t.Centre);
+                var centre = Where(t.Centre, t.Normal);
                 var longest = Math.Max(t.get_Vertex(0).DistanceTo(t.get_Vertex(1)), Math.Max(t.get_Vertex(1).DistanceTo(t.get_Vertex(2)), t.get_Vertex(2).DistanceTo(t.get_Vertex(0))));
-                if (depth < 8 && longest > size && Enumerable.Range(0, 3).Any(i => In(t.get_Vertex(i)) != centre))
+                if (depth < 8 && longest > size && Enumerable.Range(0, 3).Any(i => Where(t.get_Vertex(i), t.Normal) != centre))
                 {
                     foreach (var part in t.Split()) Visit(part, depth + 1);
                     return;
                 }
-                if (centre == inside) result.Add(t);
+                if (keep(centre)) result.Add(t);
             }
             foreach (var t in solid.triangles) Visit(t, 0);
             return result;
@@ -261,7 +278,7 @@ namespace Autodesk.Revit.DB
 
     public enum BooleanOperationsType { Union, Difference, Intersect }
 
-    /// <summary>Keeps each operand's triangles outside or inside the other, as the operation asks (tested at the triangle's centre).</summary>
+    /// <summary>Keeps each operand's triangles outside or inside the other, or on its faces, as the operation asks (tested at the triangle's centre).</summary>
     public static class BooleanOperationsUtils
     {
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
@@ -270,8 +287,12 @@ namespace Autodesk.Revit.DB
             var min = new XYZ(Math.Min(box0.Min.X, box1.Min.X), Math.Min(box0.Min.Y, box1.Min.Y), Math.Min(box0.Min.Z, box1.Min.Z));
             var max = new XYZ(Math.Max(box0.Max.X, box1.Max.X), Math.Max(box0.Max.Y, box1.Max.Y), Math.Max(box0.Max.Z, box1.Max.Z));
             var size = min.DistanceTo(max) / 64;
-            var first = MeshWork.Keep(solid0, solid1, booleanType == BooleanOperationsType.Intersect, size);
-            var second = MeshWork.Keep(solid1, solid0, booleanType != BooleanOperationsType.Union, size);
+            // A piece on the other's face is kept once where both face the same way (union, intersection), and from
+            // the first solid where they face each other (difference).
+            var inside = booleanType == BooleanOperationsType.Intersect;
+            var first = MeshWork.Keep(solid0, solid1, side => side == MeshWork.Side.In ? inside : side == MeshWork.Side.Out ? !inside
+                : side == MeshWork.Side.Same ? booleanType != BooleanOperationsType.Difference : booleanType == BooleanOperationsType.Difference, size);
+            var second = MeshWork.Keep(solid1, solid0, side => side == (booleanType == BooleanOperationsType.Union ? MeshWork.Side.Out : MeshWork.Side.In), size);
             return new Solid(first.Concat(booleanType == BooleanOperationsType.Difference ? second.Select(t => t.Flipped()) : second));
         }
     }

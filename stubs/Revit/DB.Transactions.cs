@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<long, Element> elements;
         private readonly Dictionary<Element, (FieldInfo Field, object Value)[]> state = new();
-        private readonly int warningCount;
+        private readonly List<FailureMessage> warnings;
         private readonly bool modified;
         private readonly object familyState;
 
@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
             modified = document.IsModified;
             elements = new Dictionary<long, Element>(document.elements);
             foreach (var element in elements.Values) state[element] = Fields(element.GetType()).Select(f => (f, Copy(f.GetValue(element)))).ToArray();
-            warningCount = document.warnings.Count;
+            warnings = document.warnings.ToList();
             familyState = document.familyManager?.SaveState();
         }
 
@@ -34,7 +34,8 @@ namespace Autodesk.Revit.DB
             document.elements = new Dictionary<long, Element>(elements);
             foreach (var (element, fields) in state)
                 foreach (var (field, value) in fields) field.SetValue(element, Copy(value));
-            if (document.warnings.Count > warningCount) document.warnings.RemoveRange(warningCount, document.warnings.Count - warningCount);
+            document.warnings.Clear();
+            document.warnings.AddRange(warnings);
             document.IsModified = modified;
             if (familyState != null) document.familyManager.RestoreState(familyState);
         }

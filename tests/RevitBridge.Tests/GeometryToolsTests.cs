@@ -11,8 +11,8 @@ public class GeometryToolsTests
 
     private static double[][] Local(double half) => [[-half, -half], [half, -half], [half, half], [-half, half]];
 
-    private static long Box(RevitProject project, double x, double size, string name = "box") =>
-        project.Call("revit_create_solid_extrusion", new { boundary = Square(x, x, size, x), vector = new[] { 0, 0, 1 }, height = size, name }).GetProperty("elementId").GetInt64();
+    private static long Box(RevitProject project, double x, double size, string name = "box", double? yz = null) =>
+        project.Call("revit_create_solid_extrusion", new { boundary = Square(x, yz ?? x, size, yz ?? x), vector = new[] { 0, 0, 1 }, height = size, name }).GetProperty("elementId").GetInt64();
 
     /// <summary>The refusal's message (BridgeRuntime answers it as a JSON-RPC error).</summary>
     private static string Refused(RevitProject project, string tool, object arguments) =>
@@ -111,12 +111,13 @@ public class GeometryToolsTests
     public void BooleanOperationsKeepWhatLiesInsideOrOutside()
     {
         using var project = new RevitProject();
-        long a = Box(project, 0, 2), b = Box(project, 1, 2), far = Box(project, 10, 1);
+        long a = Box(project, 0, 2), b = Box(project, 1, 2), far = Box(project, 10, 1), beside = Box(project, 1, 2, yz: 0);
         double Operate(long first, long second, string operation) =>
             Volume(project.Call("revit_boolean_solid_operation", new { elementIds = new[] { first, second }, operation, categoryName = "OST_Mass" }));
         Assert.Equal(15, Operate(a, b, "union"), 0.3);
         Assert.Equal(7, Operate(a, b, "difference"), 0.3);
         Assert.Equal(1, Operate(a, b, "intersect"), 0.1);
+        Assert.Equal((12, 4, 4), (Operate(a, beside, "union"), Operate(a, beside, "difference"), Operate(a, beside, "intersect")));
         Assert.Equal(9, Operate(a, far, "union"), 6);
         Assert.Equal(8, Operate(a, far, "difference"), 6);
         Assert.Contains("no measurable volume", Refused(project, "revit_boolean_solid_operation", new { elementIds = new[] { a, far }, operation = "intersect" }));
@@ -160,9 +161,17 @@ public class GeometryToolsTests
         var kept = project.Change(d => Wall.Create(d, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(10, 0, 0)), level.Id, false));
         var doomed = project.Change(d => Wall.Create(d, Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0)), level.Id, false));
         var since = project.Call("revit_get_document_diff").GetProperty("versionGuid").GetString();
-        long a = Box(project, 0, 2), b = Box(project, 1, 2), far = Box(project, 10, 1);
-        project.Change(d => { kept.Name = "renamed"; d.Delete(doomed.Id); d.PostFailure(FailureSeverity.Warning, "Highlighted walls overlap.", kept.Id, doomed.Id); return 0; });
+        long a = Box(project, 0, 2), b = Box(project, 1, 2, yz: 0), far = Box(project, 10, 1);
+        project.Change(d => { kept.Name = "renamed"; d.PostFailure(FailureSeverity.Warning, "Highlighted walls overlap.", kept.Id, doomed.Id); return 0; });
         project.Change(d => { d.PostFailure(FailureSeverity.Warning, "Room is not enclosed."); return 0; });
+
+        project.Call("revit_preview_mutation", new { tool = "revit_delete_elements", arguments = new { elementIds = new[] { doomed.Id.Value } } });
+        var warnings = project.Call("revit_validate_model", new { limit = 1 });
+        Assert.Equal((2, true), (warnings.GetProperty("warningCount").GetInt32(), warnings.GetProperty("capped").GetBoolean()));
+        Assert.Equal("Highlighted walls overlap.", warnings.GetProperty("warnings")[0].GetProperty("description").GetString());
+        Assert.Equal([kept.Id.Value, doomed.Id.Value], warnings.GetProperty("warnings")[0].GetProperty("elementIds").EnumerateArray().Select(i => i.GetInt64()));
+        project.Call("revit_delete_elements", new { elementIds = new[] { doomed.Id.Value } });
+        Assert.Equal("Room is not enclosed.", project.Call("revit_validate_model").GetProperty("warnings").EnumerateArray().Single().GetProperty("description").GetString());
 
         var diff = project.Call("revit_get_document_diff", new { sinceDocumentVersion = since });
         long[] Ids(JsonElement e, string name) => e.GetProperty(name).EnumerateArray().Select(i => i.GetInt64()).Order().ToArray();
@@ -172,17 +181,12 @@ public class GeometryToolsTests
         Assert.Equal([kept.Id.Value, a, b, far], Ids(project.Call("revit_get_document_diff", new { sinceDocumentVersion = opened }), "createdElementIds"));
         Assert.Contains("valid document version", Refused(project, "revit_get_document_diff", new { sinceDocumentVersion = "not-a-guid" }));
 
-        var warnings = project.Call("revit_validate_model", new { limit = 1 });
-        Assert.Equal((2, true), (warnings.GetProperty("warningCount").GetInt32(), warnings.GetProperty("capped").GetBoolean()));
-        Assert.Equal("Highlighted walls overlap.", warnings.GetProperty("warnings")[0].GetProperty("description").GetString());
-        Assert.Equal([kept.Id.Value, doomed.Id.Value], warnings.GetProperty("warnings")[0].GetProperty("elementIds").EnumerateArray().Select(i => i.GetInt64()));
-
         var boxes = project.Call("revit_check_bounding_box_clashes", new { elementIds = new[] { a, b, far } });
-        Assert.Equal((1, 1.0), (boxes.GetProperty("clashCount").GetInt32(), boxes.GetProperty("clashes")[0].GetProperty("volume").GetDouble()));
+        Assert.Equal((1, 4.0), (boxes.GetProperty("clashCount").GetInt32(), boxes.GetProperty("clashes")[0].GetProperty("volume").GetDouble()));
         Assert.Equal(3, project.Call("revit_check_bounding_box_clashes", new { elementIds = new[] { a, b, far }, clearance = 5 }).GetProperty("clashCount").GetInt32());
         var solids = project.Call("revit_check_solid_clashes", new { elementIds = new[] { a, b, far } });
         Assert.Equal((1, a, b), (solids.GetProperty("clashCount").GetInt32(), solids.GetProperty("clashes")[0].GetProperty("first").GetInt64(), solids.GetProperty("clashes")[0].GetProperty("second").GetInt64()));
-        Assert.Equal(1, solids.GetProperty("clashes")[0].GetProperty("overlapVolume").GetDouble(), 0.1);
+        Assert.Equal(4, solids.GetProperty("clashes")[0].GetProperty("overlapVolume").GetDouble(), 6);
 
         var qa = project.Call("revit_design_qa", new { maxWarnings = 1, sinceDocumentVersion = since, elementIds = new[] { a, b, far }, includeSolidIntersections = true });
         Assert.Equal(1, qa.GetProperty("sanity").GetProperty("warnings").GetArrayLength());
