@@ -301,9 +301,16 @@ namespace Autodesk.Revit.DB
                 var raw = id.ToString().Substring(4);
                 var name = raw switch
                 {
-                    "MEPSpaces" => "Spaces", "IOSModelGroups" => "Model Groups", "RoomSeparationLines" => "Room Separation Lines",
-                    "StructuralColumns" => "Structural Columns", "StructuralFraming" => "Structural Framing", "GenericModel" => "Generic Models",
-                    "PipeCurves" => "Pipes", "DuctCurves" => "Ducts", "TitleBlocks" => "Title Blocks", "TextNotes" => "Text Notes",
+                    "MEPSpaces" => "Spaces", "IOSModelGroups" => "Model Groups", "RoomSeparationLines" => "<Room Separation>",
+                    "MEPSpaceSeparationLines" => "<Space Separation>", "AreaSchemeLines" => "<Area Boundary>", "SketchLines" => "<Sketch>",
+                    "GenericModel" => "Generic Models", "GenericAnnotation" => "Generic Annotations", "CLines" => "Reference Planes",
+                    "PipeCurves" => "Pipes", "DuctCurves" => "Ducts", "Conduit" => "Conduits", "CableTray" => "Cable Trays",
+                    "PipeFitting" => "Pipe Fittings", "DuctFitting" => "Duct Fittings", "ConduitFitting" => "Conduit Fittings",
+                    "CableTrayFitting" => "Cable Tray Fittings", "PipingSystem" => "Piping Systems", "DuctSystem" => "Duct Systems",
+                    "Rebar" => "Structural Rebar", "SiteProperty" => "Property Lines", "SharedBasePoint" => "Survey Point",
+                    "ShaftOpening" => "Shaft Openings", "SWallRectOpening" => "Rectangular Straight Wall Opening", "RvtLinks" => "RVT Links",
+                    "ImportObjectStyles" => "Imports in Families", "StairsRuns" => "Runs", "ElevationMarks" => "Elevations",
+                    "DetailComponents" => "Detail Items", "SpecialityEquipment" => "Specialty Equipment", "CurtainWallPanels" => "Curtain Panels",
                     _ => System.Text.RegularExpressions.Regex.Replace(raw, "(?<=[a-z])(?=[A-Z])", " "),
                 };
                 var type = raw is "Levels" or "Grids" or "TextNotes" or "Dimensions" or "Tags" or "GenericAnnotation" or "Viewports"

@@ -176,6 +176,7 @@ namespace Autodesk.Revit.DB
     {
         internal ElementId roomId = ElementId.InvalidElementId, fromRoomId = ElementId.InvalidElementId, toRoomId = ElementId.InvalidElementId;
         public FamilySymbol Symbol => Document.GetElement(typeId) as FamilySymbol;
+        public override string Name { get => Document?.GetElement(typeId) is FamilySymbol symbol ? symbol.Name : base.Name; set => base.Name = value; }
         public Element Host => Document.GetElement(hostId);
         public StructuralType StructuralType { get; internal set; }
         public bool FacingFlipped { get; internal set; }
@@ -191,13 +192,21 @@ namespace Autodesk.Revit.DB
         public MEPModel MEPModel { get; internal set; }
         public Transform GetTransform() { var t = Transform.CreateRotation(XYZ.BasisZ, Rotation); t.Origin = (location as LocationPoint)?.Point ?? XYZ.Zero; return t; }
 
-        /// <summary>An adaptive instance spans its placement points; others the type's width and height about their location (a column up to its top level).</summary>
+        /// <summary>An adaptive instance spans its placement points; others the type's width and height about their location or across their line (a column up to its top level).</summary>
         internal override IEnumerable<XYZ> GeometryPoints()
         {
             var adaptive = Document.elements.Values.OfType<ReferencePoint>().Where(p => p.hostId == Id).Select(p => p.Position).ToList();
             if (adaptive.Count > 0 || location == null) return adaptive;
             double half = (Symbol?.Get(BuiltInParameter.FAMILY_WIDTH_PARAM) ?? 0) / 2, height = Symbol?.Get(BuiltInParameter.FAMILY_HEIGHT_PARAM) ?? 0;
-            if (location is LocationCurve curve) return curve.Curve.Tessellate().SelectMany(p => new[] { p, new XYZ(p.X, p.Y, p.Z - height) });
+            if (location is LocationCurve curve)
+            {
+                var line = curve.Curve.Tessellate();
+                return line.SelectMany((p, i) =>
+                {
+                    var across = XYZ.BasisZ.CrossProduct(line[Math.Min(i + 1, line.Count - 1)] - line[Math.Max(i - 1, 0)]).Normalize() * half;
+                    return new[] { p + across, p - across }.SelectMany(q => new[] { q, new XYZ(q.X, q.Y, q.Z - height) });
+                });
+            }
             var point = ((LocationPoint)location).Point;
             if (Document.GetElement(LookupParameter("Top Level")?.AsElementId()) is Level top) height = top.Elevation - point.Z;
             return new[] { -1, 1 }.SelectMany(sx => new[] { -1, 1 }.Select(sy => point + HandOrientation * (sx * half) + FacingOrientation * (sy * half)))

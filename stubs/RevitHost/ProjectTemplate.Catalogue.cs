@@ -20,7 +20,7 @@ namespace RevitHost
                 ("Adaptive Panel", BuiltInCategory.OST_GenericModel, FamilyPlacementType.Adaptive, new[] { "Panel" }),
             })
             {
-                var loaded = document.Add(new Family { Name = family, familyCategory = category, FamilyPlacementType = placement, isAdaptive = placement == FamilyPlacementType.Adaptive }, category);
+                var loaded = document.Add(new Family { Name = family, familyCategory = category, FamilyPlacementType = placement, isAdaptive = placement == FamilyPlacementType.Adaptive });
                 foreach (var type in types) document.Add(new FamilySymbol { Name = type, familyId = loaded.Id }, category);
             }
             foreach (var (name, diameter) in new[] { ("10M", 11.3), ("16M", 16.0) })

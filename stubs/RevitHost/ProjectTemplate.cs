@@ -27,7 +27,7 @@ namespace RevitHost
             document.Add(new CeilingType { Name = "Generic", familyName = "Compound Ceiling", thickness = 25 * Mm }, BuiltInCategory.OST_Ceilings);
             document.Add(new RoofType { Name = "Generic - 400mm", familyName = "Basic Roof", thickness = 400 * Mm }, BuiltInCategory.OST_Roofs);
             document.Add(new TextNoteType { Name = "2.5mm Arial", familyName = "Text" }, BuiltInCategory.OST_TextNotes);
-            var titleBlocks = document.Add(new Family { Name = "A1 metric", familyCategory = BuiltInCategory.OST_TitleBlocks, FamilyPlacementType = FamilyPlacementType.ViewBased }, BuiltInCategory.OST_TitleBlocks);
+            var titleBlocks = document.Add(new Family { Name = "A1 metric", familyCategory = BuiltInCategory.OST_TitleBlocks, FamilyPlacementType = FamilyPlacementType.ViewBased });
             document.Add(new FamilySymbol { Name = "A1", familyId = titleBlocks.Id }, BuiltInCategory.OST_TitleBlocks);
 
             // Area schemes, for area plans.
@@ -55,12 +55,13 @@ namespace RevitHost
             return document;
         }
 
-        /// <summary>Loadable families to place (one sized type each, not yet active) and an area plan of Level 1 for the gross building scheme.</summary>
+        /// <summary>Loadable families to place (sized types, not yet active) and an area plan of Level 1 for the gross building scheme.</summary>
         private static void AddFamiliesAndAreaPlan(Document document, Level level)
         {
             foreach (var (family, category, placement, type, width, height) in new[]
             {
                 ("Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, "0915 x 2134mm", 915, 2134),
+                ("Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, "0762 x 2032mm", 762, 2032),
                 ("Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted, "0915 x 1220mm", 915, 1220),
                 ("Desk", BuiltInCategory.OST_Furniture, FamilyPlacementType.OneLevelBased, "1525 x 0762mm", 1525, 730),
                 ("Generic Box", BuiltInCategory.OST_GenericModel, FamilyPlacementType.OneLevelBased, "600mm", 600, 600),
@@ -71,7 +72,7 @@ namespace RevitHost
             {
                 // The catalogue block may have loaded the family and type already; they gain their sizes here.
                 var owner = document.elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == family)
-                    ?? document.Add(new Family { Name = family, familyCategory = category, FamilyPlacementType = placement, isAdaptive = placement == FamilyPlacementType.Adaptive }, category);
+                    ?? document.Add(new Family { Name = family, familyCategory = category, FamilyPlacementType = placement, isAdaptive = placement == FamilyPlacementType.Adaptive });
                 owner.adaptivePoints = owner.isAdaptive ? 4 : 0;
                 var symbol = document.elements.Values.OfType<FamilySymbol>().FirstOrDefault(t => t.familyId == owner.Id && t.Name == type)
                     ?? document.Add(new FamilySymbol { Name = type, familyId = owner.Id }, category);

@@ -55,6 +55,7 @@ public class EditingToolsTests
         var narrow = Symbol(p.Document, "0762 x 2032mm");
         var changed = p.Call("revit_change_element_type", new { elementId = door.Id.Value, typeId = narrow.Id.Value });
         Assert.Equal((Symbol(p.Document, "0915 x 2134mm").Id.Value, narrow.Id), (changed.GetProperty("previousTypeId").GetInt64(), door.GetTypeId()));
+        Assert.Equal("0762 x 2032mm", p.Call("revit_get_element", new { elementId = door.Id.Value }).GetProperty("name").GetString());
         Assert.Contains("already uses", Refusal(p, "revit_change_element_type", new { elementId = door.Id.Value, typeId = narrow.Id.Value }));
         Assert.Contains("element type", Refusal(p, "revit_change_element_type", new { elementId = door.Id.Value, typeId = wall.Id.Value }));
         Assert.Contains("not a valid type", Refusal(p, "revit_change_element_type", new { elementId = wall.Id.Value, typeId = p.Document.GetDefaultElementTypeId(ElementTypeGroup.FloorType).Value }));

@@ -52,7 +52,7 @@ public sealed class MepSiteFamilyTests : IDisposable
 
         var elbow = project.Call("revit_create_mep_fitting", new { kind = "elbow", connectors = new[] { Ref(segments[0], 1), Ref(segments[1], 0) } }).GetProperty("fittingElementId").GetInt64();
         var fitting = (FamilyInstance)project.Document.GetElement(new ElementId(elbow));
-        Assert.Equal(BuiltInCategory.OST_PipeFitting, fitting.Category.BuiltInCategory);
+        Assert.Equal([elbow], ReadingToolsTests.Ids(project.Call("revit_list_elements", new { category = "Pipe Fittings" }).GetProperty("elements"), "id"));
         Assert.True(new XYZ(10, 8, 3).IsAlmostEqualTo(((LocationPoint)fitting.Location).Point));
         Assert.True(ConnectorOf(segments[1], 0).IsConnectedTo(ConnectorOf(elbow, 1)));
         project.Call("revit_connect_mep_connectors", new { first = Ref(pipe, 1), second = Ref(segments[0], 0) });

@@ -215,6 +215,7 @@ public class ViewToolsTests
         var ifc = File.ReadAllLines(project.Call("revit_export_ifc").GetProperty("filePath").GetString()!);
         Assert.Equal("ISO-10303-21;", ifc[0]);
         Assert.Contains(ifc, line => line.Contains("IFCWALL(") && line.Contains($"'{wall.Id.Value}'"));
+        Assert.DoesNotContain(ifc, line => line.Contains("'Single-Flush'"));
 
         Assert.Contains("AI_FORUM_REVIT_IMPORT_ROOT", Refused(project, "revit_import_dwg", new { viewId = plan, fileName = "plan.dwg" }));
         using var imports = new TempRoot("AI_FORUM_REVIT_IMPORT_ROOT");
