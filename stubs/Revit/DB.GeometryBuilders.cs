@@ -243,9 +243,8 @@ namespace Autodesk.Revit.DB
         {
             foreach (var t in solid.triangles)
             {
-                if (t.Normal.IsZeroLength()) continue;
                 var n = t.Normal.Normalize();
-                if (Math.Abs((point - t.get_Vertex(0)).DotProduct(n)) > 1e-9) continue;
+                if (n.IsZeroLength() || Math.Abs((point - t.get_Vertex(0)).DotProduct(n)) > 1e-9) continue;
                 if (Enumerable.Range(0, 3).All(i => (t.get_Vertex((i + 1) % 3) - t.get_Vertex(i)).CrossProduct(point - t.get_Vertex(i)).DotProduct(n) >= -1e-9))
                     return normal.DotProduct(n) > 0 ? Side.Same : Side.Opposite;
             }
@@ -262,9 +261,10 @@ namespace Autodesk.Revit.DB
             var result = new List<MeshTriangle>();
             void Visit(MeshTriangle t, int depth)
             {
-                var centre = Where(t.Centre, t.Normal);
+                var normal = t.Normal;
+                var centre = Where(t.Centre, normal);
                 var longest = Math.Max(t.get_Vertex(0).DistanceTo(t.get_Vertex(1)), Math.Max(t.get_Vertex(1).DistanceTo(t.get_Vertex(2)), t.get_Vertex(2).DistanceTo(t.get_Vertex(0))));
-                if (depth < 8 && longest > size && Enumerable.Range(0, 3).Any(i => Where(t.get_Vertex(i), t.Normal) != centre))
+                if (depth < 8 && longest > size && Enumerable.Range(0, 3).Any(i => Where(t.get_Vertex(i), normal) != centre))
                 {
                     foreach (var part in t.Split()) Visit(part, depth + 1);
                     return;
@@ -290,8 +290,13 @@ namespace Autodesk.Revit.DB
             // A piece on the other's face is kept once where both face the same way (union, intersection), and from
             // the first solid where they face each other (difference).
             var inside = booleanType == BooleanOperationsType.Intersect;
-            var first = MeshWork.Keep(solid0, solid1, side => side == MeshWork.Side.In ? inside : side == MeshWork.Side.Out ? !inside
-                : side == MeshWork.Side.Same ? booleanType != BooleanOperationsType.Difference : booleanType == BooleanOperationsType.Difference, size);
+            var first = MeshWork.Keep(solid0, solid1, side => side switch
+            {
+                MeshWork.Side.In => inside,
+                MeshWork.Side.Out => !inside,
+                MeshWork.Side.Same => booleanType != BooleanOperationsType.Difference,
+                _ => booleanType == BooleanOperationsType.Difference,
+            }, size);
             var second = MeshWork.Keep(solid1, solid0, side => side == (booleanType == BooleanOperationsType.Union ? MeshWork.Side.Out : MeshWork.Side.In), size);
             return new Solid(first.Concat(booleanType == BooleanOperationsType.Difference ? second.Select(t => t.Flipped()) : second));
         }
