@@ -58,6 +58,7 @@ internal sealed class ComWorker : IDisposable
         // A cached app that no longer answers is dropped and looked up again, not returned.
         if (apps.TryGetValue(progId, out object? live) && IsAlive(live)) return live;
         apps.Remove(progId);
+        startedByBridge.Remove(progId);   // a dead app of ours is gone; one found now is the user's
         object? active = ComInterop.GetActiveObject(progId);
         if (active is not null)
         {

@@ -26,8 +26,7 @@ internal sealed partial class OfficeTools {
   private JsonNode SetNotes(JsonObject a) {
     dynamic pres = Presentation(a);
     int n = (int)I(a, "slide");
-    // Only the upper bound is checked here.
-    if (n > (int)pres.Slides.Count) throw new InvalidOperationException("The presentation has " + (int)pres.Slides.Count + " slides.");
+    if (n < 1 || n > (int)pres.Slides.Count) throw new InvalidOperationException("The presentation has " + (int)pres.Slides.Count + " slides.");
     dynamic slide = pres.Slides[n];
     // A missing or null "notes" value writes an empty string, clearing the notes.
     WriteNotes(slide, a["notes"]?.GetValue<string>() ?? "");

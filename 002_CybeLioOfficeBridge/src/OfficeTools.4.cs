@@ -22,7 +22,7 @@ internal sealed partial class OfficeTools
         // cap check.
         if ((long)rows * columns > MaxCells)
         {
-            throw new InvalidOperationException($"The range has {rows * columns} cells; read at most {MaxCells} at a time.");
+            throw new InvalidOperationException($"The range has {(long)rows * columns} cells; read at most {MaxCells} at a time.");
         }
         object? values = range.Value2;
         object? formulas = range.Formula;

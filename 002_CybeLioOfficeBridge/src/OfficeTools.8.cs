@@ -8,7 +8,7 @@ internal sealed partial class OfficeTools
     {
         dynamic p = Presentation(a);
         // COM collections are 1-based, so n equal to Slides.Count is the last slide.
-        int n = I(a, "slide").Value; if (n > (int)p.Slides.Count) throw new InvalidOperationException("The presentation has " + (int)p.Slides.Count + " slides.");
+        int n = I(a, "slide").Value; if (n < 1 || n > (int)p.Slides.Count) throw new InvalidOperationException("The presentation has " + (int)p.Slides.Count + " slides.");
         // Shapes are also indexed from 1.
         dynamic s = p.Slides[n]; var shapes = new JsonArray(); for (int j = 1; j <= (int)s.Shapes.Count; j++)
         {

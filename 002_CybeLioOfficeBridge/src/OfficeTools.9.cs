@@ -48,7 +48,7 @@ internal sealed partial class OfficeTools
             "word" => Word,
             _ => PowerPoint
         };
-        dynamic app = office.App(progId, visible: true, alert: visible, ignoreRemoteRequests: true)!;
+        dynamic app = office.App(progId, visible: visible, alert: visible, ignoreRemoteRequests: true)!;
         // PowerPoint takes a tri-state number rather than a bool, so -1 shows the window and 0
         // hides it.
         dynamic doc = appName switch

@@ -299,7 +299,7 @@ namespace CybeLio.AutoCadMcpBridge
                     // Entries already completed by timeout, the modal check or FailAll are dropped
                     // unrun.
                     if (pending.Completion.Task.IsCompleted) continue;
-                    if (pending.Request.TryGetProperty("tool", out var tool)
+                    if (pending.Request.TryGetProperty("tool", out var tool) && tool.ValueKind == JsonValueKind.String
                         && (tool.GetString() == "autocad_save_as" || tool.GetString() == "autocad_audit"))
                     {
                         // Only one SAVEAS or AUDIT runs at a time; anything queued behind it waits

@@ -536,7 +536,6 @@ internal sealed partial class RequestHandler
             // Objects that are not entities are never added to the database, so they have to be
             // disposed here.
             if (copy is not Entity entity) { copy.Dispose(); continue; }
-            entity.SetDatabaseDefaults(Database);
             var id = space.AppendEntity(entity);
             tr.AddNewlyCreatedDBObject(entity, true);
             ids.Add(id.Handle.ToString());
@@ -590,7 +589,6 @@ internal sealed partial class RequestHandler
             // The selected entities are cloned, not moved; the originals stay in the drawing. The
             // clones keep their world coordinates relative to the block origin set from basePoint.
             var source = (Entity)EntityByHandle(tr, handle.GetString()!, OpenMode.ForRead).Clone();
-            source.SetDatabaseDefaults(Database);
             block.AppendEntity(source);
             tr.AddNewlyCreatedDBObject(source, true);
         }

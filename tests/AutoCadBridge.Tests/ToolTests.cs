@@ -112,6 +112,7 @@ public class ToolTests : DrawingTest
         Assert.Equal("Walls", Ok("autocad_get_entity", new { handle = copy }).GetProperty("layer").GetString());
         var offset = Strings(Ok("autocad_offset", new { handle = line, distance = 2 }).GetProperty("objectIds"));
         Assert.Equal(2, Math.Abs(Extents(Assert.Single(offset))[1]));
+        Assert.Equal("Walls", Ok("autocad_get_entity", new { handle = offset[0] }).GetProperty("layer").GetString());
         var circle = Ok("autocad_create_circle", new { center = new[] { 0.0, 0 }, radius = 2 }).GetProperty("handle").GetString()!;
         Assert.Equal([-3, -3, 3, 3], Extents(Strings(Ok("autocad_offset", new { handle = circle, distance = 1 }).GetProperty("objectIds"))[0]));
         Assert.Contains("requires a curve", Fail("autocad_offset", new { handle = Ok("autocad_create_text", new { position = new[] { 0.0, 0 }, text = "t" }).GetProperty("handle").GetString(), distance = 1 }));
@@ -170,11 +171,18 @@ public class ToolTests : DrawingTest
     [Fact]
     public void Blocks_with_attributes_are_defined_inserted_listed_and_set()
     {
-        var line = Line([10, 10], [13, 14]);
+        Ok("autocad_create_layer", new { name = "Tags" });
+        var line = Line([10, 10], [13, 14], "Tags");
         Ok("autocad_create_block_definition", new { name = "Tag", basePoint = new[] { 10.0, 10 }, handles = new[] { line },
             attributes = new[] { new { tag = "NO", @default = "0", position = new[] { 10.0, 10 }, height = 1.0 } } });
         Assert.Contains("already exists", Fail("autocad_create_block_definition", new { name = "Tag", basePoint = new[] { 0.0, 0 }, handles = new[] { line } }));
         Assert.Contains("Tag", Strings(Ok("autocad_list_blocks").GetProperty("blocks"), "name"));
+        var db = Acad.DocumentManager.MdiActiveDocument.Database;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var block = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))["Tag"], OpenMode.ForRead);
+            Assert.Equal("Tags", ((Entity)tr.GetObject(block.Cast<ObjectId>().First(), OpenMode.ForRead)).Layer);
+        }
         var insert = Ok("autocad_insert_block", new { name = "Tag", position = new[] { 100.0, 100 }, scale = 2, attributes = new Dictionary<string, string> { ["NO"] = "7" } }).GetProperty("handle").GetString()!;
         Assert.Equal([100, 100, 106, 108], Extents(insert));
         var attributes = Ok("autocad_list_block_attributes", new { handle = insert }).GetProperty("attributes");
