@@ -142,9 +142,8 @@ namespace CybeLio.RevitMcpBridge {
         // project changes.
         if (dryRun) { t.RollBack(); return new { dryRun = true, mutated = false, familyName = family.Name, outerPointCount = outerLoop.Count, holeCount = holeLoops.Count, height, elevation }; }
         CommitOrExplain(t);
-        // The save happens before LoadFamily, so the committed edit is what gets pushed back into
-        // the project, overwriting the loaded family.
-        familyDocument.Save();
+        // LoadFamily pushes the committed edit back into the project, overwriting the loaded
+        // family; the family document (often without a file) is not saved.
         Family loaded = familyDocument.LoadFamily(document, new OverwriteFamilyLoadOptions()) ?? throw new InvalidOperationException("Revit did not reload the edited family.");
         return new { dryRun = false, mutated = true, familyName = loaded.Name, elementId = created.Id.Value, outerPointCount = outerLoop.Count, holeCount = holeLoops.Count, height, elevation };
       } finally { familyDocument.Close(false); }
@@ -158,7 +157,7 @@ namespace CybeLio.RevitMcpBridge {
       if (string.IsNullOrWhiteSpace(parameterName) || parameterName.Length > 200) throw new InvalidOperationException("parameterName must be a non-empty name up to 200 characters.");
       if (!args.TryGetProperty("value", out JsonElement valueElement) || valueElement.ValueKind is JsonValueKind.Object or JsonValueKind.Array or JsonValueKind.Null)
         throw new InvalidOperationException("value must be a string, number or boolean.");
-      // Numbers and booleans use their raw JSON text, for example true becomes "true" and 2.50
+      // Numbers and booleans use their JSON text, for example true becomes "True" and 2.50
       // becomes "2.50". Each is then parsed according to the parameter's storage type.
       string inputValue = valueElement.ValueKind == JsonValueKind.String ? valueElement.GetString()! : valueElement.ToString();
       bool dryRun = args.TryGetProperty("dryRun", out JsonElement rawDryRun) && rawDryRun.ValueKind == JsonValueKind.True;
@@ -183,8 +182,10 @@ namespace CybeLio.RevitMcpBridge {
             break;
           case StorageType.Integer:
             // Invariant culture with integer style means "1,5" or "1.0" is rejected rather than
-            // read in the host locale.
-            if (!int.TryParse(inputValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intValue))
+            // read in the host locale. A boolean sets a Yes/No parameter: true is 1, false is 0.
+            int intValue = valueElement.ValueKind == JsonValueKind.True ? 1 : 0;
+            if (valueElement.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
+                && !int.TryParse(inputValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out intValue))
               throw new InvalidOperationException($"Parameter '{parameterName}' expects an integer.");
             manager.Set(parameter, intValue);
             break;
@@ -206,7 +207,6 @@ namespace CybeLio.RevitMcpBridge {
         // name are returned.
         if (dryRun) { t.RollBack(); return new { dryRun = true, mutated = false, familyName = family.Name, parameterName, inputValue, currentTypeName = manager.CurrentType.Name }; }
         CommitOrExplain(t);
-        familyDocument.Save();
         Family loaded = familyDocument.LoadFamily(document, new OverwriteFamilyLoadOptions()) ?? throw new InvalidOperationException("Revit did not reload the edited family.");
         return new { dryRun = false, mutated = true, familyName = loaded.Name, parameterName, inputValue, currentTypeName = manager.CurrentType.Name };
       } finally { familyDocument.Close(false); }

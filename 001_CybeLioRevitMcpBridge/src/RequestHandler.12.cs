@@ -169,7 +169,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 {
                     planes = new[] { "Left", "Right", "Front", "Back", "Top" },
                     labelledDimensions = built.LabelledDimensions, equalDimensions = built.EqualDimensions,
-                    lockedFaces = built.LockedFaces, referencePlanes = 6
+                    lockedFaces = built.LockedFaces, referencePlanes = 5
                 },
                 flexTest,
                 next = "Place a type with revit_plan_create {op: place_instance, typeId} (then dry run and apply)."

@@ -49,9 +49,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                     throw new InvalidOperationException($"profile[{index}] is outside the allowed finite range.");
                 return row;
             }).ToArray();
-            // Adjacent profile points must be at least 0.0001 apart in the local plane, for the
-            // same reason as the path points.
-            if (values.Zip(values.Skip(1), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
+            // Adjacent profile points, the last and first included, must be at least 0.0001 apart
+            // in the local plane, for the same reason as the path points.
+            if (values.Zip(values.Skip(1).Append(values[0]), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
                 throw new InvalidOperationException("profile contains a degenerate edge.");
             return values;
         }
@@ -143,7 +143,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 throw new InvalidOperationException($"profile[{index}] is outside the allowed finite range.");
             return row;
         }).ToArray();
-        if (values.Zip(values.Skip(1), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
+        if (values.Zip(values.Skip(1).Append(values[0]), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
             throw new InvalidOperationException("profile contains a degenerate edge.");
         // The frame is built from the first control-polygon leg, using the same seed rule as the
         // straight sweep.

@@ -99,9 +99,9 @@ internal sealed partial class RequestHandler
             {
                 throw new InvalidOperationException("All swept-blend profiles must contain the same number of points.");
             }
-            // Only consecutive points are checked; the closing edge from the last point back to
-            // the first is not.
-            if (profile.Zip(profile.Skip(1), (first, second) => Math.Sqrt(Math.Pow(first[0] - second[0], 2) + Math.Pow(first[1] - second[1], 2))).Any(distance => distance < 0.0001))
+            // Consecutive points are checked, and so is the closing edge from the last point back
+            // to the first.
+            if (profile.Zip(profile.Skip(1).Append(profile[0]), (first, second) => Math.Sqrt(Math.Pow(first[0] - second[0], 2) + Math.Pow(first[1] - second[1], 2))).Any(distance => distance < 0.0001))
             {
                 throw new InvalidOperationException("A swept-blend profile contains a degenerate edge.");
             }
@@ -123,6 +123,7 @@ internal sealed partial class RequestHandler
         var start = spline.GetEndParameter(0);
         var end = spline.GetEndParameter(1);
         var loops = new List<CurveLoop>(stationCount);
+        XYZ? previousAxisU = null;
         for (var station = 0; station < stationCount; station++)
         {
             // Station parameters in 0..1 are mapped linearly onto the spline's own parameter
@@ -136,6 +137,10 @@ internal sealed partial class RequestHandler
             // instead.
             var reference = Math.Abs(tangent.DotProduct(XYZ.BasisZ)) > 0.95 ? XYZ.BasisX : XYZ.BasisZ;
             var axisU = tangent.CrossProduct(reference).Normalize();
+            // A change of reference must not turn the frame over: axisU keeps to the side of the
+            // previous station's, so index-paired vertices stay on the same side of the path.
+            if (previousAxisU is not null && axisU.DotProduct(previousAxisU) < 0) axisU = axisU.Negate();
+            previousAxisU = axisU;
             // axisU and axisV are perpendicular to the tangent and to each other, so profile point
             // (x, y) lands at origin + x·axisU + y·axisV in the station's local plane.
             var axisV = tangent.CrossProduct(axisU).Normalize();

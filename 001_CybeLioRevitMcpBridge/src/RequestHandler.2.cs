@@ -69,7 +69,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         viewTemplate = NamedRef(document, view.ViewTemplateId), level = LevelRef(document, view.GenLevel?.Id),
         perspective = view is View3D v3 && v3.IsPerspective, origin = PointToMetres(view.Origin), right = Direction(view.RightDirection),
         up = Direction(view.UpDirection), forward = Direction(view.ViewDirection),
-        cropActive = view.CropBoxActive, cropVisible = view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE)?.AsInteger() == 1,
+        cropActive = view.CropBoxActive, cropVisible = view.CropBoxVisible,
         cropFeet = view.CropBoxActive && view.CropBox is { } b ? new { min = PointToMetres(b.Min), max = PointToMetres(b.Max), originFeet = PointToMetres(b.Transform.Origin), frame = "view crop coordinates" } : null
     };
 

@@ -481,7 +481,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         // Pixel size is clamped to 256–4096; 1600 is used when absent or not an integer.
         int pixelSize = args.TryGetProperty("pixelSize", out JsonElement pixelSizeJson)
-            && pixelSizeJson.TryGetInt32(out int requestedPixelSize)
+            && pixelSizeJson.ValueKind == JsonValueKind.Number && pixelSizeJson.TryGetInt32(out int requestedPixelSize)
                 ? Math.Clamp(requestedPixelSize, 256, 4096) : 1600;
 
         // Cropping is on unless cropToPlan is literally false.

@@ -36,11 +36,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             case "pin":
             case "unpin":
                 foreach (var id in Ids())
-                    document.GetElement(new ElementId(id)).Pinned = step["op"]!.GetValue<string>() == "pin";
+                    (document.GetElement(new ElementId(id)) ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists."))
+                        .Pinned = step["op"]!.GetValue<string>() == "pin";
                 break;
             case "change_type_each":
                 foreach (var item in step["items"]!.AsArray())
-                    document.GetElement(new ElementId(item!["elementId"]!.GetValue<long>()))
+                    (document.GetElement(new ElementId(item!["elementId"]!.GetValue<long>()))
+                        ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists."))
                         .ChangeTypeId(new ElementId(item["typeId"]!.GetValue<long>()));
                 break;
             case "restore_parameter":
@@ -274,7 +276,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var added = change.Seen ? change.Added.ToArray() : execution.Created.ToArray();
         var deleted = change.Seen ? change.Deleted.ToArray() : execution.Deleted.ToArray();
         var modified = change.Seen ? change.Modified.ToArray() : before.Keys.ToArray();
-        var after = Snapshot(document, modified.Concat(added));
+        var after = Snapshot(document, modified.Where(before.ContainsKey).Concat(added));
         // The totals count every change, while each listed array holds at most 200 entries.
         return new
         {

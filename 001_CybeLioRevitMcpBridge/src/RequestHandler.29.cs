@@ -217,7 +217,7 @@ internal sealed partial class RequestHandler
     private static object GetElementMesh(Document document, JsonElement args)
     {
         long id = args.GetProperty("elementId").GetInt64();
-        int maxTriangles = args.TryGetProperty("maxTriangles", out JsonElement m) && m.TryGetInt32(out int mi) ? Math.Clamp(mi, 1, 10_000) : 5000;
+        int maxTriangles = args.TryGetProperty("maxTriangles", out JsonElement m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out int mi) ? Math.Clamp(mi, 1, 10_000) : 5000;
         Element element = document.GetElement(new ElementId(id)) ?? throw new InvalidOperationException("Element was not found.");
         List<Solid> solids = ReadSolids(element);
         var vertices = new List<double[]>();

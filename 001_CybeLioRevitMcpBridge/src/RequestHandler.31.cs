@@ -415,8 +415,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // This is the Z part of tangent × toRoom. Its sign says left or right in plan view, and
         // vertical offset is ignored.
         var cross = (tangent.X * toRoom.Y) - (tangent.Y * toRoom.X);
-        // A point lying on the boundary line gives no side, so the segment does not count toward
-        // adjacency.
+        // A point lying on the boundary line (a room separation line) gives no offset; the room
+        // then lies left of its counterclockwise segment, so the segment's direction along the
+        // boundary gives the side. A segment across the boundary gives none.
+        if (Math.Abs(cross) < 1e-9)
+        {
+            var along = segment.GetEndPoint(1) - segment.GetEndPoint(0);
+            cross = (tangent.X * along.X) + (tangent.Y * along.Y);
+        }
         if (Math.Abs(cross) < 1e-9)
         {
             return null;

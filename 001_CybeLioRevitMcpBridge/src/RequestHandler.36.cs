@@ -501,16 +501,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
         internal Wall CreateWallFromValues(double[] values) {
             var line = Line.CreateBound(new XYZ(values[0], values[1], level.Elevation), new XYZ(values[2], values[3], level.Elevation));
-            // Without a wall type the default type and height are used; with one, height is passed
-            // as the unconnected height with zero offset.
+            // Without a wall type the default type is used; with one, height is passed as the
+            // unconnected height with zero offset.
             var wall = wallType == null ? Wall.Create(document, line, level.Id, false) : Wall.Create(document, line, wallType.Id, level.Id, height, 0d, false, false);
-            var parameter = ((Element)wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);
+            var parameter = ((Element)wall).get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
             if (parameter == null) {
                 return wall;
             }
 
-            // The same height value is also written to the base offset parameter whenever that
-            // parameter exists, for either branch above.
+            // The height is also written to the unconnected height parameter whenever that
+            // parameter exists, so the default-type branch above gets it too.
             parameter.Set(height);
             return wall;
         }

@@ -117,7 +117,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             isReadOnlyFile = document.IsReadOnlyFile,
             applicationVersion = document.Application.VersionNumber,
             applicationBuild = document.Application.VersionBuild,
-            projectInformationId = document.ProjectInformation.Id.Value,
+            projectInformationId = document.ProjectInformation?.Id.Value,
         },
         "revit_get_capabilities" => GetCapabilities(document),
         "revit_session_get_status" => GetSessionStatus(uiApplication, document),

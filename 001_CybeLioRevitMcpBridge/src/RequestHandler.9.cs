@@ -117,12 +117,12 @@ internal sealed partial class RequestHandler
         // A missing or non-integer pixelSize falls back to 1024. Other values are clamped, so 100
         // becomes 256 and 10000 becomes 4096.
         int pixels = args.TryGetProperty("pixelSize", out JsonElement pixelProperty)
-            && pixelProperty.TryGetInt32(out int requestedPixels)
+            && pixelProperty.ValueKind == JsonValueKind.Number && pixelProperty.TryGetInt32(out int requestedPixels)
                 ? Math.Clamp(requestedPixels, 256, 4096)
                 : 1024;
         // Revit composes the image file name itself from this base path plus view details. The
-        // path checked and returned below therefore comes from ImageExportOptions.GetFileName, not
-        // from the requested fileName.
+        // path checked and returned below therefore joins the base name, ImageExportOptions.GetFileName
+        // and the extension, not the requested fileName.
         string exportBase = Path.Combine(root, Path.GetFileNameWithoutExtension(fileName));
         ImageExportOptions options = new()
         {
@@ -140,7 +140,7 @@ internal sealed partial class RequestHandler
         ]);
         // This is the name Revit will actually write. It is checked against the root before export
         // and tested for existence afterwards, because it can differ from the requested fileName.
-        string revitFileName = ImageExportOptions.GetFileName(document, view.Id);
+        string revitFileName = $"{Path.GetFileName(exportBase)} - {ImageExportOptions.GetFileName(document, view.Id)}.png";
         string fullPath = Path.GetFullPath(Path.Combine(root, revitFileName));
         string relative = Path.GetRelativePath(root, fullPath);
         if (relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative))
@@ -244,9 +244,13 @@ internal sealed partial class RequestHandler
         string relative = Path.GetRelativePath(root, fullPath);
         if (relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative)) throw new InvalidOperationException("Export path escapes the approved root.");
         IFCExportOptions options = new();
-        // IFC export runs with default options. The bool result and the file check below are both
+        // IFC export runs with default options, inside a transaction as Revit requires; it is rolled
+        // back, so the model is left as it was. The bool result and the file check below are both
         // required to count it as success.
+        using Transaction transaction = new(document, "AI Forum MCP: export IFC");
+        transaction.Start();
         if (!document.Export(root, revitName, options)) throw new InvalidOperationException("Revit IFC export reported failure.");
+        transaction.RollBack();
         if (!File.Exists(fullPath)) throw new InvalidOperationException("Revit reported a successful IFC export but the expected file was not found.");
         return new { fileName = Path.GetFileName(fullPath), filePath = fullPath, exportRoot = root, format = "IFC" };
     }

@@ -19,7 +19,7 @@ internal sealed partial class RequestHandler
         // A non-integer or missing limit falls back to 20,000; an integer is clamped to
         // 1..100,000, so 0 becomes 1 and 250,000 becomes 100,000.
         var maxTriangles = args.TryGetProperty("maxTriangles", out var limitNode) &&
-            limitNode.TryGetInt32(out var parsedLimit)
+            limitNode.ValueKind == JsonValueKind.Number && limitNode.TryGetInt32(out var parsedLimit)
                 ? Math.Clamp(parsedLimit, 1, 100_000)
                 : 20_000;
         // Room boundaries are read at the finish face, so loops trace the inner face of bounding

@@ -53,7 +53,7 @@ internal sealed partial class RequestHandler
         using var transaction = new Transaction(document, "AI Forum MCP: create mesh");
         StartCapturingFailures(transaction);
 
-        var builder = new TessellatedShapeBuilder();
+        using var builder = new TessellatedShapeBuilder();
         // The argument true asks for the face set to be treated as closed, which matches the Solid
         // target set below.
         builder.OpenConnectedFaceSet(true);
@@ -313,7 +313,7 @@ internal sealed partial class RequestHandler
         var builder = new BRepBuilder(BRepType.OpenShell);
         try
         {
-            var faceId = builder.AddFace(surface, reverseOrientation);
+            var faceId = builder.AddFace(surface, false);
             var loopId = builder.AddLoop(faceId);
             for (var index = 0; index < edgeCurves.Length; index++)
             {

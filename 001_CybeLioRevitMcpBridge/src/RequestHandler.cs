@@ -89,10 +89,12 @@ namespace CybeLio.RevitMcpBridge
             // only frees space early.
             if (cacheRevisionByDocument.TryGetValue(doc, out string recorded) && recorded != revision) DropDocument(doc);
             cacheRevisionByDocument[doc] = revision;
-            // The key hashes document, revision, contract version, tool and canonical arguments.
-            // Changing any of them, including a BridgeContractVersion bump, sends later calls to
-            // new entries while old ones age out through LRU eviction.
-            string key = Sha256Hex(doc + "|" + revision + "|" + BridgeContractVersion + "|" + name + "|" + Canonical(JsonNode.Parse(args.GetRawText())));
+            // The key hashes document, revision, active view and selection (which change without a
+            // revision change), contract version, tool and canonical arguments. Changing any of
+            // them, including a BridgeContractVersion bump, sends later calls to new entries while
+            // old ones age out through LRU eviction.
+            string uiState = document.ActiveView?.Id.Value + "|" + string.Join(",", uiApplication.ActiveUIDocument?.Selection.GetElementIds().Select(id => id.Value) ?? []);
+            string key = Sha256Hex(doc + "|" + revision + "|" + uiState + "|" + BridgeContractVersion + "|" + name + "|" + Canonical(JsonNode.Parse(args.GetRawText())));
             if (cacheIndex.TryGetValue(key, out var hit))
             {
                 cacheHits++;
@@ -279,7 +281,7 @@ namespace CybeLio.RevitMcpBridge
             View view = ResolveCaptureView(document, args);
             // Requested sizes are clamped to 256–4096 pixels; a missing or non-integer value falls
             // back to 2048.
-            int px = args.TryGetProperty("pixelSize", out var pixelElement) && pixelElement.TryGetInt32(out int requestedPixels)
+            int px = args.TryGetProperty("pixelSize", out var pixelElement) && pixelElement.ValueKind == JsonValueKind.Number && pixelElement.TryGetInt32(out int requestedPixels)
                 ? Math.Clamp(requestedPixels, 256, 4096) : DefaultCapturePixels;
             SceneScope? scope = args.TryGetProperty("scope", out var scopeElement) && scopeElement.ValueKind == JsonValueKind.Object
                 ? ResolveSceneScope(document, scopeElement) : null;

@@ -323,8 +323,9 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Face sets become solids when closed (and a solid may be built), else meshes unless the fallback aborts.</summary>
-    public class TessellatedShapeBuilder : ShapeBuilder
+    public class TessellatedShapeBuilder : ShapeBuilder, IDisposable
     {
+        public void Dispose() { }
         private readonly List<List<MeshTriangle>> faceSets = new();
         private List<MeshTriangle> open;
         private TessellatedShapeBuilderResult result;

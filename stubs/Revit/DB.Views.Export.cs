@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         private View PrintableView(ElementId id) =>
             GetElement(id) is View { CanBePrinted: true } view ? view : throw new Exceptions.ArgumentException("Element " + id + " is not a printable view.");
 
-        /// <summary>Writes one PNG per view into the folder of FilePath, named by ImageExportOptions.GetFileName.</summary>
+        /// <summary>Writes one PNG per view, named FilePath + " - " + ImageExportOptions.GetFileName + ".png".</summary>
         public void ExportImage(ImageExportOptions options)
         {
             var folder = Folder(Path.GetDirectoryName(Path.GetFullPath(options.FilePath)));
@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
             foreach (var id in ids)
             {
                 var view = PrintableView(id);
-                File.WriteAllBytes(Path.Combine(folder, ImageExportOptions.GetFileName(this, id)), Picture(view, Math.Max(16, options.PixelSize)));
+                File.WriteAllBytes(Path.Combine(folder, $"{Path.GetFileName(options.FilePath)} - {ImageExportOptions.GetFileName(this, id)}.png"), Picture(view, Math.Max(16, options.PixelSize)));
             }
         }
 
@@ -110,7 +110,7 @@ namespace Autodesk.Revit.DB
             var views = viewIds.Select(PrintableView).ToList();
             if (views.Count == 0) return false;
             if (options.Combine) WritePdf(Path.Combine(folder, (string.IsNullOrEmpty(options.FileName) ? Title : options.FileName) + ".pdf"), views);
-            else foreach (var view in views) WritePdf(Path.Combine(folder, Path.GetFileNameWithoutExtension(ImageExportOptions.GetFileName(this, view.Id)) + ".pdf"), new[] { view });
+            else foreach (var view in views) WritePdf(Path.Combine(folder, ImageExportOptions.GetFileName(this, view.Id) + ".pdf"), new[] { view });
             return true;
         }
 
@@ -172,6 +172,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A plain IFC (STEP) file: the project, its levels as storeys and its model elements, one entity each.</summary>
         public bool Export(string folder, string name, IFCExportOptions options)
         {
+            RequireTransaction();
             Folder(folder);
             string Text(string value) => "'" + (value ?? string.Empty).Replace("'", "''") + "'";
             string Guid22(Element e) => Text(e.UniqueId.Replace("-", string.Empty)[..22]);

@@ -600,12 +600,13 @@ namespace Autodesk.Revit.DB
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => views = viewsAndSheets.ToList();
         public IList<ElementId> GetViewsAndSheets() => views.ToList();
-        /// <summary>The name an export gives a view's image: its type and name, with characters a file name cannot hold replaced.</summary>
+        /// <summary>The part of an exported image's name that comes from the view: its type and name, with characters a
+        /// file name cannot hold replaced (the export puts the base name before it and the extension after it).</summary>
         public static string GetFileName(Document document, ElementId viewId)
         {
             if (document.GetElement(viewId) is not View view) throw new Exceptions.ArgumentException("viewId is not a view.");
             var name = view.ViewType + " - " + view.Name;
-            return string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c)) + ".png";
+            return string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c));
         }
     }
 

@@ -175,6 +175,8 @@ public class CreationToolsTests
         var rooms = Ids(p.Call("revit_create_rooms", new { levelId = level, placements = new object[] { new { x = 5, y = 8 }, new { x = 40, y = 40, name = "Outside" } } }).GetProperty("elementIds"));
         Assert.Equal((160.0, 0.0), (((Room)p.Document.GetElement(new ElementId(rooms[0]))).Area, ((Room)p.Document.GetElement(new ElementId(rooms[1]))).Area));
         Assert.Contains(p.Document.GetWarnings(), w => w.GetDescriptionText().Contains("not in a properly enclosed region"));
+        var adjacent = p.Call("revit_model_get_scene_graph", new { levelId = level }).GetProperty("Edges").EnumerateArray().Single(e => e.GetProperty("Relation").GetString() == "adjacent");
+        Assert.Equal([$"room:{room}", $"room:{rooms[0]}"], new[] { adjacent.GetProperty("From").GetString(), adjacent.GetProperty("To").GetString() }.Order());
 
         p.Call("revit_create_space_boundary_lines", new { viewId = ViewOf(p, ViewType.FloorPlan), segments = new[] { new[] { 0.0, 8, 20, 8 } } });
         var space = p.Call("revit_create_space", new { levelId = level, x = 5, y = 4, name = "Plant" }).GetProperty("elementId").GetInt64();

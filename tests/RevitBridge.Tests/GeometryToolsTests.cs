@@ -63,6 +63,13 @@ public class GeometryToolsTests
         var sweptBlend = project.Call("revit_create_swept_blend_solid", new { path = new[] { new[] { 0.0, 0, 0 }, [0, 0, 5], [0, 0, 10] },
             profiles = new[] { new { parameter = 0.0, profile = Local(1) }, new { parameter = 1.0, profile = Local(0.5) } } });
         Assert.Equal(70.0 / 3, Volume(sweptBlend), 6);
+        // A path turning from horizontal to vertical: the stations' frames must not turn over where
+        // the reference axis changes, so an unchanged profile sweeps its full area along the path.
+        double[][] bend = [[0, 0, 0], [10, 0, 0], [10, 0, 10]];
+        var turning = project.Call("revit_create_swept_blend_solid", new { path = bend,
+            profiles = new[] { 0.0, 0.5, 0.9, 1.0 }.Select(parameter => new { parameter, profile = Local(1) }) });
+        var sweep = Volume(project.Call("revit_create_spline_swept_solid", new { path = bend, profile = Local(1) }));
+        Assert.InRange(Volume(turning), sweep * 0.99, sweep * 1.01);
         Assert.Contains("start at parameter 0", Refused(project, "revit_create_swept_blend_solid", new { path = new[] { new[] { 0.0, 0, 0 }, [0, 0, 5], [0, 0, 10] },
             profiles = new[] { new { parameter = 0.2, profile = Local(1) }, new { parameter = 1.0, profile = Local(1) } } }));
         var loft = project.Call("revit_create_loft_solid", new { profiles = new[] { Square(0, 0, 4, 0), Square(1, 1, 2, 3), Square(0, 0, 4, 6) } });
@@ -139,6 +146,7 @@ public class GeometryToolsTests
         var mesh = project.Call("revit_get_element_mesh", new { elementId = box });
         Assert.Equal((12, 36, false), (mesh.GetProperty("triangleCount").GetInt32(), mesh.GetProperty("vertexCount").GetInt32(), mesh.GetProperty("truncated").GetBoolean()));
         Assert.True(project.Call("revit_get_element_mesh", new { elementId = box, maxTriangles = 5 }).GetProperty("truncated").GetBoolean());
+        Assert.Equal(12, project.Call("revit_geometry_extract_elements", new { elementIds = new[] { box }, includeMesh = true, maxTriangles = "all" }).GetProperty("meshTriangles").GetInt32());
 
         var extracted = project.Call("revit_geometry_extract_elements", new { elementIds = new[] { floor.Id.Value, box }, includeMesh = true });
         var floorNode = extracted.GetProperty("elements")[0];

@@ -187,6 +187,7 @@ public sealed class MepSiteFamilyTests : IDisposable
     public void LoadedFamiliesAreEditedAndReloaded()
     {
         var path = CreateBoxFamily("Box");
+        var file = File.ReadAllText(path);
         var summary = project.Call("revit_get_family_document_summary", new { familyName = "box" });
         Assert.Equal(path, summary.GetProperty("path").GetString());
         Assert.Equal("Box", summary.GetProperty("currentTypeName").GetString());
@@ -202,7 +203,8 @@ public sealed class MepSiteFamilyTests : IDisposable
         var profile = new[] { new[] { 0, 0.0 }, new[] { 1000, 0.0 }, new[] { 1000, 500.0 }, new[] { 0, 500.0 } };
         var extruded = project.Call("revit_create_family_extrusion", new { familyName = "Box", profile, voids = new[] { new[] { new[] { 100, 100.0 }, new[] { 200, 100.0 }, new[] { 200, 200.0 } } }, height = 300, offset = 50 });
         Assert.Equal(1, extruded.GetProperty("holeCount").GetInt32());
-        var family = project.Session.Application.OpenDocumentFile(path);
+        Assert.Equal(file, File.ReadAllText(path));
+        var family = project.Document.EditFamily(new FilteredElementCollector(project.Document).OfClass(typeof(Family)).Cast<Family>().Single(f => f.Name == "Box"));
         var extrusion = new FilteredElementCollector(family).OfClass(typeof(Extrusion)).Cast<Extrusion>().Single(e => e.Sketch.Size == 2);
         var box = extrusion.get_BoundingBox(null);
         Assert.Equal((50 / 304.8, 350 / 304.8, 1000 / 304.8), (box.Min.Z, box.Max.Z, box.Max.X - box.Min.X), new Tolerance());
@@ -210,6 +212,7 @@ public sealed class MepSiteFamilyTests : IDisposable
         Assert.Contains("voids[0] must be fully inside", Refused("revit_create_family_extrusion", new { familyName = "Box", profile, voids = new[] { new[] { new[] { 2000, 0.0 }, new[] { 2100, 0.0 }, new[] { 2100, 100.0 } } }, height = 300 }));
         Assert.Contains("offset must be finite", Refused("revit_create_family_extrusion", new { familyName = "Box", profile, height = 300, offset = 5000 }));
         Assert.Contains("not loaded", Refused("revit_get_family_document_summary", new { familyName = "Nothing" }));
+        Assert.True(project.Call("revit_create_family_extrusion", new { familyName = "Desk", profile, height = 300 }).GetProperty("mutated").GetBoolean());
     }
 
     private sealed class Tolerance : IEqualityComparer<(double, double, double)>

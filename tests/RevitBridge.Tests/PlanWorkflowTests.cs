@@ -151,6 +151,20 @@ public class PlanWorkflowTests
     }
 
     [Fact]
+    public void DiffComparesEachListedElementWithItsStateAfterTheChange()
+    {
+        using var project = new RevitProject();
+        // The wall first by id is changed last, after 200 others.
+        var wall = Wall(project);
+        var others = project.Call("revit_create_walls", new { levelId = LevelId(project, "Level 1"), height = 10,
+            segments = Enumerable.Range(1, 200).Select(y => new[] { 0.0, y, 5, y }) }).GetProperty("wallIds").EnumerateArray().Select(id => id.GetInt64()).ToArray();
+        var plan = Create(project, new { op = "move", elementIds = others, translation = new[] { 1.0, 0, 0 } },
+            new { op = "set_parameters", elementId = wall, values = new { Comments = "last" } });
+        var modified = DryRun(project, plan).GetProperty("dryRun").GetProperty("diff").GetProperty("modified").EnumerateArray();
+        Assert.Equal(["parameters.Comments"], modified.Single(m => m.GetProperty("elementId").GetInt64() == wall).GetProperty("changedFields").EnumerateArray().Select(f => f.GetProperty("field").GetString()));
+    }
+
+    [Fact]
     public void DeletionIsS3AndCheckpointsTakeACopyOfTheSavedModel()
     {
         var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");

@@ -54,6 +54,9 @@ public class ReadingToolsTests
         Assert.False(p.Call("revit_get_worksharing_status").GetProperty("isWorkshared").GetBoolean());
         Assert.Empty(p.Call("revit_list_worksets").GetProperty("worksets").EnumerateArray());
         Assert.Empty(p.Call("revit_list_linked_documents").GetProperty("links").EnumerateArray());
+        p.Session.UIApplication.Activate(p.Session.Application.NewFamilyDocument(Path.Combine(p.Session.Application.FamilyTemplatePath, "Metric Generic Model.rft")));
+        var family = p.Call("revit_get_project");
+        Assert.Equal((true, JsonValueKind.Null), (family.GetProperty("isFamilyDocument").GetBoolean(), family.GetProperty("projectInformationId").ValueKind));
     }
 
     [Fact]

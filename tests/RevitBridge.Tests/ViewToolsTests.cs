@@ -196,6 +196,7 @@ public class ViewToolsTests
         var wall = AddWall(project, -40, 0, 40, 0);
         using var root = new TempRoot("AI_FORUM_REVIT_EXPORT_ROOT");
         var image = project.Call("revit_export_view_image", new { viewId = plan, pixelSize = 300 });
+        Assert.StartsWith($"view-{plan} - ", image.GetProperty("fileName").GetString());
         using (var bitmap = new System.Drawing.Bitmap(image.GetProperty("filePath").GetString()!))
         {
             Assert.Equal((300, 300), (bitmap.Width, bitmap.Height));
