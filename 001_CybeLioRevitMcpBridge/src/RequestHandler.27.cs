@@ -36,18 +36,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             case "pin":
             case "unpin":
                 foreach (var id in Ids())
-                    (document.GetElement(new ElementId(id)) ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists."))
-                        .Pinned = step["op"]!.GetValue<string>() == "pin";
+                    Existing(id).Pinned = step["op"]!.GetValue<string>() == "pin";
                 break;
             case "change_type_each":
                 foreach (var item in step["items"]!.AsArray())
-                    (document.GetElement(new ElementId(item!["elementId"]!.GetValue<long>()))
-                        ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists."))
-                        .ChangeTypeId(new ElementId(item["typeId"]!.GetValue<long>()));
+                    Existing(item!["elementId"]!.GetValue<long>()).ChangeTypeId(new ElementId(item["typeId"]!.GetValue<long>()));
                 break;
             case "restore_parameter":
-                var element = document.GetElement(new ElementId(step["elementId"]!.GetValue<long>()))
-                    ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists.");
+                var element = Existing(step["elementId"]!.GetValue<long>());
                 var parameter = element.LookupParameter(step["name"]!.GetValue<string>())
                     ?? throw Fail("INVALID_INPUT", $"Parameter {step["name"]} no longer exists.");
                 var raw = step["raw"];
@@ -80,6 +76,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // This re-reads elementIds from the step on every call. Steps that call it need that
         // array, and a missing one throws.
         long[] Ids() => step["elementIds"]!.AsArray().Select(node => node!.GetValue<long>()).ToArray();
+
+        // An element of the checkpoint that has since been deleted is reported, not dereferenced.
+        Element Existing(long id) => document.GetElement(new ElementId(id))
+            ?? throw Fail("ELEMENT_NOT_FOUND", "An element of this checkpoint no longer exists.");
     }
 
     /// <summary>
