@@ -9,23 +9,23 @@ internal sealed partial class OfficeTools
 
     private JsonNode Close(JsonObject a)
     {
-        dynamic? d = Target(a, out var p); string n = d.Name;
+        dynamic? doc = Target(a, out var progId); string name = doc.Name;
         // PowerPoint reports Saved as an integer (msoTrue is -1), so it is compared with zero;
         // Excel and Word return a bool.
-        bool saved = p == PowerPoint ? (int)d.Saved != 0 : (bool)d.Saved;
+        bool saved = progId == PowerPoint ? (int)doc.Saved != 0 : (bool)doc.Saved;
         // An unsaved document is closed only when discardChanges is passed as true; otherwise
         // nothing is closed and the caller gets the error.
-        if (!saved && !B(a, "discardChanges")) throw new InvalidOperationException(n + " has unsaved changes; save it first or pass discardChanges true.");
+        if (!saved && !B(a, "discardChanges")) throw new InvalidOperationException(name + " has unsaved changes; save it first or pass discardChanges true.");
         // The application is captured before closing because the document object cannot be used
         // afterwards.
-        dynamic? app = d.Application;
-        if (p == Excel) d.Close(false);
-        else if (p == Word) d.Close(0);
-        else { d.Saved = -1; d.Close(); }
+        dynamic? app = doc.Application;
+        if (progId == Excel) doc.Close(false);
+        else if (progId == Word) doc.Close(0);
+        else { doc.Saved = -1; doc.Close(); }
         // Remaining open documents decide whether the app is quit; zero means nothing is left.
-        int count = (int)(p == Excel ? app.Workbooks.Count : p == Word ? app.Documents.Count : app.Presentations.Count);
-        office.QuitIfIdle(p, count);
-        return new JsonObject { ["closed"] = n, ["discardedChanges"] = !saved };
+        int count = (int)(progId == Excel ? app.Workbooks.Count : progId == Word ? app.Documents.Count : app.Presentations.Count);
+        office.QuitIfIdle(progId, count);
+        return new JsonObject { ["closed"] = name, ["discardedChanges"] = !saved };
     }
 
     private JsonObject ListDocuments(string progId, string label, Func<dynamic, dynamic> docs, Func<dynamic, bool> saved)

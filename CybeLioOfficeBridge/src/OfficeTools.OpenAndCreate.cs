@@ -23,9 +23,9 @@ internal sealed partial class OfficeTools
         // The existence check runs before any Office application is started, so a bad path never
         // launches one.
         if (!System.IO.File.Exists(path)) throw new InvalidOperationException("File not found: " + path);
-        var appName = AppFor(path);
-        dynamic app = office.App(appName, visible: true, alert: true, ignoreRemoteRequests: true)!;
-        dynamic doc = appName switch
+        var progId = AppFor(path);
+        dynamic app = office.App(progId, visible: true, alert: true, ignoreRemoteRequests: true)!;
+        dynamic doc = progId switch
         {
             Excel      => app.Workbooks.Open(path),
             Word       => app.Documents.Open(path),

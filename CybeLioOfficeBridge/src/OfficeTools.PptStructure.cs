@@ -7,13 +7,13 @@ internal sealed partial class OfficeTools
 {
     private JsonNode PptStructure(JsonObject a)
     {
-        dynamic p = Presentation(a);
+        dynamic presentation = Presentation(a);
         var slides = new JsonArray();
         // PowerPoint collections are 1-based, so the loop runs from 1 through Count inclusive; the
         // same index is reported as the slide number.
-        for (int i = 1; i <= (int)p.Slides.Count; i++)
+        for (int i = 1; i <= (int)presentation.Slides.Count; i++)
         {
-            dynamic slide = p.Slides[i];
+            dynamic slide = presentation.Slides[i];
             var item = new JsonObject
             {
                 ["slide"] = i,
@@ -26,6 +26,6 @@ internal sealed partial class OfficeTools
         }
         // Saved comes back as an integer flag through COM, so any nonzero value counts as saved;
         // slide dimensions are in points.
-        return new JsonObject { ["presentation"] = (string)p.Name, ["path"] = (string)p.FullName, ["saved"] = ((int)p.Saved) != 0, ["slideWidthPt"] = (double)p.PageSetup.SlideWidth, ["slideHeightPt"] = (double)p.PageSetup.SlideHeight, ["slides"] = slides };
+        return new JsonObject { ["presentation"] = (string)presentation.Name, ["path"] = (string)presentation.FullName, ["saved"] = ((int)presentation.Saved) != 0, ["slideWidthPt"] = (double)presentation.PageSetup.SlideWidth, ["slideHeightPt"] = (double)presentation.PageSetup.SlideHeight, ["slides"] = slides };
     }
 }

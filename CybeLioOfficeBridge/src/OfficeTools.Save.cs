@@ -4,15 +4,15 @@ using System.Text.Json.Nodes;
 
 namespace CybeLio.OfficeBridge {
   sealed partial class OfficeTools {
-    JsonNode Save(JsonObject a){dynamic o=Target(a,out var p);
+    JsonNode Save(JsonObject a){dynamic doc=Target(a,out var progId);
       string path=S(a,"path");
-      if(path is null){o.Save();return new JsonObject{["saved"]=(string)o.FullName};}
+      if(path is null){doc.Save();return new JsonObject{["saved"]=(string)doc.FullName};}
       path=Path.GetFullPath(path);
       // An existing file is replaced only when overwrite is true.
       if(File.Exists(path)&&!B(a,"overwrite"))throw new InvalidOperationException(path+" already exists; pass overwrite true to replace it.");
       // The name is read before saving, because SaveAs renames the open document.
-      string saveExt=Path.GetExtension(path).ToLowerInvariant(), documentName=o.Name;
-      if(p==Excel){int format=saveExt switch{
+      string saveExt=Path.GetExtension(path).ToLowerInvariant(), documentName=doc.Name;
+      if(progId==Excel){int format=saveExt switch{
         ".xlsx"=>51,
         ".xlsm"=>52,
         ".csv"=>6,
@@ -20,23 +20,23 @@ namespace CybeLio.OfficeBridge {
         _=>throw new InvalidOperationException("Excel saves .xlsx, .xlsm, .csv or .pdf.")};
         // Alerts are off so Excel does not stop on a prompt, such as confirming a replace. The
         // finally block restores the user's setting even if the save throws.
-        dynamic app=o.Application; var alerts=(bool)app.DisplayAlerts;app.DisplayAlerts=false;
-        try{if(format==-1)o.ExportAsFixedFormat(0,path);else o.SaveAs(path,format);}finally{app.DisplayAlerts=alerts;}}
-      else if(p==Word){int format=saveExt switch{
+        dynamic app=doc.Application; var alerts=(bool)app.DisplayAlerts;app.DisplayAlerts=false;
+        try{if(format==-1)doc.ExportAsFixedFormat(0,path);else doc.SaveAs(path,format);}finally{app.DisplayAlerts=alerts;}}
+      else if(progId==Word){int format=saveExt switch{
         ".docx"=>16,
         ".pdf"=>17,
         ".rtf"=>6,
         ".txt"=>2,
         _=>throw new InvalidOperationException("Word saves .docx, .pdf, .rtf or .txt.")};
-        o.SaveAs2(path,format);}
+        doc.SaveAs2(path,format);}
       else{int format=saveExt switch{
         ".pptx"=>24,
         ".pdf"=>32,
         _=>throw new InvalidOperationException("PowerPoint saves .pptx or .pdf.")};
-        o.SaveAs(path,format);}
+        doc.SaveAs(path,format);}
       // Excel's PDF export leaves the workbook at its old path, so it is not tracked again.
-      if(p!=Excel||saveExt!=".pdf")Track(S(a,"name")??documentName,o);
-      return new JsonObject{["saved"]=path,["name"]=(string)o.Name,["openAs"]=(string)o.FullName};
+      if(progId!=Excel||saveExt!=".pdf")Track(S(a,"name")??documentName,doc);
+      return new JsonObject{["saved"]=path,["name"]=(string)doc.Name,["openAs"]=(string)doc.FullName};
     }
   }
 }

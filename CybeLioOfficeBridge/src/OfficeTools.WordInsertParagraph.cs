@@ -13,29 +13,29 @@ internal sealed partial class OfficeTools
 {
     private JsonNode WordInsert(JsonObject a)
     {
-        dynamic d = Document(a);
-        int before = (int)d.Paragraphs.Count;
+        dynamic doc = Document(a);
+        int before = (int)doc.Paragraphs.Count;
         int? after = I(a, "afterParagraph");
         if (after > before) throw new InvalidOperationException($"The document has {before} paragraphs.");
         // A fresh document still holds one paragraph whose text is only the paragraph mark.
         // Without an explicit position, that paragraph is filled instead of leaving a blank line
         // above the new text.
-        bool empty = before == 1 && ((string)d.Paragraphs[1].Range.Text).TrimEnd('\r').Length == 0;
+        bool empty = before == 1 && ((string)doc.Paragraphs[1].Range.Text).TrimEnd('\r').Length == 0;
         int target;
         if (empty && after == null) target = 1;
         else
         {
             int n = after ?? before;
             // This creates an empty paragraph at n + 1, which then receives the text.
-            d.Paragraphs[n].Range.InsertParagraphAfter();
+            doc.Paragraphs[n].Range.InsertParagraphAfter();
             target = n + 1;
         }
-        dynamic p = d.Paragraphs[target];
-        p.Range.InsertBefore(S(a, "text"));
+        dynamic paragraph = doc.Paragraphs[target];
+        paragraph.Range.InsertBefore(S(a, "text"));
         string? style = S(a, "style");
         // Names with no built-in match are passed to the document as a style name.
-        if (style != null) p.Style = (object?)BuiltinStyle(style) ?? style;
-        return new JsonObject { ["document"] = (string)d.Name, ["paragraph"] = target, ["style"] = (string)d.Paragraphs[target].Style.NameLocal, ["text"] = ((string)d.Paragraphs[target].Range.Text).TrimEnd('\r') };
+        if (style != null) paragraph.Style = (object?)BuiltinStyle(style) ?? style;
+        return new JsonObject { ["document"] = (string)doc.Name, ["paragraph"] = target, ["style"] = (string)doc.Paragraphs[target].Style.NameLocal, ["text"] = ((string)doc.Paragraphs[target].Range.Text).TrimEnd('\r') };
     }
     private static int? BuiltinStyle(string name)
     {
