@@ -57,7 +57,7 @@ sealed partial class OfficeTools {
     /// carrying only their low 16 bits; all other ints pass through as numbers. Decimals are
     /// narrowed to double, and unknown types fall back to ToString.
     /// </summary>
-    static System.Text.Json.Nodes.JsonNode? Json(object? value) => value switch
+    static JsonNode? Json(object? value) => value switch
     {
         null => null,
         string t => t,
@@ -71,11 +71,11 @@ sealed partial class OfficeTools {
     };
 
     // Each Office app, probed for its open documents and whether they are saved.
-    System.Text.Json.Nodes.JsonNode Status() => new JsonObject
+    JsonNode Status() => new JsonObject
     {
         ["apps"] = new JsonArray(
-            ListDocuments(Excel, "Excel", a => (object)a.Workbooks, d => (bool)d.Saved),
-            ListDocuments(Word, "Word", a => (object)a.Documents, d => (bool)d.Saved),
-            ListDocuments(PowerPoint, "PowerPoint", a => (object)a.Presentations, d => (int)d.Saved != 0))
+            ListDocuments(Excel, "Excel", a => a.Workbooks, d => (bool)d.Saved),
+            ListDocuments(Word, "Word", a => a.Documents, d => (bool)d.Saved),
+            ListDocuments(PowerPoint, "PowerPoint", a => a.Presentations, d => (int)d.Saved != 0))
     };
 }

@@ -35,7 +35,7 @@ internal sealed partial class OfficeTools
             ["workbook"] = (string)workbook.Name,
             ["path"] = (string)workbook.FullName,
             ["saved"] = (bool)workbook.Saved,
-            ["activeSheet"] = (string)((dynamic)workbook.ActiveSheet).Name,
+            ["activeSheet"] = (string)workbook.ActiveSheet.Name,
             ["sheets"] = sheets
         };
     }

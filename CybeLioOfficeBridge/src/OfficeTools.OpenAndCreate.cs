@@ -9,7 +9,7 @@ internal sealed partial class OfficeTools
     /// The extension is lowercased, so matching ignores case. An unlisted extension throws before
     /// any application is started.
     /// </summary>
-    private static string AppFor(string path) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch
+    private static string AppFor(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
         ".xlsx" or ".xlsm" or ".xls" or ".csv" => Excel,
         ".docx" or ".docm" or ".doc" or ".rtf" => Word,
@@ -19,10 +19,10 @@ internal sealed partial class OfficeTools
 
     private JsonNode OpenFile(JsonObject a)
     {
-        var path = System.IO.Path.GetFullPath(S(a, "path"));
+        var path = Path.GetFullPath(S(a, "path"));
         // The existence check runs before any Office application is started, so a bad path never
         // launches one.
-        if (!System.IO.File.Exists(path)) throw new InvalidOperationException("File not found: " + path);
+        if (!File.Exists(path)) throw new InvalidOperationException("File not found: " + path);
         var progId = AppFor(path);
         dynamic app = office.App(progId, visible: true, alert: true, ignoreRemoteRequests: true)!;
         dynamic doc = progId switch

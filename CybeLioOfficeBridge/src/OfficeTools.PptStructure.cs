@@ -14,15 +14,14 @@ internal sealed partial class OfficeTools
         for (int i = 1; i <= (int)presentation.Slides.Count; i++)
         {
             dynamic slide = presentation.Slides[i];
-            var item = new JsonObject
+            slides.Add(new JsonObject
             {
                 ["slide"] = i,
                 ["layout"] = (string)slide.CustomLayout.Name,
                 ["title"] = SlideTitle(slide),
                 ["shapes"] = (int)slide.Shapes.Count,
                 ["hasNotes"] = Notes(slide).Trim().Length > 0
-            };
-            slides.Add(item);
+            });
         }
         // Saved comes back as an integer flag through COM, so any nonzero value counts as saved;
         // slide dimensions are in points.

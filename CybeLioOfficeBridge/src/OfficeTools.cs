@@ -184,13 +184,13 @@ internal sealed partial class OfficeTools
         // The first case-insensitive match wins. If two open documents differ only in case, the
         // lower index is returned.
         for (int i = 1; i <= count; i++)
-            if (string.Equals((string)((dynamic)collection[i]).Name, name, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals((string)collection[i].Name, name, StringComparison.OrdinalIgnoreCase))
                 return collection[i];
         // Names are gathered in a second pass only after the lookup fails, so the error message
         // costs nothing on success.
         var open = new List<string>();
         for (int i = 1; i <= count; i++)
-            open.Add((string)((dynamic)collection[i]).Name);
+            open.Add((string)collection[i].Name);
         throw new InvalidOperationException($"No open {label} named '{name}'. Open: {string.Join(", ", open)}.");
     }
 }
