@@ -7,8 +7,6 @@ namespace CybeLio.OfficeBridge;
 /// <summary>MCP tool definitions for the host bridge — all Office operations (full PowerPoint + Word via COM).</summary>
 internal sealed partial class OfficeTools
 {
-    // ── Word helpers ───────────────────────────────────────────────────
-
     private JsonNode WordContent(JsonObject a)
     {
         dynamic doc = Document(a);

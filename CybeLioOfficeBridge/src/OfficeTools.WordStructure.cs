@@ -7,8 +7,6 @@ namespace CybeLio.OfficeBridge;
 /// a result <see cref="JsonNode"/>. COM late binding (<c>dynamic</c>) throughout.
 /// </summary>
 internal sealed partial class OfficeTools {
-    // ---------------------------------------------------------------- Word
-
     /// <summary>
     /// Word's document structure: headings (paragraph index, level, text) from the outline
     /// levels, total paragraph count, word/table/section/comment counts, tracked changes, and

@@ -142,8 +142,6 @@ internal sealed partial class OfficeTools
         return new Tool(name, description, schema, readOnly, run);
     }
 
-    // ---- Argument readers ---------------------------------------------------
-
     private static string? S(JsonObject a, string key) => a[key]?.GetValue<string>() is { Length: > 0 } s ? s : null;
 
     /// <summary>
