@@ -1,5 +1,5 @@
 namespace CybeLio.OfficeBridge {
-using System; using System.IO; using System.Linq; using System.Text; using System.Text.Json; using System.Text.Json.Nodes; using System.Reflection; using System.Runtime.InteropServices;
+using System; using System.IO; using System.Linq; using System.Text.Json.Nodes;
 internal sealed partial class OfficeTools{
  /// <summary>
  /// ProgIDs of the running Office programs; Target reports one of these through progId so the

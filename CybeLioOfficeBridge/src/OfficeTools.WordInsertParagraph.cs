@@ -1,11 +1,4 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using Process = System.Diagnostics.Process;
-using Thread = System.Threading.Thread;
 
 namespace CybeLio.OfficeBridge;
 

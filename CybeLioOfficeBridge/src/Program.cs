@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace CybeLio.OfficeBridge;
 
 internal sealed partial class OfficeTools
