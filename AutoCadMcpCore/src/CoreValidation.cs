@@ -191,7 +191,7 @@ public static class CoreValidation
         {
             var handle = HexHandle(args); if (!handle.IsValid) return handle;
             var start = Point(args, "axisStart"); if (!start.IsValid) return start;
-            start = Point(args, "axisEnd"); if (!start.IsValid) return start;
+            var end = Point(args, "axisEnd"); if (!end.IsValid) return end;
             // Both points are known to exist at this point. The comparison is on the raw JSON
             // text, so only identically written points are rejected here.
             if (args.GetProperty("axisStart").GetRawText() == args.GetProperty("axisEnd").GetRawText())
@@ -248,7 +248,7 @@ public static class CoreValidation
             if (Try(args, "attributes", out var attributes) && !IsAttributes(attributes)) return Invalid("attributes must map tags to strings.");
         }
         // The attributes object must hold at least one tag, and every value must be a string.
-        if (tool == "autocad_set_block_attributes") { var h = HexHandle(args); if (!h.IsValid) return h; if (!Try(args, "attributes", out var a) || !IsAttributes(a) || !a.EnumerateObject().Any()) return Invalid("attributes must be a nonempty tag-to-string object."); }
+        if (tool == "autocad_set_block_attributes") { var handle = HexHandle(args); if (!handle.IsValid) return handle; if (!Try(args, "attributes", out var attributes) || !IsAttributes(attributes) || !attributes.EnumerateObject().Any()) return Invalid("attributes must be a nonempty tag-to-string object."); }
         if (tool == "autocad_set_layer_state")
         {
             if (!Try(args, "name", out var name) || !IsLayerName(name)) return Invalid("name must be a valid layer name.");
@@ -289,7 +289,7 @@ public static class CoreValidation
         // Only these three version numbers are accepted. A string such as "2018" fails because Int
         // requires a JSON number.
         if (tool == "autocad_export_dwg_copy" && (!Try(args, "version", out var version) || !Int(version, out var versionNumber) || versionNumber is not (2018 or 2013 or 2010))) return Invalid("version must be 2018, 2013 or 2010.");
-        if (tool == "autocad_attach_xref") { var p = Point(args, "position"); if (!p.IsValid) return p; if (Try(args, "overlay", out var overlay) && overlay.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) return Invalid("overlay must be boolean."); }
+        if (tool == "autocad_attach_xref") { var position = Point(args, "position"); if (!position.IsValid) return position; if (Try(args, "overlay", out var overlay) && overlay.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) return Invalid("overlay must be boolean."); }
         if (tool is "autocad_audit" or "autocad_purge")
         {
             var key = tool == "autocad_audit" ? "fix" : "dryRun";
@@ -339,10 +339,14 @@ public static class CoreValidation
     }
     private static bool Try(JsonElement args, string name, out JsonElement value) => args.TryGetProperty(name, out value);
     /// <summary>
-    /// The assignment inside the comparison gives the out value 0 before the short-circuit, and the
-    /// comparison is always true. On any failure, number stays 0 or is set to 0 by TryGetInt32.
+    /// number starts at 0, so it is 0 on any failure: a non-number leaves it untouched, and a
+    /// failed TryGetInt32 sets it to 0.
     /// </summary>
-    private static bool Int(JsonElement value, out int number) => (number = 0) == 0 && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out number);
+    private static bool Int(JsonElement value, out int number)
+    {
+        number = 0;
+        return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out number);
+    }
     private static bool Finite(JsonElement value) => value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) && double.IsFinite(number);
     private static bool ArrayOfPoints(JsonElement value, int min, int max) =>
         value.ValueKind == JsonValueKind.Array && value.GetArrayLength() >= min && value.GetArrayLength() <= max && value.EnumerateArray().All(IsPoint);

@@ -80,8 +80,8 @@ public static class DimensionStyleLogic
     public static string? Check(JsonElement args)
     {
         // textHeight: required and positive-finite
-        if (!args.TryGetProperty("textHeight", out var th)
-            || !PositiveFinite(th))
+        if (!args.TryGetProperty("textHeight", out var textHeight)
+            || !PositiveFinite(textHeight))
             return "textHeight must be positive and finite.";
 
         // arrowSize / scale: optional, but numeric and positive-finite if given
@@ -94,9 +94,9 @@ public static class DimensionStyleLogic
         }
 
         // decimals: optional integer within 0..MaxDecimals
-        if (args.TryGetProperty("decimals", out var dec)
-            && (dec.ValueKind != JsonValueKind.Number
-                || !dec.TryGetInt32(out int n)
+        if (args.TryGetProperty("decimals", out var decimals)
+            && (decimals.ValueKind != JsonValueKind.Number
+                || !decimals.TryGetInt32(out int n)
                 || n < 0
                 || n > MaxDecimals))
             return $"decimals must be an integer 0..{MaxDecimals}.";
