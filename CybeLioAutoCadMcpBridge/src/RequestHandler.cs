@@ -79,14 +79,14 @@ internal sealed partial class RequestHandler
         // would be reported as unknown_tool.
         if (tool == "autocad_batch")
         {
-            var val = CoreValidation.Validate(tool, args);
-            if (!val.IsValid) return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, val.Error));
+            var batchValidation = CoreValidation.Validate(tool, args);
+            if (!batchValidation.IsValid) return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, batchValidation.Error));
             return RunBatch(args);
         }
         if (tool is null || !Tools.TryGetValue(tool, out var handler))
             return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, new BridgeError("unknown_tool", "Tool is not registered.")));
-        var v = CoreValidation.Validate(tool, args);
-        if (!v.IsValid) return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, v.Error));
+        var validation = CoreValidation.Validate(tool, args);
+        if (!validation.IsValid) return JsonSerializer.SerializeToElement(new BridgeResponse(false, null, validation.Error));
         try
         {
             // A using statement over null is legal C# and does nothing, so write tools run here
@@ -103,13 +103,11 @@ internal sealed partial class RequestHandler
         }
     }
 
-    // batch: run each operation through Handle; stopOnError is checked per
-    // result.
     private JsonElement RunBatch(JsonElement args)
     {
         // stopOnError defaults to true; only an explicit JSON false turns it off, so a missing
         // value, null or any other kind keeps stopping on the first failure.
-        var stopOnError = !args.TryGetProperty("stopOnError", out var soe) || soe.ValueKind != JsonValueKind.False;
+        var stopOnError = !args.TryGetProperty("stopOnError", out var stopOnErrorArgument) || stopOnErrorArgument.ValueKind != JsonValueKind.False;
         var operations = args.GetProperty("operations");
         var results = new List<object>();
         var failed = 0;
@@ -130,7 +128,11 @@ internal sealed partial class RequestHandler
             });
             // Every failure is counted in failed, but the loop stops only when stopOnError is on;
             // with it off, all operations run and their failures are still reported.
-            if (!ok && ++failed > 0 && stopOnError) break;
+            if (!ok)
+            {
+                failed++;
+                if (stopOnError) break;
+            }
         }
         var data = new
         {
@@ -204,7 +206,7 @@ internal sealed partial class RequestHandler
         }
     }
 
-    private Autodesk.AutoCAD.DatabaseServices.ObjectId AppendCreatedEntity(
+    private ObjectId AppendCreatedEntity(
         Transaction transaction, BlockTableRecord space, Entity entity)
     {
         var id = space.AppendEntity(entity);
@@ -453,7 +455,7 @@ internal sealed partial class RequestHandler
     {
         // Handles are hex strings. A malformed string throws from Convert.ToInt64, and Handle
         // turns that into an error response.
-        if (!Database.TryGetObjectId(new Autodesk.AutoCAD.DatabaseServices.Handle(Convert.ToInt64(handle, 16)), out var id))
+        if (!Database.TryGetObjectId(new Handle(Convert.ToInt64(handle, 16)), out var id))
             throw new InvalidOperationException($"handle '{handle}' does not exist");
         return id;
     }
@@ -622,10 +624,7 @@ internal sealed partial class RequestHandler
         // SetAttributeFromBlock below reads BlockTransform.
         if (a.TryGetProperty("rotation", out var rotation)) reference.Rotation = rotation.GetDouble();
         if (a.TryGetProperty("scale", out var scale))
-        {
-            var value = scale.GetDouble();
-            reference.ScaleFactors = new Scale3d(value);
-        }
+            reference.ScaleFactors = new Scale3d(scale.GetDouble());
         if (a.TryGetProperty("layer", out var layer))
         {
             var layerName = layer.GetString()!;
@@ -933,7 +932,7 @@ internal sealed partial class RequestHandler
         }
         // Wait up to 50 times 100 ms, that is 5 seconds, for a nonempty file.
         for (var i = 0; i < 50 && (!File.Exists(path) || new FileInfo(path).Length == 0); i++)
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
         if (!File.Exists(path)) throw new InvalidOperationException("plot ended without creating a PDF");
         var length = new FileInfo(path).Length;
         if (length <= 0) throw new InvalidOperationException("plot ended without a nonempty PDF");
@@ -1261,7 +1260,7 @@ internal sealed partial class RequestHandler
     private object GetEntity(JsonElement args)
     {
         using var lockDoc = Document.LockDocument();
-        var handle = new Autodesk.AutoCAD.DatabaseServices.Handle(Convert.ToInt64(args.GetProperty("handle").GetString(), 16));
+        var handle = new Handle(Convert.ToInt64(args.GetProperty("handle").GetString(), 16));
         if (!Database.TryGetObjectId(handle, out var id))
             throw new InvalidOperationException("Entity handle was not found.");
         if (id.IsErased)
