@@ -36,7 +36,7 @@ namespace CybeLio.AutoCadMcpBridge
         /// Set by the watchdogs when SAVEAS or AUDIT stalls or shows a modal; while set, new
         /// requests fail at once instead of queueing behind a blocked main thread.
         /// </summary>
-        private string? _saveModalError;
+        private string? _stalledCommandError;
         private const int MaxBodyBytes = 1 * 1024 * 1024;
 
         private BridgeRuntime(Dispatcher dispatcher)
@@ -168,8 +168,7 @@ namespace CybeLio.AutoCadMcpBridge
                 }
 
                 // Protocol-only methods are answered here without entering AutoCAD's queue.
-                var protocolResult = McpProtocol.DispatchWithoutAutoCad(method);
-                if (protocolResult is { } directResult)
+                if (McpProtocol.DispatchWithoutAutoCad(method) is { } directResult)
                 {
                     await WriteJsonNodeAsync(context, 200, McpProtocol.Result(requestId, directResult)).ConfigureAwait(false);
                     return;
@@ -179,8 +178,7 @@ namespace CybeLio.AutoCadMcpBridge
                     await WriteJsonNodeAsync(context, 200, McpProtocol.Error(requestId, -32601, $"Method not found: {method}")).ConfigureAwait(false);
                     return;
                 }
-                var toolRequest = McpProtocol.ToBridgeRequest(request);
-                if (toolRequest is not { } validatedToolRequest)
+                if (McpProtocol.ToBridgeRequest(request) is not { } validatedToolRequest)
                 {
                     await WriteJsonNodeAsync(context, 200, McpProtocol.Error(requestId, -32602, "tools/call requires params.name (string) and optional params.arguments (object).")).ConfigureAwait(false);
                     return;
@@ -219,7 +217,7 @@ namespace CybeLio.AutoCadMcpBridge
         {
             // Checked before queueing so requests fail fast while a modal dialog blocks the main
             // thread.
-            var blockedByModal = ActiveSaveModalError();
+            var blockedByModal = ActiveStalledCommandError();
             if (blockedByModal is not null)
                 return ErrorElement(new InvalidOperationException(blockedByModal));
 
@@ -227,7 +225,7 @@ namespace CybeLio.AutoCadMcpBridge
             _queue.Enqueue((request, completion));
             // Checked again after enqueueing: a watchdog may have set the error and run FailAll
             // between the first check and Enqueue, which would leave this entry stranded.
-            var modalError = ActiveSaveModalError();
+            var modalError = ActiveStalledCommandError();
             if (modalError is not null)
                 completion.TrySetResult(ErrorElement(new InvalidOperationException(modalError)));
             _dispatcher.BeginInvoke(new Action(DrainQueue));
@@ -238,15 +236,15 @@ namespace CybeLio.AutoCadMcpBridge
             try { return await completion.Task.WaitAsync(timeout, _stop.Token).ConfigureAwait(false); }
             catch (TimeoutException) { completion.TrySetCanceled(); return null; }
         }
-        private string? ActiveSaveModalError()
+        private string? ActiveStalledCommandError()
         {
-            var error = Volatile.Read(ref _saveModalError);
-            if (error is not null && SaveAsModalDialog.IsClosedError(error, SaveAsModalDialog.TryGetMessage()))
+            var error = Volatile.Read(ref _stalledCommandError);
+            if (error is not null && CommandModalDialog.IsClosedError(error, CommandModalDialog.TryGetMessage()))
             {
                 // The error is cleared only once the dialog it names is gone; CompareExchange
                 // keeps a newer error written meanwhile.
-                Interlocked.CompareExchange(ref _saveModalError, null, error);
-                return Volatile.Read(ref _saveModalError);
+                Interlocked.CompareExchange(ref _stalledCommandError, null, error);
+                return Volatile.Read(ref _stalledCommandError);
             }
             return error;
         }
@@ -261,10 +259,10 @@ namespace CybeLio.AutoCadMcpBridge
         }
 
         private static Task WriteStatusAsync(HttpListenerContext context, int status, object payload) =>
-            WriteJsonAsync(context, status, System.Text.Json.JsonSerializer.SerializeToElement(payload));
+            WriteJsonAsync(context, status, JsonSerializer.SerializeToElement(payload));
 
         private static Task WriteJsonNodeAsync(HttpListenerContext context, int status, JsonNode payload) =>
-            WriteJsonAsync(context, status, System.Text.Json.JsonSerializer.SerializeToElement(payload));
+            WriteJsonAsync(context, status, JsonSerializer.SerializeToElement(payload));
 
         private static async Task WriteJsonAsync(HttpListenerContext context, int status, JsonElement payload)
         {
@@ -305,7 +303,7 @@ namespace CybeLio.AutoCadMcpBridge
                         // Only one SAVEAS or AUDIT runs at a time; anything queued behind it waits
                         // until its finally block calls DrainQueue.
                         _commandInProgress = true;
-                        _ = ProcessSaveAsAsync(pending);
+                        _ = ProcessLongCommandAsync(pending);
                         return;
                     }
                     else
@@ -318,13 +316,13 @@ namespace CybeLio.AutoCadMcpBridge
             catch (Exception exception) { FailAll(exception); }
         }
 
-        private async Task ProcessSaveAsAsync((JsonElement Request, TaskCompletionSource<JsonElement> Completion) pending)
+        private async Task ProcessLongCommandAsync((JsonElement Request, TaskCompletionSource<JsonElement> Completion) pending)
         {
             JsonElement result = default;
             using var watchdog = new CancellationTokenSource();
             var command = pending.Request.GetProperty("tool").GetString() == "autocad_audit" ? "AUDIT" : "SAVEAS";
-            _ = FailStalledSaveAsync(pending.Completion, watchdog.Token, command);
-            _ = WatchSaveModalAsync(pending.Completion, watchdog.Token, command);
+            _ = FailStalledCommandAsync(pending.Completion, watchdog.Token, command);
+            _ = WatchCommandModalAsync(pending.Completion, watchdog.Token, command);
             try
             {
                 if (!pending.Completion.Task.IsCompleted)
@@ -345,7 +343,7 @@ namespace CybeLio.AutoCadMcpBridge
                     // Result stays Undefined when a watchdog completed the request first, so the
                     // watchdog's error is kept.
                     if (result.ValueKind != JsonValueKind.Undefined) pending.Completion.TrySetResult(result);
-                    Volatile.Write(ref _saveModalError, null);
+                    Volatile.Write(ref _stalledCommandError, null);
                     _commandInProgress = false;
                     // Drains requests that queued while the command ran.
                     DrainQueue();
@@ -353,7 +351,7 @@ namespace CybeLio.AutoCadMcpBridge
             }
         }
 
-        private async Task FailStalledSaveAsync(
+        private async Task FailStalledCommandAsync(
             TaskCompletionSource<JsonElement> completion,
             CancellationToken cancellation,
             string command)
@@ -364,13 +362,13 @@ namespace CybeLio.AutoCadMcpBridge
             var message = $"{command} did not finish; AutoCAD may be waiting for another command prompt. Cancel the command in AutoCAD before retrying.";
             // Setting the error makes later requests fail fast until the command is cancelled in
             // AutoCAD.
-            Volatile.Write(ref _saveModalError, message);
+            Volatile.Write(ref _stalledCommandError, message);
             var exception = new InvalidOperationException(message);
             completion.TrySetResult(ErrorElement(exception));
             FailAll(exception);
         }
 
-        private async Task WatchSaveModalAsync(
+        private async Task WatchCommandModalAsync(
             TaskCompletionSource<JsonElement> completion,
             CancellationToken cancellation,
             string command)
@@ -382,12 +380,11 @@ namespace CybeLio.AutoCadMcpBridge
                     // Polls every 250 ms for a blocking dialog, stopping once the command
                     // completes or the watchdog is cancelled.
                     await Task.Delay(250, cancellation).ConfigureAwait(false);
-                    var modalMessage = SaveAsModalDialog.TryGetMessage();
+                    var modalMessage = CommandModalDialog.TryGetMessage();
                     if (modalMessage is null) continue;
                     var error = $"{command} stopped by AutoCAD Message: {modalMessage} Close the dialog in AutoCAD before retrying.";
-                    Volatile.Write(ref _saveModalError, error);
-                    var element = ErrorElement(new InvalidOperationException(error));
-                    completion.TrySetResult(element);
+                    Volatile.Write(ref _stalledCommandError, error);
+                    completion.TrySetResult(ErrorElement(new InvalidOperationException(error)));
                     FailAll(new InvalidOperationException(error));
                     return;
                 }
@@ -402,7 +399,7 @@ namespace CybeLio.AutoCadMcpBridge
         }
 
         private static JsonElement ErrorElement(Exception ex) =>
-            System.Text.Json.JsonSerializer.SerializeToElement(
+            JsonSerializer.SerializeToElement(
                 new { ok = false, error = "autocad_error", message = ex.Message });
 
         public void Dispose()

@@ -7,7 +7,7 @@ namespace CybeLio.AutoCadMcpBridge
     /// Finds the modal message box AutoCAD shows while SAVEAS or AUDIT runs (a visible standard dialog window of this
     /// process) and reads its text through user32. Where there are no such windows it answers null and never throws.
     /// </summary>
-    internal static class SaveAsModalDialog
+    internal static class CommandModalDialog
     {
         private const string DialogClass = "#32770";
         private const string MessageMarker = "AutoCAD Message: ";
