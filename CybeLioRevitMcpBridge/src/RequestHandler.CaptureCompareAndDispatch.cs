@@ -42,8 +42,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 		}
 		using var beforeBitmap = LoadBitmap(File.ReadAllBytes(Path.Combine(beforeDir, "image.png")));
 		using var afterBitmap = LoadBitmap(File.ReadAllBytes(Path.Combine(afterDir, "image.png")));
-		var bf = ReadPixels(beforeBitmap);
-		var af = ReadPixels(afterBitmap);
+		var beforePixels = ReadPixels(beforeBitmap);
+		var afterPixels = ReadPixels(afterBitmap);
 		int width = beforeBitmap.Width, height = beforeBitmap.Height;
 		var output = new int[width * height];
 		// The origin is projected onto the shared right and up axes, and the difference is the pan
@@ -51,57 +51,57 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 		// has passed.
 		state.shiftU = OffsetU(beforeFrame) - OffsetU(afterFrame);
 		state.shiftV = OffsetV(beforeFrame) - OffsetV(afterFrame);
-		var beforeVetted = new bool[width * height];
-		var afterVetted = new bool[width * height];
-		var beforeLines = new bool[width * height];
+		var inAfterImage = new bool[width * height];
 		var afterLines = new bool[width * height];
-		var afterHasLine = new bool[af.Length];
-		for (int i = 0; i < af.Length; i++)
-			afterHasLine[i] = Luma(af[i]) < 200;
+		var beforeLines = new bool[width * height];
+		var colourChanged = new bool[width * height];
+		var afterHasLine = new bool[afterPixels.Length];
+		for (int i = 0; i < afterPixels.Length; i++)
+			afterHasLine[i] = Luma(afterPixels[i]) < 200;
 		for (int displayV = 0; displayV < height; displayV++)
 		{
-			int untilV = state.ToRow(displayV);
+			int firstRow = state.ToRow(displayV);
 			// Keeps the row span at least one pixel wide, so a zoom-in where two display rows map
 			// to the same after row still searches one row.
-			int sinceV = Math.Max(untilV + 1, state.ToRow(displayV + 1));
+			int endRow = Math.Max(firstRow + 1, state.ToRow(displayV + 1));
 			// The display pixel's centre is what decides whether the pixel is inside the after
 			// image and which after pixel is compared for colour.
-			int window_V0 = state.ToRow(displayV + 0.5);
+			int centreRow = state.ToRow(displayV + 0.5);
 			for (int displayU = 0; displayU < width; displayU++)
 			{
 				int i = displayV * width + displayU;
-				int untilU = state.ToColumn(displayU);
-				int sinceU = Math.Max(untilU + 1, state.ToColumn(displayU + 1));
-				int window_u0 = state.ToColumn(displayU + 0.5);
-				if (window_u0 < 0 || window_V0 < 0 || window_u0 >= afterBitmap.Width || window_V0 >= afterBitmap.Height)
+				int firstColumn = state.ToColumn(displayU);
+				int endColumn = Math.Max(firstColumn + 1, state.ToColumn(displayU + 1));
+				int centreColumn = state.ToColumn(displayU + 0.5);
+				if (centreColumn < 0 || centreRow < 0 || centreColumn >= afterBitmap.Width || centreRow >= afterBitmap.Height)
 					continue;                                   // outside the after image: not compared
-				beforeVetted[i] = true;
-				beforeLines[i] = Luma(bf[i]) < 200;
+				inAfterImage[i] = true;
+				beforeLines[i] = Luma(beforePixels[i]) < 200;
 				// Marks the pixel as a line in the after image when any after pixel in the cell
 				// this display pixel maps to is dark (luma below 200). The search stops at the
 				// first hit, and the cell is clipped to the after image bounds.
-				for (int v = Math.Max(0, untilV); v < Math.Min(afterBitmap.Height, sinceV) && !afterVetted[i]; v++)
-				for (int u = Math.Max(0, untilU); u < Math.Min(afterBitmap.Width, sinceU); u++)
-					if (afterHasLine[v * afterBitmap.Width + u]) { afterVetted[i] = true; break; }
-				int j = window_V0 * afterBitmap.Width + window_u0;
+				for (int v = Math.Max(0, firstRow); v < Math.Min(afterBitmap.Height, endRow) && !afterLines[i]; v++)
+				for (int u = Math.Max(0, firstColumn); u < Math.Min(afterBitmap.Width, endColumn); u++)
+					if (afterHasLine[v * afterBitmap.Width + u]) { afterLines[i] = true; break; }
+				int j = centreRow * afterBitmap.Width + centreColumn;
 				// The colour test picks one after pixel at the mapped centre. A jump in any
 				// channel above 48 out of 255 counts as a change, because ColorDistance takes the
 				// largest single-channel difference.
-				afterLines[i] = ColorDistance(bf[i], af[j]) > 48;
+				colourChanged[i] = ColorDistance(beforePixels[i], afterPixels[j]) > 48;
 			}
 		}
 		// Lines within two pixels of a line in the other capture count as unchanged.
-		var beforeAligned = Dilate(beforeLines, width, height, 2);
+		var nearBeforeLine = Dilate(beforeLines, width, height, 2);
 		// The mask from the after-image line search is dilated. It covers the whole mapped cell,
 		// so it also absorbs resampling when the scales differ.
-		var afterAligned = Dilate(afterVetted, width, height, 2);
-		long filled = 0, added = 0, removed = 0, outside = 0;
+		var nearAfterLine = Dilate(afterLines, width, height, 2);
+		long changedPixels = 0, added = 0, removed = 0, outside = 0;
 		int left = int.MaxValue, top = int.MaxValue, right = -1, bottom = -1;
 		for (int v = 0; v < height; v++)
 		for (int u = 0; u < width; u++)
 		{
-			int i = v * width + u, faded = Fade(bf[i]);
-			if (!beforeVetted[i])
+			int i = v * width + u, faded = Fade(beforePixels[i]);
+			if (!inAfterImage[i])
 			{
 				outside++;
 				// Keeps the red and green of the faded grey but clears the low bits of blue and
@@ -113,24 +113,24 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 			int color;
 			// Order sets priority. A pixel that is both added and removed counts as added, and
 			// orange is only used away from lines in both captures.
-			if (afterVetted[i] && !beforeAligned[i])
+			if (afterLines[i] && !nearBeforeLine[i])
 			{
 				added++;
 				color = unchecked((int)0xFF1A9E3A); // green: drawn only after
 			}
-			else if (beforeLines[i] && !afterAligned[i])
+			else if (beforeLines[i] && !nearAfterLine[i])
 			{
 				removed++;
 				color = unchecked((int)0xFFD7263D); // red: drawn only before
 			}
-			else if (afterLines[i] && !beforeAligned[i] && !afterAligned[i])
+			else if (colourChanged[i] && !nearBeforeLine[i] && !nearAfterLine[i])
 				color = unchecked((int)0xFFF29E1F); // orange: colour changed away from lines (fills, shading)
 			else
 			{
 				output[i] = faded;
 				continue;
 			}
-			filled++;
+			changedPixels++;
 			output[i] = color;
 			left = Math.Min(left, u);
 			top = Math.Min(top, v);
@@ -161,7 +161,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 			};
 		return new ImageToolResult(new
 		{
-			bridgeContractVersion = RequestHandler.BridgeContractVersion,
+			bridgeContractVersion = BridgeContractVersion,
 			method = "m",
 			diffId,
 			beforeCapture = before.CaptureId,
@@ -176,11 +176,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 				height,
 				comparedPixels = (long)width * height - outside,
 				outsidePixels = outside,
-				differentPixels = filled,
-				differentFraction = (long)width * height - outside == 0 ? 0 : Math.Round((double)filled / ((long)width * height - outside), 6),
+				differentPixels = changedPixels,
+				differentFraction = (long)width * height - outside == 0 ? 0 : Math.Round((double)changedPixels / ((long)width * height - outside), 6),
 				added,
 				removed,
-				recolored = filled - added - removed
+				recolored = changedPixels - added - removed
 			},
 			changedRegion,
 			elementIds = new
@@ -417,10 +417,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 		if (method is not ("tools/call" or "resources/read" or "prompts/get"))
 			throw new InvalidOperationException("Unsupported MCP method.");
 		var paramsElement = request.GetProperty("params");
-		var optionalDocument = uiApplication.ActiveUIDocument?.Document;
+		var document = uiApplication.ActiveUIDocument?.Document;
 		// Every remaining method needs an open document, including resources and prompts.
-		if (optionalDocument == null) throw new InvalidOperationException("No active Revit document.");
-		var document = optionalDocument;
+		if (document == null) throw new InvalidOperationException("No active Revit document.");
 		if (method == "resources/read")
 		{
 			var uri = paramsElement.GetProperty("uri").GetString() ?? throw new InvalidOperationException("Resource uri is required.");
@@ -433,12 +432,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 			return JsonSerializer.SerializeToElement(GetPrompt(document, name, promptArguments));
 		}
 		var toolName = paramsElement.GetProperty("name").GetString() ?? throw new InvalidOperationException("Tool name is required.");
-		var toolArguments = paramsElement.TryGetProperty("arguments", out var args) ? args : JsonSerializer.SerializeToElement<object>(new { });
+		var toolArguments = paramsElement.TryGetProperty("arguments", out var args) ? args : JsonSerializer.SerializeToElement(new { });
 		// Cacheable tools return through CachedToolCall and skip the image wrapping below.
 		if (CacheableTools.Contains(CacheName(toolName)))
 			return CachedToolCall(uiApplication, document, toolName, toolArguments);
 		var value = CallTool(uiApplication, document, toolName, toolArguments);
-		if (value is RequestHandler.ImageToolResult visual)
+		if (value is ImageToolResult visual)
 			return JsonSerializer.SerializeToElement(new
 			{
 				content = new object[]

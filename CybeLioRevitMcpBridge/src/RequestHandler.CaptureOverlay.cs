@@ -163,7 +163,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
 
         var labels = new List<object>();
-        var anchored = new List<long>();
+        var unlabelled = new List<long>();
         using var bitmap = LoadBitmap(File.ReadAllBytes(Path.Combine(folder, "image.png")));
         using (var graphics = Graphics.FromImage(bitmap))
         {
@@ -178,11 +178,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 var anchor = OverlayAnchor(element);
                 // This list collects the ids that got no label, whether they had no anchor or
                 // their anchor fell outside the image.
-                if (anchor is null) { anchored.Add(element.Id.Value); continue; }
+                if (anchor is null) { unlabelled.Add(element.Id.Value); continue; }
                 var (right, up) = PaperPoint(frame, anchor);
                 var (px, py) = PixelOf(frame, right, up);
                 // A model can project far outside the paper; only elements inside the image are labelled.
-                if (px < 0 || py < 0 || px >= bitmap.Width || py >= bitmap.Height) { anchored.Add(element.Id.Value); continue; }
+                if (px < 0 || py < 0 || px >= bitmap.Width || py >= bitmap.Height) { unlabelled.Add(element.Id.Value); continue; }
                 var kind = NodeKind(element);
                 var text = element.Id.Value.ToString(CultureInfo.InvariantCulture);
                 var colour = KindColor(kind);
@@ -211,16 +211,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var overlayId = "ovl-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
         File.WriteAllBytes(Path.Combine(folder, overlayId + ".png"), png);
         // The stored file is always the full-size PNG. Only the inline copy may be reduced.
-        var (inline, inlined, inlineSide) = InlinePng(png, bitmap.Width, bitmap.Height);
+        var (inline, inlineWidth, inlineHeight) = InlinePng(png, bitmap.Width, bitmap.Height);
 
         return new ImageToolResult(new
         {
             contractVersion = BridgeContractVersion, captureId = meta.CaptureId, overlayId, sceneId = meta.SceneId,
             captureRevision = meta.ModelRevision, currentRevision = ModelRevision(document),
             view = new { id = meta.ViewId, name = meta.ViewName, viewType = meta.ViewType },
-            image = new { width = bitmap.Width, height = bitmap.Height, sha256 = Sha256Hex(png), baseImageSha256 = meta.ImageSha256, inlinedWidth = inlined, inlineSaturationSide = inlineSide },
+            image = new { width = bitmap.Width, height = bitmap.Height, sha256 = Sha256Hex(png), baseImageSha256 = meta.ImageSha256, inlinedWidth = inlineWidth, inlineSaturationSide = inlineHeight },
             label = "label = element id; anchor = location point, curve midpoint or bounding-box centre; colours by kind",
-            labels, anchorUnavailable = anchored.Count == 0 ? null : anchored.ToArray(), notes = notes.ToArray()
+            labels, anchorUnavailable = unlabelled.Count == 0 ? null : unlabelled.ToArray(), notes = notes.ToArray()
         }, inline);
     }
 

@@ -118,7 +118,7 @@ namespace CybeLio.RevitMcpBridge
             bool stored = bytes <= CacheEntryByteLimit;
             if (stored) Store(new CacheEntry(key, doc, CacheName(name), body, bytes, computeMs, DateTime.UtcNow));
             else cacheSkippedTooLarge++;
-            if (response is JsonObject result2) result2["cache"] = JsonSerializer.SerializeToNode(new { hit = false, entry_age_ms = 0L, compute_ms = computeMs, key_prefix = key[..16], stored });
+            if (response is JsonObject responseObject) responseObject["cache"] = JsonSerializer.SerializeToNode(new { hit = false, entry_age_ms = 0L, compute_ms = computeMs, key_prefix = key[..16], stored });
             return JsonSerializer.SerializeToElement(new { content = new object[] { new { type = "text", text = response.ToJsonString() } }, structuredContent = response });
         }
 
@@ -294,7 +294,7 @@ namespace CybeLio.RevitMcpBridge
             var (record, png, width, height) = CaptureCore(document, view, px, crop, sceneId, warnings);
             var frame = record.Frame!;
             var visible = record.VisibleElementIds!;
-            (byte[] inline, int inlinePixels, int inlinePasses) = InlinePng(png, width, height);
+            (byte[] inline, int inlineWidth, int inlineHeight) = InlinePng(png, width, height);
             var hidden = HiddenInView(document, view);
             return new ImageToolResult(new
             {
@@ -311,7 +311,7 @@ namespace CybeLio.RevitMcpBridge
                 {
                     width = width, height = height,
                     sha256 = record.ImageSha256, bytes = png.Length,
-                    inline_width = inlinePixels, inline_fit_passes = inlinePasses
+                    inline_width = inlineWidth, inline_fit_passes = inlineHeight
                 },
                 frame_known = frame is not null,
                 visible_element_count = visible.Length,
