@@ -298,7 +298,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object Inspect(Document document, long id)
     {
         var element = document.GetElement(new ElementId(id));
-        return new ElementSummary2<long, string?, string?>(id, element?.Category?.Name, element?.Name);
+        return new ElementSummary<long, string?, string?>(id, element?.Category?.Name, element?.Name);
     }
 
     private static IEnumerable<object> FieldChanges(JsonNode? before, JsonNode? after, string path = "")

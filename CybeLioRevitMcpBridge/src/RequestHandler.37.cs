@@ -149,16 +149,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             {
                 if (!before.TryGetValue(id, out var snapshot))
                 {
-                    return new ElementSummary2<long, string?, string?>(id, null, null);
+                    return new ElementSummary<long, string?, string?>(id, null, null);
                 }
 
-                return new ElementSummary2<long, string?, string?>(
+                return new ElementSummary<long, string?, string?>(
                     id,
                     snapshot["category"]?.GetValue<string>(),
                     snapshot["name"]?.GetValue<string>());
             }
 
-            return new ElementSummary2<long, string?, string?>(id, element.Category?.Name, element.Name);
+            return new ElementSummary<long, string?, string?>(id, element.Category?.Name, element.Name);
         }
 
         internal bool HasSnapshot(long id)
