@@ -15,14 +15,14 @@ internal sealed partial class RequestHandler : UI.IExternalEventHandler, IDispos
    /// metres and rounded to six decimals. An element with no matching double parameter adds
    /// nothing.
    /// </summary>
-   private static void AddCubicMetresValue(string key, DB.BuiltInParameter id, ref DimensionContext a)
+   private static void AddCubicMetresValue(string key, DB.BuiltInParameter id, ref DimensionContext context)
    {
-      var volumeParameter = FindDoubleParameter(id, ref a);
+      var volumeParameter = FindDoubleParameter(id, ref context);
       if (volumeParameter is not null)
       {
          // TryAdd keeps the first value stored under a key, so a later call with the same key
          // never overwrites it.
-         a.values.TryAdd(key, Math.Round(volumeParameter.AsDouble() * CubicMetresPerCubicFoot, 6));
+         context.values.TryAdd(key, Math.Round(volumeParameter.AsDouble() * CubicMetresPerCubicFoot, 6));
       }
    }
 
@@ -30,9 +30,9 @@ internal sealed partial class RequestHandler : UI.IExternalEventHandler, IDispos
    /// Returns null when the wall lacks the parameter or it holds no value, so callers can tell
    /// "unset" apart from zero.
    /// </summary>
-   private static double? ReadWallDouble(DB.BuiltInParameter id, ref WallContext a)
+   private static double? ReadWallDouble(DB.BuiltInParameter id, ref WallContext context)
    {
-      var parameter = a.wall.get_Parameter(id);
+      var parameter = context.wall.get_Parameter(id);
       return parameter is { HasValue: true } ? FeetToMetres(parameter.AsDouble()) : null;
    }
 

@@ -117,18 +117,18 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     internal static object ModelRevision(Document document)
     {
-        var (savedId, savedGuid) = SavedVersion(document);
+        var (saves, guid) = SavedVersion(document);
         // The id is "guid:saves:changes". With 4 saves, 3 local changes and an unsaved file it
         // reads "unsaved:0:3" or "<guid>:4:3". Any edit or save changes it, while undo and redo do
         // not.
         long localChanges = ChangeCount(document);
-        return new { Id = $"{savedGuid}:{savedId}:{localChanges}", SavedId = savedGuid, SaveCount = savedId, LocalChanges = localChanges };
+        return new { Id = $"{guid}:{saves}:{localChanges}", SavedId = guid, SaveCount = saves, LocalChanges = localChanges };
     }
 
     internal static string ModelRevisionId(Document document)
     {
-        var (savedId, savedGuid) = SavedVersion(document);
-        return $"{savedGuid}:{savedId}:{ChangeCount(document)}";
+        var (saves, guid) = SavedVersion(document);
+        return $"{guid}:{saves}:{ChangeCount(document)}";
     }
 
     private static (int saves, string guid) SavedVersion(Document document)
@@ -137,14 +137,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         int saves = version?.NumberOfSaves ?? 0;
         string guid = version?.VersionGUID.ToString() ?? "unsaved";
         var known = versionAtSave.AddOrUpdate(DocumentKey(document), (saves, guid),
-            (_, k) => k.saves == saves ? k : (saves, guid));   // a lower count means a new/reverted history: restart
+            (_, previous) => previous.saves == saves ? previous : (saves, guid));   // a lower count means a new/reverted history: restart
         return (known.saves, known.guid);
     }
 
     private static long ChangeCount(Document document) =>
         changeCounters.TryGetValue(DocumentKey(document), out var count) ? count : 0;
 
-    /// <summary>Undo→retry must report the same §Y.revision as a read, so a
+    /// <summary>Undo→retry must report the same revision as a read, so a
     /// straggling non-main-thread Revit event cannot fabricate a new base.</summary>
     private static void RestoreChangeCount(Document document, long count) =>
         changeCounters[DocumentKey(document)] = count;
@@ -261,7 +261,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         StartCapturingFailures(transaction);
         // The transaction is not rolled back here; a throw leaves cleanup to disposal of the using
         // variable.
-        var toposolid = Toposolid.Create(document, points, type.Id, level.Id) as Element
+        var toposolid = Toposolid.Create(document, points, type.Id, level.Id)
             ?? throw new InvalidOperationException("Revit could not create the Toposolid from the supplied points.");
         CommitOrExplain(transaction, null);
         return new { toposolidId = toposolid.Id.Value, levelId = level.Id.Value, toposolidTypeId = type.Id.Value, pointCount = points.Count };
