@@ -78,7 +78,7 @@ namespace CybeLio.RevitMcpBridge
         public BridgeRuntime(UIControlledApplication application)
         {
             version = application.ControlledApplication.VersionNumber;
-            if (!string.Equals(version, "2027", StringComparison.Ordinal))
+            if (!string.Equals(version, BuildMetadata.ExpectedRevitYear, StringComparison.Ordinal))
                 throw new InvalidOperationException("This AI Forum Revit MCP bridge was built for Revit 2027, but Revit " + version + " is running. Install the matching year artifact.");
             port = PortForVersion(version);
             handler = new RequestHandler(queue);
