@@ -352,8 +352,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static string[] SiteCapabilities()
     {
-        var values = new List<string> { "toposolid-create", "toposolid-shape", "toposolid-subdivision", "bounded-points", "dry-run", "property-lines" };
-        return values.ToArray();
+        return new[] { "toposolid-create", "toposolid-shape", "toposolid-subdivision", "bounded-points", "dry-run", "property-lines" };
     }
 
     /// <summary>
