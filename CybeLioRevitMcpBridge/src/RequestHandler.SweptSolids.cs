@@ -9,15 +9,15 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object CreateSweptSolid(Document document, JsonElement args)
     {
         // Only a JSON literal true enables a dry run; "true" or 1 mean a real commit.
-        var dryRun = args.TryGetProperty("dryRun", out var drp)
-                     && drp.ValueKind == JsonValueKind.True;
+        var dryRun = args.TryGetProperty("dryRun", out var dryRunElement)
+                     && dryRunElement.ValueKind == JsonValueKind.True;
 
         XYZ[] ReadPath(JsonElement parent)
         {
-            if (!parent.TryGetProperty("path", out var p) ||
-                p.ValueKind != JsonValueKind.Array || p.GetArrayLength() < 2 || p.GetArrayLength() > 200)
+            if (!parent.TryGetProperty("path", out var rawPath) ||
+                rawPath.ValueKind != JsonValueKind.Array || rawPath.GetArrayLength() < 2 || rawPath.GetArrayLength() > 200)
                 throw new InvalidOperationException("path must contain 2 to 200 3D points.");
-            var values = p.EnumerateArray().Select((point, index) =>
+            var values = rawPath.EnumerateArray().Select((point, index) =>
             {
                 if (point.ValueKind != JsonValueKind.Array || point.GetArrayLength() != 3)
                     throw new InvalidOperationException($"path[{index}] must contain exactly 3 numbers.");
@@ -37,10 +37,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         double[][] ReadProfile(JsonElement parent)
         {
-            if (!parent.TryGetProperty("profile", out var p) ||
-                p.ValueKind != JsonValueKind.Array || p.GetArrayLength() < 3 || p.GetArrayLength() > 200)
+            if (!parent.TryGetProperty("profile", out var rawProfile) ||
+                rawProfile.ValueKind != JsonValueKind.Array || rawProfile.GetArrayLength() < 3 || rawProfile.GetArrayLength() > 200)
                 throw new InvalidOperationException("profile must contain 3 to 200 local 2D points.");
-            var values = p.EnumerateArray().Select((point, index) =>
+            var values = rawProfile.EnumerateArray().Select((point, index) =>
             {
                 if (point.ValueKind != JsonValueKind.Array || point.GetArrayLength() != 2)
                     throw new InvalidOperationException($"profile[{index}] must contain exactly 2 numbers.");
@@ -83,27 +83,27 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         // A missing category defaults to generic model. A present but null or unlisted value
         // reaches the throwing branch.
-        var categoryName = args.TryGetProperty("categoryName", out var cp) ? cp.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var categoryElement) ? categoryElement.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
             _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
-        using var tx = new Transaction(document, "AI Forum MCP: create swept solid");
-        StartCapturingFailures(tx);
-        var direct = DirectShape.CreateElement(document, new ElementId(category));
-        direct.SetShape(new GeometryObject[] { solid });
+        using var transaction = new Transaction(document, "AI Forum MCP: create swept solid");
+        StartCapturingFailures(transaction);
+        var shape = DirectShape.CreateElement(document, new ElementId(category));
+        shape.SetShape(new GeometryObject[] { solid });
         // An empty or null name is ignored; longer names are cut to 200 characters.
         if (args.TryGetProperty("name", out var name) && name.GetString() is { Length: > 0 } value)
-            direct.Name = value[..Math.Min(value.Length, 200)];
+            shape.Name = value[..Math.Min(value.Length, 200)];
         // The id is read before rollback because a rolled-back element no longer exists; a dry run
         // reports null instead.
-        var id = direct.Id.Value;
+        var id = shape.Id.Value;
         // A dry run still builds the shape inside the transaction, so geometry and naming errors
         // surface without anything being saved.
-        if (dryRun) tx.RollBack();
-        else CommitOrExplain(tx);
+        if (dryRun) transaction.RollBack();
+        else CommitOrExplain(transaction);
         // The volume comes from the in-memory solid, so a dry run reports it too.
         return new { elementId = dryRun ? (long?)null : id, committed = !dryRun, dryRun,
                      category = category.ToString(), pathPoints = path.Length,
@@ -112,8 +112,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object CreateSplineSweptSolid(Document document, JsonElement args)
     {
-        var dryRun = args.TryGetProperty("dryRun", out var drp)
-                     && drp.ValueKind == JsonValueKind.True;
+        var dryRun = args.TryGetProperty("dryRun", out var dryRunElement)
+                     && dryRunElement.ValueKind == JsonValueKind.True;
         // Three to the shared limit of control points are accepted, so the spline path always has
         // at least two spans of control polygon.
         if (!args.TryGetProperty("path", out var path)
@@ -131,10 +131,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }).ToArray();
         if (controls.Zip(controls.Skip(1), (a, b) => a.DistanceTo(b)).Any(distance => distance < 0.0001))
             throw new InvalidOperationException("path contains a degenerate segment.");
-        if (!args.TryGetProperty("profile", out var p) || p.ValueKind != JsonValueKind.Array
-                || p.GetArrayLength() < 3 || p.GetArrayLength() > 200)
+        if (!args.TryGetProperty("profile", out var rawProfile) || rawProfile.ValueKind != JsonValueKind.Array
+                || rawProfile.GetArrayLength() < 3 || rawProfile.GetArrayLength() > 200)
             throw new InvalidOperationException("profile must contain 3 to 200 local 2D points.");
-        var values = p.EnumerateArray().Select((point, index) =>
+        var profile = rawProfile.EnumerateArray().Select((point, index) =>
         {
             if (point.ValueKind != JsonValueKind.Array || point.GetArrayLength() != 2)
                 throw new InvalidOperationException($"profile[{index}] must contain exactly 2 numbers.");
@@ -143,45 +143,45 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 throw new InvalidOperationException($"profile[{index}] is outside the allowed finite range.");
             return row;
         }).ToArray();
-        if (values.Zip(values.Skip(1).Append(values[0]), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
+        if (profile.Zip(profile.Skip(1).Append(profile[0]), (a, b) => Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2))).Any(distance => distance < 0.0001))
             throw new InvalidOperationException("profile contains a degenerate edge.");
         // The frame is built from the first control-polygon leg, using the same seed rule as the
         // straight sweep.
         var tangent = (controls[1] - controls[0]).Normalize();
-        var xhint = Math.Abs(tangent.DotProduct(XYZ.BasisZ)) > 0.95 ? XYZ.BasisX : XYZ.BasisZ;
-        var axisU = tangent.CrossProduct(xhint).Normalize();
+        var seed = Math.Abs(tangent.DotProduct(XYZ.BasisZ)) > 0.95 ? XYZ.BasisX : XYZ.BasisZ;
+        var axisU = tangent.CrossProduct(seed).Normalize();
         var axisV = tangent.CrossProduct(axisU).Normalize();
-        var worldProfile = values.Select(point => controls[0] + axisU * point[0] + axisV * point[1]).ToArray();
+        var worldProfile = profile.Select(point => controls[0] + axisU * point[0] + axisV * point[1]).ToArray();
         var profileLoop = new CurveLoop();
         for (var index = 0; index < worldProfile.Length; index++)
             profileLoop.Append(Line.CreateBound(worldProfile[index], worldProfile[(index + 1) % worldProfile.Length]));
         // Equal weights of 1 make the curve a plain, non-rational spline over the control points.
         var weights = Enumerable.Repeat(1.0, controls.Length).ToArray();
-            var pathCurve = NurbSpline.CreateCurve(controls, weights);
+        var pathCurve = NurbSpline.CreateCurve(controls, weights);
         var pathLoop = new CurveLoop();
         // The spline is the only curve in the path loop, so index 0 in the sweep call refers to
         // it.
         pathLoop.Append(pathCurve);
         var solid = GeometryCreationUtilities.CreateSweptGeometry(
             pathLoop, 0, 0, new List<CurveLoop> { profileLoop });
-        var categoryName = args.TryGetProperty("categoryName", out var cp) ? cp.GetString() : "OST_GenericModel";
+        var categoryName = args.TryGetProperty("categoryName", out var categoryElement) ? categoryElement.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
             "OST_Mass" => BuiltInCategory.OST_Mass,
             _ => throw new InvalidOperationException("categoryName must be OST_GenericModel or OST_Mass.")
         };
-        using var tx = new Transaction(document, "AI Forum MCP: create spline swept solid");
-        StartCapturingFailures(tx);
-        var direct = DirectShape.CreateElement(document, new ElementId(category));
-        direct.SetShape(new GeometryObject[] { solid });
+        using var transaction = new Transaction(document, "AI Forum MCP: create spline swept solid");
+        StartCapturingFailures(transaction);
+        var shape = DirectShape.CreateElement(document, new ElementId(category));
+        shape.SetShape(new GeometryObject[] { solid });
         if (args.TryGetProperty("name", out var name) && name.GetString() is { Length: > 0 } value)
-            direct.Name = value[..Math.Min(value.Length, 200)];
-        var id = direct.Id.Value;
-        if (dryRun) tx.RollBack();
-        else CommitOrExplain(tx);
+            shape.Name = value[..Math.Min(value.Length, 200)];
+        var id = shape.Id.Value;
+        if (dryRun) transaction.RollBack();
+        else CommitOrExplain(transaction);
         return new { elementId = dryRun ? (long?)null : id, committed = !dryRun, dryRun,
                      category = category.ToString(), pathPoints = controls.Length,
-                     profilePoints = values.Length, volume = solid.Volume };
+                     profilePoints = profile.Length, volume = solid.Volume };
     }
 }
