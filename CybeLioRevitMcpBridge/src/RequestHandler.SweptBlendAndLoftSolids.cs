@@ -1,14 +1,8 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using ADB = Autodesk.Revit.DB;
-using ADBA = Autodesk.Revit.DB.Architecture;
-using ADBE = Autodesk.Revit.DB.Electrical;
 
 namespace CybeLio.RevitMcpBridge;
 
@@ -115,11 +109,11 @@ internal sealed partial class RequestHandler
             throw new InvalidOperationException("Swept-blend profiles must start at parameter 0 and end at parameter 1.");
         }
 
-        // Every knot weight is 1.0, so NurbSpline.CreateCurve gets uniform weights and the control
+        // Every weight is 1.0, so NurbSpline.CreateCurve gets uniform weights and the control
         // points act as an unweighted spline; the path points are control points, so the curve
         // need not pass through the inner ones.
-        var knots = Enumerable.Repeat(1.0, path.Length).ToArray();
-        var spline = NurbSpline.CreateCurve(path, knots);
+        var weights = Enumerable.Repeat(1.0, path.Length).ToArray();
+        var spline = NurbSpline.CreateCurve(path, weights);
         var start = spline.GetEndParameter(0);
         var end = spline.GetEndParameter(1);
         var loops = new List<CurveLoop>(stationCount);
