@@ -77,7 +77,7 @@ internal sealed partial class RequestHandler
             : Wall.Create(document, curve, wallType.Id, level.Id, height, 0, false, false)).ToArray();
         foreach (var wall in walls)
         {
-            wall.get_Parameter(global::Autodesk.Revit.DB.BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.Set(height);
+            wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.Set(height);
         }
 
         CommitOrExplain(transaction);
@@ -206,13 +206,13 @@ internal sealed partial class RequestHandler
     /// </summary>
     private static object CreateFreeFormRebar(Document document, JsonElement args)
     {
-        var barType = ResolveRebarBarType();
-        var containerType = ResolveRebarType();
+        var barTypeClass = ResolveRebarBarType();
+        var rebarClass = ResolveRebarType();
         var hostId = args.GetProperty("hostId").GetInt64();
         var host = document.GetElement(new ElementId(hostId)) ?? throw new InvalidOperationException("hostId must reference an existing Revit element.");
         var barTypeId = args.GetProperty("barTypeId").GetInt64();
         var barTypeElement = document.GetElement(new ElementId(barTypeId));
-        if (barTypeElement is null || !barType.IsInstanceOfType(barTypeElement))
+        if (barTypeElement is null || !barTypeClass.IsInstanceOfType(barTypeElement))
         {
             throw new InvalidOperationException("barTypeId must reference a RebarBarType.");
         }
@@ -253,7 +253,7 @@ internal sealed partial class RequestHandler
         var styleType = typeof(Document).Assembly.GetType("Autodesk.Revit.DB.Structure.RebarStyle")
             ?? throw new InvalidOperationException("This Revit API build does not expose RebarStyle.");
         var style = Enum.Parse(styleType, styleValue is "stirrup" or "stirrup/tie" ? "StirrupTie" : "Standard", true);
-        var createFreeForm = containerType.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        var createFreeForm = rebarClass.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
             .FirstOrDefault(candidate =>
             {
                 if (candidate.Name != "CreateFreeForm")
@@ -265,7 +265,7 @@ internal sealed partial class RequestHandler
                 // in that position.
                 return parameters.Length == 5 &&
                        parameters[0].ParameterType == typeof(Document) &&
-                       parameters[1].ParameterType.IsAssignableFrom(barType) &&
+                       parameters[1].ParameterType.IsAssignableFrom(barTypeClass) &&
                        parameters[2].ParameterType == typeof(Element) &&
                        parameters[4].ParameterType == styleType;
             })
@@ -277,8 +277,7 @@ internal sealed partial class RequestHandler
             ?? throw new InvalidOperationException("Revit returned no free-form rebar result.");
         // The result exposes the created element under either Rebar or RebarElement depending on
         // the build, so both names are tried before giving up.
-        var modelCurveRebar = result.GetType().GetProperty("Rebar", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)?.GetValue(result) as Element;
-        var rebar = modelCurveRebar
+        var rebar = result.GetType().GetProperty("Rebar", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)?.GetValue(result) as Element
             ?? result.GetType().GetProperty("RebarElement", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)?.GetValue(result) as Element
             ?? throw new InvalidOperationException($"Revit could not create free-form rebar: {result}.");
         // For a dry run, the rebar is still created and then rolled back, so Revit's own
