@@ -17,8 +17,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         JsonElement args,
         bool ductRoute)
     {
-        var typeName = ductRoute ? "ductTypeId" : "pipeTypeId";
-        var typeElementId = args.GetProperty(typeName).GetInt64();
+        var typeIdProperty = ductRoute ? "ductTypeId" : "pipeTypeId";
+        var typeElementId = args.GetProperty(typeIdProperty).GetInt64();
         var typeElement = document.GetElement(new ElementId(typeElementId))
             ?? throw new InvalidOperationException(
                 "The selected MEP type was not found.");
@@ -255,8 +255,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         Document document,
         JsonElement args)
     {
-        var kindValue = args.GetProperty("kind").GetString();
-        var kind = kindValue?.Trim().ToLowerInvariant();
+        var kind = args.GetProperty("kind").GetString()?.Trim().ToLowerInvariant();
         if (kind is not "elbow" and not "union" and not "transition"
             and not "tee")
         {
@@ -543,8 +542,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         Document document,
         JsonElement args)
     {
-        var toolValue = args.GetProperty("tool").GetString();
-        var tool = toolValue
+        var tool = args.GetProperty("tool").GetString()
             ?? throw new InvalidOperationException("tool is required.");
         // Preview may not call itself, read-only tools or tools with effects outside the model. A
         // rollback can only undo changes to the document, so only reversible model mutations gain

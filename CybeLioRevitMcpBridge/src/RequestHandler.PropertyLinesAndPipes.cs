@@ -141,8 +141,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             throw new InvalidOperationException("Property-line boundary must be planar.");
         }
-        var loop = BoundaryLoop(points);
-        var loops = new List<CurveLoop> { loop };
+        var loops = new List<CurveLoop> { BoundaryLoop(points) };
         var validate = type.GetMethod("IsValidBoundary", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, [typeof(IList<CurveLoop>)], null)
             ?? throw new InvalidOperationException("PropertyLine sketch creation is unavailable in this Revit API build.");
         // The reflected call returns a boxed bool. The pattern "is not true" also rejects null.
@@ -181,8 +180,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object SetPropertyLineBoundary(Document document, JsonElement args)
     {
         var type = ResolvePropertyLineType();
-        var rawId = args.GetProperty("propertyLineId");
-        var id = rawId.GetInt64();
+        var id = args.GetProperty("propertyLineId").GetInt64();
         // Type names are compared instead of using "is", because the type is only known through
         // reflection.
         if (document.GetElement(new ElementId(id)) is not { } element || element.GetType().FullName != type.FullName)
@@ -467,7 +465,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             type.Id,
             level.Id,
             start,
-            end) as Element ?? throw new InvalidOperationException("Revit could not create the pipe.");
+            end) ?? throw new InvalidOperationException("Revit could not create the pipe.");
         // The returned id is read after the commit. If CommitOrExplain throws, no result is
         // returned.
         CommitOrExplain(transaction);
@@ -511,7 +509,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             type.Id,
             level.Id,
             start,
-            end) as Element ?? throw new InvalidOperationException("Revit could not create the duct.");
+            end) ?? throw new InvalidOperationException("Revit could not create the duct.");
         CommitOrExplain(transaction);
         return new
         {
