@@ -42,7 +42,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                     throw new InvalidOperationException("NURBS patch boundary contains a degenerate edge.");
 
                 // Key lookup alone cannot tell a reversed seam from a distinct edge with the same
-                // ends; the start-point check above rejects a second use that does not start at
+                // ends; the start-point check below rejects a second use that does not start at
                 // either recorded endpoint.
                 string key = EdgeKey(boundary.Start, boundary.End);
                 if (!edges.TryGetValue(key, out var edge))
