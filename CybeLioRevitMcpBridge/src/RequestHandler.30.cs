@@ -134,7 +134,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         };
         var collector = new SpatialElementCollector { document = document };
         var elements = categories.SelectMany(collector.CollectSpatialElements).Skip(offset).Take(limit + 1).ToArray();
-        var page = elements.Take(limit).Select(BoundingBoxHelpers.Default.ToSpatialRecord).ToArray();
+        var page = elements.Take(limit).Select(StatelessLambdas.Default.ToSpatialRecord).ToArray();
         var hasMore = elements.Length > limit;
         return new { spatialElements = page, offset, nextOffset = hasMore ? (int?)(offset + limit) : null, hasMore, kind };
     }

@@ -20,14 +20,14 @@ namespace CybeLio.RevitMcpBridge;
 
 internal sealed partial class RequestHandler : IExternalEventHandler, IDisposable
 {
-    private sealed partial class BoundingBoxHelpers {
-        public static readonly BoundingBoxHelpers Default = new BoundingBoxHelpers();
-        public static Func<XYZ, XYZ, double>? PointPairDistanceB;
-        public static Func<double, bool>? DoubleIsNearZero;
-        public BoundingBoxHelpers() {
+    private sealed partial class StatelessLambdas {
+        public static readonly StatelessLambdas Default = new StatelessLambdas();
+        public static Func<XYZ, XYZ, double>? DistanceBetween;
+        public static Func<double, bool>? IsDegenerate;
+        public StatelessLambdas() {
         }
         internal BoundingBoxXYZ GetBoundingBox(Element element) {
-            return element.get_BoundingBox((View)null);
+            return element.get_BoundingBox(null);
         }
         internal double GetX(XYZ point) {
             return point.X;
@@ -41,16 +41,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         internal double GetYValue(XYZ point) {
             return point.Y;
         }
-        internal bool HasValue(Parameter parameter) {
-            return (object)parameter != null;
+        internal bool ParameterExists(Parameter parameter) {
+            return parameter is not null;
         }
         internal bool IsFloorPlan(ViewPlan view) {
-            return !((View)view).IsTemplate && ((View)view).ViewType == ViewType.FloorPlan;
+            return !view.IsTemplate && view.ViewType == ViewType.FloorPlan;
         }
         internal bool IsFrontElevation(View view) {
             // Front elevations are found by a case-insensitive "Front" in the view name, so a
             // renamed view is not recognised.
-            return !view.IsTemplate && view.ViewType == ViewType.Elevation && ((Element)view).Name.Contains("Front", StringComparison.OrdinalIgnoreCase);
+            return !view.IsTemplate && view.ViewType == ViewType.Elevation && view.Name.Contains("Front", StringComparison.OrdinalIgnoreCase);
         }
         internal bool IsElevation(View view) {
             return !view.IsTemplate && view.ViewType == ViewType.Elevation;
@@ -71,37 +71,32 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return id.Value;
         }
         internal double[][] TessellateBoundaryLoop(IList<BoundarySegment> loop) {
-            return CybeLio.RevitMcpBridge.RequestHandler.ClosedLoop(Enumerable.SelectMany<BoundarySegment, XYZ>((IEnumerable<BoundarySegment>)loop, (Func<BoundarySegment, IEnumerable<XYZ>>)((BoundarySegment segment) => {
-                return segment.GetCurve().Tessellate();
-            })));
+            return ClosedLoop(loop.SelectMany(segment => segment.GetCurve().Tessellate()));
         }
         internal bool HasFace(Face face) {
-            return (object)face != null;
+            return face is not null;
         }
         internal IEnumerable<CurveLoop> GetFaceEdgeLoops(Face face) {
             return face.GetEdgesAsCurveLoops();
         }
         internal double[][] TessellateCurveLoop(CurveLoop loop) {
-            return CybeLio.RevitMcpBridge.RequestHandler.ClosedLoop(Enumerable.SelectMany<Curve, XYZ>((IEnumerable<Curve>)loop, (Func<Curve, IEnumerable<XYZ>>)((Curve curve) => {
-                return curve.Tessellate();
-            })));
+            return ClosedLoop(loop.SelectMany(curve => curve.Tessellate()));
         }
         internal IEnumerable<Face> GetSolidFaces(Solid solid) {
-            return Enumerable.Cast<Face>((System.Collections.IEnumerable)solid.Faces);
+            return solid.Faces.Cast<Face>();
         }
-        internal ValueTuple<List<XYZ>, XYZ> ParseFace(JsonElement rawFace, int faceIndex) {
-            JsonElement outer;
+        internal (List<XYZ>, XYZ) ParseFace(JsonElement rawFace, int faceIndex) {
             // A face may be given either as an object with an "outer" array or as the bare point
             // array; any other shape falls through to the array check below and fails there.
-            var outer2 = rawFace.ValueKind == JsonValueKind.Object && rawFace.TryGetProperty("outer", out outer) ? outer : rawFace;
+            var outer = rawFace.ValueKind == JsonValueKind.Object && rawFace.TryGetProperty("outer", out var outerProperty) ? outerProperty : rawFace;
             // Faces are limited to 3..200 points before any point is parsed, so oversized input
             // fails early without reading coordinates.
-            if (outer2.ValueKind != JsonValueKind.Array || outer2.GetArrayLength() < 3 || outer2.GetArrayLength() > 200) {
+            if (outer.ValueKind != JsonValueKind.Array || outer.GetArrayLength() < 3 || outer.GetArrayLength() > 200) {
                 throw new InvalidOperationException($"faces[{faceIndex}].outer must contain 3 to 200 points.");
             }
 
-            var points = outer2.EnumerateArray()
-                .Select((point, pointIndex) => CybeLio.RevitMcpBridge.RequestHandler.ReadPointValue(point, $"faces[{faceIndex}].outer[{pointIndex}]"))
+            var points = outer.EnumerateArray()
+                .Select((point, pointIndex) => ReadPointValue(point, $"faces[{faceIndex}].outer[{pointIndex}]"))
                 .ToList();
             // A closing point that repeats the first within 0.0001 is dropped so a closed ring and
             // an open ring give the same polygon; the Count > 3 guard keeps a triangle from being
@@ -112,13 +107,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
             // Points are compared through PointKey strings with ordinal equality, so any repeated
             // vertex, not only a consecutive one, rejects the face.
-            if (points.Count < 3 || points.Select(CybeLio.RevitMcpBridge.RequestHandler.PointKey).Distinct(StringComparer.Ordinal).Count() != points.Count) {
+            if (points.Count < 3 || points.Select(PointKey).Distinct(StringComparer.Ordinal).Count() != points.Count) {
                 throw new InvalidOperationException($"faces[{faceIndex}].outer must contain distinct non-repeated points.");
             }
 
             // The normal comes from the polygon itself; every other vertex must then sit within
             // 0.0001 of the plane through points[0], or the face is refused as non-planar.
-            var normal = CybeLio.RevitMcpBridge.RequestHandler.FindPolygonNormal(points, faceIndex);
+            var normal = FindPolygonNormal(points, faceIndex);
             for (var pointIndex = 1; pointIndex < points.Count; pointIndex++) {
                 if (Math.Abs(normal.DotProduct(points[pointIndex] - points[0])) > 0.0001) {
                     throw new InvalidOperationException($"faces[{faceIndex}] must be planar.");
@@ -134,7 +129,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return entry.Value.Count != 2 || entry.Value[0].positive == entry.Value[1].positive;
         }
         internal NurbsPatch ReadNurbsFace(JsonElement rawFace, int index) {
-            return CybeLio.RevitMcpBridge.RequestHandler.ReadNurbsPatch(rawFace, $"faces[{index}]");
+            return ReadNurbsPatch(rawFace, $"faces[{index}]");
         }
         internal int CountPatchControlPoints(NurbsPatch patch) {
             return patch.ControlPoints.Count;
@@ -142,7 +137,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         internal bool IsNotBoundaryEdge((BRepBuilderGeometryId id, XYZ start, XYZ end, int count) edge) {
             // An edge counted twice is shared by two faces; any other count marks it as open or
             // over-shared.
-            return !(edge.count == 2);
+            return edge.count != 2;
         }
         internal int GetPatchControlCount(NurbsPatch patch) {
             return patch.ControlPoints.Count;
@@ -190,9 +185,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 throw new InvalidOperationException($"arcs[{index}] must be an object.");
             }
 
-            var start = CybeLio.RevitMcpBridge.RequestHandler.ReadPoint(arc, "start");
-            var through = CybeLio.RevitMcpBridge.RequestHandler.ReadPoint(arc, "through");
-            var end = CybeLio.RevitMcpBridge.RequestHandler.ReadPoint(arc, "end");
+            var start = ReadPoint(arc, "start");
+            var through = ReadPoint(arc, "through");
+            var end = ReadPoint(arc, "end");
             // All three pairwise distances must be at least 0.0001, since coincident points leave
             // the circle through start, through and end undefined.
             if (start.DistanceTo(through) < 0.0001 || through.DistanceTo(end) < 0.0001 || start.DistanceTo(end) < 0.0001) {
@@ -211,7 +206,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return result;
         }
         internal long GetWallIdValue(Wall wall) {
-            return ((Element)wall).Id.Value;
+            return wall.Id.Value;
         }
         internal double GetDistanceBetween(XYZ first, XYZ second) {
             return first.DistanceTo(second);
@@ -223,29 +218,28 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return path.Tessellate().Count;
         }
         internal long GetWallIdNumber(Wall wall) {
-            return ((Element)wall).Id.Value;
+            return wall.Id.Value;
         }
         internal double GetLevelElevation(Level item) {
             return item.Elevation;
         }
         internal bool IsUnpinOperation(JsonElement operation) {
-            JsonElement op;
-            return operation.TryGetProperty("op", out op) && op.GetString() == "unpin";
+            return operation.TryGetProperty("op", out var op) && op.GetString() == "unpin";
         }
         internal IEnumerable<long> GetOperationTargets(JsonElement operation, int index) {
-            return CybeLio.RevitMcpBridge.RequestHandler.OpTargets(operation, index);
+            return OpTargets(operation, index);
         }
         internal ElementId ToElementId(long id) {
             return new ElementId(id);
         }
         internal JsonNode ToJsonNode(long id) {
-            return (JsonNode)id;
+            return id;
         }
         internal ElementId ToElementIdFromLong(long id) {
             return new ElementId(id);
         }
         internal JsonNode ToJsonNodeFromLong(long id) {
-            return (JsonNode)id;
+            return id;
         }
         internal ElementId ToElementIdFromValue(long id) {
             return new ElementId(id);
@@ -277,7 +271,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return point.Z;
         }
         internal BoundingBoxXYZ GetBoundingBoxOfElement(Element element) {
-            return element.get_BoundingBox((View)null);
+            return element.get_BoundingBox(null);
         }
         internal bool HasVolumeAboveEpsilon(Solid solid) {
             // This check ignores solids at or below 1E-09 in volume, unlike HasNonZeroVolume,
@@ -294,34 +288,34 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return mesh.NumTriangles;
         }
         internal RoomRecord<long, string, string, double, long, double[]> ToRoomRecord(Room room) {
-            var point = (((Element)room).Location as LocationPoint)?.Point;
+            var point = (room.Location as LocationPoint)?.Point;
             // Location is null for unplaced rooms, so the point is returned as null instead of
             // throwing.
             var value = point == null ? null : new[] { point.X, point.Y, point.Z };
             return new RoomRecord<long, string, string, double, long, double[]>(
-                ((Element)room).Id.Value,
-                ((Element)room).Name,
-                ((SpatialElement)room).Number,
-                ((SpatialElement)room).Area,
-                ((Element)room).LevelId.Value,
+                room.Id.Value,
+                room.Name,
+                room.Number,
+                room.Area,
+                room.LevelId.Value,
                 value);
         }
         internal string GetCategoryName(SpatialElement element) {
-            return ((Element)element).Category?.Name;
+            return element.Category?.Name;
         }
         internal long GetSpatialElementId(SpatialElement element) {
-            return ((Element)element).Id.Value;
+            return element.Id.Value;
         }
         internal SpatialRecord<long, string, string, string, double, long, double[]> ToSpatialRecord(SpatialElement element) {
-            var point = (((Element)element).Location as LocationPoint)?.Point;
+            var point = (element.Location as LocationPoint)?.Point;
             var value = point == null ? null : new[] { point.X, point.Y, point.Z };
             return new SpatialRecord<long, string, string, string, double, long, double[]>(
-                ((Element)element).Id.Value,
-                ((Element)element).Category?.Id.Value == -2000160L ? "room" : ((Element)element).Category?.Id.Value == -2003600L ? "space" : "area",
-                ((Element)element).Name,
+                element.Id.Value,
+                element.Category?.Id.Value == -2000160L ? "room" : element.Category?.Id.Value == -2003600L ? "space" : "area",
+                element.Name,
                 element.Number,
                 element.Area,
-                ((Element)element).LevelId.Value,
+                element.LevelId.Value,
                 value);
         }
     }
@@ -332,7 +326,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public HashSet<long> deleted;
         public ChangeTracker() {
         }
-        internal void OnDocumentChanged2(object sender, DocumentChangedEventArgs changes) {
+        internal void OnDocumentChanged(object sender, DocumentChangedEventArgs changes) {
             // Each change list is capped at 5000 ids per event, so a very large change records
             // only part of its ids. The three sets must be assigned before this handler is
             // attached.
@@ -353,7 +347,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public FamilyNameFilter() {
         }
         internal bool MatchesFamilyName(Family item) {
-            return string.Equals(((Element)item).Name, familyName, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(item.Name, familyName, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -363,7 +357,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public BuildContext() {
         }
         internal ReferencePlane CreateReferencePlane(string name, XYZ bubble, XYZ free, XYZ cut, View view) {
-            var plane = ((Autodesk.Revit.Creation.ItemFactoryBase)family.FamilyCreate).NewReferencePlane(bubble, free, cut, view);
+            var plane = family.FamilyCreate.NewReferencePlane(bubble, free, cut, view);
             plane.Name = name;
             return plane;
         }
@@ -373,7 +367,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 array.Append(reference);
             }
 
-            return ((Autodesk.Revit.Creation.ItemFactoryBase)family.FamilyCreate).NewDimension(view, Line.CreateBound(from, to), array);
+            return family.FamilyCreate.NewDimension(view, Line.CreateBound(from, to), array);
         }
         internal bool MatchesFamilyType(FamilyType type) {
             return type.Name == first.Name;
@@ -385,7 +379,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public FaceResolver() {
         }
         internal Face GetFaceFromReference(Reference reference) {
-            return ((Element)HostObject).GetGeometryObjectFromReference(reference) as Face;
+            return HostObject.GetGeometryObjectFromReference(reference) as Face;
         }
     }
 
@@ -415,9 +409,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         internal ICollection<VertexPair> CreateVertexPairs(int a) {
             // Vertices are paired by equal index, so every profile must hold exactly
             // profilePointCount points in matching order for the loft to line up.
-            return Enumerable.ToList<VertexPair>(Enumerable.Select<int, VertexPair>(Enumerable.Range(0, profilePointCount), (Func<int, VertexPair>)((int index) => {
-                    return new VertexPair(index, index);
-                })));
+            return Enumerable.Range(0, profilePointCount).Select(index => new VertexPair(index, index)).ToList();
         }
         internal double InterpolateParameter(double parameter) {
             // A parameter of 0 gives startParameter and 1 gives endParameter; with start 2 and end
@@ -464,12 +456,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
         internal ElementCountRecord<ElementId, int> CreateFootprintRoof(CurveLoop loop) {
             var curves = new CurveArray();
-            ModelCurveArray source;
             foreach (var curve in loop) curves.Append(curve);
-            source = new ModelCurveArray();
             // The returned count is the number of model curves made for the footprint, taken from
             // the out array filled by NewFootPrintRoof.
-            return new ElementCountRecord<ElementId, int>(document.Create.NewFootPrintRoof(curves, level, roofType, out source).Id, source.Size);
+            return new ElementCountRecord<ElementId, int>(document.Create.NewFootPrintRoof(curves, level, roofType, out var source).Id, source.Size);
         }
     }
 
@@ -481,14 +471,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
         internal ElementCountRecord<ElementId, int> CreateFootprintRoofFromPoints(XYZ[] points) {
             var curves = new CurveArray();
-            ModelCurveArray source;
             for (var pointIndex = 0; pointIndex < points.Length; pointIndex++) {
                 // The modulo closes the loop by joining the last point back to the first; points
                 // must be distinct in sequence or Line.CreateBound throws.
-                curves.Append(Line.CreateBound(points[pointIndex], points[(pointIndex + 1) % points.Length]) as Curve);
+                curves.Append(Line.CreateBound(points[pointIndex], points[(pointIndex + 1) % points.Length]));
             }
-            source = new ModelCurveArray();
-            return new ElementCountRecord<ElementId, int>(document.Create.NewFootPrintRoof(curves, level, roofType, out source).Id, source.Size);
+            return new ElementCountRecord<ElementId, int>(document.Create.NewFootPrintRoof(curves, level, roofType, out var source).Id, source.Size);
         }
     }
 
@@ -504,7 +492,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             // Without a wall type the default type is used; with one, height is passed as the
             // unconnected height with zero offset.
             var wall = wallType == null ? Wall.Create(document, line, level.Id, false) : Wall.Create(document, line, wallType.Id, level.Id, height, 0d, false, false);
-            var parameter = ((Element)wall).get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
+            var parameter = wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
             if (parameter == null) {
                 return wall;
             }
@@ -541,29 +529,29 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             reader.pathIndex = pathIndex;
 
             // The message says 100, but the actual upper bound is SemanticParameterLimit.
-            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() < 3 || path.GetArrayLength() > CybeLio.RevitMcpBridge.RequestHandler.SemanticParameterLimit) {
+            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() < 3 || path.GetArrayLength() > SemanticParameterLimit) {
                 throw new InvalidOperationException($"paths[{reader.pathIndex}] must contain 3 to 100 control points.");
             }
 
             var points = path.EnumerateArray()
-                .Select(new Func<JsonElement, int, XYZ>(reader.ReadPoint2))
+                .Select(reader.ReadControlPoint)
                 .ToArray();
             // The elevation test is cached in the field on first use; every control point must
             // pass it or the path is refused.
-            if (Enumerable.Any(points, LevelElevationTest ??= IsOffLevel)) {
+            if (points.Any(LevelElevationTest ??= IsOffLevel)) {
                 throw new InvalidOperationException($"paths[{reader.pathIndex}] control points must lie on the selected level elevation.");
             }
 
             // Adjacent control points closer than 0.0001 are refused, since a repeated point
             // collapses a curve segment.
-            if (Enumerable.Any(Enumerable.Zip(points, Enumerable.Skip<XYZ>(points, 1), BoundingBoxHelpers.PointPairDistanceB ??= BoundingBoxHelpers.Default.GetDistanceBetween), BoundingBoxHelpers.DoubleIsNearZero ??= BoundingBoxHelpers.Default.IsDegenerateDistance)) {
+            if (points.Zip(points.Skip(1), StatelessLambdas.DistanceBetween ??= StatelessLambdas.Default.GetDistanceBetween).Any(StatelessLambdas.IsDegenerate ??= StatelessLambdas.Default.IsDegenerateDistance)) {
                 throw new InvalidOperationException($"paths[{reader.pathIndex}] contains consecutive duplicate control points.");
             }
 
             // All weights are 1, so the spline is built as an unweighted curve from the control
             // points.
-            var weights = Enumerable.ToArray<double>(Enumerable.Repeat<double>(1d, points.Length));
-            var curve = NurbSpline.CreateCurve((IList<XYZ>)points, (IList<double>)weights);
+            var weights = Enumerable.Repeat(1d, points.Length).ToArray();
+            var curve = NurbSpline.CreateCurve(points, weights);
             // Length is checked once the curve exists, rejecting near-zero curves and any longer
             // than 1,000,000 feet.
             if (curve.Length < 0.0001d || curve.Length > 1000000d) {

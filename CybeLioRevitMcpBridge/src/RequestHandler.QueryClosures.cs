@@ -18,7 +18,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return Math.Abs(point.Z - level.Elevation) > 0.0001;
         }
 
-        internal Wall CreateWall2(Curve curve)
+        internal Wall CreateWallOnCurve(Curve curve)
         {
             // Without a wall type the overload that takes only the level is used, so the height
             // field is ignored in that case.
@@ -32,7 +32,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         public int pathIndex;
 
-        internal XYZ ReadPoint2(JsonElement point, int pointIndex)
+        internal XYZ ReadControlPoint(JsonElement point, int pointIndex)
         {
             // The label carries both the path and point index, so an error can point at a single
             // point, for example "paths[2][5]".
@@ -268,14 +268,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public TableSectionData body;
         public int columns;
 
-        internal string GetCellText2(int row, int column)
+        internal string GetBodyCellText(int row, int column)
         {
             return schedule.GetCellText(SectionType.Body, row, column);
         }
 
         internal string GetFirstRowText(int column)
         {
-            return GetCellText2(body.FirstRowNumber, column);
+            return GetBodyCellText(body.FirstRowNumber, column);
         }
 
         internal string GetColumnName(int index)
@@ -287,7 +287,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             var reader = new ScheduleRowReader
             {
-                Schedule = this,
+                Reader = this,
                 row = row
             };
             return Enumerable.Range(0, columns).Select(reader.GetCell).ToArray();
@@ -297,11 +297,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private sealed class ScheduleRowReader
     {
         public int row;
-        public ScheduleReader Schedule;
+        public ScheduleReader Reader;
 
         internal string GetCell(int column)
         {
-            return Schedule.GetCellText2(row, column);
+            return Reader.GetBodyCellText(row, column);
         }
     }
 
@@ -409,7 +409,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                     .Where(parameter => parameter is not null)
                     .Cast<Parameter>()
                 : element.Parameters.Cast<Parameter>().Take(PlanOperationLimit);
-            var summaries = parameters.Select<Parameter, object>(ParameterSummary).ToArray();
+            var summaries = parameters.Select(ParameterSummary).ToArray();
 
             long? typeIdValue = typeId == ElementId.InvalidElementId ? null : typeId.Value;
             long? levelIdValue = element.LevelId == ElementId.InvalidElementId ? null : element.LevelId.Value;
