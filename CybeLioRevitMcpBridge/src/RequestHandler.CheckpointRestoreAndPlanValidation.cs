@@ -14,8 +14,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         // A missing or non-string id becomes an empty string, which falls through to the not-found
         // error.
-        var id = args.TryGetProperty("checkpointId", out var p) && p.ValueKind == JsonValueKind.String
-            ? p.GetString()! : "";
+        var id = args.TryGetProperty("checkpointId", out var idProperty) && idProperty.ValueKind == JsonValueKind.String
+            ? idProperty.GetString()! : "";
         // A missing id and an id recorded for a different document give the same not-found error;
         // document keys compare case-insensitively.
         if (!checkpoints.TryGetValue(id, out var record) || !string.Equals(record.DocumentKey, DocumentKey(document), StringComparison.OrdinalIgnoreCase))
@@ -85,8 +85,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object DiffModel(Document document, JsonElement args)
     {
-        var id = args.TryGetProperty("transactionId", out var p) && p.ValueKind == JsonValueKind.String
-            ? p.GetString()! : "";
+        var id = args.TryGetProperty("transactionId", out var idProperty) && idProperty.ValueKind == JsonValueKind.String
+            ? idProperty.GetString()! : "";
         // Only transactions recorded by this handler for the active document can be diffed; the
         // stored result is returned as recorded, alongside the current revision.
         if (!appliedTransactions.TryGetValue(id, out var record) || !string.Equals(record.DocumentKey, DocumentKey(document), StringComparison.OrdinalIgnoreCase))
@@ -104,8 +104,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static PlanRecord LoadPlan(Document document, JsonElement args)
     {
-        var id = args.TryGetProperty("planId", out var p) && p.ValueKind == JsonValueKind.String
-            ? p.GetString()! : "";
+        var id = args.TryGetProperty("planId", out var idProperty) && idProperty.ValueKind == JsonValueKind.String
+            ? idProperty.GetString()! : "";
         // A plan not in the dictionary is reported as not found, with the message pointing to the
         // plan lifetime.
         if (!plans.TryGetValue(id, out var plan))
@@ -167,7 +167,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static string DescribeOperation(JsonElement operation)
     {
         // Used only for display, so a missing op shows as "?" instead of failing.
-        var op = operation.TryGetProperty("op", out var o) ? o.GetString() : "?";
+        var op = operation.TryGetProperty("op", out var opProperty) ? opProperty.GetString() : "?";
         var target = operation.TryGetProperty("elementIds", out var ids)
             ? $" {ids.GetArrayLength()} element(s)"
             : operation.TryGetProperty("elementId", out var single) ? $" element {single}" : "";
@@ -224,7 +224,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             throw Fail("INVALID_INPUT", $"operations[{index}].{name} must be {length} numbers in metres.");
         }
-        var result = value.EnumerateArray().Select(item =>
+        return value.EnumerateArray().Select(item =>
         {
             // Coordinates are bounded to 100000 metres in either direction.
             if (!item.TryGetDouble(out var number) || !double.IsFinite(number) || Math.Abs(number) > 100000)
@@ -233,7 +233,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             }
             return number;
         }).ToArray();
-        return result;
     }
 
     private static double OpNumber(JsonElement operation, string name, double min, double max, int index, double? fallback = null)

@@ -205,7 +205,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             Parameter? parameter = wall.get_Parameter(id);
             return parameter is { HasValue: true } ? FeetToMetres(parameter.AsDouble()) : null;
-        };
+        }
 
         return new
         {
@@ -353,9 +353,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         }
 
-        if (targetIds.Count > 500)
+        if (targetIds.Count > PlanTargetLimit)
         {
-            throw Fail("INVALID_INPUT", $"A plan may touch at most {500} existing elements.");
+            throw Fail("INVALID_INPUT", $"A plan may touch at most {PlanTargetLimit} existing elements.");
         }
 
         // Deletion outranks size: any delete is S3. Otherwise, for example, 30 targets and 25

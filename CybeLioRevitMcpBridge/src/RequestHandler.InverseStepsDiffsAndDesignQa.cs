@@ -367,7 +367,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var deleted = Ids(difference.GetDeletedElementIds());
         return new
         {
-            baseVersionGuid = baseVersion == Guid.Empty ? null : (string?)baseVersion.ToString(),
+            baseVersionGuid = baseVersion == Guid.Empty ? null : baseVersion.ToString(),
             versionGuid = version.VersionGUID.ToString(),
             numberOfSaves = version.NumberOfSaves,
             createdElementIds = created,

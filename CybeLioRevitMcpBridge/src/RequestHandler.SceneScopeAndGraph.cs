@@ -64,7 +64,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 .WherePasses(filter)
                 .ToElements()
                 .OrderBy(element => element.Id.Value)
-                .Take(501)
+                .Take(SceneElementLimit + 1)
                 .ToArray();
         }
 
@@ -78,9 +78,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             ? $"ids={string.Join(',', elementIds.OrderBy(id => id))}"
             : $"level={levelId?.ToString() ?? "*"};categories={string.Join(',', categories.Select(category => (long)category).OrderBy(value => value))}{(regionKey is null ? "" : ";region=" + regionKey)}";
         // Only 500 elements are kept. Truncated is true when the 501st element was found.
-        return new SceneScope(elements.Take(500).ToArray(), elements.Length > 500,
+        return new SceneScope(elements.Take(SceneElementLimit).ToArray(), elements.Length > SceneElementLimit,
             key, new { LevelId = levelId, ElementIds = elementIds.Length != 0 ? elementIds : null,
-                Categories = elementIds.Length != 0 ? null : categories.Select(c => c.ToString()).ToArray(), Region = region is null ? null : new { min = region[..3], max = region[3..] } });
+                Categories = elementIds.Length != 0 ? null : categories.Select(category => category.ToString()).ToArray(), Region = region is null ? null : new { min = region[..3], max = region[3..] } });
     }
 
     private static double[]? ReadSceneRegion(JsonElement args)
@@ -187,7 +187,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return [];
         }
 
-        if (raw.ValueKind != JsonValueKind.Array || raw.GetArrayLength() is < 1 or > 500)
+        if (raw.ValueKind != JsonValueKind.Array || raw.GetArrayLength() is < 1 or > SceneElementLimit)
         {
             throw new InvalidOperationException("elementIds must contain 1 to 500 element ids.");
         }
