@@ -24,8 +24,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public static readonly StatelessLambdas Default = new StatelessLambdas();
         public static Func<XYZ, XYZ, double>? DistanceBetween;
         public static Func<double, bool>? IsDegenerate;
-        public StatelessLambdas() {
-        }
         internal BoundingBoxXYZ GetBoundingBox(Element element) {
             return element.get_BoundingBox(null);
         }
@@ -324,8 +322,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public HashSet<long> added;
         public HashSet<long> modified;
         public HashSet<long> deleted;
-        public ChangeTracker() {
-        }
         internal void OnDocumentChanged(object sender, DocumentChangedEventArgs changes) {
             // Each change list is capped at 5000 ids per event, so a very large change records
             // only part of its ids. The three sets must be assigned before this handler is
@@ -344,8 +340,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private sealed class FamilyNameFilter {
         public string familyName;
-        public FamilyNameFilter() {
-        }
         internal bool MatchesFamilyName(Family item) {
             return string.Equals(item.Name, familyName, StringComparison.OrdinalIgnoreCase);
         }
@@ -354,8 +348,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private sealed class BuildContext {
         public Document family;
         public BoxSize first;
-        public BuildContext() {
-        }
         internal ReferencePlane CreateReferencePlane(string name, XYZ bubble, XYZ free, XYZ cut, View view) {
             var plane = family.FamilyCreate.NewReferencePlane(bubble, free, cut, view);
             plane.Name = name;
@@ -376,8 +368,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private sealed class FaceResolver {
         public HostObject HostObject;
-        public FaceResolver() {
-        }
         internal Face GetFaceFromReference(Reference reference) {
             return HostObject.GetGeometryObjectFromReference(reference) as Face;
         }
@@ -389,8 +379,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public double startParameter;
         public double endParameter;
         public Func<JsonElement, int, double[]> ProfilePointParser;
-        public ProfileBuilder() {
-        }
         internal double[] ParseProfilePoint(JsonElement point, int index) {
             if (point.ValueKind != JsonValueKind.Array || point.GetArrayLength() != 2) {
                 // The profile index in the message is parameters.Count, so it names the profile
@@ -422,8 +410,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public XYZ origin;
         public XYZ axisU;
         public XYZ axisV;
-        public PlaneMapper() {
-        }
         internal XYZ ToWorldPoint(double[] point) {
             // Maps a 2D profile point (u, v) onto the plane: origin + u·axisU + v·axisV. With
             // origin (0,0,5), axisU X, axisV Y, point (2,3) becomes (2,3,5).
@@ -436,8 +422,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public Document document;
         public SketchPlane sketchPlane;
         public ViewPlan view;
-        public AreaBoundaryBuilder() {
-        }
         internal long CreateAreaBoundaryLine(double[] values) {
             // Both ends are placed at the level elevation, so the input carries only X and Y as
             // [x1, y1, x2, y2].
@@ -448,12 +432,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
     }
 
-    private sealed class RoofContext {
+    private sealed class RoofFromLoopBuilder {
         public Document document;
         public Level level;
         public RoofType roofType;
-        public RoofContext() {
-        }
         internal ElementCountRecord<ElementId, int> CreateFootprintRoof(CurveLoop loop) {
             var curves = new CurveArray();
             foreach (var curve in loop) curves.Append(curve);
@@ -467,8 +449,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public Document document;
         public Level level;
         public RoofType roofType;
-        public RoofFromPointsBuilder() {
-        }
         internal ElementCountRecord<ElementId, int> CreateFootprintRoofFromPoints(XYZ[] points) {
             var curves = new CurveArray();
             for (var pointIndex = 0; pointIndex < points.Length; pointIndex++) {
@@ -485,8 +465,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public WallType wallType;
         public Document document;
         public double height;
-        public WallFromLineBuilder() {
-        }
         internal Wall CreateWallFromValues(double[] values) {
             var line = Line.CreateBound(new XYZ(values[0], values[1], level.Elevation), new XYZ(values[2], values[3], level.Elevation));
             // Without a wall type the default type is used; with one, height is passed as the
@@ -509,8 +487,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public Document document;
         public Level level;
         public double height;
-        public WallFromArcBuilder() {
-        }
         internal Wall CreateWallFromArc(Arc curve) {
             return wallType == null ? Wall.Create(document, curve, level.Id, false) : Wall.Create(document, curve, wallType.Id, level.Id, height, 0d, false, false);
         }
@@ -522,8 +498,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         public Document document;
         public double height;
         public Func<XYZ, bool> LevelElevationTest;
-        public NurbsPathBuilder() {
-        }
         internal Curve CreateNurbsCurve(JsonElement path, int pathIndex) {
             var reader = new PathPointReader();
             reader.pathIndex = pathIndex;
