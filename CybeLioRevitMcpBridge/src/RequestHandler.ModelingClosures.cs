@@ -394,7 +394,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
             return result;
         }
-        internal ICollection<VertexPair> CreateVertexPairs(int a) {
+        internal ICollection<VertexPair> CreateVertexPairs(int gapIndex) {
             // Vertices are paired by equal index, so every profile must hold exactly
             // profilePointCount points in matching order for the loft to line up.
             return Enumerable.Range(0, profilePointCount).Select(index => new VertexPair(index, index)).ToList();
