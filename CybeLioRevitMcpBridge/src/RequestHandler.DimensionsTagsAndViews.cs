@@ -74,7 +74,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         return new
         {
             dimensionId = dimension.Id.Value,
-            viewId = ((Element)document.GetElement(new ElementId(viewId))).Id.Value,
+            viewId = document.GetElement(new ElementId(viewId)).Id.Value,
             gridIds = ids,
             dimensionReferenceCount = references.Length,
         };
@@ -107,7 +107,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             // Rooms take the NewRoomTag path, which needs a plan view and places the tag with only
             // the X and Y of the point; the Z value is dropped. The leader flag is ignored for
             // rooms, and the result reports addLeader as false.
-            if ((View)document.GetElement(new ElementId(viewId)) is not ViewPlan)
+            if (document.GetElement(new ElementId(viewId)) is not ViewPlan)
                 throw new InvalidOperationException("Rooms are tagged in a plan view.");
             var roomTag = document.Create.NewRoomTag(new LinkElementId(room.Id),
                 new UV(point[0], point[1]), new ElementId(viewId))
@@ -117,7 +117,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             {
                 tagId = roomTag.Id.Value,
                 hostElementId = elementId,
-                viewId = ((Element)document.GetElement(new ElementId(viewId))).Id.Value,
+                viewId = document.GetElement(new ElementId(viewId)).Id.Value,
                 addLeader = false,
                 tagText = roomTag.TagText,
             };
@@ -133,7 +133,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             tagId = tag.Id.Value,
             hostElementId = elementId,
-            viewId = ((Element)document.GetElement(new ElementId(viewId))).Id.Value,
+            viewId = document.GetElement(new ElementId(viewId)).Id.Value,
             addLeader,
             tagText = tag.TagText,
         };
@@ -205,8 +205,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         CommitOrExplain(transaction);
         return new
         {
-            viewId = ((Element)section).Id.Value,
-            name = ((Element)section).Name,
+            viewId = section.Id.Value,
+            name = section.Name,
             viewFamilyTypeId = type.Id.Value,
             origin = new[] { origin.X, origin.Y, origin.Z },
             cropMin = new[] { min.X, min.Y, min.Z },
@@ -239,12 +239,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // The ids and names are read after commit, so they reflect the committed element,
         // including the final name.
         CommitOrExplain(transaction);
-        var viewId = ((Element)view).Id.Value;
-        var viewName = ((Element)view).Name;
-        var hostLevelId = ((Element)level).Id.Value;
-        var hostSchemeId = ((Element)scheme).Id.Value;
-        var viewType = ((View)view).ViewType;
-        return new { viewId, viewName, hostLevelId, hostSchemeId, viewType = viewType.ToString() };
+        var viewId = view.Id.Value;
+        var viewName = view.Name;
+        var hostLevelId = level.Id.Value;
+        var hostSchemeId = scheme.Id.Value;
+        return new { viewId, viewName, hostLevelId, hostSchemeId, viewType = view.ViewType.ToString() };
     }
 
     private static object CreatePlanView(Document document, JsonElement args)
@@ -263,16 +262,16 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             _ => throw new InvalidOperationException("viewPlanType must be floor, ceiling or structural."),
         };
         var typeIdValue = args.TryGetProperty("viewFamilyTypeId", out var typeValue) ? typeValue.GetInt64() : 0L;
-        var viewType = typeIdValue > 0L
+        var viewFamilyType = typeIdValue > 0L
             ? document.GetElement(new ElementId(typeIdValue)) as ViewFamilyType
             : new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                 .FirstOrDefault(type => type.ViewFamily == requestedFamily);
-        if (viewType == null || viewType.ViewFamily != requestedFamily)
+        if (viewFamilyType == null || viewFamilyType.ViewFamily != requestedFamily)
             throw new InvalidOperationException($"viewFamilyTypeId must reference a {requestedFamily} ViewFamilyType, or a matching type must exist in the project.");
         using var transaction = new Transaction(document, "AI Forum MCP: create plan view");
         StartCapturingFailures(transaction);
         // This creation has no null check, unlike the other view types.
-        var view = ViewPlan.Create(document, viewType.Id, level.Id);
+        var view = ViewPlan.Create(document, viewFamilyType.Id, level.Id);
         if (args.TryGetProperty("name", out var nameValue))
         {
             var name = nameValue.GetString();
@@ -281,8 +280,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             if (!string.IsNullOrEmpty(name)) view.Name = name[..Math.Min(name.Length, 200)];
         }
         CommitOrExplain(transaction);
-        var viewType_ = ((View)view).ViewType;
-        return new { viewId = ((Element)view).Id.Value, viewName = ((Element)view).Name, hostLevelId = ((Element)level).Id.Value, viewType = viewType_.ToString(), viewKind = kind, viewFamilyTypeId = ((Element)viewType).Id.Value };
+        return new { viewId = view.Id.Value, viewName = view.Name, hostLevelId = level.Id.Value, viewType = view.ViewType.ToString(), viewKind = kind, viewFamilyTypeId = viewFamilyType.Id.Value };
     }
     private static object CreateElevationView(Document document, JsonElement args)
     {
@@ -298,7 +296,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var viewPlanId = args.GetProperty("viewPlanId").GetInt64();
         var plan = document.GetElement(new ElementId(viewPlanId)) as ViewPlan
             ?? throw new InvalidOperationException("viewPlanId must reference a Revit plan view.");
-        if (((View)plan).IsTemplate) throw new InvalidOperationException("Template views cannot host elevation markers.");
+        if (plan.IsTemplate) throw new InvalidOperationException("Template views cannot host elevation markers.");
         var origin = Point(args, "origin");
         // The scale defaults to 100 and must be 1 to 24000. markerIndex picks one of the four
         // elevation slots on the marker, 0 to 3, defaulting to 0.
@@ -330,7 +328,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             }
         }
         CommitOrExplain(transaction);
-        return new { viewId = ((Element)section).Id.Value, markerId = ((Element)marker).Id.Value, viewName = ((Element)section).Name, hostViewPlanId = ((Element)plan).Id.Value, viewFamilyTypeId = ((Element)type).Id.Value, origin = new[] { origin.X, origin.Y, origin.Z }, scale, index };
+        return new { viewId = section.Id.Value, markerId = marker.Id.Value, viewName = section.Name, hostViewPlanId = plan.Id.Value, viewFamilyTypeId = type.Id.Value, origin = new[] { origin.X, origin.Y, origin.Z }, scale, index };
     }
 
     private static object Create3DView(Document document, JsonElement args)
@@ -389,6 +387,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             }
         }
         CommitOrExplain(transaction);
-        return new { viewId = ((Element)view).Id.Value, viewName = ((Element)view).Name, viewFamilyTypeId = ((Element)type).Id.Value, isPerspective, orientationProvided = hasOrientation };
+        return new { viewId = view.Id.Value, viewName = view.Name, viewFamilyTypeId = type.Id.Value, isPerspective, orientationProvided = hasOrientation };
     }
 }
