@@ -66,7 +66,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Activation comes after the box is set, so the view shows the requested extents rather
         // than the previous ones.
         view.IsSectionBoxActive = true;
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new
         {
             viewId = view.Id.Value,
@@ -124,7 +124,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 created.Name = name;
             }
         }
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new
         {
             viewId = created.Id.Value,
@@ -196,7 +196,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 created.Name = name;
             }
         }
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new
         {
             viewId = created.Id.Value,
@@ -241,7 +241,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         using var tx = new Transaction(document, "AI Forum MCP: create reference callout");
         StartCapturingFailures(tx);
         ViewSection.CreateReferenceCallout(document, parent.Id, referenced.Id, point1, point2);
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new
         {
             parentViewId = parent.Id.Value,
@@ -284,7 +284,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         using var tx = new Transaction(document, "AI Forum MCP: create reference section");
         StartCapturingFailures(tx);
         ViewSection.CreateReferenceSection(document, parent.Id, referenced.Id, head, tail);
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new
         {
             parentViewId = parent.Id.Value,
@@ -332,8 +332,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         StartCapturingFailures(tx);
         // All curves are created in one transaction. A failure on any segment discards the ones
         // already made.
-        var curves = segments.Select(values => (Element)document.Create.NewDetailCurve(view, Line.CreateBound(new XYZ(values[0], values[1], z), new XYZ(values[2], values[3], z)))).ToArray();
-        CommitOrExplain(tx, null);
+        var curves = segments.Select(values => document.Create.NewDetailCurve(view, Line.CreateBound(new XYZ(values[0], values[1], z), new XYZ(values[2], values[3], z)))).ToArray();
+        CommitOrExplain(tx);
         return new { viewId = view.Id.Value, count = curves.Length, curveIds = curves.Select(curve => curve.Id.Value).ToArray() };
     }
 
@@ -376,7 +376,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         StartCapturingFailures(tx);
         // Notes are placed at z = 0 in the view, regardless of the view's level.
         var created = notes.Select(note => TextNote.Create(document, view.Id, new XYZ(note.x, note.y, 0), note.text, noteType.Id)).ToArray();
-        CommitOrExplain(tx, null);
+        CommitOrExplain(tx);
         return new { viewId = view.Id.Value, count = created.Length, textNoteIds = created.Select(note => note.Id.Value).ToArray(), textNoteType = noteType.Name };
     }
 }
