@@ -130,7 +130,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         // A limit outside 1–200 is clamped, and a missing or non-int32 limit means 50. This list
         // has no offset, so only isTruncated shows that more views exist.
-        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var l) ? Math.Clamp(l, 1, 200) : 50;
+        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
         var fullViews = new FilteredElementCollector(document).OfClass(typeof(View)).Cast<View>().Where(view => !view.IsTemplate).OrderBy(view => view.Name).ToArray();
         var views = fullViews.Take(limit).Select(view => new { viewId = view.Id.Value, name = view.Name, viewType = view.ViewType.ToString(), isTemplate = view.IsTemplate }).ToArray();
         return new { views, isTruncated = fullViews.Length > limit };
@@ -138,10 +138,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object ListViewTemplates(Document document, JsonElement args)
     {
-        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var l) ? Math.Clamp(l, 1, 200) : 50;
+        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
         // The offset is clamped to 0–10,000, so items past 10,000 plus the limit cannot be reached
         // by paging.
-        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var o) ? Math.Clamp(o, 0, 10_000) : 0;
+        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var parsedOffset) ? Math.Clamp(parsedOffset, 0, 10_000) : 0;
         var ordered = new FilteredElementCollector(document).OfClass(typeof(View)).Cast<View>().Where(view => view.IsTemplate).OrderBy(view => view.Name).ToArray();
         // One extra item is fetched to detect a further page without counting. For example, with
         // offset 50 and limit 50, 51 items mean nextOffset = 100.
@@ -168,8 +168,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object ListSchedules(Document document, JsonElement args)
     {
-        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var l) ? Math.Clamp(l, 1, 200) : 50;
-        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var o) ? Math.Clamp(o, 0, 10_000) : 0;
+        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
+        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var parsedOffset) ? Math.Clamp(parsedOffset, 0, 10_000) : 0;
         // Names are sorted with the default comparer, so page boundaries depend on the current
         // culture, and entries with equal names keep collector order.
         var ordered = new FilteredElementCollector(document).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>().Where(schedule => !schedule.IsTemplate).OrderBy(schedule => schedule.Name).ToArray();
@@ -182,8 +182,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object ListSheets(Document document, JsonElement args)
     {
-        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var l) ? Math.Clamp(l, 1, 200) : 50;
-        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var o) ? Math.Clamp(o, 0, 10_000) : 0;
+        var limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
+        var offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var parsedOffset) ? Math.Clamp(parsedOffset, 0, 10_000) : 0;
         // Sheet numbers are sorted as strings, so "A10" comes before "A2".
         var ordered = new FilteredElementCollector(document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(sheet => sheet.SheetNumber).ToArray();
         var page = ordered.Skip(offset).Take(limit + 1).ToArray();
