@@ -10,8 +10,8 @@ internal sealed partial class RequestHandler
     {
         // GetProperty throws when scheduleId is missing, and GetInt64 throws when the value is not
         // an integer.
-        long elementId = args.GetProperty("scheduleId").GetInt64();
-        ViewSchedule schedule = document.GetElement(new ElementId(elementId)) as ViewSchedule
+        long scheduleId = args.GetProperty("scheduleId").GetInt64();
+        ViewSchedule schedule = document.GetElement(new ElementId(scheduleId)) as ViewSchedule
             ?? throw new InvalidOperationException("scheduleId must reference a Revit schedule.");
         // Template schedules are rejected before any path work is done.
         if (schedule.IsTemplate)
@@ -71,7 +71,7 @@ internal sealed partial class RequestHandler
         schedule.Export(root, fileName, options);
         return new
         {
-            scheduleId = elementId,
+            scheduleId,
             fileName,
             filePath = fullPath,
             exportRoot = root
@@ -80,8 +80,8 @@ internal sealed partial class RequestHandler
 
     private static object ExportViewImage(Document document, JsonElement args)
     {
-        long elementId = args.GetProperty("viewId").GetInt64();
-        View view = document.GetElement(new ElementId(elementId)) as View
+        long viewId = args.GetProperty("viewId").GetInt64();
+        View view = document.GetElement(new ElementId(viewId)) as View
             ?? throw new InvalidOperationException("viewId must reference a Revit view.");
         if (view.IsTemplate)
         {
@@ -155,7 +155,7 @@ internal sealed partial class RequestHandler
         {
             throw new InvalidOperationException("Revit reported a successful image export but the expected file was not found.");
         }
-        return new { viewId = elementId, viewName = view.Name, fileName = revitFileName, filePath = fullPath, exportRoot = root, pixelSize = pixels, format = "PNG" };
+        return new { viewId, viewName = view.Name, fileName = revitFileName, filePath = fullPath, exportRoot = root, pixelSize = pixels, format = "PNG" };
     }
 
     private static object ExportViewsPdf(Document document, JsonElement args)
@@ -203,8 +203,8 @@ internal sealed partial class RequestHandler
 
     private static object ExportViewDwg(Document document, JsonElement args)
     {
-        long elementId = args.GetProperty("viewId").GetInt64();
-        View view = document.GetElement(new ElementId(elementId)) as View ?? throw new InvalidOperationException("viewId must reference a Revit view.");
+        long viewId = args.GetProperty("viewId").GetInt64();
+        View view = document.GetElement(new ElementId(viewId)) as View ?? throw new InvalidOperationException("viewId must reference a Revit view.");
         if (view.IsTemplate || !view.CanBePrinted) throw new InvalidOperationException("viewId must reference one non-template printable view.");
         string? root = Environment.GetEnvironmentVariable("AI_FORUM_REVIT_EXPORT_ROOT");
         if (string.IsNullOrWhiteSpace(root)) throw new InvalidOperationException("Set AI_FORUM_REVIT_EXPORT_ROOT to an approved export directory before using export tools.");
@@ -222,7 +222,7 @@ internal sealed partial class RequestHandler
         if (relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative)) throw new InvalidOperationException("Export path escapes the approved root.");
         if (!document.Export(root, revitName, [view.Id], new DWGExportOptions())) throw new InvalidOperationException("Revit DWG export reported failure.");
         if (!File.Exists(fullPath)) throw new InvalidOperationException("Revit reported a successful DWG export but the expected file was not found.");
-        return new { viewId = elementId, viewName = view.Name, fileName = Path.GetFileName(fullPath), filePath = fullPath, exportRoot = root, format = "DWG" };
+        return new { viewId, viewName = view.Name, fileName = Path.GetFileName(fullPath), filePath = fullPath, exportRoot = root, format = "DWG" };
     }
 
     private static object ExportIfc(Document document, JsonElement args)
@@ -257,8 +257,8 @@ internal sealed partial class RequestHandler
 
     private static object ImportDwg(Document document, JsonElement args)
     {
-        long elementId = args.GetProperty("viewId").GetInt64();
-        View view = document.GetElement(new ElementId(elementId)) as View ?? throw new InvalidOperationException("viewId must reference a Revit view.");
+        long viewId = args.GetProperty("viewId").GetInt64();
+        View view = document.GetElement(new ElementId(viewId)) as View ?? throw new InvalidOperationException("viewId must reference a Revit view.");
         if (view.IsTemplate) throw new InvalidOperationException("Template views cannot host an imported CAD file.");
 
         // Imports read from a root separate from exports, so files written by the export tools
@@ -292,7 +292,7 @@ internal sealed partial class RequestHandler
                 throw new InvalidOperationException("Revit CAD import reported failure.");
             // The result is built before any rollback so that importId is captured. After a
             // dry-run rollback that id no longer names an element in the model.
-            object result = new { fileName, filePath = fullPath, viewId = elementId, importId = importId.Value, fileSize = length, dryRun, committed = !dryRun };
+            object result = new { fileName, filePath = fullPath, viewId, importId = importId.Value, fileSize = length, dryRun, committed = !dryRun };
             // A dry run performs the real import and then discards it, which confirms Revit can
             // read the file without changing the model.
             if (dryRun) transaction.RollBack();
@@ -376,7 +376,7 @@ internal sealed partial class RequestHandler
             symbolName = symbol.Name,
             category = symbol.Category?.Name,
             levelId = level.Id.Value,
-            rotationDegrees = rotationDegrees
+            rotationDegrees
         };
     }
 
