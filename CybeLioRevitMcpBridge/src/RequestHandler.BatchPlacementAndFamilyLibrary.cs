@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using View = Autodesk.Revit.DB.View;
@@ -43,11 +44,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             ?? throw new InvalidOperationException("hostWallId must reference a Revit wall.");
         var level = document.GetElement(new ElementId(levelId)) as Level
             ?? throw new InvalidOperationException("levelId must reference a Revit level.");
-        var bicFamily = category == "doors" ? BuiltInCategory.OST_Doors : BuiltInCategory.OST_Windows;
+        var builtInCategory = category == "doors" ? BuiltInCategory.OST_Doors : BuiltInCategory.OST_Windows;
         // The first matching symbol wins. When symbolName is omitted, the type is whichever
         // matching symbol the collector returns first.
         var symbol = new FilteredElementCollector(document).OfClass(typeof(FamilySymbol))
-            .OfCategory(bicFamily)
+            .OfCategory(builtInCategory)
             .Cast<FamilySymbol>()
             .FirstOrDefault(candidate =>
                 string.Equals(candidate.Family?.Name, familyName, StringComparison.OrdinalIgnoreCase) &&
@@ -84,7 +85,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             // If any placement cannot be hosted, the whole batch stays uncommitted.
             var instance = document.Create.NewFamilyInstance(placement.Origin, symbol, wall, level,
-                global::Autodesk.Revit.DB.Structure.StructuralType.NonStructural) ??
+                StructuralType.NonStructural) ??
                 throw new InvalidOperationException("Revit could not host one of the family instances in the selected wall.");
             // Rotations near zero are skipped to avoid a no-op rotate call. The axis is vertical
             // through the insertion point, and degrees are converted, so 90 becomes π/2.
@@ -152,7 +153,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (!symbol.IsActive) symbol.Activate();
         document.Regenerate();
         var instances = points.Select(point => document.Create.NewFamilyInstance(
-            point, symbol, level, global::Autodesk.Revit.DB.Structure.StructuralType.NonStructural)).ToArray();
+            point, symbol, level, StructuralType.NonStructural)).ToArray();
         CommitOrExplain(transaction);
         return new { placedFamilyName = symbol.Family?.Name, placedTypeName = symbol.Name, levelId = level.Id.Value,
             placedCount = instances.Length, placedInstanceIds = instances.Select(instance => instance.Id.Value).ToArray() };
