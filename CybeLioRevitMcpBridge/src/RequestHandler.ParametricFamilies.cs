@@ -24,8 +24,6 @@ namespace CybeLio.RevitMcpBridge;
 /// </summary>
 internal sealed partial class RequestHandler : IExternalEventHandler, IDisposable
 {
-    // ---------------- family catalogue (revit_family_list) ----------------
-
     /// <summary>
     /// One page of loaded ADAPTIVE family types, in a stable
     /// familyName → typeName order so an agent can page through the full
@@ -35,11 +33,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         // Limit is clamped to 1-200 and offset to 0-10000, and any value that is not an integer
         // falls back to its default.
-        int limit = args.TryGetProperty("maxTypes", out var l) && l.TryGetInt32(out var lv)
-            ? Math.Clamp(lv, 1, 200) : PlanOperationLimit;
-        int offset = args.TryGetProperty("offset", out var o) && o.TryGetInt32(out var ov)
-            ? Math.Clamp(ov, 0, 10_000) : 0;
-        string? familyName = args.TryGetProperty("familyName", out var fn) ? fn.GetString() : null;
+        int limit = args.TryGetProperty("maxTypes", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit)
+            ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
+        int offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var parsedOffset)
+            ? Math.Clamp(parsedOffset, 0, 10_000) : 0;
+        string? familyName = args.TryGetProperty("familyName", out var rawFamilyName) ? rawFamilyName.GetString() : null;
         // an oversized value fails loudly instead of silently filtering
         // against a truncated string
         if (familyName != null && familyName.Length > 200)
@@ -76,8 +74,6 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         };
     }
 
-    // ---------------- family bridge v1 (revit_family_*) ----------------
-
     private static string FamilyRoot => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CybeLio", "revit-families");
 
@@ -93,8 +89,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw Fail("INVALID_INPUT", "Open a project document; the family is loaded into it.");
         if (document.IsReadOnly)
             throw Fail("ELEMENT_LOCKED", "The document is read-only.");
-        string name = args.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
-            ? n.GetString()! : "";
+        string name = args.TryGetProperty("name", out var nameValue) && nameValue.ValueKind == JsonValueKind.String
+            ? nameValue.GetString()! : "";
         if (!FamilyNamePattern.IsMatch(name))
             throw Fail("INVALID_INPUT", "name must be 1-60 characters: letters, digits, space, _ . -");
         // The name check ignores case, matching the case-insensitive way family names are compared
@@ -121,8 +117,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 throw Fail("INVALID_INPUT", $"types may list at most {BulkThreshold} types.");
             foreach (var item in typesElement.EnumerateArray())
             {
-                string typeName = item.TryGetProperty("name", out var tn) && tn.ValueKind == JsonValueKind.String
-                    ? tn.GetString()! : "";
+                string typeName = item.TryGetProperty("name", out var typeNameValue) && typeNameValue.ValueKind == JsonValueKind.String
+                    ? typeNameValue.GetString()! : "";
                 if (!FamilyNamePattern.IsMatch(typeName) || sizes.Any(size =>
                         string.Equals(size.Name, typeName, StringComparison.OrdinalIgnoreCase)))
                     throw Fail("INVALID_INPUT", $"Each type needs a distinct valid name (got \"{typeName}\").");
@@ -273,9 +269,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // the first solid with volume is taken so empty solids are skipped.
         Solid? solid = extrusion.get_Geometry(new Options { ComputeReferences = true })
             .OfType<Solid>().First(item => item.Volume > 0);
-        foreach (PlanarFace cut in solid.Faces.OfType<PlanarFace>())
+        foreach (PlanarFace face in solid.Faces.OfType<PlanarFace>())
         {
-            XYZ normal = cut.FaceNormal;
+            XYZ normal = face.FaceNormal;
             (Reference Host, View InView)? target =
                 normal.IsAlmostEqualTo(XYZ.BasisX) ? (right.GetReference(), plan)
                 : normal.IsAlmostEqualTo(-XYZ.BasisX) ? (left.GetReference(), plan)
@@ -287,7 +283,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             // Faces with any other normal are left unlocked; a rectangular extrusion only has the
             // six axis-aligned faces.
             if (target == null) continue;
-            Dimension alignment = family.FamilyCreate.NewAlignment(target.Value.InView, target.Value.Host, cut.Reference);
+            Dimension alignment = family.FamilyCreate.NewAlignment(target.Value.InView, target.Value.Host, face.Reference);
             alignment.IsLocked = true;
             locked++;
         }
@@ -321,7 +317,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
         // leave the saved family on the first (flex-capable) type
         fm.CurrentType = fm.Types.Cast<FamilyType>().First(item => item.Name == first.Name);
-        CommitOrExplain(transaction, null);
+        CommitOrExplain(transaction);
         return new BuiltFamily(extrusion, width, depth, height, 3, 2, locked);
     }
 
