@@ -134,7 +134,7 @@ internal sealed partial class RequestHandler
                     node["loopsFrom"] = host is Ceiling ? "bottom_faces" : "top_faces";
                     break;
 
-                case Element mass when mass.Location is LocationCurve location &&
+                case Element curveElement when curveElement.Location is LocationCurve location &&
                     location.Curve is not null:
                     node["polyline3d"] = location.Curve.Tessellate().Select(PointToMetres).ToArray();
                     break;
@@ -170,8 +170,8 @@ internal sealed partial class RequestHandler
             elements.Add(node);
         }
 
-        // The 500 in this warning is fixed text and does not read the scope's actual limit.
-        if (scope.Truncated) warnings.Add($"scene_truncated_to_{500}_elements");
+        // The limit in this warning is SceneElementLimit; it does not read the scope's actual limit.
+        if (scope.Truncated) warnings.Add($"scene_truncated_to_{SceneElementLimit}_elements");
         if (meshTruncated) warnings.Add($"mesh_truncated_at_{maxTriangles}_triangles");
         return new
         {
