@@ -12,7 +12,7 @@ namespace CybeLio.RevitMcpBridge;
 
 internal sealed partial class RequestHandler : IExternalEventHandler, IDisposable
 {
-    private static object CreateRevolvedSolid(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateRevolvedSolid(Document document, JsonElement args)
     {
         // Only a JSON true enables a dry run. A string "true", a missing property or any other
         // value means the change is committed.
@@ -128,12 +128,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
     }
 
-    private static object CreateReferencePlanes(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateReferencePlanes(Document document, JsonElement args)
     {
         var viewId = args.GetProperty("viewId").GetInt64();
         // The cast yields null for missing ids and for elements that are not views, and both cases
         // end in the same error.
-        var view = document.GetElement(new ElementId(viewId)) as Autodesk.Revit.DB.View
+        var view = document.GetElement(new ElementId(viewId)) as View
             ?? throw new InvalidOperationException("viewId must reference a Revit view.");
         if (view.IsTemplate)
             throw new InvalidOperationException("Template views cannot receive reference planes.");
@@ -164,7 +164,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         return new { viewId = view.Id.Value, createdCount = referencePlanes.Length, elementIds = referencePlanes.Select(plane => plane.Id.Value).ToArray() };
     }
 
-    private static object CreateRoomBoundaryLines(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateRoomBoundaryLines(Document document, JsonElement args)
     {
         var viewId = args.GetProperty("viewId").GetInt64();
         var view = document.GetElement(new ElementId(viewId)) as ViewPlan
@@ -198,13 +198,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             curves.Append(Line.CreateBound(new XYZ(values[0], values[1], level.Elevation), new XYZ(values[2], values[3], level.Elevation)));
         var boundaryLines = document.Create.NewRoomBoundaryLines(sketchPlane, curves, view);
         // A null result from Revit is reported as zero created lines instead of failing.
-        var elementIds = boundaryLines?.Cast<Autodesk.Revit.DB.Element>().Select(element => element.Id.Value).ToArray()
+        var elementIds = boundaryLines?.Cast<Element>().Select(element => element.Id.Value).ToArray()
             ?? Array.Empty<long>();
         CommitOrExplain(transaction);
         return new { viewId = view.Id.Value, levelId = level.Id.Value, createdCount = elementIds.Length, elementIds };
     }
 
-    private static object CreateSpaceBoundaryLines(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateSpaceBoundaryLines(Document document, JsonElement args)
     {
         var viewId = args.GetProperty("viewId").GetInt64();
         var view = document.GetElement(new ElementId(viewId)) as ViewPlan
@@ -221,13 +221,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         foreach (var values in segments)
             curves.Append(Line.CreateBound(new XYZ(values[0], values[1], level.Elevation), new XYZ(values[2], values[3], level.Elevation)));
         var boundaryLines = document.Create.NewSpaceBoundaryLines(sketchPlane, curves, view);
-        var elementIds = boundaryLines?.Cast<Autodesk.Revit.DB.Element>().Select(element => element.Id.Value).ToArray()
+        var elementIds = boundaryLines?.Cast<Element>().Select(element => element.Id.Value).ToArray()
             ?? Array.Empty<long>();
         CommitOrExplain(transaction);
         return new { viewId = view.Id.Value, levelId = level.Id.Value, createdCount = elementIds.Length, elementIds };
     }
 
-    private static object CreateAreaBoundaryLines(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateAreaBoundaryLines(Document document, JsonElement args)
     {
         var viewId = args.GetProperty("viewId").GetInt64();
         var view = document.GetElement(new ElementId(viewId)) as ViewPlan
@@ -249,7 +249,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         return new { viewId = view.Id.Value, levelId = level.Id.Value, createdCount = elementIds.Length, elementIds };
     }
 
-    private static object CreateGrids(Autodesk.Revit.DB.Document document, JsonElement args)
+    private static object CreateGrids(Document document, JsonElement args)
     {
         if (!args.TryGetProperty("segments", out var segmentsValue)
             || segmentsValue.ValueKind != JsonValueKind.Array
