@@ -50,11 +50,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return (Name: name, Elevation: elevation);
         }).ToArray();
         using var transaction = new Transaction(document, "AI Forum MCP: create levels");
-        Level[] created;
         StartCapturingFailures(transaction);
         // Every level is created inside one transaction, so the whole batch is one undo step or,
         // if the commit fails, nothing.
-        created = definitions.Select(definition =>
+        var created = definitions.Select(definition =>
         {
             var level = Level.Create(document, definition.Elevation);
             level.Name = definition.Name;
@@ -188,9 +187,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             return loop;
         }).ToArray();
         using var transaction = new Transaction(document, "AI Forum MCP: create floors");
-        Floor[] floors;
         StartCapturingFailures(transaction);
-        floors = curveLoops.Select(loop => Floor.Create(document, [loop], floorType.Id, level.Id)).ToArray();
+        var floors = curveLoops.Select(loop => Floor.Create(document, [loop], floorType.Id, level.Id)).ToArray();
         CommitOrExplain(transaction);
         return new { floorIds = floors.Select(floor => floor.Id.Value).ToArray(), count = floors.Length, levelId = level.Id.Value, floorType = floorType.Name };
     }
@@ -262,11 +260,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }).ToArray();
 
         using var transaction = new Transaction(document, "AI Forum MCP: create curved floors");
-        Floor[] floors;
         StartCapturingFailures(transaction);
         // One floor per boundary, each made from a single loop, so no boundary acts as an opening
         // in another.
-        floors = curveLoops.Select(loop => Floor.Create(
+        var floors = curveLoops.Select(loop => Floor.Create(
             document,
             [loop],
             floorType.Id,
@@ -306,9 +303,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         }
 
         using var transaction = new Transaction(document, "AI Forum MCP: create curved ceilings");
-        Ceiling[] ceilings;
         StartCapturingFailures(transaction);
-        ceilings = curveLoops.Select(loop => Ceiling.Create(
+        var ceilings = curveLoops.Select(loop => Ceiling.Create(
             document,
             [loop],
             ceilingType.Id,
@@ -351,9 +347,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             .Select(segment => segment.TryGetProperty("slopeDegrees", out var slope) ? slope.GetDouble() : (double?)null).ToArray()).ToArray();
 
         using var transaction = new Transaction(document, "AI Forum MCP: create curved roofs");
-        (ElementId RoofId, int SlabCount)[] roofs;
         StartCapturingFailures(transaction);
-        roofs = curveLoops.Select((loop, loopIndex) =>
+        (ElementId RoofId, int SlabCount)[] roofs = curveLoops.Select((loop, loopIndex) =>
         {
             // NewFootPrintRoof takes a CurveArray rather than a CurveLoop, so the curves are
             // copied across in loop order.
@@ -366,8 +361,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 footprintCurves,
                 level,
                 roofType,
-                out var outputRolePairs);
-            var slabCount = TryUseDefinedFootprintSlopes(footprint, outputRolePairs, slopes[loopIndex], out var slopeFailure);
+                out var footprintModelCurves);
+            var slabCount = TryUseDefinedFootprintSlopes(footprint, footprintModelCurves, slopes[loopIndex], out var slopeFailure);
             return (footprint.Id, slabCount);
         }).ToArray();
         CommitOrExplain(transaction);
