@@ -234,10 +234,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
         using var transaction = new Transaction(document, "AI Forum MCP: create footprint roof");
         StartCapturingFailures(transaction);
-        // The out argument overwrites this array with the model curves the roof actually created.
-        // Their count is returned to the caller.
-        var footprintCurves = new ModelCurveArray();
-        var roof = document.Create.NewFootPrintRoof(footprint, level, roofType, out footprintCurves);
+        // The out argument receives the model curves the roof actually created. Their count is
+        // returned to the caller.
+        var roof = document.Create.NewFootPrintRoof(footprint, level, roofType, out var footprintCurves);
         CommitOrExplain(transaction);
         return new
         {
@@ -278,8 +277,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 // The modulo closes each footprint by joining the last vertex back to the first.
                 footprint.Append(Line.CreateBound(points[i], points[(i + 1) % points.Length]));
             }
-            var footprintCurves = new ModelCurveArray();
-            var roof = document.Create.NewFootPrintRoof(footprint, level, roofType, out footprintCurves);
+            var roof = document.Create.NewFootPrintRoof(footprint, level, roofType, out var footprintCurves);
             return new { roofId = roof.Id, footprintCurveCount = footprintCurves.Size };
         }).ToArray();
 
