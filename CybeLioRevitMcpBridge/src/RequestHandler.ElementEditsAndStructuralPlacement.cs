@@ -87,22 +87,22 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 CommitOrExplain(transaction);
                 return new { operation, elementId, translation = new[] { translation.X, translation.Y, translation.Z } };
             case "copy":
-                var translationCopy = new XYZ(Number(args, "dx"), Number(args, "dy"), Number(args, "dz"));
-                ValidateFiniteValues(new[] { translationCopy.X, translationCopy.Y, translationCopy.Z });
-                if (translationCopy.GetLength() < 0.0001) throw new InvalidOperationException("Copy offset must not be zero.");
+                var copyOffset = new XYZ(Number(args, "dx"), Number(args, "dy"), Number(args, "dz"));
+                ValidateFiniteValues(new[] { copyOffset.X, copyOffset.Y, copyOffset.Z });
+                if (copyOffset.GetLength() < 0.0001) throw new InvalidOperationException("Copy offset must not be zero.");
                 // The copy can yield several ids, for example when hosted or grouped elements come
                 // along, so the result is returned as an array.
-                var copied = ElementTransformUtils.CopyElement(document, element.Id, translationCopy).ToArray();
+                var copied = ElementTransformUtils.CopyElement(document, element.Id, copyOffset).ToArray();
                 CommitOrExplain(transaction);
                 return new { operation, sourceElementId = elementId, copiedElementIds = copied.Select(id => id.Value).ToArray() };
             case "rotate":
                 var axis = args.GetProperty("axis").EnumerateArray().Select(item => item.GetDouble()).ToArray();
                 if (axis.Length != 6) throw new InvalidOperationException("axis must contain x1,y1,z1,x2,y2,z2.");
                 ValidateFiniteValues(axis);
-                var a = new XYZ(axis[0], axis[1], axis[2]);
-                var b = new XYZ(axis[3], axis[4], axis[5]);
+                var axisStart = new XYZ(axis[0], axis[1], axis[2]);
+                var axisEnd = new XYZ(axis[3], axis[4], axis[5]);
                 // The endpoints must differ, or Line.CreateBound cannot build the axis.
-                if (a.DistanceTo(b) < 0.0001) throw new InvalidOperationException("Rotation axis must not be degenerate.");
+                if (axisStart.DistanceTo(axisEnd) < 0.0001) throw new InvalidOperationException("Rotation axis must not be degenerate.");
                 var angle = Number(args, "angleDegrees");
                 ValidateFiniteValues(new[] { angle });
                 // The bound is 36000 degrees, which is 100 full turns. The sign gives the
@@ -110,7 +110,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 // the second.
                 if (Math.Abs(angle) < 0.000_001 || Math.Abs(angle) > 36_000) throw new InvalidOperationException("angleDegrees must be between 0.000001 and 36000 in absolute value.");
                 // Revit takes radians. For example, 90 degrees becomes 90 × π / 180 ≈ 1.5708.
-                ElementTransformUtils.RotateElement(document, element.Id, Line.CreateBound(a, b), angle * Math.PI / 180.0);
+                ElementTransformUtils.RotateElement(document, element.Id, Line.CreateBound(axisStart, axisEnd), angle * Math.PI / 180.0);
                 CommitOrExplain(transaction);
                 return new { operation, elementId, angleDegrees = angle };
             default:
