@@ -8,13 +8,11 @@ namespace CybeLio.RevitMcpBridge;
 
 internal sealed partial class RequestHandler : IExternalEventHandler, IDisposable
 {
-    // ---- Basic writable workflows: structural columns, saving and safe boolean solids ----
-
     private static object PlaceStructuralColumn(Document document, JsonElement args)
     {
         var familyName = args.GetProperty("familyName").GetString()
             ?? throw new InvalidOperationException("familyName is required.");
-        var symbolName = args.TryGetProperty("typeName", out var sn) ? sn.GetString() : null;
+        var symbolName = args.TryGetProperty("typeName", out var rawSymbol) ? rawSymbol.GetString() : null;
         if (familyName.Length is < 1 or > 200 || (symbolName != null && symbolName.Length > 200))
             throw new InvalidOperationException("Family/type name is outside the allowed length.");
         var levelId = args.GetProperty("levelId").GetInt64();
@@ -24,11 +22,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var x = args.GetProperty("x").GetDouble();
         var y = args.GetProperty("y").GetDouble();
         // Without an explicit z the column sits at the level's elevation.
-        var z = args.TryGetProperty("z", out var zr) ? zr.GetDouble() : level.Elevation;
-        var rotation = args.TryGetProperty("rotationDegrees", out var rr) ? rr.GetDouble() : 0.0;
+        var z = args.TryGetProperty("z", out var rawZ) ? rawZ.GetDouble() : level.Elevation;
+        var rotation = args.TryGetProperty("rotationDegrees", out var rawRotation) ? rawRotation.GetDouble() : 0.0;
         // NaN, infinity and magnitudes over one million are rejected together, so coordinates and
         // angle share one range check before any model change.
-        if (new[] { x, y, z, rotation }.Any(v => double.IsNaN(v) || double.IsInfinity(v) || Math.Abs(v) > 1000000))
+        if (new[] { x, y, z, rotation }.Any(value => double.IsNaN(value) || double.IsInfinity(value) || Math.Abs(value) > 1000000))
             throw new InvalidOperationException("Column placement coordinates or rotation are outside the allowed finite range.");
 
         // Only the first match is used; with no symbolName, whichever type of the family the
@@ -95,11 +93,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object BooleanSolidOperation(Document document, JsonElement args)
     {
-        if (!args.TryGetProperty("elementIds", out var ids) || ids.ValueKind != JsonValueKind.Array || ids.GetArrayLength() != 2)
+        if (!args.TryGetProperty("elementIds", out var rawIds) || rawIds.ValueKind != JsonValueKind.Array || rawIds.GetArrayLength() != 2)
             throw new InvalidOperationException("elementIds must contain exactly two solid elements.");
         // Duplicates are removed before the count check, so passing the same id twice is rejected
         // rather than combining a solid with itself.
-        var referenceIds = ids.EnumerateArray().Select(item => item.GetInt64()).Distinct().ToArray();
+        var referenceIds = rawIds.EnumerateArray().Select(item => item.GetInt64()).Distinct().ToArray();
         if (referenceIds.Length != 2) throw new InvalidOperationException("elementIds must reference two different elements.");
         var operation = args.GetProperty("operation").GetString()?.ToLowerInvariant() switch
         {
@@ -121,8 +119,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // A disjoint intersection or a difference that removes everything leaves an empty solid;
         // that is rejected here before any transaction starts, so nothing is written.
         if (result.Volume <= 1e-9) throw new InvalidOperationException("The boolean result has no measurable volume.");
-        var dryRun = args.TryGetProperty("dryRun", out var dr) && dr.ValueKind == JsonValueKind.True;
-        var categoryName = args.TryGetProperty("categoryName", out var cr) ? cr.GetString() : "OST_GenericModel";
+        var dryRun = args.TryGetProperty("dryRun", out var rawDryRun) && rawDryRun.ValueKind == JsonValueKind.True;
+        var categoryName = args.TryGetProperty("categoryName", out var rawCategory) ? rawCategory.GetString() : "OST_GenericModel";
         var category = categoryName switch
         {
             "OST_GenericModel" => BuiltInCategory.OST_GenericModel,
@@ -131,13 +129,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         };
         using var transaction = new Transaction(document, "AI Forum MCP: boolean solid operation");
         StartCapturingFailures(transaction);
-        var direct = DirectShape.CreateElement(document, new ElementId(category));
-        direct.SetShape(new GeometryObject[] { result });
+        var shape = DirectShape.CreateElement(document, new ElementId(category));
+        shape.SetShape(new GeometryObject[] { result });
         // An absent or empty name leaves the default; longer names are cut to 200 characters, e.g.
         // a 250-character name keeps its first 200.
-        if (args.TryGetProperty("name", out var name) && name.GetString() is { Length: > 0 } shapeName)
-            direct.Name = shapeName[..Math.Min(shapeName.Length, 200)];
-        var resultId = direct.Id.Value;
+        if (args.TryGetProperty("name", out var rawName) && rawName.GetString() is { Length: > 0 } shapeName)
+            shape.Name = shapeName[..Math.Min(shapeName.Length, 200)];
+        var resultId = shape.Id.Value;
         // The shape is built inside the transaction even on a dry run so its id exists, then
         // rolling back discards it; the reported id is therefore suppressed as it no longer refers
         // to anything.
