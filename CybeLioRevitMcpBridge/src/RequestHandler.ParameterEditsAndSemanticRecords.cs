@@ -92,14 +92,14 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object SetParameters(Document document, JsonElement args)
     {
-        if (!args.TryGetProperty("updates", out var raw) || raw.ValueKind != JsonValueKind.Array || raw.GetArrayLength() is < 1 or > 500)
+        if (!args.TryGetProperty("updates", out var rawUpdates) || rawUpdates.ValueKind != JsonValueKind.Array || rawUpdates.GetArrayLength() is < 1 or > 500)
             throw new InvalidOperationException("updates must contain 1 to 500 parameter updates.");
-        var updates = raw.EnumerateArray().Select((raw, index) =>
+        var updates = rawUpdates.EnumerateArray().Select((rawUpdate, index) =>
         {
-            if (raw.ValueKind != JsonValueKind.Object) throw new InvalidOperationException($"updates[{index}] must be an object.");
-            var elementId = raw.GetProperty("elementId").GetInt64();
-            var parameterName = raw.GetProperty("parameter").GetString() ?? throw new InvalidOperationException($"updates[{index}].parameter is required.");
-            var value = raw.GetProperty("value").GetString() ?? string.Empty;
+            if (rawUpdate.ValueKind != JsonValueKind.Object) throw new InvalidOperationException($"updates[{index}] must be an object.");
+            var elementId = rawUpdate.GetProperty("elementId").GetInt64();
+            var parameterName = rawUpdate.GetProperty("parameter").GetString() ?? throw new InvalidOperationException($"updates[{index}].parameter is required.");
+            var value = rawUpdate.GetProperty("value").GetString() ?? string.Empty;
             // A value may be an empty string, which is how a JSON null value arrives. Values
             // longer than RoomScanLimit characters are rejected.
             if (elementId < 1 || parameterName.Length is < 1 or > 200 || parameterName.Contains('\n') || value.Length > RoomScanLimit)
