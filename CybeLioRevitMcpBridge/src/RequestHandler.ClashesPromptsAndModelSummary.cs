@@ -33,13 +33,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 // Overlap depth on one axis: the smaller of the two maxima minus the larger of the
                 // two minima. For example, boxes spanning X 0..10 and 8..15 give 10 - 8 = 2, and
                 // disjoint spans give a negative value.
-                double ox = Math.Min(first.max.X, second.max.X) - Math.Max(first.min.X, second.min.X);
-                double oy = Math.Min(first.max.Y, second.max.Y) - Math.Max(first.min.Y, second.min.Y);
-                double oz = Math.Min(first.max.Z, second.max.Z) - Math.Max(first.min.Z, second.min.Z);
+                double overlapX = Math.Min(first.max.X, second.max.X) - Math.Max(first.min.X, second.min.X);
+                double overlapY = Math.Min(first.max.Y, second.max.Y) - Math.Max(first.min.Y, second.min.Y);
+                double overlapZ = Math.Min(first.max.Z, second.max.Z) - Math.Max(first.min.Z, second.min.Z);
                 // All three depths must be strictly positive. Boxes that only touch (depth 0) on
                 // any axis are not reported. Volume is the product of the depths, e.g. 2 x 1 x 3 =
                 // 6.
-                if (ox > 0 && oy > 0 && oz > 0) clashes.Add(new { first = first.id, second = second.id, firstName = first.Name, secondName = second.Name, overlap = new[] { ox, oy, oz }, volume = ox * oy * oz });
+                if (overlapX > 0 && overlapY > 0 && overlapZ > 0) clashes.Add(new { first = first.id, second = second.id, firstName = first.Name, secondName = second.Name, overlap = new[] { overlapX, overlapY, overlapZ }, volume = overlapX * overlapY * overlapZ });
             }
         // clashCount reports every clash found, while the returned list is capped at 500.
         // truncated marks when the two differ.
@@ -58,11 +58,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var clashes = new List<object>(); var errors = new List<object>();
         for (int i = 0; i < elements.Length; i++) for (int j = i+1; j < elements.Length; j++)
         {
-            var a = boxes[i]; var b = boxes[j];
+            var firstBox = boxes[i]; var secondBox = boxes[j];
             // A pair is skipped when either element has no bounding box, or when the boxes are
             // separated or only touching on some axis. This keeps the boolean operations below to
             // candidate pairs only.
-            if (a is null || b is null || a.Max.X <= b.Min.X || b.Max.X <= a.Min.X || a.Max.Y <= b.Min.Y || b.Max.Y <= a.Min.Y || a.Max.Z <= b.Min.Z || b.Max.Z <= a.Min.Z) continue;
+            if (firstBox is null || secondBox is null || firstBox.Max.X <= secondBox.Min.X || secondBox.Max.X <= firstBox.Min.X || firstBox.Max.Y <= secondBox.Min.Y || secondBox.Max.Y <= firstBox.Min.Y || firstBox.Max.Z <= secondBox.Min.Z || secondBox.Max.Z <= firstBox.Min.Z) continue;
             try
             {
                 // Every solid of one element is intersected with every solid of the other, and the
@@ -84,7 +84,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         string? brief = args.TryGetProperty("brief", out var raw) ? raw.GetString() : null;
         // The brief is required, must not be blank, and is limited to 10000 characters before it
         // is embedded in the prompt text.
-        if (string.IsNullOrWhiteSpace(brief) || brief!.Length > 10000) throw new InvalidOperationException("Prompt argument 'brief' is required and must be at most 10000 characters.");
+        if (string.IsNullOrWhiteSpace(brief) || brief.Length > 10000) throw new InvalidOperationException("Prompt argument 'brief' is required and must be at most 10000 characters.");
         string text = name switch
         {
             "generate-plan" => $"You are connected to Revit {document.Application.VersionNumber} ({document.Application.VersionBuild}). Generate a bounded architectural plan from this brief: {brief}\nFirst inspect the project and levels, then preview the mutation batch, request approval, execute, validate warnings/clashes/diff, and export a view or sheet.",
@@ -121,7 +121,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var knotsV = ReadFiniteNumbers(rawFace, "knotsV", 2 * (degreeV+1), 30);
         // Each knot is compared with its successor. Equal neighbours (repeated knots) are allowed;
         // any decrease is rejected.
-        if (knotsU.Zip(knotsU.Skip(1), (a,b) => a > b).Any(value => value) || knotsV.Zip(knotsV.Skip(1), (a,b) => a > b).Any(value => value)) throw new InvalidOperationException(name + " knot vectors must be monotonically non-decreasing.");
+        if (knotsU.Zip(knotsU.Skip(1), (knot, nextKnot) => knot > nextKnot).Any(value => value) || knotsV.Zip(knotsV.Skip(1), (knot, nextKnot) => knot > nextKnot).Any(value => value)) throw new InvalidOperationException(name + " knot vectors must be monotonically non-decreasing.");
         // Control point count is knots - degree - 1. For example, degree 3 with 8 knots gives 4
         // points.
         int countU = knotsU.Count - degreeU - 1; int countV = knotsV.Count - degreeV - 1;
