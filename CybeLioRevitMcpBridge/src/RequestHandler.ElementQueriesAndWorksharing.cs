@@ -9,14 +9,12 @@ internal sealed partial class RequestHandler
 {
     private static readonly object Empty = new { };
 
-    // ── Selection ────────────────────────────────────────────────────────────
-
     private static object GetSelection(UIApplication uiApplication, JsonElement args)
     {
         // Unlike FindElements, this checks for a JSON object before TryGetProperty, which would
         // throw on a non-object value. Without a usable limit it falls back to
         // SemanticParameterLimit (100).
-        int limit = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("limit", out JsonElement l) && l.TryGetInt32(out int li) ? Math.Clamp(li, 1, 200) : SemanticParameterLimit;
+        int limit = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : SemanticParameterLimit;
         var uiDoc = uiApplication.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
         Document document = uiDoc.Document;
         ElementId[] allIds = uiDoc.Selection.GetElementIds().ToArray();
@@ -29,15 +27,13 @@ internal sealed partial class RequestHandler
                 category = element.Category?.Name,
                 name = element.Name,
                 typeName = document.GetElement(element.GetTypeId())?.Name,
-                levelId = element.LevelId is { } lid && lid != ElementId.InvalidElementId ? lid.Value : (long?)null
+                levelId = element.LevelId is { } elementLevelId && elementLevelId != ElementId.InvalidElementId ? elementLevelId.Value : (long?)null
             })
             .ToArray();
         // count is the full selection size, but ids that no longer resolve to elements are
         // dropped. This means truncated can be true even when the limit was not reached.
         return new { count = allIds.Length, returnedCount = page.Length, truncated = allIds.Length > page.Length, elements = page };
     }
-
-    // ── Element Query (filtered subset) ──────────────────────────────────────
 
     private static object QueryElements(Document document, JsonElement args)
     {
@@ -70,15 +66,15 @@ internal sealed partial class RequestHandler
     /// </summary>
     private static ElementQuery FindElements(Document document, JsonElement args, int defaultLimit = PlanOperationLimit, int maxLimit = 200)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement l) && l.TryGetInt32(out int li) ? Math.Clamp(li, 1, maxLimit) : defaultLimit;
-        int offset = args.TryGetProperty("offset", out JsonElement o) && o.TryGetInt32(out int oi) ? Math.Clamp(oi, 0, 10_000) : 0;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, maxLimit) : defaultLimit;
+        int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
         string? category = ReadStringArgument("category", args);
         string? family = ReadStringArgument("familyName", args);
         string? typeName = ReadStringArgument("typeName", args);
         string? nameContains = ReadStringArgument("nameContains", args);
         string? parameterName = ReadStringArgument("parameterName", args);
         string? parameterContains = ReadStringArgument("parameterContains", args);
-        long? levelId = args.TryGetProperty("levelId", out JsonElement level) && level.TryGetInt64(out long lv) ? lv : null;
+        long? levelId = args.TryGetProperty("levelId", out JsonElement rawLevelId) && rawLevelId.TryGetInt64(out long requestedLevelId) ? requestedLevelId : null;
         // Every text filter is limited to 200 characters before any scanning starts. One long
         // value rejects the whole request instead of being cut short.
         foreach (string? filter in new[] { category, family, typeName, nameContains, parameterName, parameterContains })
@@ -134,29 +130,25 @@ internal sealed partial class RequestHandler
         return new ElementQuery(page, offset, nextOffset, hasMore, Math.Min(scanned, scanLimit), scanTruncated, new { category, familyName = family, typeName, nameContains, levelId, parameterName, parameterContains });
     }
 
-    // ── Geometry Reading (BRep Solid extraction) ──────────────────────────────
-
     private static List<Solid> ReadSolids(Element element)
     {
         var options = new Options { ComputeReferences = false, IncludeNonVisibleObjects = false, DetailLevel = ViewDetailLevel.Medium };
         GeometryElement geometry = element.get_Geometry(options);
         if (geometry is null) throw new InvalidOperationException("Element has no readable geometry.");
         var solids = new List<Solid>();
-        foreach (GeometryObject obj in geometry.Cast<GeometryObject>())
+        foreach (GeometryObject geometryObject in geometry)
         {
             // Solids with near-zero volume are dropped, since they carry no faces worth meshing or
             // counting.
-            if (obj is Solid solid && solid.Volume > 1e-9) solids.Add(solid);
-            else if (obj is GeometryInstance instance)
-                solids.AddRange(instance.GetInstanceGeometry().Cast<GeometryObject>().OfType<Solid>().Where(solid => solid.Volume > 1e-9));
+            if (geometryObject is Solid solid && solid.Volume > 1e-9) solids.Add(solid);
+            else if (geometryObject is GeometryInstance instance)
+                solids.AddRange(instance.GetInstanceGeometry().OfType<Solid>().Where(solid => solid.Volume > 1e-9));
             // The cap is checked only after each top-level object is processed, so one instance
             // can push the total past 100.
             if (solids.Count >= 100) break;
         }
         return solids;
     }
-
-    // ── Element Inspection ────────────────────────────────────────────────────
 
     private static object GetElement(Document document, JsonElement args)
     {
@@ -186,7 +178,7 @@ internal sealed partial class RequestHandler
         GeometryElement geometry = element.get_Geometry(options) ?? throw new InvalidOperationException("Element has no readable geometry.");
         // At most 5000 top-level objects are summarised. The separate Skip(5000).Any() enumerates
         // the geometry again just to report whether more exist.
-        GeometryObject[] bounded = geometry.Cast<GeometryObject>().Take(5000).ToArray();
+        GeometryObject[] bounded = geometry.Take(5000).ToArray();
         // Volume > 0 is used here, while ReadSolids uses a 1e-9 threshold, so the volume totals
         // from the two paths can differ slightly. Geometry nested inside instances is counted only
         // as instances, not as solids, meshes or curves.
@@ -199,7 +191,7 @@ internal sealed partial class RequestHandler
             elementId = id,
             kind = element.GetType().Name,
             geometryObjectCount = bounded.Length,
-            topLevelObjectsTruncated = geometry.Cast<GeometryObject>().Skip(5000).Any(),
+            topLevelObjectsTruncated = geometry.Skip(5000).Any(),
             solidCount = solids.Length,
             solidVolume = solids.Sum(solid => solid.Volume),
             meshCount = meshes.Length,
@@ -217,7 +209,7 @@ internal sealed partial class RequestHandler
     private static object GetElementMesh(Document document, JsonElement args)
     {
         long id = args.GetProperty("elementId").GetInt64();
-        int maxTriangles = args.TryGetProperty("maxTriangles", out JsonElement m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out int mi) ? Math.Clamp(mi, 1, 10_000) : 5000;
+        int maxTriangles = args.TryGetProperty("maxTriangles", out JsonElement rawMaxTriangles) && rawMaxTriangles.ValueKind == JsonValueKind.Number && rawMaxTriangles.TryGetInt32(out int requestedMaxTriangles) ? Math.Clamp(requestedMaxTriangles, 1, 10_000) : 5000;
         Element element = document.GetElement(new ElementId(id)) ?? throw new InvalidOperationException("Element was not found.");
         List<Solid> solids = ReadSolids(element);
         var vertices = new List<double[]>();
@@ -225,9 +217,9 @@ internal sealed partial class RequestHandler
         bool truncated = false;
         foreach (Solid solid in solids)
         {
-            foreach (object faceObject in solid.Faces)
+            foreach (Face face in solid.Faces)
             {
-                Autodesk.Revit.DB.Mesh faceMesh = ((Face)faceObject).Triangulate();
+                Mesh faceMesh = face.Triangulate();
                 for (int i = 0; i < faceMesh.NumTriangles; i++)
                 {
                     // The limit is checked before each triangle is added, so triangleCount never
@@ -235,13 +227,13 @@ internal sealed partial class RequestHandler
                     if (triangles.Count >= maxTriangles) { truncated = true; break; }
                     MeshTriangle triangle = faceMesh.get_Triangle(i);
                     int[] indices = new int[3];
-                    for (int c = 0; c < 3; c++)
+                    for (int corner = 0; corner < 3; corner++)
                     {
-                        XYZ v = triangle.get_Vertex(c);
+                        XYZ vertex = triangle.get_Vertex(corner);
                         // Vertices are not shared between triangles. Each triangle appends three
                         // new vertices, so vertexCount is always exactly 3 × triangleCount.
-                        indices[c] = vertices.Count;
-                        vertices.Add(new[] { v.X, v.Y, v.Z });
+                        indices[corner] = vertices.Count;
+                        vertices.Add(new[] { vertex.X, vertex.Y, vertex.Z });
                     }
                     triangles.Add(indices);
                 }
@@ -254,7 +246,7 @@ internal sealed partial class RequestHandler
 
     private static object ListLevels(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement l) && l.TryGetInt32(out int li) ? Math.Clamp(li, 1, 200) : PlanOperationLimit;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
         // Levels are ordered by elevation in internal units, and only the first `limit` are
         // returned with a truncated flag, since there is no offset here.
         Level[] allLevels = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(level => level.Elevation).ToArray();
@@ -272,8 +264,8 @@ internal sealed partial class RequestHandler
 
     private static object ListWorksets(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement w) && w.TryGetInt32(out int wi) ? Math.Clamp(wi, 1, 200) : PlanOperationLimit;
-        int offset = args.TryGetProperty("offset", out JsonElement wo) && wo.TryGetInt32(out int woi) ? Math.Clamp(woi, 0, 10_000) : 0;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
+        int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
         // For a model that is not workshared, offset is reported as 0 no matter what was
         // requested.
         if (!document.IsWorkshared) return new { isWorkshared = false, worksets = Array.Empty<object>(), offset = 0, nextOffset = (int?)null, truncated = false };
@@ -343,8 +335,8 @@ internal sealed partial class RequestHandler
 
     private static object ListLinkedDocuments(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement l) && l.TryGetInt32(out int li) ? Math.Clamp(li, 1, 200) : PlanOperationLimit;
-        int offset = args.TryGetProperty("offset", out JsonElement o) && o.TryGetInt32(out int oi) ? Math.Clamp(oi, 0, 10_000) : 0;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
+        int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
         // Links are sorted by element id so that offset paging stays stable from one call to the
         // next.
         RevitLinkInstance[] allLinks = new FilteredElementCollector(document).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().OrderBy(link => link.Id.Value).ToArray();
