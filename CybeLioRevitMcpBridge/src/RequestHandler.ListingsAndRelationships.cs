@@ -29,27 +29,25 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Fetching one row past the page lets hasMore be decided without counting the rest; with
         // offset 10 and limit 5, rows 10 to 15 are read and a sixth row means nextOffset is 15.
         var selected = materials.Skip(offset).Take(limit + 1).ToArray();
-        var page = selected.Take(limit).Select(material =>
+        var page = selected.Take(limit).Select(material => new
         {
-            var id = material.Id.Value;
-            var name = material.Name;
-            var materialClass = material.MaterialClass;
-            var category = material.MaterialCategory;
+            id = material.Id.Value,
+            name = material.Name,
+            materialClass = material.MaterialClass,
+            category = material.MaterialCategory,
             // An invalid material colour is reported as null instead of a hex string; a valid red
             // 255, green 128, blue 0 becomes "#FF8000".
-            var revitColor = material.Color.IsValid
+            revitColor = material.Color.IsValid
                 ? $"#{material.Color.Red:X2}{material.Color.Green:X2}{material.Color.Blue:X2}"
-                : null;
-            var transparency = material.Transparency;
-            var smoothness = material.Smoothness;
-            var shininess = material.Shininess;
+                : null,
+            transparency = material.Transparency,
+            smoothness = material.Smoothness,
+            shininess = material.Shininess,
             // An unassigned appearance asset is reported as null rather than as the invalid id
             // value.
-            var appearanceAssetId = material.AppearanceAssetId == ElementId.InvalidElementId
+            appearanceAssetId = material.AppearanceAssetId == ElementId.InvalidElementId
                 ? (long?)null
-                : material.AppearanceAssetId.Value;
-            return new { id, name, materialClass, category, revitColor, transparency, smoothness, shininess,
-                appearanceAssetId };
+                : material.AppearanceAssetId.Value
         }).ToArray();
         var hasMore = selected.Length > limit;
         return new { materials = page, offset, nextOffset = hasMore ? (int?)(offset + limit) : null, hasMore };
@@ -101,13 +99,15 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             // instead of failing.
             var location = room.Location as LocationPoint;
             var point = location?.Point ?? XYZ.Zero;
-            var pointCoordinates = new[] { point.X, point.Y, point.Z };
-            var elementId = room.Id.Value;
-            var name = room.Name;
-            var number = room.Number;
-            var area = room.Area;
-            var levelId = room.LevelId.Value;
-            return new { elementId, name, number, area, levelId, point = pointCoordinates };
+            return new
+            {
+                elementId = room.Id.Value,
+                name = room.Name,
+                number = room.Number,
+                area = room.Area,
+                levelId = room.LevelId.Value,
+                point = new[] { point.X, point.Y, point.Z }
+            };
         }).ToArray();
         var hasMore = rooms.Length > limit;
         return new { rooms = page, offset, nextOffset = hasMore ? (int?)(offset + limit) : null, hasMore };
@@ -262,7 +262,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             : 0;
         // The name filter matches a substring without regard to case. An absent filter returns
         // every wall type.
-        var nameContains = args.TryGetProperty("nameContains", out var name) ? name.GetString() : null;
+        var nameContains = args.TryGetProperty("nameContains", out var rawNameContains) ? rawNameContains.GetString() : null;
         // The filter is limited to 200 characters, and the check happens before any collection
         // runs.
         if (nameContains is { Length: > 200 }) throw new InvalidOperationException("nameContains must be 200 characters or fewer.");
@@ -355,9 +355,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         // elementId must be a positive 64-bit integer. Zero, negatives, strings and a missing
         // value all fail here.
-        if (!args.TryGetProperty("elementId", out var idElement) || !idElement.TryGetInt64(out var rawElementId) ||
-            rawElementId <= 0) throw new InvalidOperationException("elementId must be a positive integer.");
-        var requestedElementId = rawElementId;
+        if (!args.TryGetProperty("elementId", out var idElement) || !idElement.TryGetInt64(out var requestedElementId) ||
+            requestedElementId <= 0) throw new InvalidOperationException("elementId must be a positive integer.");
         var element = document.GetElement(new ElementId(requestedElementId)) ??
             throw new InvalidOperationException($"Element {requestedElementId} was not found.");
         // The predicate keeps only edges that touch the requested element, so relationships
