@@ -168,10 +168,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (familyName.Length is < 1 or > 200 || symbolName?.Length > 200)
             throw new InvalidOperationException("Family/type name is outside the allowed range.");
         var pointsElement = args.TryGetProperty("points", out var element) ? element : default;
-        // The upper bound is SemanticParameterLimit, and the message states 100, so the two must
-        // be kept in agreement.
         if (pointsElement.ValueKind != JsonValueKind.Array ||
-            pointsElement.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            pointsElement.GetArrayLength() is < 1 or > 100)
             throw new InvalidOperationException("points must contain 1 to 100 adaptive placement points.");
         var points = pointsElement.EnumerateArray().Select((point, index) =>
         {
@@ -232,7 +230,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw new InvalidOperationException("Family/type name is outside the allowed range.");
         if (!args.TryGetProperty("placements", out var placements) ||
             placements.ValueKind != JsonValueKind.Array ||
-            placements.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            placements.GetArrayLength() is < 1 or > 100)
             throw new InvalidOperationException("placements must contain 1 to 100 adaptive component point sets.");
         // Parse before looking up/creating elements. A malformed later set must
         // reject the whole MCP call, not leave earlier sets as modeless instances.
@@ -240,7 +238,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             // Each set is bounded here, and each set must still match the family's exact point
             // count later.
-            if (rawPlacement.ValueKind != JsonValueKind.Array || rawPlacement.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            if (rawPlacement.ValueKind != JsonValueKind.Array || rawPlacement.GetArrayLength() is < 1 or > 100)
                 throw new InvalidOperationException($"placements[{placementIndex}] must contain 1 to 100 points.");
             return rawPlacement.EnumerateArray().Select((rawPoint, pointIndex) =>
             {

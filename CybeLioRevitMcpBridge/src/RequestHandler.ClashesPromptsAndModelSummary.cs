@@ -76,7 +76,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             catch (Exception ex) { errors.Add(new { first = elements[i].Id.Value, second = elements[j].Id.Value, error = ex.Message }); }
         }
         // Errors are capped separately from clashes. errorCount still gives the full number.
-        return new { checkedCount = elements.Length, clashCount = clashes.Count, clashes = clashes.Take(500).ToArray(), truncated = clashes.Count > 500, errorCount = errors.Count, errors = errors.Take(SemanticParameterLimit).ToArray(), method = "solid boolean intersection after bounding-box prefilter" };
+        return new { checkedCount = elements.Length, clashCount = clashes.Count, clashes = clashes.Take(500).ToArray(), truncated = clashes.Count > 500, errorCount = errors.Count, errors = errors.Take(100).ToArray(), method = "solid boolean intersection after bounding-box prefilter" };
     }
 
     private static object GetPrompt(Document document, string name, JsonElement args)
@@ -212,7 +212,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         int limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out int parsedLimit)
             ? Math.Clamp(parsedLimit, 1, 200)
-            : SemanticParameterLimit;
+            : 100;
         var categories = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         int mutableElementCount = 0;
         foreach (Element element in new FilteredElementCollector(document).WhereElementIsNotElementType())

@@ -12,9 +12,8 @@ internal sealed partial class RequestHandler
     private static object GetSelection(UIApplication uiApplication, JsonElement args)
     {
         // Unlike FindElements, this checks for a JSON object before TryGetProperty, which would
-        // throw on a non-object value. Without a usable limit it falls back to
-        // SemanticParameterLimit (100).
-        int limit = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : SemanticParameterLimit;
+        // throw on a non-object value. Without a usable limit it falls back to 100.
+        int limit = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : 100;
         var uiDoc = uiApplication.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
         Document document = uiDoc.Document;
         ElementId[] allIds = uiDoc.Selection.GetElementIds().ToArray();

@@ -409,9 +409,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object ValidateModel(Document document, JsonElement args)
     {
         // A requested limit is clamped to the range 1 to 200. A missing or non-integer limit falls
-        // back to SemanticParameterLimit.
+        // back to 100.
         var limit = args.TryGetProperty("limit", out var limitElement) && limitElement.TryGetInt32(out var requestedLimit)
-            ? Math.Clamp(requestedLimit, 1, 200) : SemanticParameterLimit;
+            ? Math.Clamp(requestedLimit, 1, 200) : 100;
         var warnings = document.GetWarnings();
         var selected = warnings.Take(limit).Select(warning => new
         {

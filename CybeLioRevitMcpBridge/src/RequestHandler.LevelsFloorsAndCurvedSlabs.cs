@@ -15,7 +15,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     /// </summary>
     private static object CreateLevels(Document document, JsonElement args)
     {
-        if (!args.TryGetProperty("levels", out var levels) || levels.ValueKind != JsonValueKind.Array || levels.GetArrayLength() is < 1 or > SemanticParameterLimit)
+        if (!args.TryGetProperty("levels", out var levels) || levels.ValueKind != JsonValueKind.Array || levels.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException("levels must contain 1 to 100 level definitions.");
         }
@@ -130,12 +130,12 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     }
 
     /// <summary>
-    /// Like CreateFloor but for up to SemanticParameterLimit polygons, each becoming its own floor
+    /// Like CreateFloor but for up to 100 polygons, each becoming its own floor
     /// on the same level and type, all in one transaction.
     /// </summary>
     private static object CreateFloors(Document document, JsonElement args)
     {
-        if (!args.TryGetProperty("boundaries", out var rawBoundaries) || rawBoundaries.ValueKind != JsonValueKind.Array || rawBoundaries.GetArrayLength() is < 1 or > SemanticParameterLimit)
+        if (!args.TryGetProperty("boundaries", out var rawBoundaries) || rawBoundaries.ValueKind != JsonValueKind.Array || rawBoundaries.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException("boundaries must contain 1 to 100 floor polygons.");
         }
@@ -201,7 +201,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         if (!args.TryGetProperty("boundaries", out var rawBoundaries) ||
             rawBoundaries.ValueKind != JsonValueKind.Array ||
-            rawBoundaries.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            rawBoundaries.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException("boundaries must contain 1 to 100 curved floor boundaries.");
         }

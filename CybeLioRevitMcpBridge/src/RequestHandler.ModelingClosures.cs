@@ -502,8 +502,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             var reader = new PathPointReader();
             reader.pathIndex = pathIndex;
 
-            // The message says 100, but the actual upper bound is SemanticParameterLimit.
-            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() < 3 || path.GetArrayLength() > SemanticParameterLimit) {
+            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() < 3 || path.GetArrayLength() > 100) {
                 throw new InvalidOperationException($"paths[{reader.pathIndex}] must contain 3 to 100 control points.");
             }
 

@@ -244,7 +244,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
     private static object ModelQueryElements(Document document, JsonElement args)
     {
-        var query = FindElements(document, args, 25, SemanticParameterLimit);
+        var query = FindElements(document, args, 25, 100);
         var parameterNames = ReadParameterNames(args);
         return new
         {

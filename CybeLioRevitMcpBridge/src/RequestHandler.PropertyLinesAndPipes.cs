@@ -58,7 +58,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         if (!args.TryGetProperty(propertyName, out var raw) ||
             raw.ValueKind != JsonValueKind.Array ||
-            raw.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            raw.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException($"{propertyName} must contain 1 to 100 {elementName} polygons.");
         }
@@ -120,7 +120,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var type = ResolvePropertyLineType();
         // A supplied limit is clamped to 1..200. GetInt32 throws if the value is not an integer.
-        var limit = args.TryGetProperty("limit", out var rawLimit) ? Math.Clamp(rawLimit.GetInt32(), 1, 200) : SemanticParameterLimit;
+        var limit = args.TryGetProperty("limit", out var rawLimit) ? Math.Clamp(rawLimit.GetInt32(), 1, 200) : 100;
         var items = new FilteredElementCollector(document).OfClass(type).Cast<Element>().Take(limit).Select(element =>
         {
             // Area and IsClosedLoop are read through reflection. A member that is missing gives

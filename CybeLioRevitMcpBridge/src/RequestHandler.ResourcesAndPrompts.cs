@@ -219,11 +219,9 @@ internal sealed partial class RequestHandler
 
     private static CurveLoop[] ReadCurvedBoundaries(JsonElement args)
     {
-        // SemanticParameterLimit sets the upper bound, while the message states 100 as fixed text;
-        // the two must be changed together.
         if (!args.TryGetProperty("boundaries", out var rawBoundaries) ||
             rawBoundaries.ValueKind != JsonValueKind.Array ||
-            rawBoundaries.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            rawBoundaries.GetArrayLength() is < 1 or > 100)
             throw new InvalidOperationException(
                 "boundaries must contain 1 to 100 curved boundaries.");
 

@@ -9,14 +9,13 @@ internal sealed partial class RequestHandler
     /// <summary>
     /// Creates one wall per requested path, each following an interpolated spline. Every path is
     /// validated and turned into a curve before the transaction opens, so a bad path throws without
-    /// touching the document. The limit for both paths and points per path is
-    /// SemanticParameterLimit, and the messages assume it is 100.
+    /// touching the document. Both the paths and the points per path are limited to 100.
     /// </summary>
     private static object CreateSplineWalls(Document document, JsonElement args)
     {
         if (!args.TryGetProperty("paths", out var paths) ||
             paths.ValueKind != JsonValueKind.Array ||
-            paths.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            paths.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException("paths must contain 1 to 100 spline wall paths.");
         }
@@ -37,7 +36,7 @@ internal sealed partial class RequestHandler
         {
             // A spline path needs at least three control points; two-point input is refused here
             // instead of producing a straight wall.
-            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() is < 3 or > SemanticParameterLimit)
+            if (path.ValueKind != JsonValueKind.Array || path.GetArrayLength() is < 3 or > 100)
             {
                 throw new InvalidOperationException($"paths[{pathIndex}] must contain 3 to 100 control points.");
             }
@@ -137,7 +136,7 @@ internal sealed partial class RequestHandler
                 "line" => [ReadPoint(rawCurve, "start"), ReadPoint(rawCurve, "end")],
                 "spline" => rawCurve.TryGetProperty("points", out var controlPoints) &&
                             controlPoints.ValueKind == JsonValueKind.Array &&
-                            controlPoints.GetArrayLength() is >= 3 and <= SemanticParameterLimit
+                            controlPoints.GetArrayLength() is >= 3 and <= 100
                     ? controlPoints.EnumerateArray().Select((point, pointIndex) => ReadPointValue(
                         point,
                         $"curves[{index}].points[{pointIndex}]")).ToArray()
@@ -219,7 +218,7 @@ internal sealed partial class RequestHandler
 
         if (!args.TryGetProperty("paths", out var rawPaths) ||
             rawPaths.ValueKind != JsonValueKind.Array ||
-            rawPaths.GetArrayLength() is < 1 or > SemanticParameterLimit)
+            rawPaths.GetArrayLength() is < 1 or > 100)
         {
             throw new InvalidOperationException("paths must contain 1 to 100 free-form rebar paths.");
         }
@@ -228,7 +227,7 @@ internal sealed partial class RequestHandler
         {
             // Two points are enough here, because each consecutive pair becomes a straight
             // segment; a path of n points gives n-1 lines.
-            if (rawPath.ValueKind != JsonValueKind.Array || rawPath.GetArrayLength() is < 2 or > SemanticParameterLimit)
+            if (rawPath.ValueKind != JsonValueKind.Array || rawPath.GetArrayLength() is < 2 or > 100)
             {
                 throw new InvalidOperationException($"paths[{pathIndex}] must contain 2 to 100 points.");
             }

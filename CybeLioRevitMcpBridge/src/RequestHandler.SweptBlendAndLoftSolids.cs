@@ -14,7 +14,7 @@ internal sealed partial class RequestHandler
         if (!args.TryGetProperty("path", out var pathValue) ||
             pathValue.ValueKind != JsonValueKind.Array ||
             pathValue.GetArrayLength() < 3 ||
-            pathValue.GetArrayLength() > SemanticParameterLimit)
+            pathValue.GetArrayLength() > 100)
         {
             throw new InvalidOperationException("path must contain 3 to 100 NURBS control points.");
         }
@@ -67,7 +67,7 @@ internal sealed partial class RequestHandler
             if (!item.TryGetProperty("profile", out var profileValue) ||
                 profileValue.ValueKind != JsonValueKind.Array ||
                 profileValue.GetArrayLength() < 3 ||
-                profileValue.GetArrayLength() > SemanticParameterLimit)
+                profileValue.GetArrayLength() > 100)
             {
                 throw new InvalidOperationException("Each profile station must contain 3 to 100 local 2D points.");
             }

@@ -114,11 +114,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var dryRun = args.TryGetProperty("dryRun", out var dryRunElement)
                      && dryRunElement.ValueKind == JsonValueKind.True;
-        // Three to the shared limit of control points are accepted, so the spline path always has
+        // Three to 100 control points are accepted, so the spline path always has
         // at least two spans of control polygon.
         if (!args.TryGetProperty("path", out var path)
             || path.ValueKind != JsonValueKind.Array
-            || path.GetArrayLength() < 3 || path.GetArrayLength() > SemanticParameterLimit)
+            || path.GetArrayLength() < 3 || path.GetArrayLength() > 100)
             throw new InvalidOperationException("path must contain 3 to 100 NURBS control points.");
         var controls = path.EnumerateArray().Select((point, index) =>
         {
