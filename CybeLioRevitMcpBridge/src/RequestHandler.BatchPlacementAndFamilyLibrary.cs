@@ -354,7 +354,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Only top-level RFA names are returned; callers cannot supply or
         // retrieve paths outside the configured approved library directory.
         var limit = args.TryGetProperty("limit", out var limitElement) && limitElement.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         // Only limit + 1 files are taken, so truncation can be detected without building the whole
         // list. With limit 50, 51 files mean truncated is true and 50 are returned.
         var all = Directory.EnumerateFiles(root, "*.rfa", SearchOption.TopDirectoryOnly)

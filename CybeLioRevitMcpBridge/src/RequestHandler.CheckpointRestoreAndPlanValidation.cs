@@ -159,7 +159,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         blockingProblems = new
         {
             ready = problems.Count == 0,
-            issues = problems.Take(PlanOperationLimit).ToArray()
+            issues = problems.Take(50).ToArray()
         },
         nextTool = problems.Count == 0 ? "revit_plan_dry_run" : "fix the problems and create a new plan"
     };
@@ -196,10 +196,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             }
             return [id];
         }
-        // The list may hold up to ten times PlanOperationLimit ids.
-        if (!operation.TryGetProperty("elementIds", out var many) || many.ValueKind != JsonValueKind.Array || many.GetArrayLength() is < 1 or > PlanOperationLimit * 10)
+        if (!operation.TryGetProperty("elementIds", out var many) || many.ValueKind != JsonValueKind.Array || many.GetArrayLength() is < 1 or > 500)
         {
-            throw Fail("INVALID_INPUT", $"operations[{index}].elementIds must contain 1 to {PlanOperationLimit * 10} ids.");
+            throw Fail("INVALID_INPUT", $"operations[{index}].elementIds must contain 1 to 500 ids.");
         }
         var result = many.EnumerateArray().Select(item =>
         {

@@ -157,7 +157,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // The bar type is resolved at run time and its diameter is read by reflection below.
         // diameter is null when that property is absent.
         Type barType = ResolveRebarBarType();
-        int limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
+        int limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
         // The offset is clamped to 10000, so later items cannot be reached by paging.
         int offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out int parsedOffset) ? Math.Clamp(parsedOffset, 0, 10000) : 0;
         // Types are sorted by name, then by id, so that pages stay stable between calls when names
@@ -179,7 +179,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         int limit = args.TryGetProperty("limit", out var rawLimit) && rawLimit.TryGetInt32(out int parsedLimit)
             ? Math.Clamp(parsedLimit, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         int offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out int parsedOffset)
             ? Math.Clamp(parsedOffset, 0, 10000)
             : 0;
@@ -336,8 +336,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         long[] missing = ids.Where(id => document.GetElement(id) is null).Select(id => id.Value).ToArray();
         if (missing.Length > 0)
         {
-            // Only the first BulkThreshold missing ids are listed in the message.
-            throw new InvalidOperationException("Elements were not found: " + string.Join(", ", missing.Take(BulkThreshold)) + ".");
+            // Only the first 20 missing ids are listed in the message.
+            throw new InvalidOperationException("Elements were not found: " + string.Join(", ", missing.Take(20)) + ".");
         }
         // This replaces the existing selection instead of adding to it.
         uiApplication.ActiveUIDocument!.Selection.SetElementIds(ids);

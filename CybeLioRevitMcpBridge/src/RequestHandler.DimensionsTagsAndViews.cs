@@ -32,7 +32,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (!args.TryGetProperty("gridIds", out var gridValues)
             || gridValues.ValueKind != JsonValueKind.Array
             || gridValues.GetArrayLength() < 2
-            || gridValues.GetArrayLength() > PlanOperationLimit)
+            || gridValues.GetArrayLength() > 50)
             throw new InvalidOperationException("gridIds must contain 2 to 50 grids.");
         // Duplicate grid ids collapse here, so a request that lists one grid twice can end up with
         // fewer than two distinct references; the returned gridIds and dimensionReferenceCount

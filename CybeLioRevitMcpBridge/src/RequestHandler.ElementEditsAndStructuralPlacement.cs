@@ -13,7 +13,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     /// </summary>
     private static object DeleteElements(Document document, JsonElement args)
     {
-        if (!args.TryGetProperty("elementIds", out var rawIds) || rawIds.ValueKind != JsonValueKind.Array || rawIds.GetArrayLength() < 1 || rawIds.GetArrayLength() > PlanOperationLimit)
+        if (!args.TryGetProperty("elementIds", out var rawIds) || rawIds.ValueKind != JsonValueKind.Array || rawIds.GetArrayLength() < 1 || rawIds.GetArrayLength() > 50)
         {
             throw new InvalidOperationException("elementIds must contain 1 to 50 ids.");
         }

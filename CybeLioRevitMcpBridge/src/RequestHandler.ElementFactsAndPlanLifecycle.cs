@@ -612,7 +612,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
             reason = failure,
 
-            warnings = revitWarnings.Take(BulkThreshold).ToArray(),
+            warnings = revitWarnings.Take(20).ToArray(),
 
             baseRevision = ModelRevisionId(document),
 
@@ -824,7 +824,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             {
                 passed = missingCreated.Length == 0,
                 missingCreatedElementIds = missingCreated,
-                warnings = commitWarnings.Take(BulkThreshold).ToArray(),
+                warnings = commitWarnings.Take(20).ToArray(),
             },
             checkpoint = new
             {

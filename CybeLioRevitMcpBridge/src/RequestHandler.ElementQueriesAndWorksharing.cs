@@ -63,7 +63,7 @@ internal sealed partial class RequestHandler
     /// The defaults give a page of 50 and a maximum of 200. Offset is clamped to 0–10,000, so
     /// results past that point can't be reached through paging.
     /// </summary>
-    private static ElementQuery FindElements(Document document, JsonElement args, int defaultLimit = PlanOperationLimit, int maxLimit = 200)
+    private static ElementQuery FindElements(Document document, JsonElement args, int defaultLimit = 50, int maxLimit = 200)
     {
         int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, maxLimit) : defaultLimit;
         int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
@@ -245,7 +245,7 @@ internal sealed partial class RequestHandler
 
     private static object ListLevels(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : 50;
         // Levels are ordered by elevation in internal units, and only the first `limit` are
         // returned with a truncated flag, since there is no offset here.
         Level[] allLevels = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(level => level.Elevation).ToArray();
@@ -263,7 +263,7 @@ internal sealed partial class RequestHandler
 
     private static object ListWorksets(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : 50;
         int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
         // For a model that is not workshared, offset is reported as 0 no matter what was
         // requested.
@@ -334,7 +334,7 @@ internal sealed partial class RequestHandler
 
     private static object ListLinkedDocuments(Document document, JsonElement args)
     {
-        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : PlanOperationLimit;
+        int limit = args.TryGetProperty("limit", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int requestedLimit) ? Math.Clamp(requestedLimit, 1, 200) : 50;
         int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int requestedOffset) ? Math.Clamp(requestedOffset, 0, 10_000) : 0;
         // Links are sorted by element id so that offset paging stays stable from one call to the
         // next.

@@ -163,7 +163,7 @@ internal sealed partial class RequestHandler
         if (!args.TryGetProperty("viewIds", out JsonElement idsProperty)
             || idsProperty.ValueKind != JsonValueKind.Array
             || idsProperty.GetArrayLength() < 1
-            || idsProperty.GetArrayLength() > PlanOperationLimit)
+            || idsProperty.GetArrayLength() > 50)
             throw new InvalidOperationException("viewIds must contain 1 to 50 views.");
         // Distinct removes repeats, so a shorter array means the input had duplicates. For
         // example, [5, 5, 7] yields 2 ids against an input length of 3 and is rejected.

@@ -221,10 +221,10 @@ namespace CybeLio.RevitMcpBridge {
     static List<List<double[]>> ReadFamilyHoleProfiles(JsonElement args) {
       if (!args.TryGetProperty("voids", out JsonElement holes) || holes.ValueKind == JsonValueKind.Null)
         return new List<List<double[]>>();
-      // A missing or null voids value means no holes. Otherwise at most BulkThreshold loops are
+      // A missing or null voids value means no holes. Otherwise at most 20 loops are
       // allowed.
-      if (holes.ValueKind != JsonValueKind.Array || holes.GetArrayLength() > BulkThreshold)
-        throw new InvalidOperationException($"voids must contain 0 to {BulkThreshold} polygon loops.");
+      if (holes.ValueKind != JsonValueKind.Array || holes.GetArrayLength() > 20)
+        throw new InvalidOperationException("voids must contain 0 to 20 polygon loops.");
       return holes.EnumerateArray().Select((loop, index) => ReadFamilyLoop(loop, $"voids[{index}]")).ToList();
     }
 
@@ -283,7 +283,7 @@ namespace CybeLio.RevitMcpBridge {
     static object ListViewFamilyTypes(Document document, JsonElement args) {
       int limit = args.TryGetProperty("maxTypes", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit)
         ? Math.Clamp(parsedLimit, 1, 200)
-        : PlanOperationLimit;
+        : 50;
       int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int parsedOffset)
         ? Math.Clamp(parsedOffset, 0, 10000)
         : 0;
@@ -318,7 +318,7 @@ namespace CybeLio.RevitMcpBridge {
       };
     }
     static object ListFamilyTypes(Document document, JsonElement args) {
-      int limit = args.TryGetProperty("maxTypes", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
+      int limit = args.TryGetProperty("maxTypes", out JsonElement rawLimit) && rawLimit.TryGetInt32(out int parsedLimit) ? Math.Clamp(parsedLimit, 1, 200) : 50;
       int offset = args.TryGetProperty("offset", out JsonElement rawOffset) && rawOffset.TryGetInt32(out int parsedOffset) ? Math.Clamp(parsedOffset, 0, 10000) : 0;
       string? familyName = args.TryGetProperty("familyName", out JsonElement rawFamilyName) ? rawFamilyName.GetString() : null;
       string? category = args.TryGetProperty("category", out JsonElement rawCategory) ? rawCategory.GetString() : null;

@@ -417,7 +417,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             severity = warning.GetSeverity().ToString(),
             description = warning.GetDescriptionText(),
-            elementIds = warning.GetFailingElements().Take(PlanOperationLimit).Select(id => id.Value).ToArray(),
+            elementIds = warning.GetFailingElements().Take(50).Select(id => id.Value).ToArray(),
         }).ToArray();
         return new
         {
@@ -436,7 +436,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         {
             // The length is checked before duplicates are removed, so the distinct check below is
             // still needed.
-            if (clashTargetElement.ValueKind != JsonValueKind.Array || clashTargetElement.GetArrayLength() is < 2 or > PlanOperationLimit * 4)
+            if (clashTargetElement.ValueKind != JsonValueKind.Array || clashTargetElement.GetArrayLength() is < 2 or > 200)
                 throw new InvalidOperationException("elementIds must contain 2 to 200 elements when clash analysis is requested.");
             clashTargets = clashTargetElement.EnumerateArray().Select(item => item.GetInt64()).Distinct().ToArray();
             if (clashTargets.Length < 2)
@@ -450,7 +450,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var includeSolidClashes = args.TryGetProperty("includeSolidIntersections", out var solidElement) && solidElement.ValueKind == JsonValueKind.True;
         // The solid check has a smaller cap than the bounding-box check and is validated only
         // after the box check has run.
-        if (includeSolidClashes && clashTargets.Length > PlanOperationLimit)
+        if (includeSolidClashes && clashTargets.Length > 50)
             throw new InvalidOperationException("includeSolidIntersections supports at most 50 elementIds.");
         object? exactClashes = includeSolidClashes ? CheckSolidClashes(document, JsonSerializer.SerializeToElement(new { elementIds = clashTargets })) : null;
         return new

@@ -9,11 +9,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 {
     private static object ListMaterials(Document document, JsonElement args)
     {
-        // A missing or non-integer limit falls back to PlanOperationLimit; an integer limit is
+        // A missing or non-integer limit falls back to 50; an integer limit is
         // clamped to 1..200, so 0 becomes 1 and 500 becomes 200.
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
             ? Math.Clamp(requested, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         // Offset is clamped to 0..10000, so an offset past the last row gives an empty page with
         // hasMore false rather than an error.
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
@@ -57,7 +57,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
             ? Math.Clamp(requested, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000)
             : 0;
@@ -79,7 +79,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
             ? Math.Clamp(requested, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000)
             : 0;
@@ -122,7 +122,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (kind != null && kind is not ("room" or "space" or "area"))
             throw new InvalidOperationException("kind must be room, space or area.");
         var limit = args.TryGetProperty("maxTypes", out var value) && value.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000) : 0;
         BuiltInCategory[] categories = kind switch
@@ -165,9 +165,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             if (double.IsNaN(x) || double.IsInfinity(x) || double.IsNaN(y) || double.IsInfinity(y) ||
                 Math.Abs(x) > 1000000.0 || Math.Abs(y) > 1000000.0)
                 throw new InvalidOperationException($"placements[{index}] point is outside the allowed finite range.");
-            // Name is capped at 200 characters and number at PlanOperationLimit. A newline in
+            // Name is capped at 200 characters and number at 50. A newline in
             // either is rejected.
-            if ((name != null && name.Length > 200) || (number != null && number.Length > PlanOperationLimit) ||
+            if ((name != null && name.Length > 200) || (number != null && number.Length > 50) ||
                 name?.Contains('\n') == true || number?.Contains('\n') == true)
                 throw new InvalidOperationException($"placements[{index}] name/number is outside the allowed range.");
             // Blank or whitespace-only name and number are turned into null so that callers treat
@@ -186,7 +186,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         if (kind != null && kind is not ("floor" or "ceiling" or "roof"))
             throw new InvalidOperationException("kind must be floor, ceiling or roof.");
         var limit = args.TryGetProperty("maxTypes", out var value) && value.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000) : 0;
         var elementTypes = kind switch
@@ -224,7 +224,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object ListTypesOf<T>(Document document, JsonElement args, string resultName) where T : ElementType
     {
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000)
             : 0;
@@ -256,7 +256,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object ListWallTypes(Document document, JsonElement args)
     {
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000)
             : 0;
@@ -295,7 +295,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object ListGrids(Document document, JsonElement args)
     {
         var limit = args.TryGetProperty("limit", out var value) && value.TryGetInt32(out var requested)
-            ? Math.Clamp(requested, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(requested, 1, 200) : 50;
         var offset = args.TryGetProperty("offset", out value) && value.TryGetInt32(out requested)
             ? Math.Clamp(requested, 0, 10000)
             : 0;

@@ -136,11 +136,11 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 "kind must be pipe, duct, system, conduit or cabletray.");
         }
         // A limit outside the allowed range is clamped, not rejected. For example, 500 becomes 200
-        // and 0 becomes 1. A missing or non-integer limit falls back to PlanOperationLimit.
+        // and 0 becomes 1. A missing or non-integer limit falls back to 50.
         var limit = args.TryGetProperty("maxTypes", out var limitElement)
             && limitElement.TryGetInt32(out var requestedLimit)
             ? Math.Clamp(requestedLimit, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         // The offset is clamped to 0..10000, so a negative offset starts at the first item and a
         // huge one yields an empty page.
         var offset = args.TryGetProperty("offset", out var offsetElement)
@@ -222,7 +222,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var limit = args.TryGetProperty("maxConnectors", out var limitElement)
             && limitElement.TryGetInt32(out var requestedLimit)
             ? Math.Clamp(requestedLimit, 1, 200)
-            : PlanOperationLimit;
+            : 50;
         var offset = args.TryGetProperty("offset", out var offsetElement)
             && offsetElement.TryGetInt32(out var requestedOffset)
             ? Math.Clamp(requestedOffset, 0, 10000)
@@ -593,11 +593,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         Document document,
         JsonElement args)
     {
-        // PlanOperationLimit is the upper bound here, and the message assumes it is 50.
         if (!args.TryGetProperty("operations", out var operationsElement)
             || operationsElement.ValueKind != JsonValueKind.Array
             || operationsElement.GetArrayLength() is < 1
-                or > PlanOperationLimit)
+                or > 50)
         {
             throw new InvalidOperationException(
                 "operations must contain 1 to 50 mutation steps.");

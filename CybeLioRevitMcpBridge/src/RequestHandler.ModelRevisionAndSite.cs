@@ -152,7 +152,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     private static object GetSessionStatus(UIApplication uiApplication, Document document)
     {
         var application = uiApplication.Application;
-        // Linked documents are left out, and the listed projects are capped at BulkThreshold while
+        // Linked documents are left out, and the listed projects are capped at 20 while
         // openProjectCount keeps the full count.
         var hostedProjects = application.Documents.Cast<Document>().Where(item => !item.IsLinked).ToArray();
         return new
@@ -169,7 +169,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                 activeViewId = document.ActiveView?.Id.Value,
             },
             modelRevision = ModelRevision(document), openProjectCount = hostedProjects.Length,
-            openProjects = hostedProjects.Take(BulkThreshold).Select(item => new
+            openProjects = hostedProjects.Take(20).Select(item => new
             {
                 title = item.Title, isFamily = item.IsFamilyDocument, isActive = item.Equals(document),
             }).ToArray(),

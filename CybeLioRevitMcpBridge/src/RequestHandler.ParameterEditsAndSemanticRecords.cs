@@ -260,10 +260,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
     {
         var names = new List<string>();
         if (!args.TryGetProperty("parameterNames", out var raw)) return names;
-        // A present but non-array value, or more than BulkThreshold names, fails. An absent
+        // A present but non-array value, or more than 20 names, fails. An absent
         // property yields an empty list.
-        if (raw.ValueKind != JsonValueKind.Array || raw.GetArrayLength() > BulkThreshold)
-            throw new InvalidOperationException($"parameterNames must contain at most {BulkThreshold} names.");
+        if (raw.ValueKind != JsonValueKind.Array || raw.GetArrayLength() > 20)
+            throw new InvalidOperationException("parameterNames must contain at most 20 names.");
         foreach (var item in raw.EnumerateArray())
         {
             var value = item.ValueKind == JsonValueKind.String ? item.GetString() : null;

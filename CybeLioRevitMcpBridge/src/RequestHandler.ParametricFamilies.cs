@@ -34,7 +34,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         // Limit is clamped to 1-200 and offset to 0-10000, and any value that is not an integer
         // falls back to its default.
         int limit = args.TryGetProperty("maxTypes", out var rawLimit) && rawLimit.TryGetInt32(out var parsedLimit)
-            ? Math.Clamp(parsedLimit, 1, 200) : PlanOperationLimit;
+            ? Math.Clamp(parsedLimit, 1, 200) : 50;
         int offset = args.TryGetProperty("offset", out var rawOffset) && rawOffset.TryGetInt32(out var parsedOffset)
             ? Math.Clamp(parsedOffset, 0, 10_000) : 0;
         string? familyName = args.TryGetProperty("familyName", out var rawFamilyName) ? rawFamilyName.GetString() : null;
@@ -111,10 +111,10 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var sizes = new List<BoxSize> { first };
         if (args.TryGetProperty("types", out var typesElement) && typesElement.ValueKind == JsonValueKind.Array)
         {
-            // At most BulkThreshold extra types are allowed, on top of the first type, which
+            // At most 20 extra types are allowed, on top of the first type, which
             // always takes the family name.
-            if (typesElement.GetArrayLength() > BulkThreshold)
-                throw Fail("INVALID_INPUT", $"types may list at most {BulkThreshold} types.");
+            if (typesElement.GetArrayLength() > 20)
+                throw Fail("INVALID_INPUT", "types may list at most 20 types.");
             foreach (var item in typesElement.EnumerateArray())
             {
                 string typeName = item.TryGetProperty("name", out var typeNameValue) && typeNameValue.ValueKind == JsonValueKind.String

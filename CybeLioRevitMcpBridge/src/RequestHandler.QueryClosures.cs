@@ -402,13 +402,13 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
 
             var box = element.get_BoundingBox(null);
             // Named parameters that the element lacks are dropped silently; with no names given,
-            // at most PlanOperationLimit parameters are listed.
+            // at most 50 parameters are listed.
             IEnumerable<Parameter> parameters = parameterNames.Count != 0
                 ? parameterNames
                     .Select(name => element.LookupParameter(name))
                     .Where(parameter => parameter is not null)
                     .Cast<Parameter>()
-                : element.Parameters.Cast<Parameter>().Take(PlanOperationLimit);
+                : element.Parameters.Cast<Parameter>().Take(50);
             var summaries = parameters.Select(ParameterSummary).ToArray();
 
             long? typeIdValue = typeId == ElementId.InvalidElementId ? null : typeId.Value;
@@ -430,7 +430,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
                         new[] { box.Min.X, box.Min.Y, box.Min.Z },
                         new[] { box.Max.X, box.Max.Y, box.Max.Z }),
                 summaries,
-                parameterNames.Count == 0 && element.Parameters.Size > PlanOperationLimit);
+                parameterNames.Count == 0 && element.Parameters.Size > 50);
         }
     }
 

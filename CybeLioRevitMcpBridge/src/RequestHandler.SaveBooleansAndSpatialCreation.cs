@@ -164,8 +164,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var name = args.TryGetProperty("name", out var nameValue) ? nameValue.GetString() : null;
         var number = args.TryGetProperty("number", out var numberValue) ? numberValue.GetString() : null;
         // Names and numbers with a line break are rejected; a name may be up to 200 characters, a
-        // number up to PlanOperationLimit.
-        if ((name != null && name.Length > 200) || (number != null && number.Length > PlanOperationLimit) || name?.Contains('\n') == true || number?.Contains('\n') == true)
+        // number up to 50.
+        if ((name != null && name.Length > 200) || (number != null && number.Length > 50) || name?.Contains('\n') == true || number?.Contains('\n') == true)
             throw new InvalidOperationException("Room name/number is outside the allowed range.");
 
         using var transaction = new Transaction(document, "AI Forum MCP: create room");
@@ -224,7 +224,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw new InvalidOperationException("Space point is outside the allowed finite range.");
         var name = args.TryGetProperty("name", out var nameValue) ? nameValue.GetString() : null;
         var number = args.TryGetProperty("number", out var numberValue) ? numberValue.GetString() : null;
-        if ((name != null && name.Length > 200) || (number != null && number.Length > PlanOperationLimit) || name?.Contains('\n') == true || number?.Contains('\n') == true)
+        if ((name != null && name.Length > 200) || (number != null && number.Length > 50) || name?.Contains('\n') == true || number?.Contains('\n') == true)
             throw new InvalidOperationException("Space name/number is outside the allowed range.");
 
         using var transaction = new Transaction(document, "AI Forum MCP: create space");
@@ -283,7 +283,7 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw new InvalidOperationException("Area point is outside the allowed finite range.");
         var name = args.TryGetProperty("name", out var nameValue) ? nameValue.GetString() : null;
         var number = args.TryGetProperty("number", out var numberValue) ? numberValue.GetString() : null;
-        if ((name != null && name.Length > 200) || (number != null && number.Length > PlanOperationLimit) || name?.Contains('\n') == true || number?.Contains('\n') == true)
+        if ((name != null && name.Length > 200) || (number != null && number.Length > 50) || name?.Contains('\n') == true || number?.Contains('\n') == true)
             throw new InvalidOperationException("Area name/number is outside the allowed range.");
 
         using var transaction = new Transaction(document, "AI Forum MCP: create area");

@@ -41,7 +41,7 @@ internal sealed partial class RequestHandler
         if (!args.TryGetProperty("profiles", out var profilesValue) ||
             profilesValue.ValueKind != JsonValueKind.Array ||
             profilesValue.GetArrayLength() < 2 ||
-            profilesValue.GetArrayLength() > BulkThreshold)
+            profilesValue.GetArrayLength() > 20)
         {
             throw new InvalidOperationException("profiles must contain 2 to 20 profile stations.");
         }
@@ -206,7 +206,7 @@ internal sealed partial class RequestHandler
         if (!args.TryGetProperty("profiles", out var profilesValue) ||
             profilesValue.ValueKind != JsonValueKind.Array ||
             profilesValue.GetArrayLength() < 2 ||
-            profilesValue.GetArrayLength() > PlanOperationLimit)
+            profilesValue.GetArrayLength() > 50)
         {
             throw new InvalidOperationException("profiles must contain 2 to 50 closed profile point arrays.");
         }
