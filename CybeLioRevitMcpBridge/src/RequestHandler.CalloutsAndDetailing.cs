@@ -363,9 +363,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             var text = textElement.GetString() ?? string.Empty;
             if (double.IsNaN(x) || double.IsInfinity(x) || double.IsNaN(y) || double.IsInfinity(y) || Math.Abs(x) > 1e6 || Math.Abs(y) > 1e6)
                 throw new InvalidOperationException($"notes[{index}] coordinates are outside the allowed finite range.");
-            // Text length is capped by RoomScanLimit. Any text containing a NUL character is
+            // Text length is capped at 2000 characters. Any text containing a NUL character is
             // refused.
-            if (text.Length < 1 || text.Length > RoomScanLimit || text.Contains('\0'))
+            if (text.Length < 1 || text.Length > 2000 || text.Contains('\0'))
                 throw new InvalidOperationException($"notes[{index}] text is outside the allowed range.");
             return (x, y, text);
         }).ToArray();

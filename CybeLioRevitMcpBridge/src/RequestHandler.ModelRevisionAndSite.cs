@@ -42,9 +42,9 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         var schedule = document.GetElement(new ElementId(scheduleId)) as ViewSchedule
             ?? throw Fail("ELEMENT_NOT_FOUND", $"Element {scheduleId} is not a schedule.");
         // A missing or non-integer maxRows falls back to 500. A given value is forced into
-        // 1..RoomScanLimit.
+        // 1..2000.
         int maxRows = args.TryGetProperty("maxRows", out var max) && max.TryGetInt32(out var limit)
-            ? Math.Clamp(limit, 1, RoomScanLimit) : 500;
+            ? Math.Clamp(limit, 1, 2000) : 500;
         var table = schedule.GetTableData().GetSectionData(SectionType.Body);
         int columns = table.NumberOfColumns, totalRows = table.NumberOfRows;
         int headerRows = schedule.Definition.ShowHeaders == true ? 1 : 0;
@@ -272,9 +272,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
         long toposolidId = args.GetProperty("toposolidId").GetInt64();
         var toposolid = document.GetElement(new ElementId(toposolidId)) as Toposolid
             ?? throw new InvalidOperationException("toposolidId must reference a Toposolid.");
-        // The message says 2000 while the check uses RoomScanLimit, so the two must stay equal.
         if (!args.TryGetProperty("points", out var pointsDocument) || pointsDocument.ValueKind != JsonValueKind.Array ||
-            pointsDocument.GetArrayLength() < 1 || pointsDocument.GetArrayLength() > RoomScanLimit)
+            pointsDocument.GetArrayLength() < 1 || pointsDocument.GetArrayLength() > 2000)
             throw new InvalidOperationException("points must contain 1 to 2000 shape-edit points.");
         var points = pointsDocument.EnumerateArray().Select((point, index) =>
         {

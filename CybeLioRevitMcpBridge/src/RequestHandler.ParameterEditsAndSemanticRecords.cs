@@ -101,8 +101,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             var parameterName = rawUpdate.GetProperty("parameter").GetString() ?? throw new InvalidOperationException($"updates[{index}].parameter is required.");
             var value = rawUpdate.GetProperty("value").GetString() ?? string.Empty;
             // A value may be an empty string, which is how a JSON null value arrives. Values
-            // longer than RoomScanLimit characters are rejected.
-            if (elementId < 1 || parameterName.Length is < 1 or > 200 || parameterName.Contains('\n') || value.Length > RoomScanLimit)
+            // longer than 2000 characters are rejected.
+            if (elementId < 1 || parameterName.Length is < 1 or > 200 || parameterName.Contains('\n') || value.Length > 2000)
                 throw new InvalidOperationException($"updates[{index}] contains an invalid elementId, parameter name or value.");
             return (elementId, parameterName, value);
         }).ToArray();
