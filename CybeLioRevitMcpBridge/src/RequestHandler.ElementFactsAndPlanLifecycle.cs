@@ -358,8 +358,8 @@ internal sealed partial class RequestHandler : IExternalEventHandler, IDisposabl
             throw Fail("INVALID_INPUT", $"A plan may touch at most {PlanTargetLimit} existing elements.");
         }
 
-        // Deletion outranks size: any delete is S3. Otherwise, for example, 30 targets and 25
-        // creations exceed a threshold of 50 and give S2.
+        // Deletion outranks size: any delete is S3. Otherwise, for example, 15 targets and 10
+        // creations exceed the threshold of 20 (BulkThreshold) and give S2.
         string risk = hasDeletion ? "S3"
             : targetIds.Count + creationCount > BulkThreshold ? "S2"
             : "S1";
